@@ -1,0 +1,270 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Disposables.Fluent;
+using System.Reactive.Linq;
+using System.Text.Json.Serialization;
+using LorbeLix.Instruments;
+using LorbeLix.Measurements.Base.ChannelScopes;
+using LorbeLix.Primitives;
+using LorbeLix.Primitives.Interactions;
+using ElriVik.TimeTagger;
+using ReactiveUI;
+
+namespace LorbeLix.Measurements.Base;
+
+// Summary:
+//     Provides a virtual channel that represents a physical input on the time tagger device
+//     with some additional properties and methods.
+public sealed class PhysicalChannel : ChannelBase, IDisposable
+{
+    /// <summary>
+    /// The device-side source that every getter and setter of this channel reads from and writes
+    /// to.
+    /// </summary>
+    private readonly TimeTaggerSource _source;
+    /// <summary>
+    /// Channel number for the negative (N) side of this input; the N getters bind against it while
+    /// the P getters use SourceChannelNumber.
+    /// </summary>
+    private readonly int _invertedSourceChannelNumber;
+    private readonly CompositeDisposable _cleanup = new CompositeDisposable();
+
+    private uint _eventDividerP;
+    private uint _eventDividerN;
+    private bool _isEventDividerPLocked;
+    private bool _isEventDividerNLocked;
+    
+    private bool _isFilteredP, _isFilteredN;
+    private bool _isTriggeredP, _isTriggeredN;
+    private string _countrate = "";
+    private bool _isImpedanceHigh;
+    private bool _referenceClockSourceP;
+    private bool _referenceClockSourceN;
+    /// <summary>
+    /// The last dead-time input the device adapted, together with the parameter it belonged to, so
+    /// the same adaptation is not announced twice in a row.
+    /// </summary>
+    private long _lastWrongDeadTimeInput = -1;
+    private string _lastWrongInputParameterName = "";
+    
+    /// <summary>
+    /// Every bound parameter re-reads the device on each emission of this stream, so values changed
+    /// on the device side get back into the view.
+    /// </summary>
+    private readonly IObservable<Unit> _refreshClicker;
+
+    public NumericParameter<long> DeadTimeP { get; init; }
+    
+    public NumericParameter<long> DeadTimeN  { get; init; }
+
+    public NumericParameter<long> DelayP { get; init; }
+    public NumericParameter<long> DelayN { get; init; }
+    public NumericParameter<double> TriggerLevel { get; init; }
+
+    public uint EventDividerP
+    {
+        get => _eventDividerP;
+        // While the P divider is locked, an assignment keeps the current value, and change
+        // notification still goes through with that old value.
+        set => NotifyPropertyChanged(ref _eventDividerP, IsEventDividerPLocked ? _eventDividerP : value);
+    }
+    public uint EventDividerN
+    {
+        get => _eventDividerN;
+        // While the N divider is locked, an assignment keeps the current value, and change
+        // notification still goes through with that old value.
+        set => NotifyPropertyChanged(ref _eventDividerN, IsEventDividerNLocked ? _eventDividerN : value);
+    }
+    
+    [JsonIgnore] public bool IsEventDividerPLocked
+    {
+        get => _isEventDividerPLocked;
+        private set => NotifyPropertyChanged(ref _isEventDividerPLocked, value);
+    }
+    [JsonIgnore] public bool IsEventDividerNLocked
+    {
+        get => _isEventDividerNLocked;
+        private set => NotifyPropertyChanged(ref _isEventDividerNLocked, value);
+    }
+    
+    public bool IsFilteredP
+    {
+        get => _isFilteredP;
+        set => NotifyPropertyChanged(ref _isFilteredP, value);
+    }
+
+    public bool IsFilteredN
+    {
+        get => _isFilteredN;
+        set => NotifyPropertyChanged(ref _isFilteredN, value);
+    }
+
+    public bool IsTriggerP
+    {
+        get => _isTriggeredP;
+        set => NotifyPropertyChanged(ref _isTriggeredP, value);
+    }
+
+    public bool IsTriggerN
+    {
+        get => _isTriggeredN;
+        set => NotifyPropertyChanged(ref _isTriggeredN, value);
+    }
+    
+    /// <summary>
+    /// Live countrate from the time tagger device.
+    /// </summary>
+    [JsonIgnore] public string Countrate
+    {
+        get => _countrate;
+        set => NotifyPropertyChanged(ref _countrate, value);
+    }
+    
+    public bool IsImpedanceHigh
+    {
+        get => _isImpedanceHigh;
+        set => NotifyPropertyChanged(ref _isImpedanceHigh, value);
+    }
+    
+
+    /// <summary>
+    /// Whether this physical input (on the +) is the current reference clock source.
+    /// </summary>
+    [JsonIgnore] public bool ReferenceClockSourceP
+    {
+        get => _referenceClockSourceP;
+        set => NotifyPropertyChanged(ref _referenceClockSourceP, value);
+    }
+    
+    /// <summary>
+    /// Whether this physical input (on the -) is the current reference clock source.
+    /// This is mainly relevant for entangled input pairs. In this case, both the positive (`ReferenceClockSourceP`) and negative (`ReferenceClockSourceN`)
+    /// inputs can be active alongside each other.
+    /// </summary>
+    [JsonIgnore] public bool ReferenceClockSourceN
+    {
+        get => _referenceClockSourceN;
+        set => NotifyPropertyChanged(ref _referenceClockSourceN, value);
+    }
+
+    public PhysicalChannel()
+    {
+        DisplayName = "Input";
+    }
+
+    #region Commands
+    [JsonIgnore] public ReactiveCommand<object, Unit> DeadTimeLostFocusCommand { get; }
+    #endregion
+
+    #region Events and methods
+    public void Dispose()
+    {
+        _cleanup.Dispose();
+    }
+    
+    [JsonIgnore] public int InvertedChannelNumber { get; }
+    [JsonIgnore] public override int SourceChannelNumber { get; }
+    [JsonIgnore] public override ChannelSourceViewModel SourceViewModel { get; }
+
+    /// <summary>
+    /// Compares only the values that are written to the device. Countrate, impedance and the
+    /// reference clock flags are not part of the comparison.
+    /// </summary>
+    public bool HasSameDeviceSettings(PhysicalChannel other)
+    {
+        return DeadTimeN.Value == other.DeadTimeN.Value
+            && DeadTimeP.Value == other.DeadTimeP.Value
+            && DelayN.Value == other.DelayN.Value
+            && DelayP.Value == other.DelayP.Value
+            && EventDividerN == other.EventDividerN
+            && EventDividerP == other.EventDividerP
+            && TriggerLevel.Value == other.TriggerLevel.Value
+            && IsTestChannel == other.IsTestChannel
+            && IsFilteredP == other.IsFilteredP
+            && IsFilteredN == other.IsFilteredN
+            && IsTriggerP == other.IsTriggerP
+            && IsTriggerN == other.IsTriggerN;
+    }
+
+    private void BindParameterP<T>(Func<int, T> getter, Action<T> setter)
+        => BindParameterP<T, Unit>(getter, setter, null);
+    
+    private void BindParameterN<T>(Func<int, T> getter, Action<T> setter)
+        => BindParameterN<T, Unit>(getter, setter, null);
+    
+    private void BindParameterP<T, TAny>(Func<int, T> getter, Action<T> setter, IObservable<TAny>? extraTrigger)
+        => BindParameter(() => getter.Invoke(SourceChannelNumber), setter, extraTrigger);
+    
+    private void BindParameterN<T, TAny>(Func<int, T> getter, Action<T> setter, IObservable<TAny>? extraTrigger)
+        => BindParameter(() => getter.Invoke(_invertedSourceChannelNumber), setter, extraTrigger);
+
+    private void BindParameter<T>(Func<T> getter, Action<T> setter)
+        => BindParameter<T, Unit>(getter, setter);
+    
+    /// <summary>
+    /// Polls the getter whenever the refresh stream or extraTrigger fires, and passes only changed
+    /// values to the setter on the main thread. The current value is sent first, synchronously, at
+    /// bind time. Errors are swallowed, so a failing getter ends that binding quietly.
+    /// </summary>
+    private void BindParameter<T, TAny>(Func<T> getter, Action<T> setter, IObservable<TAny>? extraTrigger = null)
+    {
+        IObservable<Unit> trigger = _refreshClicker;
+        if (extraTrigger is not null)
+            trigger = trigger.Merge(extraTrigger.Select(_ => Unit.Default));
+        
+        trigger
+            .Select(_ => getter.Invoke())
+            .DistinctUntilChanged()
+            .ObserveOn(RxSchedulers.MainThreadScheduler)
+            .StartWith(getter.Invoke())
+            .Subscribe(setter, _ => { })
+            .DisposeWith(_cleanup);
+    }
+    
+    private NumericParameter<T> NumericParameterP<T>(Func<int, T> getter, T min, T max, UnitType unitType, UnitFactor expectedUnitFactor) where T : struct, IComparable
+        => NumericParameter(() => getter.Invoke(SourceChannelNumber), min, max, unitType, expectedUnitFactor);
+    
+    private NumericParameter<T> NumericParameterN<T>(Func<int, T> getter, T min, T max, UnitType unitType, UnitFactor expectedUnitFactor) where T : struct, IComparable
+        => NumericParameter(() => getter.Invoke(_invertedSourceChannelNumber), min, max, unitType, expectedUnitFactor);
+    
+    /// <summary>
+    /// The parameter is seeded with the device value and then kept in step with the device through
+    /// BindParameter. Range checks with min and max are left to NumericParameter.
+    /// </summary>
+    private NumericParameter<T> NumericParameter<T>(Func<T> getter, T min, T max, UnitType unitType, UnitFactor expectedUnitFactor) where T : struct, IComparable
+    {
+        var value = getter.Invoke();
+        var param = new NumericParameter<T>(value, min, max)
+        {
+            Unit = unitType,
+            ExpectedUnitFactor = expectedUnitFactor,
+        };
+        BindParameter(getter, x => param.Value = x);
+        return param;
+    }
+    
+    /// <summary>
+    /// Returns the dead time the device actually accepted, which can differ from the one requested.
+    /// </summary>
+    private long SetDeadTime(int channelNumber, long value, string propertyName)
+    {
+        // Channel number and property name are combined as the key, so P and N inputs of different
+        // channels are told apart.
+        var param = $"{channelNumber}{propertyName}";
+        // A notice is shown only for a new request: the value must differ from the current device
+        // value and must not repeat the last adapted input for this key. For example, entering
+        // 1000 twice when the device adapts it to 1500 shows the notice only once.
+        var isUntouched = value != _source.getDeadtime(channelNumber) && (param != _lastWrongInputParameterName || value != _lastWrongDeadTimeInput);
+        var actual = _source.setDeadtime(channelNumber, value);
+        if (isUntouched && actual != value)
+        {
+            MessagingInteractions.ShowASubtleNotification($"Input value was adapted. {propertyName} = {actual}");
+            _lastWrongDeadTimeInput = value;
+            _lastWrongInputParameterName = param;
+        }
+        return actual;
+    }
+    #endregion
+}

@@ -1,0 +1,9 @@
+/*
+ * Factory contract whose Create call returns an INetworkService instance.
+ */
+namespace LorbeLix.Utilities;
+
+public interface INetworkServiceFactory
+{
+    INetworkService Create();
+}

@@ -1,0 +1,28 @@
+/*
+ * Gives the process a console, attaching to the parent's or else allocating one, and throws
+ * Win32Exception if both fail; the queried standard handle is left alone when it is a pipe and
+ * replaced otherwise.
+ */
+using System.ComponentModel;
+
+namespace LorbeLix.Foundation;
+
+public static class ConsoleHelpers
+{
+	private const uint _fileTypePipe = 2;
+
+	public static void PrepareConsole()
+	{
+		if (!NativeMethods.AttachConsole(0xFFFFFFFF) && !NativeMethods.AllocConsole())
+			throw new Win32Exception("AllocConsole(): NOK.");
+		if (_fileTypePipe == NativeMethods.GetFileType(NativeMethods.GetStdHandle(unchecked((uint)-11))))
+			return;
+		if (!NativeMethods.SetStdHandle(unchecked((uint)-11), 7))
+			throw new Win32Exception("SetStdHandle(): NOK.");
+	}
+
+	public static void FreeConsole()
+	{
+		NativeMethods.FreeConsole();
+	}
+}

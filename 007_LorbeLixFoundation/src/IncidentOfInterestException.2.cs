@@ -1,0 +1,14 @@
+using System;
+
+namespace LorbeLix.Foundation
+{
+    /// <summary>
+    /// Pairs a message with its inner exception, and both are required.
+    /// </summary>
+    public class IncidentOfInterestException : Exception
+    {
+        public IncidentOfInterestException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

@@ -1,0 +1,88 @@
+/*
+ * Supplies Serilog pieces that keep user paths and names out of logs, plus a listener that does
+ * nothing. ScrubbingTextFormatter renders each event with a fixed template in invariant culture
+ * and scrubs paths from the whole line. UserDataRedactingEnricher replaces the values of
+ * properties that UserDataRedactor flags by name. NullLogListener drops event subscriptions, so
+ * its handlers are never called.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using Serilog.Events;
+using Serilog.Formatting.Display;
+
+namespace LorbeLix.Foundation;
+
+internal class NullLogListener : ILogListener
+{
+    public static readonly NullLogListener Instance = new();
+
+    public event EventHandler<LogEventArgs>? LogEventReported
+    {
+        add { }
+        remove { }
+    }
+
+    public void Dispose() { }
+}
+
+/// <summary>
+/// Wraps an output formatter so that it outputs the same but passed user data is redacted.
+/// </summary>
+/// <param name="outputTemplate"></param>
+internal sealed class ScrubbingTextFormatter(string outputTemplate, UserDataRedactor userDataRedactor)
+    : Serilog.Formatting.ITextFormatter
+{
+    private readonly MessageTemplateTextFormatter _inner = new(outputTemplate, System.Globalization.CultureInfo.InvariantCulture);
+
+    public void Format(LogEvent logEvent, TextWriter output)
+    {
+        // Rendered into a buffer first so the complete line, message and properties alike, is
+        // scrubbed before anything reaches output.
+        var formatterOutput = new StringWriter();
+        _inner.Format(logEvent, formatterOutput);
+
+        output.Write(
+            userDataRedactor.ScrubPathsInText(formatterOutput.ToString()));
+    }
+}
+
+/// <summary>
+/// Enricher that replaces the value of specific log properties with redacted values from UserDataRedactor.
+/// Redacts paths (applies RedactPath) or usernames (applies RedactUserName) as determined by the property
+/// name. Uses the corresponding redaction method to ensure paths and usernames are consistently redacted
+/// throughout logs, preventing exposure of real usernames and paths in version control.
+/// </summary>
+/// <param name="userDataRedactor"></param>
+internal sealed class UserDataRedactingEnricher(UserDataRedactor userDataRedactor) : Serilog.Core.ILogEventEnricher
+{
+    public void Enrich(
+        LogEvent logEvent,
+        Serilog.Core.ILogEventPropertyFactory propertyFactory)
+    {
+        var properties = new System.Collections.Generic.List<Serilog.Events.LogEventProperty>();
+        foreach (var prop in logEvent.Properties)
+        {
+            // Properties not flagged by name keep their values untouched.
+            if (userDataRedactor.IsUserDataPropertyName(prop.Key))
+            {
+                // String scalars are taken raw; other values render with Serilog's "l" format,
+                // which leaves strings unquoted.
+                var propertyValue = prop.Value is Serilog.Events.ScalarValue sv && sv.Value is string str
+                    ? str
+                    : prop.Value.ToString("l", System.Globalization.CultureInfo.InvariantCulture) ?? "";
+                properties.Add(
+                    propertyFactory.CreateProperty(
+                        prop.Key,
+                        userDataRedactor.Redact(prop.Key, propertyValue)));
+            }
+        }
+
+        // Updates are applied after the loop because changing Properties while enumerating it
+        // would throw. AddOrUpdateProperty replaces the original value.
+        foreach (var property in properties)
+        {
+            logEvent.AddOrUpdateProperty(property);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+/*
+ * Lists heatmap palette choices, including none; the member names are lowercase as written.
+ */
+namespace LorbeLix.Primitives;
+
+public enum HeatmapPaletteType
+{
+    none,
+    jet,
+    viridis,
+    cviridis,
+    plasma
+}

@@ -1,0 +1,50 @@
+using Microsoft.Extensions.Logging;
+using LorbeLix.Foundation;
+using TTLogLevel = ElriVik.TimeTagger.LogLevel;
+
+namespace LorbeLix.Instruments;
+
+public static class EnumExtensions
+{
+    /// <summary>
+    /// Only Info, Warn and Error map. Any other backend level throws.
+    /// </summary>
+    public static LogLevel ToMsLogLevel(this TTLogLevel logLevel)
+    {
+        return logLevel switch
+        {
+            TTLogLevel.Info => LogLevel.Information,
+            TTLogLevel.Warn => LogLevel.Warning,
+            TTLogLevel.Error => LogLevel.Error,
+            _ => throw Checker.NewWrongPlaceException()
+        };
+    }
+    
+    public static ElriVik.TimeTagger.Resolution ToTtResolution(this Resolution resolution)
+    {
+        return resolution switch
+        {
+            Resolution.Standard => TimeTagger.Resolution.Standard,
+            Resolution.HighResA => TimeTagger.Resolution.HighResA,
+            Resolution.HighResB => TimeTagger.Resolution.HighResB,
+            Resolution.HighResC => TimeTagger.Resolution.HighResC,
+            _ => throw Checker.NewWrongPlaceException()
+        };
+    }
+    
+    /// <summary>
+    /// Failed and any unlisted model both map to "?".
+    /// </summary>
+    public static string ToAbbreviatedName(this Model model)
+    {
+        return model switch
+        {
+            Model.Failed => "?",
+            Model.Virtual => "TTV",
+            Model.TT20 => "TT",
+            Model.TTUltra => "TTU",
+            Model.TTX => "TTX",
+            _ => "?",
+        };
+    }
+}

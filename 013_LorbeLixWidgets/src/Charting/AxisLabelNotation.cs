@@ -1,0 +1,8 @@
+namespace LorbeLix.Widgets.Charting;
+
+public enum AxisLabelNotation
+{
+    Scientific,
+    Metric,
+    None,
+}
