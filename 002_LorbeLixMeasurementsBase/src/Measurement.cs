@@ -715,7 +715,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
             
             // Any exception, caught in either path, ends in Failed. Leaving Running here also
             // lowers the active count.
-            State = exception is null ? MeasurementState.Completed : MeasurementState.Failed;
+            State = exception is null ? MeasurementState.Finished : MeasurementState.Failed;
 
             // The action is taken and cleared so it runs at most once. It is skipped when GetData
             // marked the measurement broken, so a failed run does not, for example, restart

@@ -15,7 +15,7 @@ public static class StartupExtensions
         // The exporter is looked up through currentLocator, so this finds the instance registered
         // just above only if that locator reads what resolver has registered.
         resolver.RegisterConstant<ITelemetryService>(
-            new TelemetryService(currentLocator.GetService<ITelemetryExporterService>())
+            new Services.TelemetryService(currentLocator.GetService<ITelemetryExporterService>())
         );
 
         return resolver;

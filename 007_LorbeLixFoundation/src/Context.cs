@@ -10,7 +10,6 @@ using System.Reactive.Disposables;
 using Microsoft.Extensions.Logging;
 using MELog = Microsoft.Extensions.Logging;
 using Serilog;
-using Serilog.Enrichers.Thread;
 using Serilog.Extensions.Logging;
 using Serilog.Formatting;
 

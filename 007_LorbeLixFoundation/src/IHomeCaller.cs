@@ -14,11 +14,16 @@ public interface IHomeCaller
     /// <summary>
     ///     Sends an error report to the home server including the specified exception information
     ///     and collected telemetry data. It generally also triggers a shutdown.
-    ///     @returns A flag indicating whether or not the report was sent successfully.
+    ///     @returns The id of the report; its IsSuccess tells whether it was sent.
     /// </summary>
     /// <param name="exception">Exception that caused the error.</param>
     /// ---------------------------------------------------------------------------------------------
-    bool SendError(Exception exception);
+    ErrorReportId SendError(Exception exception);
+
+    /// <summary>
+    /// Attaches the user's comment to the report that SendError returned.
+    /// </summary>
+    bool SendFeedback(ErrorReportId reportId, string comment);
 
     /// ---------------------------------------------------------------------------------------------
     /// <summary>

@@ -2,16 +2,47 @@
  * Supplies Serilog pieces that keep user paths and names out of logs, plus a listener that does
  * nothing. ScrubbingTextFormatter renders each event with a fixed template in invariant culture
  * and scrubs paths from the whole line. UserDataRedactingEnricher replaces the values of
- * properties that UserDataRedactor flags by name. NullLogListener drops event subscriptions, so
- * its handlers are never called.
+ * properties that UserDataRedactor flags by name. LogListener hears the messages that the
+ * logger factory's event source logger writes and reports each of them. NullLogListener drops
+ * event subscriptions, so its handlers are never called.
  */
 using System;
 using System.IO;
+using System.Diagnostics.Tracing;
 using System.Linq;
 using Serilog.Events;
 using Serilog.Formatting.Display;
 
 namespace LorbeLix.Foundation;
+
+/// <summary>
+/// Listens to the "Microsoft-Extensions-Logging" event source that AddEventSourceLogger feeds.
+/// </summary>
+internal sealed class LogListener : EventListener, ILogListener
+{
+    private const string _sourceName = "Microsoft-Extensions-Logging";
+    private const EventKeywords _formattedMessage = (EventKeywords)4;
+
+    public event EventHandler<LogEventArgs>? LogEventReported;
+
+    protected override void OnEventSourceCreated(EventSource eventSource)
+    {
+        if (eventSource.Name == _sourceName)
+            EnableEvents(eventSource, EventLevel.Verbose, _formattedMessage);
+    }
+
+    protected override void OnEventWritten(EventWrittenEventArgs eventData)
+    {
+        if (eventData.EventName != "FormattedMessage" || eventData.Payload is null)
+            return;
+        var payload = eventData.PayloadNames!.Zip(eventData.Payload).ToDictionary(p => p.First, p => p.Second);
+        LogEventReported?.Invoke(this, new LogEventArgs(
+            Convert.ToInt32(payload["EventId"]),
+            eventData.TimeStamp.ToLocalTime(),
+            (Microsoft.Extensions.Logging.LogLevel)Convert.ToInt32(payload["Level"]),
+            payload["FormattedMessage"] as string ?? ""));
+    }
+}
 
 internal class NullLogListener : ILogListener
 {

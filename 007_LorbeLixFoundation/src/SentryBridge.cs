@@ -118,7 +118,7 @@ internal class SentryBridge
         SentrySdk.CaptureFeedback(
             new SentryFeedback(comment.Trim(), null, null, null, null, eventId),
             out var result,
-            null,
+            (Scope?)null,
             null);
         if (result == CaptureFeedbackResult.Success)
         {

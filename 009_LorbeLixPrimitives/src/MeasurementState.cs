@@ -1,5 +1,6 @@
 /*
- * Lifecycle states of a measurement: initialized, stopped, running or paused.
+ * Lifecycle states of a measurement: initialized, stopped, running, paused, or ended by itself:
+ * finished, or failed with an error.
  */
 namespace LorbeLix.Primitives;
 
@@ -8,5 +9,7 @@ public enum MeasurementState
     Initialized,
     Stopped,
     Running,
-    Paused
+    Paused,
+    Finished,
+    Failed
 }

@@ -82,6 +82,6 @@ public class SiDirectory
    /// </summary>
    public void SetWorkspace(string path) => WorkspaceDirectory = path;
 
-   private readonly string _productName = Firefly.Foundation.ProductInfo.Instance.ProductName;
-   private readonly string _companyName = Firefly.Foundation.ProductInfo.Instance.CompanyName;
+   private readonly string _productName = LorbeLix.Foundation.ProductInfo.Instance.ProductName;
+   private readonly string _companyName = LorbeLix.Foundation.ProductInfo.Instance.CompanyName;
 }

@@ -15,7 +15,7 @@ public class TelemetryService : ITelemetryService
         _telemetrySession = new TelemetrySession();
     }
 
-    public void TrackEvent(TelemetryEvent evt)
+    public void SendEvent(TelemetryEvent evt)
     {
         // The task is not awaited, so exporter faults go unobserved; Type turns, for example,
         // "StartTelemetryEvent" into "Start".

@@ -8,7 +8,7 @@ namespace LorbeLix.Primitives.Interactions;
 /// </summary>
 public static class MessagingInteractions
 {
-   private static readonly Microsoft.Extensions.Logging.ILogger _logger = Firefly.Foundation.Context.Logger;
+   private static readonly Microsoft.Extensions.Logging.ILogger _logger = LorbeLix.Foundation.Context.Logger;
    /// <summary>
    /// Resolved on every call, so it uses whatever is registered at that moment. Throws if nothing
    /// is registered.
@@ -21,7 +21,7 @@ public static class MessagingInteractions
       NotificationSeverity severity;
       // A FriendlyException is expected user-facing text, so it is logged as information without a
       // stack trace.
-      if (ex is Firefly.Foundation.FriendlyException)
+      if (ex is LorbeLix.Foundation.FriendlyException)
       {
          severity = NotificationSeverity.Information;
          _logger.LogInformation("{ExceptionType}: {ExceptionMessage}", ex.GetType(), ex.Message);

@@ -12,14 +12,14 @@ public static class MessagingInteractionsExtensions
    /// The caption defaults to the product name. The cancel flag is discarded.
    /// </summary>
    public static bool? ShowMessageBox(this IMessagingInteractions self, string messageBoxText)
-      => self.ShowMessageBox(messageBoxText, Firefly.Foundation.ProductInfo.Instance.ProductName, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.None,System.Windows.MessageBoxResult.None, out _);
+      => self.ShowMessageBox(messageBoxText, LorbeLix.Foundation.ProductInfo.Instance.ProductName, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.None,System.Windows.MessageBoxResult.None, out _);
 
    public static bool? ShowMessageBox(
       this IMessagingInteractions self,
       string messageBoxText,
       System.Windows.MessageBoxButton button,
       System.Windows.MessageBoxImage icon)
-      => self.ShowMessageBox(messageBoxText, Firefly.Foundation.ProductInfo.Instance.ProductName, button,  icon, System.Windows.MessageBoxResult.None, out _);
+      => self.ShowMessageBox(messageBoxText, LorbeLix.Foundation.ProductInfo.Instance.ProductName, button,  icon, System.Windows.MessageBoxResult.None, out _);
 
    public static bool? ShowMessageBox(this IMessagingInteractions self, string messageBoxText, string caption, System.Windows.MessageBoxButton button, System.Windows.MessageBoxImage icon)
       => self.ShowMessageBox(messageBoxText, caption, button, icon, System.Windows.MessageBoxResult.None, out _);

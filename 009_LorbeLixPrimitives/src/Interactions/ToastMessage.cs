@@ -3,7 +3,7 @@ namespace LorbeLix.Primitives.Interactions;
 /// <summary>
 /// One on-screen notification. Opacity is observable so the view can fade older entries.
 /// </summary>
-public class ToastMessage : Firefly.Foundation.NotifierPropertyChanged
+public class ToastMessage : LorbeLix.Foundation.NotifierPropertyChanged
 {
    public string Message { get; set; }
    public NotificationSeverity Severity { get; set; }
