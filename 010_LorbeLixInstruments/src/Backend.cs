@@ -9,6 +9,8 @@
 using System.Reactive.Linq;
 using LorbeLix.Foundation;
 using ElriVik.TimeTagger;
+using Microsoft.Extensions.Logging;
+using LogLevel = ElriVik.TimeTagger.LogLevel;
 
 namespace LorbeLix.Instruments;
 

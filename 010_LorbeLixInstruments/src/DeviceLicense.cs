@@ -18,6 +18,10 @@ public abstract class DeviceLicense
     public DateTimeOffset? Timestamp {get;}
     public ulong? TimestampSeconds {get;}
     public DateTimeOffset? ExpirationTime {get;}
+    /// <summary>
+    /// A licence that expires is a temporary one.
+    /// </summary>
+    public bool IsTemporary => ExpirationTime.HasValue;
 
     private protected DeviceLicense(DeviceLicenseDto dto)
     {
@@ -46,8 +50,8 @@ public abstract class DeviceLicense
             if (timestampString != dto.Timestamp)
             {
                 Checker.ShouldNotBeHere("Internal timestamp inconsistency: '{TimestampString}' != {TimestampStringLicense}",
-                                        timestampString,
-                                        dto.Timestamp);
+                                        [timestampString,
+                                        dto.Timestamp]);
             }
             Timestamp = timestamp;
         }
@@ -114,7 +118,7 @@ public sealed class TimeTaggerXLicense : FpgaDeviceLicense
         if (DataRate == DataRate.Base || DataRate == DataRate.Custom)
         {
             Checker.ShouldNotBeHere("Unexpected data rate {DataRate} in the license of device {SerialNumber}",
-                                      this.DataRate, SerialNumber);
+                                      [this.DataRate, SerialNumber]);
         }
         // A missing feed-forward flag becomes false.
         FeedForward = dto.FeedForward ?? default;

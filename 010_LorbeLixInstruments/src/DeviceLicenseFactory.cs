@@ -99,7 +99,7 @@ public static class DeviceLicenseFactory
         // returned; if either lacks a Timestamp, IsNewerThan is false and nothing is reported.
         if (licenseTemporary != null && licensePermanent.IsNewerThan(licenseTemporary))
         {
-            Checker.ShouldNotBeHere("Temporary license of {Serial} is older than permanent license", licensePermanent.SerialNumber);
+            Checker.ShouldNotBeHere("Temporary license of {Serial} is older than permanent license", [licensePermanent.SerialNumber]);
         }
         return new DeviceLicenseSet(licensePermanent, licenseTemporary);
     }

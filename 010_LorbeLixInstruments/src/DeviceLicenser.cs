@@ -234,7 +234,7 @@ public class DeviceLicenser : IDeviceLicenser
                 Checker.ShouldNotBeHere(
                     "License from {URL} is for serial number {Serial} "
                     + "instead of {ExpectedSerial}",
-                    url, license.SerialNumber, currentLicense.SerialNumber);
+                    [url, license.SerialNumber, currentLicense.SerialNumber]);
                 continue;
             }
 

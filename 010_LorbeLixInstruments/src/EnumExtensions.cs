@@ -24,10 +24,10 @@ public static class EnumExtensions
     {
         return resolution switch
         {
-            Resolution.Standard => TimeTagger.Resolution.Standard,
-            Resolution.HighResA => TimeTagger.Resolution.HighResA,
-            Resolution.HighResB => TimeTagger.Resolution.HighResB,
-            Resolution.HighResC => TimeTagger.Resolution.HighResC,
+            Resolution.Standard => ElriVik.TimeTagger.Resolution.Standard,
+            Resolution.HighResA => ElriVik.TimeTagger.Resolution.HighResA,
+            Resolution.HighResB => ElriVik.TimeTagger.Resolution.HighResB,
+            Resolution.HighResC => ElriVik.TimeTagger.Resolution.HighResC,
             _ => throw Checker.NewWrongPlaceException()
         };
     }

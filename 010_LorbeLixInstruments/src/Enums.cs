@@ -102,5 +102,7 @@ public enum BackendMessageId
     SoftwareClockLockLost,
     NoLicenseFileOrNoDeviceConnected,
     BadAllocation,
-    AllStepsMustBePositive
+    AllStepsMustBePositive,
+    O_SQUARED_TOO_LARGE,
+    M_TOO_BIG
 }

@@ -1,5 +1,4 @@
 using LorbeLix.Foundation;
-using LorbeLix.Settings;
 
 namespace LorbeLix.Instruments
 {
@@ -104,14 +103,14 @@ namespace LorbeLix.Instruments
         /// <summary>Get the jitter value defined in ps.  Strictly speaking, these values are measured for edition 'Value', 'Edu', 
         /// and 'Performance' only.</summary>
         /// <exception cref="HandledException">One or more of the given arguments the case above.</exception>
-        public static int GetTTUJitter(Resolution resolution, Settings.Edition edition)
+        public static int GetTTUJitter(Resolution resolution, Edition edition)
             => resolution switch
             {
                 Resolution.Standard => edition switch
                 {
-                    Settings.Edition.Value => 42,
-                    Settings.Edition.Performance => 8,
-                    Settings.Edition.HighRes => 8,
+                    Edition.Value => 42,
+                    Edition.Performance => 8,
+                    Edition.HighRes => 8,
                     _ => throw Checker.NewWrongPlaceException()
                 },
                 Resolution.HighResA => 6,
@@ -122,7 +121,7 @@ namespace LorbeLix.Instruments
 
         /// <summary>Wrapper for GetTTUJitter that returns "?  ps" in case of an exception.</summary>
         /// <returns>Result as string</returns>
-        public static string GetSafeTTUJitterString(Resolution resolution, Settings.Edition edition)
+        public static string GetSafeTTUJitterString(Resolution resolution, Edition edition)
         {
             // Any exception gives "? ps", so a UI label never fails on a combination with no
             // defined value.
@@ -140,17 +139,17 @@ namespace LorbeLix.Instruments
         /// <summary>
         /// Only Performance and Edu have a value; every other edition throws.
         /// </summary>
-        public static int GetTT20Jitter(Settings.Edition edition)
+        public static int GetTT20Jitter(Edition edition)
             => edition switch
             {
-                Settings.Edition.Performance => 34,
-                Settings.Edition.Edu => 790,
+                Edition.Performance => 34,
+                Edition.Edu => 790,
                 _ => throw Checker.NewWrongPlaceException()
             };
 
         /// <summary>Wrapper for GetTT20Jitter that returns "?  ps" in case of an exception.</summary>
         /// <returns>Result as string</returns>
-        public static string GetSafeTT20JitterString(Settings.Edition edition)
+        public static string GetSafeTT20JitterString(Edition edition)
         {
             try
             {

@@ -20,7 +20,6 @@ using DynamicData;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
 using LorbeLix.Foundation;
-using LorbeLix.Instruments.Expressions;
 using LorbeLix.Instruments.Flavors;
 using ElriVik.TimeTagger;
 using Timer = System.Timers.Timer;
@@ -337,7 +336,7 @@ public class MetaTimeTagger : NotifierPropertyChanged, IMetaTimeTagger
     {
         // The block size is applied only when the context configures one.
         if (InstrumentsContext.StreamBlockSize is { } size)
-            SetStreamBlockSize(size.maxEvents, size.maxLatency);
+            SetStreamBlockSize(size.maxEventsPerBlock, size.maxNumberOfBlocks);
     }
 
     private void SetStreamBlockSize(int maxEvents, int maxLatency)

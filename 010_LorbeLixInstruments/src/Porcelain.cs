@@ -72,6 +72,16 @@ public static class Porcelain
             return (BackendMessageId.AllStepsMustBePositive, null);
         }
 
+        if (message.StartsWith("o squared too large"))
+        {
+            return (BackendMessageId.O_SQUARED_TOO_LARGE, null);
+        }
+
+        if (message.StartsWith("m too big"))
+        {
+            return (BackendMessageId.M_TOO_BIG, null);
+        }
+
         return (BackendMessageId.None, null);
     }
 

@@ -8,7 +8,6 @@
  * TaggerServerWithDisconnectionHandlingDecorator instances built with the same shutdown host, so
  * servers handed out carry the same handling as the tagger.
  */
-using LorbeLix.Base;
 using LorbeLix.Foundation.Interfaces;
 using ElriVik.TimeTagger;
 using System.Linq;

@@ -10,7 +10,6 @@
 using System.Runtime.InteropServices;
 
 using LorbeLix.Foundation.Interfaces;
-using LorbeLix.Instruments.Decorators.Generator;
 using ElriVik.TimeTagger;
 
 namespace LorbeLix.Instruments.Decorators;

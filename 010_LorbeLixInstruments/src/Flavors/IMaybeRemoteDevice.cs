@@ -4,6 +4,7 @@
  * interfaces combine these with IRealDeviceFlavor, and separate factories build each kind.
  */
 using DynamicData;
+using TimeTagger = ElriVik.TimeTagger;
 
 namespace LorbeLix.Instruments.Flavors;
 
@@ -28,7 +29,32 @@ public partial interface IDeviceFlavor
 
         int[] LicensedChannels { get; }
     }
+
+    /// <summary>
+    /// The software-simulated device.
+    /// </summary>
+    interface IVirtual : IDeviceFlavor;
+
+    /// <summary>
+    /// A device reached over the network.
+    /// </summary>
+    interface IRemote : IDeviceFlavor;
+
+    /// <summary>
+    /// One device made of several others.
+    /// </summary>
+    interface IComposite : IDeviceFlavor;
 }
+
+/// <summary>
+/// A physical device, known by its serial number and licence.
+/// </summary>
+public interface IRealDeviceFlavor : IDeviceFlavor, IDeviceFlavor.IHasSerialNumber, IDeviceFlavor.IHasLicense;
+
+/// <summary>
+/// What probing a network address gives: a network flavor or a failed one.
+/// </summary>
+public interface INetworkDeviceFlavorResult;
 
 public interface ILocalDeviceFlavor : IRealDeviceFlavor, IDeviceFlavor.IHasSerialNumber, IDeviceFlavor.IHasLicense
 {
@@ -53,7 +79,7 @@ public enum ForceImpedanceMode
     Low
 }
 
-public interface INetworkDeviceFlavor : IRealDeviceFlavor, IDeviceFlavor.IHasSerialNumber, IDeviceFlavor.IHasLicense, IDeviceFlavor.IRemote
+public interface INetworkDeviceFlavor : IRealDeviceFlavor, IDeviceFlavor.IHasSerialNumber, IDeviceFlavor.IHasLicense, IDeviceFlavor.IRemote, INetworkDeviceFlavorResult
 {
     string Address { get; }
 
