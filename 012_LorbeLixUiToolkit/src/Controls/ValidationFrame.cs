@@ -24,7 +24,7 @@ public class ValidationFrame : ContentControl
     /// </summary>
     public static readonly DependencyProperty SourceProperty =
         DependencyProperty.RegisterAttached(
-            nameof(Source),
+            "Source",
             typeof(object),
             typeof(ValidationFrame),
             new PropertyMetadata(default));
