@@ -107,9 +107,9 @@ public partial class MainWindow : Window {
     }
 
     private async void RunExample( IChartExample example ) {
-        // LoadData runs on the thread pool. The continuation returns to the UI thread to touch
-        // controls, and it runs even if LoadData threw.
-        await Task.Run( () => example.LoadData() ).ContinueWith( task => {
+        // PerformMeasurement runs on the thread pool. The continuation returns to the UI thread to
+        // touch controls, and it runs even if PerformMeasurement threw.
+        await Task.Run( () => example.PerformMeasurement() ).ContinueWith( task => {
             Model = example.GetPlotModel();
             oxyPlot.Model = Model;
             ExampleSelectionListBox.IsEnabled = true;
@@ -117,7 +117,7 @@ public partial class MainWindow : Window {
     }
 
     private async void RunExample( IConsoleExample example ) {
-        await Task.Run( () => example.LoadData() ).ContinueWith( task => {
+        await Task.Run( () => example.PerformMeasurement() ).ContinueWith( task => {
             ExampleSelectionListBox.IsEnabled = true;
         }, TaskScheduler.FromCurrentSynchronizationContext() );
     }

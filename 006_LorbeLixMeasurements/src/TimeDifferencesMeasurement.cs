@@ -7,6 +7,7 @@ using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Model.DataSeries.Heatmap2DArrayDataSeries;
 using SciChart.Data.Model;
 using LorbeLix.Measurements.Base;
+using TimeTagger = ElriVik.TimeTagger;
 
 namespace LorbeLix.Measurements;
 
