@@ -1,10 +1,11 @@
 /*
- * Lists the auxiliary chart kinds: counter or frequency counter.
+ * Lists the auxiliary chart kinds: counter, frequency counter or spectrum analyzer.
  */
 namespace LorbeLix.Measurements.Base;
 
 public enum AuxiliaryChartType
 {
     Counter,
-    FrequencyCounter
+    FrequencyCounter,
+    SpectrumAnalyzer
 }

@@ -22,7 +22,7 @@ public abstract partial class ChannelBase : NotifierPropertyChanged, IChannel
     [JsonIgnore]
     public MetaTimeTagger MetaTimeTagger => InstrumentsContext.MetaTimeTagger;
     public string Id { get; set; }
-    ReadOnlyObservableCollection<Head> IVertex.Tails { get; }
+    ReadOnlyObservableCollection<Head> IVertex.Tails { get; } = new(new());
     public abstract ChannelScopes.ChannelSourceViewModel SourceViewModel { get; }
     public string DisplayName
     {
@@ -52,6 +52,8 @@ public abstract partial class ChannelBase : NotifierPropertyChanged, IChannel
     }
 
     protected ILogger<Context> _logger;
+
+    protected ChannelBase() => _logger = Context.Logger;
 
     protected ChannelBase(string displayName, int channelNumber, ChannelType channelType, string id) : this()
     {

@@ -1,7 +1,6 @@
 using DynamicData;
 using ReactiveMarbles.ObservableEvents;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 
 namespace LorbeLix.Measurements.Base;
 
@@ -45,12 +44,12 @@ public class ChannelList : IDisposable, IChannelList
     {
         // Only primary channels numbered above zero, in ascending order. For example, numbers 3,
         // 1, 2 give channel 1 at index 0. An index past the end throws.
-        return List.Items.Where(ch => ch.ChannelType == ChannelType.Primary && ch.ChannelNumber > 0).OrderBy(ch => ch.ChannelNumber).ElementAt(index);
+        return List.Items.Where(ch => ch.ChannelType == ChannelType.Physical && ch.ChannelNumber > 0).OrderBy(ch => ch.ChannelNumber).ElementAt(index);
     }
 
     public IChannel GetAvailablePhysicalChannelById(string id)
     {
-        return List.Items.FirstOrDefault(ch => ch.ChannelType == ChannelType.Primary && ch.ChannelNumber > 0 && ch.Id == id);
+        return List.Items.FirstOrDefault(ch => ch.ChannelType == ChannelType.Physical && ch.ChannelNumber > 0 && ch.Id == id);
     }
 
     public (IChannel, int) NamedChannelsInformation(ChannelType type)

@@ -78,14 +78,14 @@ namespace LorbeLix.Measurements.Base
                     case TimeTagger tt:
                         // Local channel ids are "id-p-0" plus the number, so channel 3 becomes
                         // "id-p-03" and channel 12 becomes "id-p-012".
-                        return tt.getChannelList(ChannelEdge.Rising).Select(number =>
+                        return tt.getChannelList(ElriVik.TimeTagger.ChannelEdge.Rising).Select(number =>
                             new PhysicalChannel(tt, "", number, number, SourcesPool[tt], $"id-p-0{number}", ticker));
                     case TimeTaggerNetwork nw:
                         IEnumerable<PhysicalChannel> getNetworkChannels(TimeTaggerServer srv)
                         {
                             // Each server channel is paired with its client channel number, which
                             // is used for the channel id and as the fourth constructor argument.
-                            return srv.getChannelList(ChannelEdge.Rising).Select(number => (number, srv.getClientChannel(number))).Select(
+                            return srv.getChannelList(ElriVik.TimeTagger.ChannelEdge.Rising).Select(number => (number, srv.getClientChannel(number))).Select(
                                 number =>
                                     new PhysicalChannel(
                                         srv,
@@ -280,8 +280,8 @@ namespace LorbeLix.Measurements.Base
         private static bool GetIsImpedanceHigh(ForceImpedanceMode forceImpedance, bool defaultValue) =>
             forceImpedance switch
             {
-                ForceImpedanceMode.ForceHigh => true,
-                ForceImpedanceMode.ForceFifty => false,
+                ForceImpedanceMode.High => true,
+                ForceImpedanceMode.Low => false,
                 ForceImpedanceMode.None => defaultValue,
                 _ => throw new NotSupportedException($"Unsupported force impedance mode: {forceImpedance}")
             };
@@ -321,7 +321,7 @@ namespace LorbeLix.Measurements.Base
             }
         }
 
-        public void RemoveReferencesToHead(IProcessor processor, int headIndex)
+        public void RemoveReferencesToHead(IProcessor processor, IProcessorHead head)
         {
             foreach (var prc in AvailableChannels.List.Items.OfType<IProcessor>())
             {
@@ -329,7 +329,7 @@ namespace LorbeLix.Measurements.Base
                 // the collection during the loop.
                 foreach (var group in prc.Configuration.ChannelGroups.Items.ToArray())
                 {
-                    group.RemoveReferencesToHead(processor, headIndex);
+                    group.RemoveReferencesToHead(processor, head);
                 }
             }
         }

@@ -83,13 +83,13 @@ public static class ChartFeatureMatrix
     public static CornerPosition GetLegendDefaultPosition(Type measurementOrConfigurationType)
     {
         // Column 3 is the legend column. Example: Counter has the flags ".o.L..x", so index 3 is
-        // 'L' and the result is Left. Countrate has '.' there and falls back to Right.
+        // 'L' and the result is TopLeft. Countrate has '.' there and falls back to TopRight.
         var featureString = _featureStrings[TypeToKey(measurementOrConfigurationType)];
         // The legend column
         return featureString[3] switch
         {
-            '.' or 'R' => CornerPosition.Right,
-            'L' => CornerPosition.Left,
+            '.' or 'R' => CornerPosition.TopRight,
+            'L' => CornerPosition.TopLeft,
             'r' => CornerPosition.BottomRight,
             'l' => CornerPosition.BottomLeft,
             _ => throw Checker.NewWrongPlaceException()

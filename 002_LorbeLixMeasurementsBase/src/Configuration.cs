@@ -118,7 +118,7 @@ public abstract class Configuration : ConfigurationBase
     [Browsable(false)]
     public NumericParameter<int> UpdateInterval { get; set; }
 
-    private RunMode _runMode = RunMode.Start;
+    private RunMode _runMode = RunMode.Infinite;
 
     /// <summary>
     /// Indicates if the measurement is started manually, runs for a set duration or repeatedly.
@@ -245,11 +245,11 @@ public abstract class Configuration : ConfigurationBase
     /// </summary>
     protected Configuration()
     {
-        // The update interval is expressed in milliseconds (MilliTo), while the duration below
-        // uses picoseconds (PicoTo).
-        UpdateInterval = new(125, 1, 1000) { Unit = UnitType.Time, ExpectedUnitFactor = UnitFactor.MilliTo };
+        // The update interval is expressed in milliseconds (Milli), while the duration below
+        // uses picoseconds (Pico).
+        UpdateInterval = new(125, 1, 1000) { Unit = UnitType.Time, ExpectedUnitFactor = UnitFactor.Milli };
         // The first argument, 1_000_000_000_000 in picoseconds, is one second.
-        StartForDuration = new(1_000_000_000_000L, 1L, long.MaxValue) { Unit = UnitType.Time, ExpectedUnitFactor = UnitFactor.PicoTo };
+        StartForDuration = new(1_000_000_000_000L, 1L, long.MaxValue) { Unit = UnitType.Time, ExpectedUnitFactor = UnitFactor.Pico };
         // GetType() is the concrete nested configuration type, which the matrix maps to its
         // measurement row. Options is virtual and is read here before the derived constructor body
         // runs, so an override must not depend on state set there.

@@ -8,6 +8,7 @@
  * and groups they watch.
  */
 using System.ComponentModel;
+using System.IO;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Runtime.CompilerServices;

@@ -5,6 +5,8 @@ namespace LorbeLix.Measurements.Base;
 /// </summary>
 public readonly record struct ConfigurationOptions
 {
+    public ConfigurationOptions() { }
+
     /// <summary>
     /// Indicates whether or not the device and RF config controls are visible. True for all but the log configuration.
     /// </summary>

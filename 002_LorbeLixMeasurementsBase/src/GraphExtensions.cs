@@ -1,5 +1,6 @@
 /*
- * Picks a display name for a graph vertex, falling back to its Id.
+ * Picks a display name for a graph vertex, falling back to its Id, and lets a graph be queried
+ * through its own instance.
  */
 using LorbeLix.Graphs;
 
@@ -25,4 +26,7 @@ public static class GraphExtensions
 
         return vertex.Id;
     }
+
+    public static List<IVertex>? GetSuccessorsInTopologicalOrder(this Graph graph, IVertex initialVertex)
+        => Algorithms.GetSuccessorsInTopologicalOrder(graph, initialVertex);
 }

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
 using System.IO.Abstractions;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
@@ -191,6 +192,8 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
     {
         return [];
     }
+
+    ReadOnlyObservableCollection<Head> IVertex.Tails => new(new(GetTails()));
 
     public MeasurementState State
     {
@@ -795,7 +798,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
         // The backend is rebuilt when none exists yet, when acquisition settings changed, or
         // always for FileWriterMeasurement. Otherwise the existing iterators are reused, and a
         // resumed continuous run keeps its accumulated data.
-        if (!CanGetChartDataSeries || DirtTracker.IsAcquisitionAffected || GetType().Name == nameof(FileWriterMeasurement))
+        if (!CanGetChartDataSeries || DirtTracker.IsAcquisitionAffected || GetType().Name == "FileWriterMeasurement")
         {
             // Cleared first so the presentation pipeline skips reading while old iterators are
             // disposed and new ones created.
@@ -819,9 +822,9 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
             }
             CanGetChartDataSeries = true;
         }
-        // Only a ContinuousNoAutosave start without clearData resumes. Every other case starts a
+        // Only an Infinite start without clearData resumes. Every other case starts a
         // new session and clears the group's accumulated data.
-        if (clearData || runMode != RunMode.ContinuousNoAutosave)
+        if (clearData || runMode != RunMode.Infinite)
         {
             _measurementStartTime = null;
             EndAutosaveSession();
@@ -838,7 +841,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
         {
             // Interval mode numbers raw files from 1 so they match the main-data files of each
             // interval.
-            int? repetitionCount = runMode == RunMode.AutosaveIntervals ? 1 : null;
+            int? repetitionCount = runMode == RunMode.Periodic ? 1 : null;
 
             string filepath = GetAutosaveFilepath(autosaveDirectory, measurementName, measurementStartTime, repetitionCount, "ttbin");
             _timeTagFileWriter = CreateFileWriterBackendMeasurement(filepath, allChannels);
@@ -863,12 +866,12 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
         {
             // Continuous mode shares the single-shot loop but passes a null duration, so the run
             // ends only through a stop request.
-            case RunMode.ContinuousNoAutosave:
+            case RunMode.Infinite:
             {
                 captureDuration = null;
-                goto case RunMode.SingleShot;
+                goto case RunMode.Once;
             }
-            case RunMode.SingleShot:
+            case RunMode.Once:
                 _logger.LogDebug("Measurement {UserMeasurementName} ({MeasurementApiName}): starting...",
                     Configuration.Name, Description.ApiName);
 
@@ -922,7 +925,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
                 }
 
                 break;
-            case RunMode.AutosaveIntervals:
+            case RunMode.Periodic:
             {
                 _logger.LogDebug("Measurement {UserMeasurementName} ({MeasurementApiName}): starting...",
                     Configuration.Name, Description.ApiName);
@@ -1119,7 +1122,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
     /// </summary>
     private Counter CreateCounterMonitorBackendMeasurement()
     {
-        long totalDuration = Configuration.RunMode != RunMode.ContinuousNoAutosave
+        long totalDuration = Configuration.RunMode != RunMode.Infinite
             ? Configuration.StartForDuration!.Value
             : 60_000_000_000_000;
         const long TYPICAL_BIN_WIDTH_PS = 20_000_000_000;
@@ -1137,7 +1140,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
     /// </summary>
     private FrequencyCounter CreateFrequencyCounterMonitorBackendMeasurement()
     {
-        long totalDuration = Configuration.RunMode != RunMode.ContinuousNoAutosave
+        long totalDuration = Configuration.RunMode != RunMode.Infinite
             ? Configuration.StartForDuration!.Value
             : 60_000_000_000_000;
         const long SAMPLING_INTERVAL = 20_000_000_000;

@@ -13,7 +13,6 @@ using DynamicData;
 using ReactiveUI;
 using LorbeLix.Foundation;
 using LorbeLix.Graphs;
-using LorbeLix.Graphs.Foundation;
 using ElriVik.TimeTagger;
 
 namespace LorbeLix.Measurements.Base;

@@ -9,7 +9,6 @@
  */
 using System.Collections.Immutable;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Text.Json.Serialization;
 using DynamicData;
@@ -175,7 +174,7 @@ public class MeasurementChannelList
 
         // MeasurementChannelList.ChannelOptions rule: All channels are consecutively enumerated with the same schema
         var channelLabelIndex = _channels.Count - MinimumRequiredChannels + 1;
-        var measurementChannel = new MeasurementChannel(String.Format(ChannelOptions.ChannelLabelTemplate, channelLabelIndex))
+        var measurementChannel = new MeasurementChannel(String.Format(ChannelOptions.ChannelLabelTemplate, channelLabelIndex), false)
                                  {
                                      Channel = channel,
                                  };

@@ -10,7 +10,6 @@ using System.Reactive.Disposables;
 using DynamicData;
 using Microsoft.Extensions.Logging;
 using LorbeLix.Foundation;
-using System.Reactive.Disposables.Fluent;
 
 namespace LorbeLix.Measurements.Base
 {

@@ -7,6 +7,7 @@
  * serializer was built with. Each file loads on its own, so a bad, obsolete or unresolvable file
  * is reported, skipped or renamed without stopping the rest.
  */
+using System.IO;
 using Microsoft.Extensions.Logging;
 using LorbeLix.Foundation;
 using LorbeLix.Foundation.Telemetry;

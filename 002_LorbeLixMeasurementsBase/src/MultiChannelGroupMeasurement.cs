@@ -8,7 +8,6 @@
 using ReactiveUI;
 using ElriVik.TimeTagger;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 
 namespace LorbeLix.Measurements.Base;

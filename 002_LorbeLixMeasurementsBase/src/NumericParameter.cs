@@ -55,8 +55,8 @@ public class NumericParameter<T> : NotifierPropertyChanged where T : struct, ICo
         // Assigning through the property range-checks the initial value. If it equals default(T),
         // the setter returns early and no check runs.
         Value = value;
-        Unit = UnitType.Raw;
-        ExpectedUnitFactor = UnitFactor.None;
+        Unit = UnitType.NoUnit;
+        ExpectedUnitFactor = UnitFactor.One;
     }
 
     /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Text.Json.Serialization;
 using LorbeLix.Instruments;
@@ -152,6 +151,59 @@ public sealed class PhysicalChannel : ChannelBase, IDisposable
     public PhysicalChannel()
     {
         DisplayName = "Input";
+    }
+
+    /// <summary>
+    /// Binds the channel to one input of the source: sourceChannelNumber is the input's number on
+    /// the source, channelNumber its number on the device the program talks to (they differ for a
+    /// server of a network device). Each setting starts from the device value, is read back on
+    /// every tick of refreshClicker and is written to the device when it changes here. Trigger level
+    /// and test signal exist on hardware sources only.
+    /// </summary>
+    public PhysicalChannel(TimeTaggerSource source, string displayName, int sourceChannelNumber, int channelNumber,
+        ChannelSourceViewModel sourceViewModel, string id, IObservable<Unit> refreshClicker)
+        : base(displayName, channelNumber, ChannelType.Physical, id)
+    {
+        _source = source;
+        _refreshClicker = refreshClicker;
+        SourceChannelNumber = sourceChannelNumber;
+        _invertedSourceChannelNumber = -sourceChannelNumber;
+        InvertedChannelNumber = -channelNumber;
+        SourceViewModel = sourceViewModel;
+
+        var deadTimeRange = source.getDeadtimeRange(sourceChannelNumber);
+        DeadTimeP = NumericParameterP(source.getDeadtime, deadTimeRange[0], deadTimeRange[1], UnitType.Time, UnitFactor.Pico);
+        DeadTimeN = NumericParameterN(source.getDeadtime, deadTimeRange[0], deadTimeRange[1], UnitType.Time, UnitFactor.Pico);
+        DelayP = NumericParameterP(source.getInputDelay, long.MinValue, long.MaxValue, UnitType.Time, UnitFactor.Pico);
+        DelayN = NumericParameterN(source.getInputDelay, long.MinValue, long.MaxValue, UnitType.Time, UnitFactor.Pico);
+        var hardware = source as TimeTaggerHardware;
+        var (minTriggerLevel, maxTriggerLevel) = hardware?.getTriggerLevels(sourceChannelNumber) ?? (0, 0);
+        TriggerLevel = hardware is not null
+            ? NumericParameterP(hardware.getTriggerLevel, minTriggerLevel, maxTriggerLevel, UnitType.Voltage, UnitFactor.One)
+            : new NumericParameter<double>(0, null, null) { Unit = UnitType.Voltage, ExpectedUnitFactor = UnitFactor.One };
+        BindParameterP(source.getEventDivider, value => EventDividerP = value);
+        BindParameterN(source.getEventDivider, value => EventDividerN = value);
+        BindParameterP(source.isConditionalFilterTriggerChannel, value => IsTriggerP = value);
+        BindParameterN(source.isConditionalFilterTriggerChannel, value => IsTriggerN = value);
+        BindParameterP(source.isConditionalFilterFilteredChannel, value => IsFilteredP = value);
+        BindParameterN(source.isConditionalFilterFilteredChannel, value => IsFilteredN = value);
+        BindParameterP(source.getInputImpedanceHighUniversal, value => IsImpedanceHigh = value);
+        if (hardware is not null) BindParameterP(hardware.getTestSignal, value => IsTestChannel = value);
+
+        DeadTimeP.WhenAnyValue(p => p.Value).Subscribe(value => SetDeadTime(SourceChannelNumber, value, nameof(DeadTimeP))).DisposeWith(_cleanup);
+        DeadTimeN.WhenAnyValue(p => p.Value).Subscribe(value => SetDeadTime(_invertedSourceChannelNumber, value, nameof(DeadTimeN))).DisposeWith(_cleanup);
+        DelayP.WhenAnyValue(p => p.Value).Subscribe(value => source.setInputDelaySafe(SourceChannelNumber, value)).DisposeWith(_cleanup);
+        DelayN.WhenAnyValue(p => p.Value).Subscribe(value => source.setInputDelaySafe(_invertedSourceChannelNumber, value)).DisposeWith(_cleanup);
+        this.WhenAnyValue(x => x.EventDividerP).Subscribe(value => source.setEventDividerSafe(SourceChannelNumber, value)).DisposeWith(_cleanup);
+        this.WhenAnyValue(x => x.EventDividerN).Subscribe(value => source.setEventDividerSafe(_invertedSourceChannelNumber, value)).DisposeWith(_cleanup);
+        this.WhenAnyValue(x => x.IsTriggerP).Subscribe(value => source.updateConditionalFilterTrigger(SourceChannelNumber, value)).DisposeWith(_cleanup);
+        this.WhenAnyValue(x => x.IsTriggerN).Subscribe(value => source.updateConditionalFilterTrigger(_invertedSourceChannelNumber, value)).DisposeWith(_cleanup);
+        this.WhenAnyValue(x => x.IsFilteredP).Subscribe(value => source.updateConditionalFilterFiltered(SourceChannelNumber, value)).DisposeWith(_cleanup);
+        this.WhenAnyValue(x => x.IsFilteredN).Subscribe(value => source.updateConditionalFilterFiltered(_invertedSourceChannelNumber, value)).DisposeWith(_cleanup);
+        this.WhenAnyValue(x => x.IsImpedanceHigh).Subscribe(value => source.setInputImpedanceHighUniversal(SourceChannelNumber, value)).DisposeWith(_cleanup);
+        if (hardware is null) return;
+        TriggerLevel.WhenAnyValue(p => p.Value).Subscribe(value => hardware.setTriggerLevel(SourceChannelNumber, value)).DisposeWith(_cleanup);
+        this.WhenAnyValue(x => x.IsTestChannel).Subscribe(value => hardware.setTestSignal(SourceChannelNumber, value)).DisposeWith(_cleanup);
     }
 
     #region Commands

@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive.Linq;
 using DynamicData;
@@ -207,6 +208,8 @@ public abstract class Processor<TConfiguration, TBackendProcessor>
 
     /// <inheritdoc />
     public IReadOnlyList<Head> GetTails() => Configuration.GetTails();
+
+    ReadOnlyObservableCollection<Head> IVertex.Tails => new(new(GetTails()));
 
     /// <inheritdoc />
     public IReadOnlyList<Head> GetHeads()

@@ -1056,6 +1056,24 @@ namespace LorbeLix.Measurements.Base {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Start channel.
+        /// </summary>
+        internal static string Processor_WA_StartChannel {
+            get {
+                return ResourceManager.GetString("Processor_WA_StartChannel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Stop channel.
+        /// </summary>
+        internal static string Processor_WA_StopChannel {
+            get {
+                return ResourceManager.GetString("Processor_WA_StopChannel", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Gets the value of the Constructor field in embedded PulsePerSecondMonitorMeasurementApi.py.
         /// </summary>
         internal static string PulsePerSecondMonitorMeasurementApiConstructor {

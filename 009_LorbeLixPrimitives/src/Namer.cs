@@ -26,7 +26,7 @@ public static partial class Namer {
     }
 
     public static void AssignUniqueNames<T>(
-        IEnumerable<T> objectsToName,
+        this IEnumerable<T> objectsToName,
         Func<T, string> nameProducer,
         Action<T, string> nameSetter
     ) {

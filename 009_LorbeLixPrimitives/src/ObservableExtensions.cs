@@ -1,7 +1,7 @@
 /*
- * Adds Rx operators for five jobs: ending a stream on a matching item, disposing each previous
+ * Adds Rx operators for six jobs: ending a stream on a matching item, disposing each previous
  * item when the next arrives, polling a producer, moving to a scheduler only after initialization,
- * and delivering only the newest value. ObserveUpdatesOn and InitializationToken work as a pair.
+ * delivering only the newest value, and switching to the stream selected for the newest item. ObserveUpdatesOn and InitializationToken work as a pair.
  * Notifications pass straight through while the token is open and go through the scheduler once it
  * is disposed. ObserveLatestOn keeps pending notifications under a lock and drains them with one
  * recursive scheduled loop.
@@ -56,7 +56,7 @@ public static class ObservableExtensions {
     /// with OnError, and no further call is scheduled.
     /// </summary>
     public static IObservable<T> Poll<T>(
-        Func<T> producer,
+        this Func<T> producer,
         TimeSpan interval,
         IScheduler scheduler,
         bool emitImmediately = true
@@ -118,6 +118,14 @@ public static class ObservableExtensions {
             ).DisposeWith(disposables);
             return disposables;
         });
+
+    /// <summary>
+    /// Select followed by Switch: only the stream selected for the newest item is followed.
+    /// </summary>
+    public static IObservable<TResult> SwitchSelect<TSource, TResult>(
+        this IObservable<TSource> source,
+        Func<TSource, IObservable<TResult>> selector
+    ) => source.Select(selector).Switch();
 
     /// <summary>
     /// Keeps only the newest OnNext: if 1, 2 and 3 arrive while a delivery is pending, the loop

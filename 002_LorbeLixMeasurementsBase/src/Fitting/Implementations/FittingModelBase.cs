@@ -308,7 +308,7 @@ public abstract class FittingModelBase : IFittingModel
         // answered with a failed fit.
         if (orderedStart.Any(p => p == null))
         {
-            Checker.ShouldNotBeHere("The start parameters do not cover every parameter of {ModelId}", Id);
+            Checker.ShouldNotBeHere("The start parameters do not cover every parameter of {ModelId}", [Id]);
             return FitResult.Failed;
         }
 
@@ -629,12 +629,12 @@ public abstract class FittingModelBase : IFittingModel
     /// </returns>
     private static bool IsSettled(NonlinearMinimizationResult result)
     {
-        // These exits mean the minimizer stopped because the steps, the gradient or the descent
+        // These exits mean the minimizer stopped because the steps, the gradient or the residual
         // became negligible; ExceedIterations and every other exit count as unsettled.
         return result.ReasonForExit is ExitCondition.RelativePoints
             or ExitCondition.RelativeGradient
             or ExitCondition.AbsoluteGradient
-            or ExitCondition.LackOfFalling;
+            or ExitCondition.Converged;
     }
 
     /// <summary>

@@ -17,6 +17,8 @@ class GenerateStaticEventObservablesAttribute : Attribute
     public Type Type { get; }
 }
 
+sealed class NullEvents;
+
 static class ObservableGeneratorExtensions
 {
     /// <summary>

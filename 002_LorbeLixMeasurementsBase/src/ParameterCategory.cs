@@ -1,0 +1,9 @@
+/*
+ * Names the categories that configuration parameters are grouped under.
+ */
+namespace LorbeLix.Measurements.Base;
+
+public enum ParameterCategory
+{
+    Display
+}
