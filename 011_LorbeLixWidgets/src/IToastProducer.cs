@@ -5,7 +5,6 @@
 using System.Reactive.Disposables;
 using System.Windows;
 using LorbeLix.Primitives.Interactions;
-using LorbeLix.Widgets.ToastNotification;
 
 namespace LorbeLix.Widgets;
 

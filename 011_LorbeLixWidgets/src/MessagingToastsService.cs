@@ -5,7 +5,6 @@ using LorbeLix.Primitives;
 using LorbeLix.Primitives.Interactions;
 using System;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;

@@ -18,7 +18,7 @@ namespace LorbeLix.Widgets {
         /// </summary>
         public static readonly DependencyProperty SelectedResolutionProperty =
             DependencyProperty.Register("SelectedResolution", typeof(Resolution), typeof(ResolutionSelector), 
-           new PropertyMetadata(Resolution.None, new PropertyChangedCallback(OnSelectedResolutionChanged)));
+           new PropertyMetadata(Resolution.Standard, new PropertyChangedCallback(OnSelectedResolutionChanged)));
 
 
         public Resolution SelectedResolution {
@@ -41,15 +41,15 @@ namespace LorbeLix.Widgets {
             _highResCSelector.IsChecked = false;
 
             switch (newValue) {
-                case Resolution.ResolutionA:
+                case Resolution.HighResA:
                     // This raises the button's Checked handler, which sets the same value again.
                     // Since the value doesn't change, the callback does not run a second time.
                     _highResASelector.IsChecked = true;
                     break;
-                case Resolution.ResolutinoB:
+                case Resolution.HighResB:
                     _highResBSelector.IsChecked = true;
                     break;
-                case Resolution.ResolutionC:
+                case Resolution.HighResC:
                     _highResCSelector.IsChecked = true;
                     break;
             }
@@ -64,19 +64,19 @@ namespace LorbeLix.Widgets {
         private void SelectResolutionA_Checked(object sender, RoutedEventArgs e) {
             // Setting the property runs the change callback. Clearing the other two buttons here
             // keeps them exclusive even if the value was already A.
-            SelectedResolution = Resolution.ResolutionA;
+            SelectedResolution = Resolution.HighResA;
             _highResBSelector.IsChecked = false;
             _highResCSelector.IsChecked = false;
         }
 
         private void SelectResolutionB_Checked(object sender, RoutedEventArgs e) {
-            SelectedResolution = Resolution.ResolutinoB;
+            SelectedResolution = Resolution.HighResB;
             _highResASelector.IsChecked = false;
             _highResCSelector.IsChecked = false;
         }
 
         private void SelectResolutionC_Checked(object sender, RoutedEventArgs e) {
-            SelectedResolution = Resolution.ResolutionC;
+            SelectedResolution = Resolution.HighResC;
             _highResASelector.IsChecked = false;
             _highResBSelector.IsChecked = false;
         }
@@ -85,7 +85,7 @@ namespace LorbeLix.Widgets {
             // Unchecking raises no Checked event. Click fires after the toggle, so IsChecked false
             // means the user cleared the active button.
             if((sender as ToggleButton) is { IsChecked: false }) {
-                SelectedResolution = Resolution.None;
+                SelectedResolution = Resolution.Standard;
                 _highResASelector.IsChecked = false;
                 _highResBSelector.IsChecked = false;
                 _highResCSelector.IsChecked = false;

@@ -51,9 +51,9 @@ namespace LorbeLix.Widgets
         /// Shared unit instances for the Volts and ByteSize unit types, chosen in
         /// UpdateConversionService.
         /// </summary>
-        private static readonly UnitOfMeasure _volts = new("V", UnitNotation.Engineering);
+        private static readonly UnitOfMeasure _volts = new("V", UnitNotation.Normal);
 
-        private static readonly UnitOfMeasure _bytes = new("B", UnitNotation.Engineering);
+        private static readonly UnitOfMeasure _bytes = new("B", UnitNotation.Normal);
 
         #endregion
 
@@ -114,7 +114,7 @@ namespace LorbeLix.Widgets
             nameof(Unit),
             typeof(UnitType),
             typeof(UnitTextBox),
-            new(UnitType.Number, OnUnitChanged));
+            new(UnitType.NoUnit, OnUnitChanged));
 
         private static void OnUnitChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -171,7 +171,7 @@ namespace LorbeLix.Widgets
             nameof(ExpectedUnitFactor),
             typeof(UnitFactor),
             typeof(UnitTextBox),
-            new(UnitFactor.None, OnExpectedUnitFactorChanged));
+            new(UnitFactor.One, OnExpectedUnitFactorChanged));
 
         private static void OnExpectedUnitFactorChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -522,7 +522,7 @@ namespace LorbeLix.Widgets
         /// </summary>
         private ValueFormat EffectiveValueFormat => ValueFormat switch
         {
-            ValueFormat.Default => Unit == UnitType.Number ? ValueFormat.Integer : ValueFormat.MetricPrefix,
+            ValueFormat.Default => Unit == UnitType.NoUnit ? ValueFormat.Integer : ValueFormat.MetricPrefix,
             _ => this.ValueFormat,
         };
 
@@ -617,8 +617,8 @@ namespace LorbeLix.Widgets
             _unit = Unit switch
             {
                 UnitType.Time => UnitOfMeasure.Seconds,
-                UnitType.Volts => _volts,
-                UnitType.ByteSize => _bytes,
+                UnitType.Voltage => _volts,
+                UnitType.DiskSpace => _bytes,
                 _ => CustomUnit ?? UnitOfMeasure.None
             };
 
@@ -738,11 +738,11 @@ namespace LorbeLix.Widgets
             // expected factor.
             string valueString = Unit switch
             {
-                UnitType.Volts => value.ToString($"N{_numberOfVoltageDecimals}", System.Threading.Thread.CurrentThread.CurrentUICulture),
-                UnitType.ByteSize => value.ToDiskSpaceString(CultureInfo.CurrentUICulture),
+                UnitType.Voltage => value.ToString($"N{_numberOfVoltageDecimals}", System.Threading.Thread.CurrentThread.CurrentUICulture),
+                UnitType.DiskSpace => value.ToDiskSpaceString(CultureInfo.CurrentUICulture),
                 _ => EffectiveValueFormat switch
                 {
-                    ValueFormat.MetricPrefix => value == 0 && ExpectedUnitFactor != UnitFactor.None
+                    ValueFormat.MetricPrefix => value == 0 && ExpectedUnitFactor != UnitFactor.One
                         ? "0 " + _unitConversionService.GetUnitPrefixes(ExpectedUnitFactor).First()
                         : value.ToAlmostUnroundedMetricString(System.Threading.Thread.CurrentThread.CurrentUICulture),
                     ValueFormat.Decimal => value.ToDecimalString(_decimalDigits, CultureInfo.CurrentUICulture),
@@ -782,7 +782,7 @@ namespace LorbeLix.Widgets
             }
 
             // Volts are rounded to the displayed precision, so 1.23456 is stored as 1.235.
-            if (Unit == UnitType.Volts)
+            if (Unit == UnitType.Voltage)
             {
                 trimmedValue = System.Math.Round(trimmedValue, _numberOfVoltageDecimals);
             }
@@ -969,7 +969,7 @@ namespace LorbeLix.Widgets
                 var hasSpecifiedUnit = match.Groups["unit"].Value != string.Empty;
                 // Without the unit symbol and with an expected factor set, the prefix becomes the
                 // first one the service lists for that factor, in place of any matched prefix.
-                if (false == hasSpecifiedUnit && ExpectedUnitFactor != UnitFactor.None)
+                if (false == hasSpecifiedUnit && ExpectedUnitFactor != UnitFactor.One)
                     prefix = _unitConversionService.GetUnitPrefixes(ExpectedUnitFactor).First();
 
                 // The number is scaled by the multiplier of its prefix. The result is in the

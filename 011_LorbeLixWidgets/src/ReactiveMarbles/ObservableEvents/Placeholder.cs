@@ -8,7 +8,7 @@ namespace ReactiveMarbles.ObservableEvents
     /// Every Events call returns default, so no observable ever comes from this extension whatever
     /// the host.
     /// </summary>
-    internal static class ObservableGeneratorExtensions
+    internal static partial class ObservableGeneratorExtensions
     {
         public static NullEvents Events<T>(this T eventHost) => default;
     }
