@@ -95,7 +95,7 @@ namespace LorbeLix {
                 return;
             }
             _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/TimeTaggerLab;component/main/aboutview.xaml", System.UriKind.Relative);
+            System.Uri resourceLocater = new System.Uri("/LorbeLix;component/main/aboutview.xaml", System.UriKind.Relative);
             
             
             #line 1 "../main/aboutview.xaml"

@@ -199,7 +199,7 @@ namespace LorbeLix {
                 return;
             }
             _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/TimeTaggerLab;component/main/applicationsettingsview.xaml", System.UriKind.Relative);
+            System.Uri resourceLocater = new System.Uri("/LorbeLix;component/main/applicationsettingsview.xaml", System.UriKind.Relative);
             
             #line 1 "../main/applicationsettingsview.xaml"
             System.Windows.Application.LoadComponent(this, resourceLocater);

@@ -75,7 +75,7 @@ public static class ThemeSelector
 
         Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary
         {
-            Source = new Uri($"/TimeTaggerLab;component/Resources/{theme}Theme.xaml", UriKind.RelativeOrAbsolute)
+            Source = new Uri($"/LorbeLix;component/Resources/{theme}Theme.xaml", UriKind.RelativeOrAbsolute)
         });
 
         // Set last so change handlers already see the new resources.

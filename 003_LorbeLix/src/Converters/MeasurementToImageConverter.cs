@@ -13,9 +13,9 @@ public class MeasurementToImageConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
         string type = MeasurementHelper.GetMeasurementKey(value?.GetType());
-        // A key "K" yields "/TimeTaggerLab;component/Resources/Images/K.png", so a file must exist
+        // A key "K" yields "/LorbeLix;component/Resources/Images/K.png", so a file must exist
         // under that name.
-        return "/TimeTaggerLab;component/Resources/Images/" + type + ".png";
+        return "/LorbeLix;component/Resources/Images/" + type + ".png";
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
