@@ -33,31 +33,6 @@ public class ReactiveUserControl<TViewModel> : UserControl, IViewFor<TViewModel>
     }
 }
 
-public class ReactiveWindow<TViewModel> : Window, IViewFor<TViewModel>
-    where TViewModel : class
-{
-    public static readonly DependencyProperty ViewModelProperty = DependencyProperty.Register(
-        nameof(ViewModel), typeof(TViewModel), typeof(ReactiveWindow<TViewModel>),
-        new PropertyMetadata(null, (d, e) => ((FrameworkElement)d).DataContext = e.NewValue));
-
-    public ReactiveWindow()
-    {
-        DataContextChanged += (_, e) => ViewModel = e.NewValue as TViewModel;
-    }
-
-    public TViewModel? ViewModel
-    {
-        get => (TViewModel?)GetValue(ViewModelProperty);
-        set => SetValue(ViewModelProperty, value);
-    }
-
-    object? IViewFor.ViewModel
-    {
-        get => ViewModel;
-        set => ViewModel = (TViewModel?)value;
-    }
-}
-
 /// <summary>
 /// Swaps its content; the direction is where a transition would go, kept for callers (no animation).
 /// </summary>
