@@ -5,6 +5,9 @@
  */
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Markup;
+
+[assembly: XmlnsDefinition("http://reactiveui.net", "ReactiveUI")]
 
 namespace ReactiveUI;
 

@@ -18,7 +18,7 @@ using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.RenderableSeries;
 using SciChart.Core.Framework;
 using SciChart.Data.Model;
-using LorbeLix.Charts;
+using Charts;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;

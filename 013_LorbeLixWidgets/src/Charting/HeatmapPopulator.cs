@@ -8,7 +8,6 @@
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -19,7 +18,7 @@ using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.RenderableSeries;
-using LorbeLix.Charts;
+using Charts;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements.Base;
 using LorbeLix.Primitives;

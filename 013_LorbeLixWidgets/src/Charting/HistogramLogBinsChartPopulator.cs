@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.RenderableSeries;
-using LorbeLix.Charts;
+using Charts;
 using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;
 using LorbeLix.Primitives;

@@ -5,7 +5,7 @@
 using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.RenderableSeries;
-using LorbeLix.Charts;
+using Charts;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;

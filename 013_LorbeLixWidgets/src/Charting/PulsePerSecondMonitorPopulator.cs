@@ -4,7 +4,7 @@
  */
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.RenderableSeries;
-using LorbeLix.Charts;
+using Charts;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements.Base;
 

@@ -13,7 +13,7 @@ using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.RenderableSeries;
-using LorbeLix.Charts.ChartPopulators;
+using Charts.ChartPopulators;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.RenderableSeries;
-using LorbeLix.Charts.ChartPopulators;
+using Charts.ChartPopulators;
 using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;
 

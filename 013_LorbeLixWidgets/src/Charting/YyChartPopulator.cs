@@ -6,7 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
-using LorbeLix.Charts.ChartPopulators;
+using Charts.ChartPopulators;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements.Base;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Subjects;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Data.Model;

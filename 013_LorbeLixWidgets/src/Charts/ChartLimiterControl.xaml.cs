@@ -1,7 +1,6 @@
 using System;
 using System.Linq.Expressions;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Windows;
