@@ -25,9 +25,9 @@ public class NumericParameterConverter<T> : JsonConverter<NumericParameter<T>> w
         var properties = value.GetType().GetProperties();
         foreach (var property in properties)
         {
-            // Only properties declared in types whose namespace starts with "ElriVik." are
+            // Only properties declared in types whose namespace starts with "LorbeLix." are
             // written, so members inherited from other libraries are left out.
-            if (!property.DeclaringType.Namespace.StartsWith("ElriVik."))
+            if (!property.DeclaringType.Namespace.StartsWith("LorbeLix."))
             {
                 continue;
             }

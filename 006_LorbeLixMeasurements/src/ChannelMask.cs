@@ -8,7 +8,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using DynamicData;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements.Base;

@@ -27,10 +27,12 @@ namespace LorbeLix.Measurements
                 {
                     var options = base.Options;
                     // Enables autosave for this configuration.
-                    options.IsAutosaveAvailable = true;
+                    options = options with { IsAutosaveDataAvailable = true };
                     return options;
                 }
             }
+
+            public override string DisplayTypeName => "Bidirectional histogram";
 
             [JsonIgnore]
             public override ConfigurationChannelOptions ChannelOptions
@@ -75,7 +77,7 @@ namespace LorbeLix.Measurements
                 Name = "Bidirectional histogram";
 
                 // The default is 100 ps, and values may range from 1 ps to 10^18 ps.
-                BinWidth = new NumericParameter<long>(100, 1, 1_000_000_000_000_000) { Unit = UnitType.time, ExpectedUnitFactor = UnitFactor.pico };
+                BinWidth = new NumericParameter<long>(100, 1, 1_000_000_000_000_000) { Unit = UnitType.Time, ExpectedUnitFactor = UnitFactor.Pico };
                 NCounts = new NumericParameter<int>(1000, 1, int.MaxValue);
                 ChannelGroupsList = [CreateChannelGroup()];
                 Normalized = false;
@@ -153,6 +155,7 @@ namespace LorbeLix.Measurements
                     BackendData = backendData,
                     DataSeries = [dataSeries],
                     Name = seriesName,
+                    GroupId = ChannelGroupsAtStart[i].Id,
                 });
             }
 

@@ -25,7 +25,7 @@ namespace LorbeLix.Measurements
                 get
                 {
                     var options = base.Options;
-                    options.IsAutosaveAvailable = true;
+                    options = options with { IsAutosaveDataAvailable = true };
                     return options;
                 }
             }
@@ -37,6 +37,8 @@ namespace LorbeLix.Measurements
                 // be left unused.
                 get { return base.ChannelOptions with { MinChannelCount = 3 }; }
             }
+
+            public override string DisplayTypeName => "Count between markers";
 
             [DisplayName("Number of bins")]
             public NumericParameter<int> NCounts { get; set; }
@@ -97,6 +99,7 @@ namespace LorbeLix.Measurements
                 {
                     BackendData = (indexes, counts),
                     DataSeries = [dataSeries],
+                    GroupId = Configuration.SingleChannelGroup.Id,
                 }
             ];
         }

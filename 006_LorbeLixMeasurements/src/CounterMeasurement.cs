@@ -34,7 +34,7 @@ public sealed class CounterMeasurement : Measurement<CounterMeasurement.CounterC
                 // Starts from the base options and switches on only time-tag autosave; every other
                 // flag keeps its base value.
                 var options = base.Options;
-                options.IsAutosaveTimeTagsAvailable = true;
+                options = options with { IsAutosaveTimeTagsAvailable = true };
                 return options;
             }
         }
@@ -69,8 +69,8 @@ public sealed class CounterMeasurement : Measurement<CounterMeasurement.CounterC
             // long.MaxValue.
             BinWidth = new NumericParameter<long>(10000000000, 1, long.MaxValue)
             {
-                Unit = UnitType.Timespan,
-                ExpectedUnitFactor = UnitFactor.p
+                Unit = UnitType.Time,
+                ExpectedUnitFactor = UnitFactor.Pico
             };
 
             NCounts = new NumericParameter<int>(1000, 1, int.MaxValue);

@@ -29,8 +29,8 @@ public class CountrateMeasurement : Measurement<CountrateMeasurement.CountrateCo
             {
                 // Unlike the counter, both data autosave and time-tag autosave are offered.
                 var options = base.Options;
-                options.IsAutosaveDataAvailable = true;
-                options.IsAutosaveTimeTagsAvailable = true;
+                options = options with { IsAutosaveDataAvailable = true };
+                options = options with { IsAutosaveTimeTagsAvailable = true };
                 return options;
             }
         }

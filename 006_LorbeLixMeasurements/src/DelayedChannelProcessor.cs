@@ -1,6 +1,7 @@
 using DynamicData;
 using LorbeLix.Instruments;
 using LorbeLix.Measurements.Base;
+using LorbeLix.Primitives;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
@@ -27,7 +28,7 @@ public sealed class DelayedChannelProcessor : Processor<DelayedChannelProcessor.
     {
         public DelayedChannelConfiguration()
         {
-            Delay = new NumericParameter<long>(1000)
+            Delay = new NumericParameter<long>(1000, null, null)
             {
                 Unit = UnitType.Time,
                 ExpectedUnitFactor = UnitFactor.Pico,

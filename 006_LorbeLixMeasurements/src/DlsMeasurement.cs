@@ -27,7 +27,7 @@ public sealed class DlsMeasurement : HistogramLogBinsMeasurement
             HistogramStart.Value = 1000000;
             HistogramStop.Value = 1000000000000;
             NCounts.Value = 200;
-            Normalization = HistogramNormalization.Probability;
+            Normalization = HistogramNormalization.SecondOrderCoherence;
 
             ChannelPool pool = Locator.Current.GetService<ChannelPool>().NotNull();
             // Both slots get the same detector id, so the histogram relates the detector's events

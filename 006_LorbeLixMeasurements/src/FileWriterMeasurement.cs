@@ -9,6 +9,7 @@
 using SciChart.Charting.Model.DataSeries;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements.Base;
+using FileWriterMonitor = LorbeLix.Measurements.Base.FileWriterMonitor;
 using LorbeLix.Primitives;
 using ElriVik.TimeTagger;
 using System.ComponentModel;
@@ -72,8 +73,8 @@ public class FileWriterMeasurement : Measurement<FileWriterMeasurement.FileWrite
             // Defaults to 1024 with the Ki factor and accepts values from 1 to _maxFileSize.
             MaxFileSize = new NumericParameter<ulong>(1024, 1, _maxFileSize)
             {
-                ExpectedUnitFactor = UnitFactor.Ki,
-                Unit = UnitType.Bytes,
+                ExpectedUnitFactor = UnitFactor.Kilo,
+                Unit = UnitType.DiskSpace,
             };
 
             // The default directory comes from the SiDirectory service registered with Splat's
@@ -89,20 +90,20 @@ public class FileWriterMeasurement : Measurement<FileWriterMeasurement.FileWrite
             base.Validate();
 
             // If the unit type is wrong, we need to fix it
-            if (MaxFileSize.Unit != UnitType.Bytes)
+            if (MaxFileSize.Unit != UnitType.DiskSpace)
             {
                 // A parameter with any other unit is converted: its value is divided by the
                 // Gi-to-Ki multiplier, rounded up, clamped to 1..10000 and rebuilt as a Ki byte
                 // parameter.
-                var multiplier = new UnitConversionService(UnitFactor.Gi, UnitType.Bytes).GetBaseMultiplier(
-                    UnitFactor.Ki);
+                var multiplier = new UnitConversionService(UnitFactor.Giga, UnitType.DiskSpace).GetBaseMultiplier(
+                    UnitFactor.Kilo);
                 var correctedValue = (ulong)Math.Ceiling(MaxFileSize.Value / multiplier);
                 correctedValue = Math.Min(Math.Max(correctedValue, 1), 10000);
 
                 MaxFileSize = new NumericParameter<ulong>(correctedValue, 1, 10000)
                 {
-                    ExpectedUnitFactor = UnitFactor.Ki,
-                    Unit = UnitType.Bytes
+                    ExpectedUnitFactor = UnitFactor.Kilo,
+                    Unit = UnitType.DiskSpace
                 };
             }
 
@@ -111,8 +112,8 @@ public class FileWriterMeasurement : Measurement<FileWriterMeasurement.FileWrite
             if (MaxFileSize.MaxValue < _maxFileSize)
                 MaxFileSize = new NumericParameter<ulong>(MaxFileSize.Value, 1, _maxFileSize)
                 {
-                    ExpectedUnitFactor = UnitFactor.Ki,
-                    Unit = UnitType.Bytes
+                    ExpectedUnitFactor = UnitFactor.Kilo,
+                    Unit = UnitType.DiskSpace
                 };
         }
 

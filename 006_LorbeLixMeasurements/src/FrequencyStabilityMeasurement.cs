@@ -289,7 +289,7 @@ public class FrequencyStabilityMeasurement : Measurement<FrequencyStabilityMeasu
             TraceLength = new(1000, 100, ulong.MaxValue);
             List<MeasurementChannel> channels =
             [
-                new("Channel 1", mandatory: true),
+                new("Channel 1", isRequired: true),
             ];
             ChannelGroupsList = [new MeasurementChannelList
 			{
@@ -299,8 +299,8 @@ public class FrequencyStabilityMeasurement : Measurement<FrequencyStabilityMeasu
             Domain = FrequencyStabilityDomain.Allan;
 			var type = typeof(FrequencyStabilityMeasurement);
             // Logarithmic axes follow the chart feature defaults for this measurement type.
-            IsXAxisLogarithmic = ChartFeatureMatrix.IsFeatureOnByDefault(type, ChartFeature.XAxisLogarithmic);
-            IsYAxisLogarithmic = ChartFeatureMatrix.IsFeatureOnByDefault(type, ChartFeature.YAxisLogarithmic);
+            IsXAxisLogarithmic = ChartFeatureMatrix.IsFeatureOnByDefault(type, ChartFeature.LogX);
+            IsYAxisLogarithmic = ChartFeatureMatrix.IsFeatureOnByDefault(type, ChartFeature.LogY);
         }
 
         public override string ToString()

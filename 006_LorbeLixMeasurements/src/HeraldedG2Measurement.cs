@@ -129,9 +129,9 @@ public class HeraldedG2Measurement : MultiChannelGroupMeasurement<
             get
             {
                 var options = base.Options;
-                options.IsAutosaveDataAvailable = true;
-                options.IsAutosaveTimeTagsAvailable = true;
-                options.IsFittingAvailable = true;
+                options = options with { IsAutosaveDataAvailable = true };
+                options = options with { IsAutosaveTimeTagsAvailable = true };
+                options = options with { IsFittingAvailable = true };
                 return options;
             }
         }

@@ -139,8 +139,8 @@ public class Histogram2DMeasurement : Measurement<
             get
             {
                 var options = base.Options;
-                options.IsAutosaveDataAvailable = true;
-                options.IsAutosaveTimeTagsAvailable = true;
+                options = options with { IsAutosaveDataAvailable = true };
+                options = options with { IsAutosaveTimeTagsAvailable = true };
                 return options;
             }
         }

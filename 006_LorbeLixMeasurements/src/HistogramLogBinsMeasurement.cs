@@ -11,6 +11,7 @@ using Microsoft.Extensions.Logging;
 using SciChart.Charting.Model.DataSeries;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements.Base;
+using LorbeLix.Measurements.Base.Fitting;
 using LorbeLix.Primitives;
 using LorbeLix.Primitives.Interactions;
 using ElriVik.TimeTagger;
@@ -74,13 +75,13 @@ public class HistogramLogBinsMeasurement() : MultiChannelGroupMeasurement<Histog
         for (int i = 0; i < BackendMeasurements.Count; i++)
         {
             var backendData = BackendMeasurements[i].getDataObject();
-            // Calculated shows g(2) and None shows raw counts as doubles. Validate turns Physical
+            // SecondOrderCoherence shows g(2) and None shows raw counts as doubles. Validate turns Physical
             // into None, so the throwing branch is not expected to be reached from loaded
             // settings.
             double[] yData = Configuration.Normalization switch
             {
                 HistogramNormalization.None => Array.ConvertAll(backendData.getCounts(), x => (double)x),
-                HistogramNormalization.Calculated => backendData.getG2(),
+                HistogramNormalization.SecondOrderCoherence => backendData.getG2(),
                 _ => throw Checker.NewWrongPlaceException(),
             };
             // A series is named only when there are several groups. A null name also makes the
@@ -194,9 +195,9 @@ public class HistogramLogBinsMeasurement() : MultiChannelGroupMeasurement<Histog
             {
                 var baseOptions = base.Options;
                 // Enables data and time-tag autosave and fitting for this measurement type.
-                baseOptions.IsAutosaveDataAvailable = true;
-                baseOptions.IsAutosaveTimeTagsAvailable = true;
-                baseOptions.IsFittingAvailable = true;
+                baseOptions = baseOptions with { IsAutosaveDataAvailable = true };
+                baseOptions = baseOptions with { IsAutosaveTimeTagsAvailable = true };
+                baseOptions = baseOptions with { IsFittingAvailable = true };
                 return baseOptions;
             }
         }
@@ -248,11 +249,11 @@ public class HistogramLogBinsMeasurement() : MultiChannelGroupMeasurement<Histog
         public HistogramLogBinsConfiguration()
         {
             ChannelGroupsList = [CreateChannelGroup()];
-            Normalization = HistogramNormalization.Calculated;
+            Normalization = HistogramNormalization.SecondOrderCoherence;
 
             var type = typeof(HistogramLogBinsMeasurement);
-            IsXAxisLogarithmic = ChartFeatureMatrix.IsFeatureOnByDefault(type, ChartFeature.Logarithmic_X_axis);
-            IsYAxisLogarithmic = ChartFeatureMatrix.IsFeatureOnByDefault(type, ChartFeature.Logarithmic_Y_axis);
+            IsXAxisLogarithmic = ChartFeatureMatrix.IsFeatureOnByDefault(type, ChartFeature.LogX);
+            IsYAxisLogarithmic = ChartFeatureMatrix.IsFeatureOnByDefault(type, ChartFeature.LogY);
         }
 
         protected sealed override MeasurementChannelList CreateChannelGroup()
@@ -260,8 +261,8 @@ public class HistogramLogBinsMeasurement() : MultiChannelGroupMeasurement<Histog
             return new MeasurementChannelList
             {
                 ChannelsList = [
-                    new MeasurementChannel("Start Channel", isRising: true),
-                    new MeasurementChannel("Click Channel", isRising: true)
+                    new MeasurementChannel("Start Channel", isRequired: true),
+                    new MeasurementChannel("Click Channel", isRequired: true)
                 ],
             };
         }

@@ -8,6 +8,7 @@
 using SciChart.Charting.Model.DataSeries;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements.Base;
+using LorbeLix.Measurements.Base.Fitting;
 using LorbeLix.Primitives;
 using ElriVik.TimeTagger;
 using System.Collections.Generic;
@@ -122,9 +123,9 @@ public class HistogramMeasurement() : MultiChannelGroupMeasurement<HistogramMeas
             get
             {
                 var baseOptions = base.Options;
-                baseOptions.IsAutosaveDataAvailable = true;
-                baseOptions.IsAutosaveTimeTagsAvailable = true;
-                baseOptions.IsFittingAvailable = true;
+                baseOptions = baseOptions with { IsAutosaveDataAvailable = true };
+                baseOptions = baseOptions with { IsAutosaveTimeTagsAvailable = true };
+                baseOptions = baseOptions with { IsFittingAvailable = true };
                 return baseOptions;
             }
         }
@@ -162,8 +163,8 @@ public class HistogramMeasurement() : MultiChannelGroupMeasurement<HistogramMeas
             return new MeasurementChannelList
             {
                 ChannelsList = [
-                    new MeasurementChannel("Start Channel", isRising: true),
-                    new MeasurementChannel("Click Channel", isRising: true)
+                    new MeasurementChannel("Start Channel", isRequired: true),
+                    new MeasurementChannel("Click Channel", isRequired: true)
                 ],
             };
         }

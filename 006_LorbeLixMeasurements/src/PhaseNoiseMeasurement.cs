@@ -66,10 +66,10 @@ public class PhaseNoiseMeasurement : Measurement<PhaseNoiseMeasurement.PhaseNois
         public override ConfigurationOptions Options {
             get {
                 var options = base.Options;
-                options.ShowReferenceClockUi = true;
-                options.DefaultAuxiliaryChart = AuxiliaryChartType.SpectrumAnalyzer;
-                options.IsAutosaveDataAvailable = true;
-                options.IsAutosaveTimeTagsAvailable = true;
+                options = options with { ShowReferenceClockUi = true };
+                options = options with { DefaultAuxiliaryChart = AuxiliaryChartType.SpectrumAnalyzer };
+                options = options with { IsAutosaveDataAvailable = true };
+                options = options with { IsAutosaveTimeTagsAvailable = true };
                 return options;
             }
         }

@@ -87,8 +87,8 @@ public class ScopeMeasurement
                 // lane 1 runs from 2 to 2.95. Any other state becomes NaN instead of a level.
                 double[] y = yState.Select(s => s switch
                 {
-                    State.Low => 0 + stackIndex + 1,
-                    State.High => 0.95 + stackIndex + 1,
+                    ElriVik.TimeTagger.State.Low => 0 + stackIndex + 1,
+                    ElriVik.TimeTagger.State.High => 0.95 + stackIndex + 1,
                     _ => double.NaN
                 }).ToArray();
 
@@ -203,7 +203,7 @@ public class ScopeMeasurement
             Duration = new NumericParameter<long>(10000000, 1, 1000000000000000)
             {
                 Unit = UnitType.Time,
-                ExpectedUnitFactor = UnitFactor.ps
+                ExpectedUnitFactor = UnitFactor.Pico
             };
             NTraces = new NumericParameter<int>(1, 1, 100);
             MaxEvents = new NumericParameter<int>(1000, 1, 100000);

@@ -30,7 +30,7 @@ namespace LorbeLix.Measurements
                 get
                 {
                     var options = base.Options;
-                    options.IsAutosaveAvailable = true;
+                    options = options with { IsAutosaveDataAvailable = true };
                     return options;
                 }
             }
@@ -41,6 +41,8 @@ namespace LorbeLix.Measurements
                 CanAddChannelGroups = true,
                 MinChannelCount = 2,
             };
+
+            public override string DisplayTypeName => "Start Stop";
 
             public StartStopConfiguration()
             {
@@ -131,7 +133,8 @@ namespace LorbeLix.Measurements
                 {
                     BackendData = data,
                     DataSeries = [dataSeries],
-                    Name = name
+                    Name = name,
+                    GroupId = ChannelGroupsAtStart[iChannelGroup].Id
                 });
             }
 

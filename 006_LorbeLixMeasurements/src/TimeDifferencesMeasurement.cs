@@ -52,7 +52,8 @@ public class TimeDifferencesMeasurement : Measurement<TimeDifferencesMeasurement
             new()
             {
                 BackendData = (index, data),
-                DataSeries = dataSeries
+                DataSeries = dataSeries,
+                GroupId = Configuration.SingleChannelGroup.Id
             }
         ];
     }
@@ -73,6 +74,8 @@ public class TimeDifferencesMeasurement : Measurement<TimeDifferencesMeasurement
 
     public class TimeDifferencesConfiguration : Configuration
     {
+        public override string DisplayTypeName => "Array of histograms";
+
         public TimeDifferencesConfiguration()
         {
             Name = "Array of histograms";
@@ -110,7 +113,7 @@ public class TimeDifferencesMeasurement : Measurement<TimeDifferencesMeasurement
             get
             {
                 var opts = base.Options;
-                opts.IsAutosaveAvailable = true;
+                opts = opts with { IsAutosaveDataAvailable = true };
                 return opts;
             }
         }

@@ -107,7 +107,7 @@ public sealed class WeightedAverageProcessor
 				}
 			];
 			// A new configuration starts with one default output.
-			_ = _outputs.Add(new WeightedAverageOutput());
+			_outputs.Add(new WeightedAverageOutput());
 
 			// Each change replaces ProcessorHeads with a fresh array, which also fires the
 			// ProcessorHeads observer below.

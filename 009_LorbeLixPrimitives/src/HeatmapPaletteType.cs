@@ -9,5 +9,6 @@ public enum HeatmapPaletteType
     jet,
     viridis,
     cviridis,
-    plasma
+    plasma,
+    GreyAtoB
 }

@@ -40,7 +40,7 @@ public class ComboBoxTemplateSelector : DataTemplateSelector
             SimulationVirtualChannel virtualChannel => virtualChannel.SimulationChannelType switch
             {
                 SimulationChannelType.Antibunching => VirAntibunchingChItemsTemplate,
-                SimulationChannelType.DLS => VirDlsChItemsTemplate,
+                SimulationChannelType.Dls => VirDlsChItemsTemplate,
                 _ => VirChItemsTemplate,
             },
             PhysicalChannel => PhyChItemTemplate,

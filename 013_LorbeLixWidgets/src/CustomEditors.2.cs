@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.Reactive.Linq;
 using System.Reflection;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -47,8 +47,8 @@ internal sealed class Outbox
             var hasA = _ordered.TryPeek(out var a) && a.T < t1;
             var hasB = _unordered.TryPeek(out var b, out _) && b.T < t1;
             if (!hasA && !hasB) return;
-            if (hasA && (!hasB || a.T <= b.T)) into?.Add(_ordered.Dequeue());
-            else into?.Add(_unordered.Dequeue());
+            var tag = hasA && (!hasB || a.T <= b.T) ? _ordered.Dequeue() : _unordered.Dequeue();
+            into?.Add(tag);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace LorbeLix.Widgets.Charting
         /// silent fallback.
         /// </summary>
         private HeatmapPaletteType _heatmapPalette = HeatmapPaletteType.GreyAtoB;
-        private RenderPriority _renderPriority = RenderPriority.LowLatency;
+        private RenderPriority _renderPriority = RenderPriority.High;
         private bool _allowSilentFallbackToSoftwareRendering;
 
         /// <summary>

@@ -104,7 +104,7 @@ public record ChartDataSeries(IDataSeries Data, SeriesRole Role, Guid Id, int? C
 	/// Keeps the existing renderable series only when their count matches, otherwise replaces them
 	/// all with fresh T instances; every line here is Normal.
 	/// </summary>
-	public static void Assign<T>(SciChartSurface chart, IList<IDataSeries> dataSeries,
+	public static void Assign<T>(this SciChartSurface chart, IList<IDataSeries> dataSeries,
 		int pointMarkerThreshold = 32, IReadOnlyList<int?>? colorIndices = null)
 		where T : IRenderableSeries, new()
 	{
@@ -119,7 +119,7 @@ public record ChartDataSeries(IDataSeries Data, SeriesRole Role, Guid Id, int? C
 		if (chart.RenderableSeries is null || chart.RenderableSeries.Count != dataSeries.Count)
 		{
 			chart.RenderableSeries = new ObservableCollection<IRenderableSeries>(
-				dataSeries.Select(_ => new T()));
+				dataSeries.Select(_ => (IRenderableSeries)new T()));
 		}
 		
 		var entries = dataSeries
@@ -138,7 +138,7 @@ public record ChartDataSeries(IDataSeries Data, SeriesRole Role, Guid Id, int? C
 		Update(chart, entries, pointMarkerThreshold);
 	}
 
-	public static void Assign(SciChartSurface chart, IReadOnlyList<ChartDataSeries> dataSeries,
+	public static void Assign(this SciChartSurface chart, IReadOnlyList<ChartDataSeries> dataSeries,
 		int pointMarkerThreshold = 32)
 	{
 		using var _ = chart.SuspendUpdates();

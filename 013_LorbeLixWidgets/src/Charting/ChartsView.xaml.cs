@@ -14,7 +14,6 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -39,6 +38,7 @@ using SciChart.Core.Framework;
 using SciChart.Data.Model;
 using SciChart.Drawing.Common;
 using SciChart.Drawing.HighSpeedRasterizer;
+using SciChart.Drawing.VisualXcceleratorRasterizer;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;
@@ -352,15 +352,15 @@ public sealed partial class ChartsView : IDisposable
     private void InitializeChart()
     {
         _isXAxisLogarithmicButton.Visibility =
-            ChartFeatureMatrix.IsFeatureAvailable(Measurement.GetType(), ChartFeature.XAxisLogarithmic)
+            ChartFeatureMatrix.IsFeatureAvailable(Measurement.GetType(), ChartFeature.LogX)
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         _isYAxisLogarithmicButton.Visibility =
-            ChartFeatureMatrix.IsFeatureAvailable(Measurement.GetType(), ChartFeature.YAxisLogarithmic)
+            ChartFeatureMatrix.IsFeatureAvailable(Measurement.GetType(), ChartFeature.LogY)
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         _fixedRatioButton.Visibility =
-            ChartFeatureMatrix.IsFeatureAvailable(Measurement.GetType(), ChartFeature.FixedAspectRatio)
+            ChartFeatureMatrix.IsFeatureAvailable(Measurement.GetType(), ChartFeature.FixedRatio)
                 ? Visibility.Visible
                 : Visibility.Collapsed;
 
@@ -414,7 +414,7 @@ public sealed partial class ChartsView : IDisposable
 
         // Collapsing the splitter and the grid and setting the row to Auto shrinks the XAML's
         // 150-pixel monitor row to zero height.
-        if (!ChartFeatureMatrix.IsFeatureAvailable(Measurement.GetType(), ChartFeature.MonitorChart))
+        if (!ChartFeatureMatrix.IsFeatureAvailable(Measurement.GetType(), ChartFeature.TimeTrace))
         {
             _gridSplitter.Visibility = Visibility.Collapsed;
             _subchartGrid.Visibility = Visibility.Collapsed;

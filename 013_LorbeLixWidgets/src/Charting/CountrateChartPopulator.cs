@@ -4,6 +4,7 @@
  */
 using LorbeLix.Foundation;
 using LorbeLix.Measurements.Base;
+using SciChart.Charting;
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.RenderableSeries;

@@ -21,8 +21,8 @@ namespace LorbeLix.Widgets.Charting
         public override Dictionary<FrequencyCounterDisplayMode, string> MainYAxisTitles { get; } = new Dictionary<FrequencyCounterDisplayMode, string>()
         {
             [FrequencyCounterDisplayMode.Frequency] = "Frequency (Hz)",
-            [FrequencyCounterDisplayMode.Phase] = "Cycles per sampling interval",
-            [FrequencyCounterDisplayMode.PeakToPeak] = "Phase"
+            [FrequencyCounterDisplayMode.CyclesPerSamplingInterval] = "Cycles per sampling interval",
+            [FrequencyCounterDisplayMode.Phase] = "Phase"
         };
         protected override string MainYAxisPropertyName => nameof(FrequencyCounterMeasurement.FrequencyCounterConfiguration.DisplayMode);
 

@@ -13,6 +13,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using SciChart.Charting.Model.DataSeries;
+using SciChart.Charting;
 using SciChart.Charting.Visuals;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.RenderableSeries;
@@ -146,7 +147,7 @@ internal class FrequencyStabilityChartPopulator : YyChartPopulator<FrequencyStab
         XyDataSeries<double, double>) GetFrequencyCounterDataSeries(object dataObject)
     {
         // Any other object yields two empty series, so the monitor draws nothing.
-        if (dataObject is not TimeTagger.FrequencyStabilityData frequencyStabilityData)
+        if (dataObject is not ElriVik.TimeTagger.FrequencyStabilityData frequencyStabilityData)
         {
             Checker.ShouldNotBeHere();
             return (new XyDataSeries<double, double>(), new XyDataSeries<double, double>());
@@ -160,7 +161,7 @@ internal class FrequencyStabilityChartPopulator : YyChartPopulator<FrequencyStab
         string freqSeriesName;
         // Any setting other than FracFrequency plots absolute frequency for the nominal value,
         // shown as deviation from its own mean.
-        if (_frequencyMeasurement.Configuration.FrequencyTrace == FrequencyTrace.FracFrequency)
+        if (_frequencyMeasurement.Configuration.FrequencyTrace == FrequencyTrace.Relative)
         {
             fracFrequency = frequencyStabilityData.getTraceFrequency();
             freqSeriesName = "Freq. error (pp1)";

@@ -18,6 +18,19 @@ internal class Histogram2DChartPopulator : HeatmapPopulator
     public override string MainYAxisTitle => "Time differences - Stop channel Y (s)";
     protected override string ZAxisTitle => _configuration.Normalized ? string.Empty : "counts per bin";
 
+    public Histogram2DChartPopulator(
+        SciChartSurface mainChart,
+        SciChartSurface monitorChart,
+        ChartSettings settings,
+        HeatmapColorMap heatMapLegend,
+        System.Windows.Controls.Border heatMapBorder,
+        Measurements.Base.IMeasurement measurement
+    )
+        : base(mainChart, monitorChart, settings, heatMapLegend, heatMapBorder, measurement)
+    {
+        _configuration = (Measurements.Histogram2DMeasurement.Histogram2DConfiguration)measurement.Configuration;
+    }
+
     protected override (double min, double max)? GetValueRange(object backendData)
     {
         // Only a four-part tuple that carries a double[,] matrix is read; anything else returns

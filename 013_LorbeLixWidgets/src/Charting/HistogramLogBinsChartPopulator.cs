@@ -23,7 +23,7 @@ internal class HistogramLogBinsChartPopulator : YyChartPopulator<HistogramNormal
         new()
         {
             [HistogramNormalization.None] = "Counts/bin",
-            [HistogramNormalization.MeanCountRate] = "Normalized correlation g(2)".Replace("g(2)", "\u200a𝒈⁽²⁾"),
+            [HistogramNormalization.SecondOrderCoherence] = "Normalized correlation g(2)".Replace("g(2)", "\u200a𝒈⁽²⁾"),
         };
 
     public override string MainXAxisTitle => "Time differences (s)";

@@ -27,7 +27,7 @@ internal class ScopeChartPopulator : YyChartPopulator<bool>, IChartPopulator
 
     public override string MainXAxisTitle => "Time (s)";
 
-    protected override string MainYAxisPropertyName => nameof(ScopeConfiguration.OverlayPlots);
+    protected override string MainYAxisPropertyName => nameof(ScopeMeasurement.ScopeConfiguration.OverlayPlots);
 
     public override Dictionary<bool, string> MainYAxisTitles { get; } = new()
     {

@@ -48,7 +48,7 @@ internal abstract class YChartPopulator : IChartPopulator
         _mainChart = mainChart;
         _monitorChart = monitorChart;
         _measurement = measurement;
-        _counterYAxis = new(nameof(ConfigurationBase.ShowFrequencyCounterInSubchart), measurement.Configuration, _subYAxisTitles);
+        _counterYAxis = new(nameof(Configuration.ShowFrequencyCounterInSubchart), measurement.Configuration, _subYAxisTitles);
     }
 
     public abstract string MainXAxisTitle { get; }
@@ -101,7 +101,7 @@ internal abstract class YChartPopulator : IChartPopulator
         result.AddRange(data
             .Select((d, index) => (d.Fit, d.GroupId, index))
             .Where(fit => fit.Fit != null)
-            .Select(fit => new ChartUtilities.ChartDataSeries(fit.Fit.Curve ?? new XyDataSeries<double, double>(), ChartUtilities.SeriesRole.Fit, fit.GroupId, getColorIndex(fit.index) ?? LineColors.GetColorIndex(fit.index, lineCount))));
+            .Select(fit => new ChartUtilities.ChartDataSeries(fit.Fit.Curve ?? new XyDataSeries<double, double>(), ChartUtilities.SeriesRole.Fitted, fit.GroupId, getColorIndex(fit.index) ?? LineColors.GetColorIndex(fit.index, lineCount))));
         return result;
     }
 
