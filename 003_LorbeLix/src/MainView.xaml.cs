@@ -9,7 +9,6 @@ using System.Reactive.Disposables.Fluent;
 using System.Windows;
 
 using ReactiveUI;
-using ReactiveUI.Wpf;
 
 using Splat;
 

@@ -40,7 +40,6 @@ public class InstrumentsTests
         Assert.Equal([1], metaTimeTagger.Device.getConditionalFilterTrigger());
         Assert.Equal([2], metaTimeTagger.Device.getConditionalFilterFiltered());
         Assert.True(metaTimeTagger.Device.isConditionalFilterTriggerChannel(1));
-        metaTimeTagger.Dispose();
     }
 
     [Fact]
@@ -85,6 +84,5 @@ public class InstrumentsTests
         metaTimeTagger.StopServer();
         Assert.Null(metaTimeTagger.ServerAccessMode);
         Assert.DoesNotContain("localhost:41201", metaTimeTagger.ScanNetworkDevices());
-        metaTimeTagger.Dispose();
     }
 }

@@ -80,6 +80,5 @@ public class MeasurementsBaseTests
         Assert.Equal(["Detector 1", "Detector 2", "Laser", "Detector", "Detector"], added.Select(channel => channel.DisplayName));
         Assert.All(added, channel => Assert.Equal(ChannelType.Virtual, channel.ChannelType));
         pool.Dispose();
-        metaTimeTagger.Dispose();
     }
 }

@@ -19,13 +19,16 @@ namespace LorbeLix.Tests;
 /// train (period 1,250,000 ps; input n at +100 ps * n, with a few tens of ps of jitter).
 /// Measurement.Start needs the WPF dispatcher, so a run is made of what Run does beneath it: a
 /// synchronized group on the device, the measurement's backend iterators in it, a capture of the
-/// given length, then the measurement's own data.
+/// given length, then the measurement's own data. The class runs alone, after the others, so that
+/// its work (and the input monitor of the device it leaves selected) does not delay the timed
+/// example tests.
 /// </summary>
-public class MeasurementsTests : IDisposable
+[Collection(nameof(MeasurementsTests))]
+public class MeasurementsTests
 {
-    private readonly ChannelPool _pool;
+    private static readonly ChannelPool _pool;
 
-    public MeasurementsTests()
+    static MeasurementsTests()
     {
         InstrumentsContext.Initialize();
         InstrumentsContext.MetaTimeTagger.SelectDevice(new VirtualDeviceFlavor());
@@ -38,16 +41,7 @@ public class MeasurementsTests : IDisposable
         Locator.CurrentMutable.RegisterConstant(new Graph());
     }
 
-    // The virtual tagger's clock is stopped instead of the tagger disposed: its input monitor would
-    // keep the simulation (shared with the other tests) busy, and disposing the MetaTimeTagger can
-    // race with its watchdog timer, which then restarts a disposed timer and ends the process.
-    public void Dispose()
-    {
-        _pool.Dispose();
-        ((TimeTaggerVirtual)InstrumentsContext.MetaTimeTagger.Device).run(0);
-    }
-
-    private IChannel Input(int number) => _pool.AvailableChannels.Get($"id-p-0{number}");
+    private static IChannel Input(int number) => _pool.AvailableChannels.Get($"id-p-0{number}");
 
     private static T Create<T>() where T : IMeasurementOrProcessor => MeasurementFactory.Create<T>(typeof(T));
 
@@ -338,3 +332,6 @@ public class MeasurementsTests : IDisposable
         Directory.Delete(workspace.WorkspaceDirectory, true);
     }
 }
+
+[CollectionDefinition(nameof(MeasurementsTests), DisableParallelization = true)]
+public class MeasurementsTestsCollection;

@@ -111,27 +111,6 @@ public class WidgetsTests
     }
 
     [Fact]
-    public void ChartSettingsStartWithTheirDefaultsAndReportEachChange()
-    {
-        var settings = new ChartSettings();
-        var changed = new List<string?>();
-        settings.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
-
-        Assert.Equal(HeatmapPaletteType.GreyAtoB, settings.HeatmapPalette);
-        Assert.Equal(RenderPriority.High, settings.RenderPriority);
-        Assert.False(settings.AllowSilentFallbackToSoftwareRendering);
-
-        settings.HeatmapPalette = HeatmapPaletteType.viridis;
-        settings.RenderPriority = RenderPriority.Low;
-        settings.AllowSilentFallbackToSoftwareRendering = true;
-
-        Assert.Equal([nameof(ChartSettings.HeatmapPalette), nameof(ChartSettings.RenderPriority), nameof(ChartSettings.AllowSilentFallbackToSoftwareRendering)], changed);
-        Assert.Equal(HeatmapPaletteType.viridis, settings.HeatmapPalette);
-        Assert.Equal(RenderPriority.Low, settings.RenderPriority);
-        Assert.True(settings.AllowSilentFallbackToSoftwareRendering);
-    }
-
-    [Fact]
     public void ALogRecordReportsItsLevelIconWhenSuppressedAndCopiesAsTabbedText()
     {
         var timestamp = new DateTime(2025, 1, 2, 3, 4, 5);

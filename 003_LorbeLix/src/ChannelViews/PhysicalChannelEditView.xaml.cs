@@ -1,5 +1,4 @@
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Windows;
 using ReactiveUI;
 using LorbeLix.Measurements.Base;

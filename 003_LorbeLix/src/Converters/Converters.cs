@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using JetBrains.Annotations;
 using LorbeLix.Instruments;
-using LorbeLix.UiToolkit.Converters;
 using LorbeLix.Widgets.Charting;
 
 namespace LorbeLix.Converters;

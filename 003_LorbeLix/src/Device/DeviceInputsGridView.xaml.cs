@@ -3,7 +3,6 @@ using Syncfusion.UI.Xaml.Grid;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ReactiveUI;
-using ReactiveUI.Wpf;
 using ReactiveUI.Validation.Extensions;
 using Syncfusion.Windows.Shared;
 using LorbeLix.Instruments;

@@ -7,7 +7,6 @@ using System.Windows.Data;
 using Foundation;
 using ReactiveUI;
 using Splat;
-using TimeTagger;
 
 /// <summary>
 /// Interaction logic for ServerConfigurationMiniView.xaml.

@@ -6,11 +6,7 @@
 using System.Reactive.Disposables.Fluent;
 using System.Windows;
 using ReactiveUI;
-using ReactiveUI.WPF;
 using LorbeLix.Instruments;
-using LorbeLix.Measurements.Devices;
-using LorbeLix.Resources;
-using LorbeLix.ViewModel;
 using LorbeLix.Widgets;
 
 namespace LorbeLix.Device;

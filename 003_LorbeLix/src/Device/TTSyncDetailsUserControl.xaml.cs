@@ -6,7 +6,6 @@ using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using ReactiveMarbles.ObservableEvents;
 using ReactiveUI;
-using ReactiveUI.WPF;
 
 namespace LorbeLix.Device;
 

@@ -6,9 +6,7 @@ using System.Reactive.Disposables.Fluent;
 using System.Windows;
 using ReactiveMarbles.ObservableEvents;
 using ReactiveUI;
-using ReactiveUI.WPF;
 using LorbeLix.Instruments;
-using LorbeLix.Resources;
 
 namespace LorbeLix.Device;
 

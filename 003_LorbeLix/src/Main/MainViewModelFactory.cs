@@ -1,28 +1,17 @@
 using System.Windows;
 using ReactiveUI;
-using LorbeLix.Dialogs;
-using LorbeLix.Dialogs.Settings;
 using LorbeLix.Foundation;
-using LorbeLix.Foundation.Error;
-using LorbeLix.Foundation.Global;
 using LorbeLix.Foundation.Interfaces;
-using LorbeLix.Foundation.Logging;
 using LorbeLix.Foundation.Telemetry;
-using LorbeLix.Foundation.Updater;
 using LorbeLix.ViewModels;
-using LorbeLix.Instruments.Devices;
 using LorbeLix.Graphs;
 using LorbeLix.Main.LandingPage;
-using LorbeLix.Main.ManagementViewModels;
-using LorbeLix.Main.ProcessMonitoring;
-using LorbeLix.Primitives.Commands;
 using LorbeLix.Primitives.Interactions;
 using LorbeLix.Primitives.Interfaces;
-using LorbeLix.ServerApi;
-using LorbeLix.Utilities.FileDialogLocationTracking;
 using LorbeLix.Utilities.ProfileManagement;
 using Splat;
 using LorbeLix.Foundation.MemoryMonitoring;
+using LorbeLix.Measurements.Base.FileWriterMonitor;
 
 namespace LorbeLix.Main;
 
@@ -52,7 +41,8 @@ public class MainViewModelFactory(
             shutdownHost,
             messaging,
             telemetry,
-            memoryMonitor);
+            memoryMonitor,
+            Locator.Current.GetService<IFileWriterForecastService>());
         // Initialize runs before the model is returned, so callers always get an initialized
         // model.
         vm.Initialize();

@@ -42,7 +42,7 @@ public record WindowPersistence(WindowState State, double Left, double Top, doub
         {
             // If the screen lookup throws, the size is kept and the window is only moved to the
             // origin.
-            exception.ShouldNotBeHere();
+            Checker.ShouldNotBeHere(exception);
             return this with {Left = 0, Top = 0};
         }
     }

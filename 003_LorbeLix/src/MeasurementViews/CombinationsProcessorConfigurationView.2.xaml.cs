@@ -15,7 +15,7 @@ using LorbeLix.Foundation;
 using LorbeLix.Graphs;
 using LorbeLix.Measurements.Base;
 using LorbeLix.Measurements.Base.Channels;
-using LorbeLix.Measurements.CombinationsProcessor;
+using static LorbeLix.Measurements.CombinationsProcessor;
 using LorbeLix.Primitives.Interactions;
 using LorbeLix.Utilities;
 

@@ -16,7 +16,7 @@ using ReactiveUI;
 using LorbeLix.ChannelViews;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements.Base.Channels;
-using LorbeLix.Measurements.CombinationsProcessor;
+using static LorbeLix.Measurements.CombinationsProcessor;
 
 namespace LorbeLix.MeasurementViews;
 

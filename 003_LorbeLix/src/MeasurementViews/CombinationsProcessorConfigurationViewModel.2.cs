@@ -1,7 +1,7 @@
 using DynamicData;
 using ReactiveUI;
 using LorbeLix.Measurements;
-using LorbeLix.Measurements.CombinationsProcessor;
+using static LorbeLix.Measurements.CombinationsProcessor;
 using System;
 using System.Collections.ObjectModel;
 using System.Reactive;

@@ -13,7 +13,6 @@ using ReactiveUI;
 using Splat;
 
 using System.Reactive.Linq;
-using System.Reactive.Disposables.Fluent;
 
 namespace LorbeLix.MeasurementViews;
 

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using LorbeLix.Measurements.Base.Fitting;
-using LorbeLix.UiToolkit.Converters;
 
 namespace LorbeLix.MeasurementViews;
 

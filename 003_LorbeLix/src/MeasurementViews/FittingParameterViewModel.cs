@@ -10,7 +10,6 @@ using System;
 using System.Globalization;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using ReactiveUI;
 using ReactiveUI.Validation.Extensions;

@@ -5,7 +5,7 @@ using System.Windows;
 using ReactiveMarbles.ObservableEvents;
 using ReactiveUI;
 using LorbeLix.Measurements.Base;
-using LorbeLix.Measurements.FileWriterMeasurement;
+using static LorbeLix.Measurements.FileWriterMeasurement;
 using LorbeLix.Primitives.Interactions;
 using LorbeLix.Utilities;
 

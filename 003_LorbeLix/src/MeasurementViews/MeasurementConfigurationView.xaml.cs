@@ -10,8 +10,8 @@ using System.Reactive.Disposables.Fluent;
 using System.Windows;
 using ReactiveMarbles.ObservableEvents;
 using ReactiveUI;
-using LorbeLix.Measurements.FileWriterMeasurement;
-using LorbeLix.Measurements.Histogram2DMeasurement;
+using static LorbeLix.Measurements.FileWriterMeasurement;
+using static LorbeLix.Measurements.Histogram2DMeasurement;
 using LorbeLix.Utilities;
 
 namespace LorbeLix.MeasurementViews;

@@ -10,7 +10,6 @@
 using System;
 using System.IO;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -26,7 +25,6 @@ using SciChart.Charting.Visuals;
 using LorbeLix.Measurements.Base;
 using SciChart.Core;
 using LorbeLix.Primitives;
-using LorbeLix.Foundation.UiToolkit;
 using LorbeLix.Primitives.Interactions;
 using LorbeLix.Utilities;
 using LorbeLix.Widgets.Charting;

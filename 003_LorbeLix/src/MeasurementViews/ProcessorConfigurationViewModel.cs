@@ -9,7 +9,6 @@
 using System.Collections.ObjectModel;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using DynamicData;
 using ReactiveUI;
@@ -19,7 +18,6 @@ using LorbeLix.Graphs;
 using LorbeLix.Measurements.Base;
 using LorbeLix.Primitives.Interactions;
 using LorbeLix.Utilities;
-using LorbeLix.Utilities.Extensions;
 using Splat;
 
 namespace LorbeLix.MeasurementViews

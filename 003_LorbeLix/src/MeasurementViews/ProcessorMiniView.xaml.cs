@@ -3,7 +3,6 @@
  * commands bind to the view model through DataContext.
  */
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Windows;
 using System.Windows.Controls;
 using ReactiveUI;

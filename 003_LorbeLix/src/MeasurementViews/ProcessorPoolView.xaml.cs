@@ -6,7 +6,6 @@
  * rebuilt on the next activation.
  */
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Windows;
 using System.Windows.Controls;
 using ReactiveUI;

@@ -10,12 +10,11 @@ using System.Collections.Generic;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using ReactiveUI;
 using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;
-using LorbeLix.Measurements.WeightedAverageProcessor;
+using static LorbeLix.Measurements.WeightedAverageProcessor;
 using ElriVik.TimeTagger;
 
 namespace LorbeLix.MeasurementViews;

@@ -14,7 +14,7 @@ using DynamicData.Binding;
 using ReactiveUI;
 using LorbeLix.Foundation;
 using LorbeLix.Measurements;
-using LorbeLix.Measurements.WeightedAverageProcessor;
+using static LorbeLix.Measurements.WeightedAverageProcessor;
 
 namespace LorbeLix.MeasurementViews;
 

@@ -13,7 +13,6 @@ using DynamicData;
 using ReactiveUI;
 using Splat;
 using System.Text.Json;
-using LorbeLix.Configuration;
 using LorbeLix.Foundation;
 using LorbeLix.Instruments.Flavors;
 using LorbeLix.Measurements;

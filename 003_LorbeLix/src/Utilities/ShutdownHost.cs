@@ -10,7 +10,6 @@ using LorbeLix.Foundation;
 using LorbeLix.Foundation.Interfaces;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Collections.Generic;

@@ -10,7 +10,6 @@ using LorbeLix.Instruments;
 using LorbeLix.Instruments.Flavors;
 using LorbeLix.Main;
 using LorbeLix.Main.LandingPage;
-using LorbeLix.Main.LandingPage.ActivationCard;
 using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;
 using LorbeLix.Primitives;
@@ -21,7 +20,6 @@ using System;
 using System.IO;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -238,13 +236,13 @@ namespace LorbeLix.ViewModels
                     {
                         // Seems like a measurement, but cannot be imported into a measurement storage -- most likely a processor.
                         
-                        e.ShouldNotBeHere();
+                        Checker.ShouldNotBeHere(e);
                         
                         MessagingInteractions.ShowASubtleNotification("Importing processors is not supported.");
                     }
                     catch (Exception e)
                     {
-                        e.ShouldNotBeHere();
+                        Checker.ShouldNotBeHere(e);
                     }
                 }
 
@@ -292,7 +290,7 @@ namespace LorbeLix.ViewModels
                 if (!await _messaging.AskForAYesNoDecision(
                     "This device configuration was created with an older version of Time Tagger Lab. "
                     + "Saving will update it to the current format, which may be incompatible with older versions.",
-                    "Confirm saving"))
+                    "Confirm saving", NotificationSeverity.Warning))
                 {
                     return false;
                 }

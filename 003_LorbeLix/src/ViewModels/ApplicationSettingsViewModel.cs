@@ -8,7 +8,6 @@
 using System.Reactive;
 using ReactiveUI;
 using LorbeLix.Foundation;
-using LorbeLix.Pages.Services;
 using LorbeLix.Primitives;
 using LorbeLix.Widgets;
 using ElriVik.TimeTagger;

@@ -12,7 +12,6 @@ using System.ComponentModel;
 
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Windows.Input;
 
@@ -199,7 +198,7 @@ public class MainViewModel : ReactiveObject, IDisposable
 		var message = shutdownReason +
 					  ".\r\nThe application cannot work properly and will now exit. You can restart the application when the connection is restored.\r\n" +
 					  "Do you want to save the current workspace before exiting?";
-		var answer = await this._messaging.AskForAYesNoDecision(message, shutdownReason);
+		var answer = await this._messaging.AskForAYesNoDecision(message, shutdownReason, NotificationSeverity.Warning);
 
 		// Additional confirmation if saving would introduce breaking changes
 		if (answer && this._storage.HasBreakingChanges)
@@ -207,7 +206,7 @@ public class MainViewModel : ReactiveObject, IDisposable
 			answer = await this._messaging.AskForAYesNoDecision(
 				BreakingChangesInfo,
 				"Save workspace"
-			);
+			, NotificationSeverity.Warning);
 		}
 
 		if (answer)

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
@@ -15,11 +14,7 @@ using ReactiveUI.Validation.Helpers;
 using Splat;
 using LorbeLix.Instruments;
 using LorbeLix.Instruments.Flavors;
-using LorbeLix.Foundation.Dispatching;
-using LorbeLix.Instruments.Server;
-using LorbeLix.Main.Foundation;
 using LorbeLix.Main.LandingPage.NetworkBrowser;
-using LorbeLix.Main.Resources;
 
 namespace LorbeLix.Main.LandingPage;
 

@@ -5,7 +5,6 @@ using Primitives;
 using ReactiveUI;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Data;

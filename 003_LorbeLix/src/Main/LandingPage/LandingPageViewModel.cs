@@ -12,7 +12,6 @@ namespace LorbeLix.Main.LandingPage;
 using System.Collections.ObjectModel;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using Cards;
 using DynamicData;

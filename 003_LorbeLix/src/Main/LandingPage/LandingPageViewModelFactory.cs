@@ -1,8 +1,10 @@
+using Splat;
 using LorbeLix.Foundation.Telemetry;
 using LorbeLix.Instruments;
 using LorbeLix.Instruments.Flavors;
 using LorbeLix.Main.LandingPage.Cards;
 using LorbeLix.Primitives;
+using LorbeLix.Primitives.Clipboard;
 using LorbeLix.Primitives.Interactions;
 using LorbeLix.Utilities;
 using LorbeLix.Utilities.ProfileManagement;
@@ -78,6 +80,7 @@ public class LandingPageViewModelFactory
             deviceFlavorFactory,
             commandLine,
             messagingInteractions,
+            Locator.Current.GetService<IClipboardService>(),
             ethernetConnectorFactory,
             telemetryService
          );

@@ -11,10 +11,7 @@ using System.Reactive.Linq;
 using ReactiveUI;
 using LorbeLix.Foundation;
 using LorbeLix.Instruments;
-using LorbeLix.Instruments.Devices;
 using LorbeLix.Instruments.Flavors;
-using LorbeLix.JsonConfiguration.LandingPage.Cards;
-using LorbeLix.Main.Application.Services;
 using LorbeLix.Utilities.ProfileManagement;
 
 namespace LorbeLix.Main.LandingPage.Cards;

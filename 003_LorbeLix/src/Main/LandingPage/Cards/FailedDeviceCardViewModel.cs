@@ -4,7 +4,6 @@
  */
 using System;
 using LorbeLix.Foundation;
-using LorbeLix.JsonConfiguration.LandingPage.Cards;
 
 namespace LorbeLix.Main.LandingPage.Cards;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using DynamicData;
@@ -16,9 +15,6 @@ using LorbeLix.Foundation;
 using LorbeLix.Instruments.Flavors;
 using LorbeLix.Primitives;
 using LorbeLix.Primitives.Interactions;
-using LorbeLix.TimeTaggerLab.App;
-using LorbeLix.TimeTaggerLab.App.Activities.FixConnection;
-using LorbeLix.TimeTaggerLab.App.Activities.Profiles;
 using LorbeLix.Utilities;
 using LorbeLix.Utilities.ProfileManagement;
 using ElriVik.TimeTagger;
@@ -173,7 +169,7 @@ namespace LorbeLix.Main.LandingPage.Cards
             if (await _messagingInteractions.AskForAYesNoDecision($"Are you sure you want to delete the profile '{
                                                                       _profile.Name
                                                                   }'?",
-                                                                  "Delete profile"))
+                                                                  "Delete profile", NotificationSeverity.Warning))
             {
                 _profilesManager.DeleteProfile(_profile);
             }

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
@@ -415,7 +414,7 @@ public partial class RealDeviceCardViewModel : DeviceCardViewModel
     {
         if (!await _messagingInteractions.AskForAYesNoDecision(
                 "Are you sure you want to reset the profile to its default state?\nThis will delete your configuration for this device.",
-                "Reset profile"))
+                "Reset profile", NotificationSeverity.Warning))
         {
             return;
         }

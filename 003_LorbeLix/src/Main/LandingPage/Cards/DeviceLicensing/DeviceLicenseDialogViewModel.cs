@@ -21,7 +21,6 @@ using System.Threading.Tasks;
 using ReactiveUI;
 using static LorbeLix.Foundation.EnumExtensions;
 using LorbeLix.Foundation;
-using LorbeLix.Foundation.Contracts;
 using LorbeLix.Instruments;
 using LorbeLix.Instruments.Flavors;
 using LorbeLix.Primitives.Clipboard;

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
@@ -104,7 +103,7 @@ public sealed class CustomEthernetConnectionDialogViewModel : ReactiveValidation
         Checker.MustBe(SelectedInterface is not null);
         if (await _messagingInteractions.AskForAYesNoDecision(
                 $"The MTU for interface '{SelectedInterface.Name}' will be changed from {SelectedInterface.Mtu} to {9000} for optimal 10 Gbit traffic performance.",
-                "Change MTU value"))
+                "Change MTU value", NotificationSeverity.Warning))
         {
             // Runs only after the user confirms. Any failure is shown through
             // HandleErrorsAsMessages as "Failed to change MTU".

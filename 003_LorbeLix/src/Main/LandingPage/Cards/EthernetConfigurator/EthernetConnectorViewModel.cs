@@ -6,7 +6,6 @@ using System;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using LorbeLix.Main.LandingPage.Cards.EthernetConfigurator.Options;

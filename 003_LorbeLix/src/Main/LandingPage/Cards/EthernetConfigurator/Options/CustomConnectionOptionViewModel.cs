@@ -6,7 +6,6 @@
  * subnet before it builds the link details.
  */
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using ReactiveUI;
 using LorbeLix.Foundation;
