@@ -132,22 +132,22 @@ namespace LorbeLix {
                 // a group switches from one button to another the written value depends on the
                 // order in which the two changes arrive.
                 this.Bind(ViewModel, vm => vm.HeatmapPaletteType, v => v._viridisRadioButton.IsChecked,
-                        palette => (bool?)(palette == HeatmapPaletteType.Viridis),
-                        isChecked => isChecked.GetValueOrDefault() ? HeatmapPaletteType.Viridis : HeatmapPaletteType.None)
+                        palette => (bool?)(palette == HeatmapPaletteType.viridis),
+                        isChecked => isChecked.GetValueOrDefault() ? HeatmapPaletteType.viridis : HeatmapPaletteType.none)
                     .DisposeWith(disposable);
                 // Same pattern as Viridis: true only when the stored palette is CViridis, and a
                 // null IsChecked counts as unchecked.
                 this.Bind(ViewModel, vm => vm.HeatmapPaletteType, v => v._cviridisRadioButton.IsChecked,
-                        palette => (bool?)(palette == HeatmapPaletteType.CViridis),
-                        isChecked => isChecked.GetValueOrDefault() ? HeatmapPaletteType.CViridis : HeatmapPaletteType.None)
+                        palette => (bool?)(palette == HeatmapPaletteType.cviridis),
+                        isChecked => isChecked.GetValueOrDefault() ? HeatmapPaletteType.cviridis : HeatmapPaletteType.none)
                     .DisposeWith(disposable);
                 this.Bind(ViewModel, vm => vm.HeatmapPaletteType, v => v._plasmaRadioButton.IsChecked,
-                        palette => (bool?)(palette == HeatmapPaletteType.Plasma),
-                        isChecked => isChecked.GetValueOrDefault() ? HeatmapPaletteType.Plasma : HeatmapPaletteType.None)
+                        palette => (bool?)(palette == HeatmapPaletteType.plasma),
+                        isChecked => isChecked.GetValueOrDefault() ? HeatmapPaletteType.plasma : HeatmapPaletteType.none)
                     .DisposeWith(disposable);
                 this.Bind(ViewModel, vm => vm.HeatmapPaletteType, v => v._jetRadioButton.IsChecked,
-                        palette => (bool?)(palette == HeatmapPaletteType.Jet),
-                        isChecked => isChecked.GetValueOrDefault() ? HeatmapPaletteType.Jet : HeatmapPaletteType.None)
+                        palette => (bool?)(palette == HeatmapPaletteType.jet),
+                        isChecked => isChecked.GetValueOrDefault() ? HeatmapPaletteType.jet : HeatmapPaletteType.none)
                     .DisposeWith(disposable);
 
                 // Render priority uses three separate boolean properties rather than one value, so

@@ -69,7 +69,7 @@ public partial class StatusControl : UserControl
     nameof(RealDeviceState),
     typeof(RealDeviceState),
     typeof(StatusControl),
-    new FrameworkPropertyMetadata(RealDeviceState.None, FrameworkPropertyMetadataOptions.AffectsRender, OnPropertyChanged)
+    new FrameworkPropertyMetadata(RealDeviceState.NotFound, FrameworkPropertyMetadataOptions.AffectsRender, OnPropertyChanged)
   );
 
   /// <summary>
@@ -194,7 +194,7 @@ public partial class StatusControl : UserControl
   public bool Busy
   {
     // Changes how a missing device is reported: while busy it always shows "Connection lost",
-    // while idle only RealDeviceState.Lost does.
+    // while idle only RealDeviceState.Disconnected does.
     get => (bool)GetValue(BusyProperty);
     set => SetValue(BusyProperty, value);
   }
@@ -324,7 +324,7 @@ public partial class StatusControl : UserControl
   private void UpdateState()
   {
     // Describe the state of the device
-    bool isDeviceFound = RealDeviceState == RealDeviceState.FoundAndApplied || Virtual;
+    bool isDeviceFound = RealDeviceState == RealDeviceState.Connected || Virtual;
     // Assigned in every branch below; the remaining values start with the defaults used when a
     // found device is idle.
     string statusText;
@@ -355,7 +355,7 @@ public partial class StatusControl : UserControl
     {
       statusText = $"Measurements running: {ActiveMeasurementsCount}";
     }
-    else if (RealDeviceState == RealDeviceState.Lost)
+    else if (RealDeviceState == RealDeviceState.Disconnected)
     {
       // Idle and lost: attention background, but no bullet.
       statusText = "Connection lost";
@@ -508,12 +508,12 @@ public partial class StatusControl : UserControl
   {
     // Both hiding conditions also clear the tooltip, so a stale usage text is not left on the
     // collapsed border.
-    if (MemoryState is null || MemoryState.Status == SystemMemoryStatus.Good)
+    if (MemoryState is null || MemoryState.Status == SystemMemoryStatus.Normal)
     {
       _outOfMemoryBorder.Visibility = Visibility.Collapsed;
       _outOfMemoryBorder.ToolTip = null;
     }
-    else if (MemoryState.Status == SystemMemoryStatus.Low)
+    else if (MemoryState.Status == SystemMemoryStatus.Critical)
     {
       // Percent is printed without decimals and the GB values with one decimal, e.g. "83% (13.3 GB
       // of 16.0 GB)".

@@ -67,7 +67,7 @@ public class ApplicationSettings : NotifierPropertyChanged
 
                 _instance = instance;
                 // The theme is set to Dark on every load, replacing any value read from the file.
-                _instance.Theme = Theme.Dark;
+                _instance.Theme = Theme.MaterialDark;
                 // Counts how many times the instance is built; the check holds only for the first
                 // build.
                 Checker.MustBe(++_beenHereCounter == 1);

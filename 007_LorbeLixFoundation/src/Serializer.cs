@@ -49,4 +49,18 @@ public static class Serializer
         }
         return result;
     }
+
+    // Gap filled: the same two calls through an IFileSystem (the program's profiles call them so).
+    public static void Serialize<T>(System.IO.Abstractions.IFileSystem fileSystem, string filePath, T instance) where T : class
+    {
+        fileSystem.Directory.CreateDirectory(fileSystem.Path.GetDirectoryName(fileSystem.Path.GetFullPath(filePath))!);
+        fileSystem.File.WriteAllText(filePath, JsonSerializer.Serialize(instance, instance.GetType(), new JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    public static bool TryDeserialize<T>(System.IO.Abstractions.IFileSystem fileSystem, string filePath, [NotNullWhen(true)] out T? result)
+        where T : class
+    {
+        result = fileSystem.File.Exists(filePath) ? JsonSerializer.Deserialize<T>(fileSystem.File.ReadAllText(filePath)) : null;
+        return result != null;
+    }
 }

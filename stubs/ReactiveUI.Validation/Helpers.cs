@@ -29,6 +29,10 @@ namespace ReactiveUI.Validation.Helpers
         private readonly IDisposable _stateSubscription;
         private bool _hasErrors;
 
+        protected ReactiveValidationObject(System.Reactive.Concurrency.IScheduler? scheduler) : this()
+        {
+        }
+
         protected ReactiveValidationObject()
         {
             ValidationContext = new ValidationContext();

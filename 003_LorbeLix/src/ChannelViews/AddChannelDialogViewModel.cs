@@ -4,6 +4,7 @@ using LorbeLix.Measurements.Base;
 using Syncfusion.Windows.PropertyGrid;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
+using Splat;
 using System.Collections.ObjectModel;
 using LorbeLix.Widgets; 
 using DynamicData;

@@ -16,6 +16,7 @@ using DynamicData.Binding;
 using ReactiveUI;
 using ReactiveUI.Validation.Extensions;
 using LorbeLix.MeasurementViews;
+using LorbeLix.Primitives;
 using LorbeLix.Measurements.Base;
 using LorbeLix.UiToolkit.Controls;
 using LorbeLix.Utilities;
@@ -231,14 +232,14 @@ public sealed class ChannelGroupViewModel : SeverityValidationObject
                 $"Assign all channels")
             .DisposeWith(_cleanup);
         this.ValidationRule(AllChannels(ch => IsIncompleteProcessor(ch).Select(incomplete => !incomplete)),
-                "Complete the selected processors", ValidationSeverity.Recommendation)
+                "Complete the selected processors", ValidationSeverity.Info)
             .DisposeWith(_cleanup);
 
         // The distinctness rule is registered only when the options require it, so otherwise
         // duplicates raise no message.
         if (channelGroup.ChannelOptions.RequireDistinctChannels)
             this.ValidationRule(_channelGroup.AreChannelsDistinct, "The same channel cannot be used twice",
-                    ValidationSeverity.Recommendation)
+                    ValidationSeverity.Info)
                 .DisposeWith(_cleanup);
     }
 

@@ -84,7 +84,6 @@ namespace LorbeLix.ChannelViews
             {
                 case ChannelType.Physical:
                     return new PhysicalChannelEditViewModel(channel);
-                case ChannelType.Simulation:
                 case ChannelType.Virtual:
                 case null:
                     return null;
@@ -110,7 +109,7 @@ namespace LorbeLix.ChannelViews
                     return null;
                 case ChannelType _ when channelToEdit is IProcessor:
                     return "To edit processor parameters, go to the processor tab";
-                case ChannelType.Simulation:
+                case ChannelType.Virtual:
                     return "To view simulation parameters, switch to Home screen";
                 default:
                     return "These parameters cannot be edited";

@@ -1,4 +1,5 @@
 using ReactiveUI;
+using ReactiveMarbles.ObservableEvents;
 using System.Reactive.Disposables;
 using System.Windows.Controls.Primitives;
 

@@ -62,13 +62,13 @@ public sealed class ChannelSelectorViewModel : ReactiveObject, IDisposable
         IComparer<IChannel> comparer =
             SortExpressionComparer<IChannel>.Descending(ch => ch.ChannelType)
                 .ThenByAscending(c => string.IsNullOrWhiteSpace(c.DisplayName))
-                .ThenByAscending(ch => ch.ChannelType == ChannelType.Input
+                .ThenByAscending(ch => ch.ChannelType == ChannelType.Physical
                     ? ch.ChannelNumber
                     : _channelPool.AvailableChannels.List.Items.IndexOf(ch));
         
         // Filter only physical channels if requested
         Func<IChannel, bool>? filterPredicate = physicalOnly
-            ? ch => ch.ChannelType == ChannelType.Input
+            ? ch => ch.ChannelType == ChannelType.Physical
             : null;
         
         // Trigger resort signal when DisplayName changes
@@ -99,7 +99,7 @@ public sealed class ChannelSelectorViewModel : ReactiveObject, IDisposable
             .Subscribe().DisposeWith(_cleanup);
         
         // Starts as false and becomes true once MeasurementChannel.Channel is non-null.
-        _isChannelSelected = this.WhenAnyValue(x => x.MeasurementChannel.Channel, channel => channel != null)
+        _isChannelSelected = this.WhenAnyValue(x => x.MeasurementChannel.Channel, selector: channel => channel != null)
             .ToProperty(this, x => x.IsChannelSelected, false, ReactiveUI.RxSchedulers.MainThreadScheduler)
             .DisposeWith(_cleanup);
         

@@ -27,7 +27,7 @@ public sealed class DerivedChannelEditViewModel : EditChannelViewModel
 		{
 			CoverText = "To edit processor parameters, go to the processor tab";
 		}
-		else if (channel.Channel.ChannelType == ChannelType.Simulation)
+		else if (channel.Channel.ChannelType == ChannelType.Virtual)
 		{
 			CoverText = "To view simulation parameters, switch to Home screen";
 		}

@@ -27,8 +27,8 @@ public class ChannelToWidthConverter : IMultiValueConverter
                 // this type are laid out; an Index of 0 collapses the width to 0.
                 var findOtherChannel = Locator.Current.GetService<ChannelPool>()!.AvailableChannels
                     .NamedChannelsInformation(channelType);
-                if (findOtherChannel.Index == 0) return 0d;
-                if (channel.ChannelNumber == findOtherChannel.First.ChannelNumber && findOtherChannel.Index%2 == 0)
+                if (findOtherChannel.Item2 == 0) return 0d;
+                if (channel.ChannelNumber == findOtherChannel.Item1.ChannelNumber && findOtherChannel.Item2%2 == 0)
                     return width;
                 return width;
             }

@@ -36,10 +36,10 @@ public class TaggerIconConverter : IValueConverter
         return value switch
         {
             null => resources["TimeTaggerWaitIcon"],
-            Model.NotDiscovered => resources["TimeTaggerFailedIcon"],
-            Model.Ultra20 => resources["TimeTagger20Icon"],
-            Model.Ultra => resources["TimeTaggerUltraIcon"],
-            Model.Ultra4 => resources["TimeTaggerXIcon"],
+            Model.Failed => resources["TimeTaggerFailedIcon"],
+            Model.TT20 => resources["TimeTagger20Icon"],
+            Model.TTUltra => resources["TimeTaggerUltraIcon"],
+            Model.TTX => resources["TimeTaggerXIcon"],
             _ => throw new ArgumentException("Unknown TimeTaggerModel type", nameof(value))
         };
     }

@@ -7,6 +7,7 @@ using System.Windows.Data;
 using Foundation;
 using ReactiveUI;
 using Splat;
+using ElriVik.TimeTagger;
 
 /// <summary>
 /// Interaction logic for ServerConfigurationMiniView.xaml.

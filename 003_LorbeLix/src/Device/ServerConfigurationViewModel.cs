@@ -22,6 +22,8 @@ using LorbeLix.Primitives.Interactions;
 using LorbeLix.Utilities;
 using LorbeLix.Utilities.ProfileManagement;
 using ElriVik.TimeTagger;
+using ChannelEdge = LorbeLix.Measurements.Base.ChannelEdge;
+using EnumExtensions = LorbeLix.Foundation.EnumExtensions;
 
 namespace LorbeLix.Device;
 
@@ -187,7 +189,7 @@ public class ServerConfigurationViewModel : ReactiveObject
         // Sorting by the absolute channel number puts a channel's negative and positive numbers
         // next to each other, so inputs -1 and 1 are adjacent before -2 and 2.
         IObservable<IChangeSet<MeasurementChannel>> source = _channelPool.AvailableChannels.Connect(null)
-            .Filter(ch => ch.ChannelType == ChannelType.Input)
+            .Filter(ch => ch.ChannelType == ChannelType.Physical)
             .Sort(SortExpressionComparer<IChannel>.Ascending((IChannel t) => Math.Abs(t.ChannelNumber)),
                 SortOptions.None, null, null, 50)
             .Transform(ch => new MeasurementChannel
@@ -200,7 +202,7 @@ public class ServerConfigurationViewModel : ReactiveObject
         // entries and is merged with the Rising ones from the source above, so the bound list
         // holds 2 entries per channel (8 inputs give 16 rows), grouped by ChannelEdge below.
         _channelPool.AvailableChannels.Connect(null)
-            .Filter(ch => ch.ChannelType == ChannelType.Input)
+            .Filter(ch => ch.ChannelType == ChannelType.Physical)
             .Sort(SortExpressionComparer<IChannel>.Ascending((IChannel t) => Math.Abs(t.ChannelNumber)),
                 SortOptions.None, null, null, 50)
             .Transform(ch => new MeasurementChannel
@@ -382,7 +384,7 @@ public class ServerConfigurationViewModel : ReactiveObject
             _channelsOnStart = Array.Empty<MeasurementChannel>();
         }
         _metaTimeTagger.StartServer(AccessMode, array, Port);
-        MessagingInteractions.ShowASubtleNotification("Server started.", NotificationSeverity.Info, default(int?),
+        MessagingInteractions.ShowASubtleNotification("Server started.", NotificationSeverity.Information, default(int?),
             true);
     }
     /// <summary>
@@ -405,7 +407,7 @@ public class ServerConfigurationViewModel : ReactiveObject
                         channelsOnStart[i].Channel?.StopChannel("<Server>");
                     }
                 }
-                MessagingInteractions.ShowASubtleNotification("Server stopped.", NotificationSeverity.Info,
+                MessagingInteractions.ShowASubtleNotification("Server stopped.", NotificationSeverity.Information,
                     default(int?), true);
             }
             else

@@ -1,5 +1,4 @@
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Windows;
 using ReactiveUI;
 using Splat;
@@ -48,7 +47,7 @@ public partial class SoftwareClockMiniView : ReactiveUserControl<SoftwareClockVi
             // row does not shift.
             this.OneWayBind(ViewModel, vm => vm.SoftwareClockStatus,
                     v => v._softwareClockStatusTextBlock.Visibility,
-                    status => status == SoftwareClockStatus.Off ? Visibility.Hidden : Visibility.Visible)
+                    status => status == SoftwareClockStatus.None ? Visibility.Hidden : Visibility.Visible)
                 .DisposeWith(disposables);
             // Two-way, so the busy indicator can also write its state back to the view model.
             this.Bind(ViewModel, vm => vm.IsBusy,

@@ -9,7 +9,6 @@
  */
 using System;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Windows;
 using System.Windows.Controls;
 using ReactiveUI;
@@ -67,7 +66,7 @@ public partial class SoftwareClockView : ReactiveUserControl<SoftwareClockViewMo
             // "Software clock" label.
             this.OneWayBind(ViewModel, vm => vm.SoftwareClockStatus,
                     v => v._softwareClockStatusTextBlock.Visibility,
-                    status => status == SoftwareClockStatus.Off ? Visibility.Collapsed : Visibility.Visible)
+                    status => status == SoftwareClockStatus.None ? Visibility.Collapsed : Visibility.Visible)
                 .DisposeWith(disposables);
 
             this.Bind(ViewModel,

@@ -262,8 +262,8 @@ public class SoftwareClockViewModel : ReactiveValidationObject
                             // other than P or N gives -1.
                             var hz = x.edge switch
                             {
-                                ChannelEdge.P => x.vertex.Value / (double) dividerP,
-                                ChannelEdge.N => x.vertex.Value / (double) dividerN,
+                                ChannelEdge.Rising => x.vertex.Value / (double) dividerP,
+                                ChannelEdge.Falling => x.vertex.Value / (double) dividerN,
                                 _ => -1
                             };
                             return hz;
@@ -320,8 +320,8 @@ public class SoftwareClockViewModel : ReactiveValidationObject
                 (channel, edge) => channel is PhysicalChannel ch
                     ? edge switch
                     {
-                        ChannelEdge.P => ch.WhenAnyValue(x => x.EventDividerP),
-                        ChannelEdge.N => ch.WhenAnyValue(x => x.EventDividerN),
+                        ChannelEdge.Rising => ch.WhenAnyValue(x => x.EventDividerP),
+                        ChannelEdge.Falling => ch.WhenAnyValue(x => x.EventDividerN),
                         _ => Observable.Return((uint) 0)
                     }
                     : Observable.Return((uint) 0))
@@ -481,9 +481,9 @@ public class SoftwareClockViewModel : ReactiveValidationObject
             return;
         switch (channel.ChannelEdge)
         {
-            case ChannelEdge.P:
+            case ChannelEdge.Rising:
                 pc.ReferenceClockSourceP = value; break;
-            case ChannelEdge.N:
+            case ChannelEdge.Falling:
                 pc.ReferenceClockSourceN = value; break;
             default:
                 Checker.ShouldNotBeHere();

@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
+using LorbeLix.Converters;
 using LorbeLix.Measurements.Base.Fitting;
 
 namespace LorbeLix.MeasurementViews;

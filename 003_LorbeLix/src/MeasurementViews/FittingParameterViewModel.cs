@@ -195,7 +195,7 @@ public class FittingParameterViewModel : ReactiveValidationObject
     /// A parameter without a unit gets Unknown, which FormatValue prints as a plain decimal with no
     /// unit.
     /// </summary>
-    public static ValueFormat FormatOf(UnitOfMeasure unit) => unit.IsNone() ? ValueFormat.Unknown : ValueFormat.Metric4;
+    public static ValueFormat FormatOf(UnitOfMeasure unit) => unit.IsNone() ? ValueFormat.Default : ValueFormat.MetricPrefix;
 
     public static string FormatValue(double value, UnitOfMeasure unit, string metricFormat)
     {
@@ -205,7 +205,7 @@ public class FittingParameterViewModel : ReactiveValidationObject
 
         // With no unit, the value gets three decimals in the current UI culture, and metricFormat
         // is not used.
-        return FormatOf(unit) == ValueFormat.Metric4
+        return FormatOf(unit) == ValueFormat.MetricPrefix
             ? unit.AppendTo(value.ToMetricString(metricFormat))
             : value.ToDecimalString(3, CultureInfo.CurrentUICulture);
     }

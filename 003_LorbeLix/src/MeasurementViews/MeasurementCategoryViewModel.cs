@@ -226,7 +226,7 @@ public sealed class MeasurementCategoryViewModel : ReactiveValidationObject
     {
         // The telemetry origin holds only for the duration of the add; the stored configuration is
         // then marked open.
-        using (MeasurementAddedTelemetryEvent.StartedFrom.Set(MeasurementAddedTelemetryEvent.StartedFromKind.Category)) _storage.AddFromConfiguration(configuration).Configuration.IsOpen = true;
+        using (MeasurementAddedTelemetryEvent.StartedFrom.Set(MeasurementAddedTelemetryEvent.StartedFromKind.Wizard)) _storage.AddFromConfiguration(configuration).Configuration.IsOpen = true;
     }
 
     private void QuickAddMeasurement(IMeasurement measurement)

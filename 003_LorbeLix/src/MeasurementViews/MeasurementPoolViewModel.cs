@@ -296,7 +296,7 @@ public sealed class MeasurementPoolViewModel : ReactiveObject
         var newConfiguration = configuration.DeepCopy(this._storage.ConfigurationSerializer);
         // The clone is placed after all current tiles in the display order.
         newConfiguration.DisplayIndex = this.MeasurementGroupViewModels.Count;
-        using var usingValue = MeasurementAddedTelemetryEvent.StartedFrom.Set(MeasurementAddedTelemetryEvent.StartedFromKind.Cloned);
+        using var usingValue = MeasurementAddedTelemetryEvent.StartedFrom.Set(MeasurementAddedTelemetryEvent.StartedFromKind.Clone);
         _ = this._storage.AddFromConfiguration(newConfiguration).Configuration.IsOpen = true;
     }
 }

@@ -87,7 +87,7 @@ public class MeasurementProgressViewModel : ReactiveObject, IDisposable
                     // to the configuration do not affect a run in progress.
                     _totalDuration = this._measurement.Configuration.StartForDuration.Value;
                     _runMode = this._measurement.Configuration.RunMode;
-                    IsIndeterminate = _runMode == RunMode.StartContinuous;
+                    IsIndeterminate = _runMode == RunMode.Infinite;
                 }
                 else
                 {
@@ -110,7 +110,7 @@ public class MeasurementProgressViewModel : ReactiveObject, IDisposable
         this.Countup = "Capture duration " + TimeFormatter.PicosecondsToShortString(duration);
 
         // Continuous runs have no end, so there is no countdown and no progress.
-        if (_runMode == RunMode.StartContinuous)
+        if (_runMode == RunMode.Infinite)
         {
             this.Countdown = string.Empty;
             this.Progress = 0;

@@ -58,7 +58,7 @@ namespace LorbeLix.MeasurementViews
 
             IsExportMainDataAvailable
                 = ChartFeatureMatrix.IsFeatureAvailable(
-                    measurement.GetType(), ChartFeature.MainDataToCsv);
+                    measurement.GetType(), ChartFeature.ExportMainData);
 
             // Charting
             ChartsViewModel =
@@ -143,7 +143,7 @@ namespace LorbeLix.MeasurementViews
             bool XMax,
             bool YMin,
             bool YMax
-        ) : TelemetryEvent(TelemetrySchemaVersion: 1);
+        ) : TelemetryEvent(EventVersion: 1);
 
         /// <summary>
         /// Records only whether each limit is finite, never the limit itself. For example, (0,
@@ -166,7 +166,7 @@ namespace LorbeLix.MeasurementViews
         record LegendMovedTelemetryEvent(
             string BackendMeasurementType,
             CornerPosition Position
-        ) : TelemetryEvent(TelemetrySchemaVersion: 1);
+        ) : TelemetryEvent(EventVersion: 1);
 
         /// <summary>
         /// Only builds the event and does not send it.
@@ -182,7 +182,7 @@ namespace LorbeLix.MeasurementViews
         public record DataExportedTelemetryEvent(
             string BackendMeasurementType,
             DataExportedTelemetryEvent.ExportDataType DataType
-        ) : TelemetryEvent(TelemetrySchemaVersion: 1)
+        ) : TelemetryEvent(EventVersion: 1)
         {
             public enum ExportDataType
             {

@@ -57,7 +57,7 @@ namespace LorbeLix.MeasurementViews
                 .DisposeWith(_disposables);
 
             CanAddChannelGroups = Configuration.ChannelOptions.CanAddChannelGroups;
-            AddChannelGroupCommand = ReactiveCommand.Create(() => Configuration.AddChannelGroup()).DisposeWith(_disposables);
+            AddChannelGroupCommand = ReactiveCommand.Create(() => { Configuration.AddChannelGroup(); }).DisposeWith(_disposables);
 
             // Each group view model may only choose from channels that IsBefore ranks ahead of
             // this processor, and the filter is reapplied as the pool changes.

@@ -431,7 +431,7 @@ public sealed class DockingHelperService
         var dockItem = _dockingManager.ItemsSource.FirstOrDefault(item => item.Content.Parent == contentControl);
         if (dockItem is null)
         {
-            Checker.ShouldNotBeHere("Found no dock item for measurement {UserMeasurementName}", measurementViewModel.Measurement.Configuration.Name);
+            Checker.ShouldNotBeHere("Found no dock item for measurement {UserMeasurementName}", [measurementViewModel.Measurement.Configuration.Name]);
         }
         else
         {

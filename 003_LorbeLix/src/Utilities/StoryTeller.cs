@@ -39,7 +39,7 @@ public static class StoryTeller
     // Splits dependents by whether any of their tails is one of the given heads. Names under true
     // are direct users and names under false are the rest.
     var explicitlyUsedNames = dependents.ToLookup(
-      dependent => dependent.GetTails().Any(tail => heads.Contains(tail)), dependent => dependent.GetName());
+      dependent => dependent.Tails.Any(tail => heads.Contains(tail)), dependent => dependent.GetName());
     // When there is no direct user, the prefix is returned alone, even if other dependents exist.
     if (!explicitlyUsedNames[true].Any())
     {

@@ -50,7 +50,7 @@ public class ApplicationSettingsViewModel : ReactiveObject
     /// A None value is ignored and the previous palette is kept. If the stored palette is None, the
     /// field keeps its initial default.
     /// </summary>
-    public HeatmapPaletteType HeatmapPaletteType { get => _heatmapPaletteType; set { if (value != HeatmapPaletteType.None) this.RaiseAndSetIfChanged(ref _heatmapPaletteType, value); } }
+    public HeatmapPaletteType HeatmapPaletteType { get => _heatmapPaletteType; set { if (value != HeatmapPaletteType.none) this.RaiseAndSetIfChanged(ref _heatmapPaletteType, value); } }
 
     /// <summary>
     /// The three priority flags act as one radio group: RenderPriorityToBools sets exactly one of
@@ -78,7 +78,7 @@ public class ApplicationSettingsViewModel : ReactiveObject
         RenderPriorityToBools(_applicationSettings.ChartSettings.RenderPriority);
         AllowSilentFallbackToSoftwareRendering = _applicationSettings.ChartSettings.AllowSilentFallbackToSoftwareRendering;
 
-        DarkMode = _applicationSettings.Theme == Theme.Dark;
+        DarkMode = _applicationSettings.Theme == Theme.MaterialDark;
         SendErrorReports = _applicationSettings.SendErrorReports;
         // Only CollectingAndUploading counts as checked. Any other status shows unchecked, and
         // saving then stores Disabled.
@@ -87,7 +87,7 @@ public class ApplicationSettingsViewModel : ReactiveObject
 
     private void SaveToModel()
     {
-        _applicationSettings.Theme = DarkMode ? Theme.Dark : Theme.Light;
+        _applicationSettings.Theme = DarkMode ? Theme.MaterialDark : Theme.FluentLight;
 
         // The theme is re-applied only when it actually changed, so a save with the same theme
         // does not restyle the UI.

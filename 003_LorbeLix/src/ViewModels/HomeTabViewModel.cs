@@ -83,7 +83,7 @@ public class HomeTabViewModel : ReactiveObject
             case ILocalDeviceFlavor local when local.Model == Instruments.Model.TTUltra:
                 return Locator.Current.GetService<IDeviceDetailsViewModel>(nameof(TTUltraDetailsViewModel));
 
-            case ILocalDeviceFlavor local when local.Model == Instruments.Model.TTXGenA:
+            case ILocalDeviceFlavor local when local.Model == Instruments.Model.TTX:
                 return Locator.Current.GetService<IDeviceDetailsViewModel>(nameof(TTXDetailsViewModel));
 
             case IDeviceFlavor.IVirtual:

@@ -18,6 +18,7 @@ using System.Windows.Input;
 using DynamicData;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
+using Splat;
 using Syncfusion.Windows.Tools.Controls;
 
 using LorbeLix.Device;
@@ -181,7 +182,7 @@ public class MainViewModel : ReactiveObject, IDisposable
 			this._messaging.ShowASubtleNotification(
 				BreakingChangesInfo,
 				NotificationSeverity.Warning,
-				Timeout: int.MaxValue
+				duration: int.MaxValue
 			);
 		}
 

@@ -191,8 +191,8 @@ public class LandingPageViewModel : ReactiveObject, IDisposable
         // Creates a fresh virtual flavor and adds or reuses the local virtual profile; failures
         // are shown as messages instead of faulting the command.
         ActivateVirtual = ReactiveCommand.Create(() => new ActivationContext(
-                device: new VirtualDeviceFlavor(),
-                targetProfile: _profilesManager.AddOrGetLocalProfile(new VirtualProfileTagger())
+                Device: new VirtualDeviceFlavor(),
+                Profile: _profilesManager.AddOrGetLocalProfile(new VirtualProfileTagger())
             )
         ).HandleErrorsAsMessages(_ => "Activate virtual", e => $"Failed to activate virtual device: {e.Message}", _messagingInteractions, _cleanup);
         ForceRefreshDevices = ReactiveCommand.CreateFromTask(metaTimeTagger.RefreshDeviceList);
@@ -315,5 +315,5 @@ public class LandingPageViewModel : ReactiveObject, IDisposable
     /// Carries only the default-or-not flag, never the workspace path.
     /// </summary>
     private record ResetWorkspaceTelemetryEvent(bool IsDefaultWorkspace)
-        : TelemetryEvent(TelemetryCategory.Usage);
+        : TelemetryEvent(1);
 }

@@ -32,7 +32,7 @@ public record DeviceConfiguration(
     /// <summary>
     /// Used when nothing is stored: no Ethernet link, 1 ps resolution, device picture start page.
     /// </summary>
-    public static DeviceConfiguration Default => new(null, Instruments.Resolution.Resolution1ps, HomePageKind.DevicePicture);
+    public static DeviceConfiguration Default => new(null, Instruments.Resolution.Standard, HomePageKind.DevicePicture);
 }
 
 public record EthernetLinkConfiguration(string Interface, string CustomTaggerIpAddress);

@@ -92,7 +92,7 @@ namespace LorbeLix.Main.LandingPage.Cards
                                     .DisposeWith(Cleanup);
             // Renaming is only possible while no edit is in progress. Saving and cancelling are
             // only possible while one is.
-            Rename = ReactiveCommand.Create(() => IsEditingTitleSecond = true,
+            Rename = ReactiveCommand.Create(() => { IsEditingTitleSecond = true; },
                                             this.WhenAnyValue(x => x.IsEditingTitleSecond)
                                                 .Select(x => !x));
 

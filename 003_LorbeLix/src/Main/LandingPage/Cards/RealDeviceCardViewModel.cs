@@ -25,6 +25,7 @@ using LorbeLix.Instruments.Flavors;
 using LorbeLix.Main.LandingPage.Cards.DeviceLicensing;
 using LorbeLix.Main.LandingPage.Cards.EthernetConfigurator;
 using LorbeLix.Main.LandingPage.Cards.EthernetConfigurator.Options;
+using LorbeLix.Primitives;
 using LorbeLix.Primitives.Clipboard;
 using LorbeLix.Primitives.Interactions;
 using LorbeLix.Utilities.ProfileManagement;
@@ -172,7 +173,7 @@ public partial class RealDeviceCardViewModel : DeviceCardViewModel
 
         // Only the model tested here gets an Ethernet connector. For every other model
         // EthernetConnector stays null, and each use of it below is null-conditional.
-        EthernetConnector = flavor.Model == Model.TimeTagger25G
+        EthernetConnector = flavor.Model == Model.TTX
             ? ethernetConnectorFactory.Create()
             : null;
         EthernetConnector?.DisposeWith(Cleanup);
@@ -210,7 +211,7 @@ public partial class RealDeviceCardViewModel : DeviceCardViewModel
                     var (high, total) => new($"{high} of {total}", string.Empty)
                 };
             })
-            .ToProperty(this, x => x.DefaultHighImpedanceChannels, out _defaultHighImpedanceChannels, new("", ""));
+            .ToProperty(this, x => x.DefaultHighImpedanceChannels, out _defaultHighImpedanceChannels, initialValue: new("", ""));
 
         // A forced mode overrides the profile-derived text, and any other mode falls back to it.
         this.WhenAnyValue(x => x.ForceImpedance, x => x.DefaultHighImpedanceChannels, (mode, def) => mode switch
@@ -264,13 +265,13 @@ public partial class RealDeviceCardViewModel : DeviceCardViewModel
             .DisposeWith(Cleanup);
 
         this.WhenAnyValue(x => x.Flavor.Edition)
-            .Select(edition => edition == Edition.Enterprise)
+            .Select(edition => edition == Edition.HighRes)
             .ToProperty(this, x => x.IsHighResAvailable, out _isHighResAvailable)
             .DisposeWith(Cleanup);
 
         // For this model, IsHighRes and SelectedResolution mirror each other. RaiseAndSetIfChanged
         // ignores equal values, which stops the round trip after one hop instead of looping.
-        if (((IDeviceFlavor.IHasLicense)Flavor).Model == Model.TimeTagger25G)
+        if (((IDeviceFlavor.IHasLicense)Flavor).Model == Model.TTX)
         {
             this.WhenAnyValue(x => x.IsHighRes)
                 .Subscribe(highResMode =>

@@ -59,7 +59,7 @@ public class ServerItemViewModel : ReactiveValidationObject
         Port = networkDevice.Port;
         // Only user-defined servers can be removed. A null command means no remove action is
         // offered.
-        RemoveServer = networkDevice.DiscoverySource == DiscoverySource.UserDefined
+        RemoveServer = networkDevice.DiscoverySource == DeviceDiscoverySource.Manual
             ? ReactiveCommand.Create(() => { })
             : null;
 
@@ -98,7 +98,7 @@ public class ServerItemViewModel : ReactiveValidationObject
         _displayAddress = networkDevice.Location.ToProperty(this, x => x.DisplayAddress, "Unknown location")
             .DisposeWith(_cleanup);
 
-        if (networkDevice.DiscoverySource == DiscoverySource.UserDefined)
+        if (networkDevice.DiscoverySource == DeviceDiscoverySource.Manual)
         {
             // This auto-selects a user-added server the first time it resolves. Take(1) stops
             // later flavor changes from re-selecting it after the user clears it. On timeout the

@@ -154,7 +154,7 @@ namespace LorbeLix.Utilities.ProfileManagement.Legacy
 				}
 			// Inform
 				Context.Logger.LogInformation("Workspace saved");
-				MessagingInteractions.ShowASubtleNotification("Workspace saved", NotificationSeverity.Info);
+				MessagingInteractions.ShowASubtleNotification("Workspace saved", NotificationSeverity.Information);
 			// Try to delete the backup
 				this.DeleteBackup(backupDirectory);
 			}
@@ -287,7 +287,7 @@ namespace LorbeLix.Utilities.ProfileManagement.Legacy
 			// callback receives a collection of physical channels and returns whether to proceed:
 			// remote flavors show the overwrite dialog, and every other flavor always gets true.
 			loadInto.ChannelPool.DeserializePhysicalChannels(loadInto.Tagger.Flavor is ILocalDeviceFlavor local
-					? local.ForceImpedance					: ForceImpedanceMode.Disabled,
+					? local.ForceImpedance					: ForceImpedanceMode.None,
 				loadInto.Tagger.Flavor is IDeviceFlavor.IRemote	? ch => ConfirmServerSettingsOverwrite(ch, telemetry)
 																: _	 => true
 			);

@@ -414,7 +414,7 @@ public sealed class DeviceLicenseDialogViewModel : ReactiveObject, IDialogViewMo
             .SelectMany(licenseSet => licenseSet.All)
             .Concat(licenseUpdates.SelectMany(update => update.All))
             .Any(license => license is
-                { Model: Model.TimeTagger20, Edition: Edition.Educational });
+                { Model: Model.TT20, Edition: Edition.Edu });
     }
 
     /// <summary>

@@ -83,7 +83,7 @@ public sealed class DeviceLicenseOverview
         // This reads as Ultra, or TT20 and ShowTt20Edition, so ShowTt20Edition is only called for
         // a Time Tagger 20. A TT20 gets the row only when some current or after-update license is
         // not Standard.
-        if (Model is Model.TimeTaggerUltra || Model == Model.TimeTagger20 && ShowTt20Edition(CurrentLicenses, LicensesAfterUpdate))
+        if (Model is Model.TTUltra || Model == Model.TT20 && ShowTt20Edition(CurrentLicenses, LicensesAfterUpdate))
         {
             // With no update the after-update rank is -1, which never exceeds a current rank. For
             // example, Legacy (1) to Standard (2) is an upgrade, but Standard to Performance (both
@@ -92,7 +92,7 @@ public sealed class DeviceLicenseOverview
             licenseValues.Add(CreateValueInfo("Edition", _editionDescription, GetDisplayEditionValue, upgrade));
         }
 
-        if (showTt20Jitter && Model == Model.TimeTagger20)
+        if (showTt20Jitter && Model == Model.TT20)
         {
             // Lower jitter counts as the upgrade. A comparison of nullable Int32 values is false
             // when either side is null, so a missing update or an unknown jitter is never an
@@ -103,7 +103,7 @@ public sealed class DeviceLicenseOverview
 
         // Time Tagger X always gets this row. An Ultra gets it only when some license is Standard
         // or Performance, the two editions that GetDisplayEditionValue shows alike as Standard.
-        if (Model == Model.TimeTaggerX || Model == Model.TimeTaggerUltra && ShowHighResolutionOption(CurrentLicenses, LicensesAfterUpdate))
+        if (Model == Model.TTX || Model == Model.TTUltra && ShowHighResolutionOption(CurrentLicenses, LicensesAfterUpdate))
         {
             var upgrade = permanentLicenseAfterUpdate?.Edition is Edition.Performance && currentPermanentLicense.Edition is not Edition.Performance;
             licenseValues.Add(CreateValueInfo("High Resolution", _highResolutionDescription, GetHighResolutionValue, upgrade));
@@ -160,9 +160,9 @@ public sealed class DeviceLicenseOverview
     /// </summary>
     private static Boolean ShowTt20Edition(DeviceLicenseSet currentLicenses, DeviceLicenseSet? licensesAfterUpdate)
     {
-        if (currentLicenses.Permanent.Model != Model.TimeTagger20)
+        if (currentLicenses.Permanent.Model != Model.TT20)
         {
-            Checker.ShouldNotBeHere("Only defined for a Time Tagger 20, not {Model}", currentLicenses.Permanent.Model);
+            Checker.ShouldNotBeHere("Only defined for a Time Tagger 20, not {Model}", [currentLicenses.Permanent.Model]);
         }
 
         var licenses = new List<DeviceLicense>();
@@ -181,9 +181,9 @@ public sealed class DeviceLicenseOverview
 
     private static Int32? GetTt20Jitter(DeviceLicense license)
     {
-        if (license.Model != Model.TimeTagger20)
+        if (license.Model != Model.TT20)
         {
-            Checker.ShouldNotBeHere("Only defined for a Time Tagger 20, not {Model}", license.Model);
+            Checker.ShouldNotBeHere("Only defined for a Time Tagger 20, not {Model}", [license.Model]);
             return null;
         }
 
@@ -195,7 +195,7 @@ public sealed class DeviceLicenseOverview
         }
         catch
         {
-            Checker.ShouldNotBeHere("No jitter is specified for a Time Tagger 20 {Edition} license.", license.Edition);
+            Checker.ShouldNotBeHere("No jitter is specified for a Time Tagger 20 {Edition} license.", [license.Edition]);
             return null;
         }
     }
@@ -208,8 +208,8 @@ public sealed class DeviceLicenseOverview
     private static String GetDisplayEditionValue(DeviceLicense license) =>
         license.Model switch
         {
-            Model.TimeTagger20 => license.Edition.GetDescription(),
-            Model.TimeTaggerUltra => license.Edition switch
+            Model.TT20 => license.Edition.GetDescription(),
+            Model.TTUltra => license.Edition switch
             {
                 Edition.Standard or Edition.Performance => Edition.Standard.GetDescription(),
                 Edition.StandardExtremeCompression or Edition.StandardUltraCompression or Edition.Legacy => license.Edition.GetDescription(),
@@ -220,9 +220,9 @@ public sealed class DeviceLicenseOverview
 
     private static Boolean ShowHighResolutionOption(DeviceLicenseSet currentLicenses, DeviceLicenseSet? licensesAfterUpdate)
     {
-        if (currentLicenses.Permanent.Model != Model.TimeTaggerUltra)
+        if (currentLicenses.Permanent.Model != Model.TTUltra)
         {
-            Checker.ShouldNotBeHere("Only defined for a Time Tagger Ultra, not {Model}", currentLicenses.Permanent.Model);
+            Checker.ShouldNotBeHere("Only defined for a Time Tagger Ultra, not {Model}", [currentLicenses.Permanent.Model]);
         }
 
         var licenses = new List<DeviceLicense>();
@@ -234,9 +234,9 @@ public sealed class DeviceLicenseOverview
 
     private static String GetHighResolutionValue(DeviceLicense license)
     {
-        if (license.Model is not Model.TimeTaggerUltra and not Model.TimeTaggerX)
+        if (license.Model is not Model.TTUltra and not Model.TTX)
         {
-            Checker.ShouldNotBeHere("Only defined for a Time Tagger Ultra or X, not {Model}", license.Model);
+            Checker.ShouldNotBeHere("Only defined for a Time Tagger Ultra or X, not {Model}", [license.Model]);
         }
 
         // Only Performance counts as high resolution, and an edition outside the listed ones

@@ -169,7 +169,7 @@ public class EthernetConnectorViewModel : ReactiveObject, IDisposable
         // True for any Ethernet-based option, custom or interface, and false for USB only.
         this.WhenAnyValue(x => x.SelectedOption)
             .Select(o => o is EthernetConnectionOptionViewModel)
-            .ToProperty(this, x => x.IsEthernetConnectionSelected, out _isEthernetConnectionSelected, false)
+            .ToProperty(this, x => x.IsEthernetConnectionSelected, out _isEthernetConnectionSelected, initialValue: false)
             .DisposeWith(_cleanup);
 
         // The published stream starts only here, after every subscriber above is attached, so none

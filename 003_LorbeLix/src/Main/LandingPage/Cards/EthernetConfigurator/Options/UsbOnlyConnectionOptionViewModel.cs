@@ -10,6 +10,6 @@ public sealed class UsbOnlyConnectionOptionViewModel : ConnectionOptionViewModel
     public UsbOnlyConnectionOptionViewModel()
     {
         Label = "USB Only";
-        SelectCommand = ReactiveCommand.Create(() => IsSelected = true);
+        SelectCommand = ReactiveCommand.Create(() => { IsSelected = true; });
     }
 }
