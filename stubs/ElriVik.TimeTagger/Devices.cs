@@ -3,7 +3,8 @@
 //  * TimeTagger: the local device "SIM-0001", model "Simulated Time Tagger", inputs 1-8, each with a
 //    test signal that can be switched on; settings read back what was set. It carries no licence
 //    (getDeviceLicense() is the empty JSON list "[]").
-//  * TimeTaggerVirtual: inputs 1-4 always carry the pulse train; no hardware settings.
+//  * TimeTaggerVirtual: inputs 1-4 always carry the pulse train; no hardware settings. Both share
+//    SimulatedTagger, which hands the TimeTaggerBase and TimeTaggerSource calls on to the device core.
 //  * NetworkTagger (a TimeTaggerNetwork): a client of servers started in this process; its stream is
 //    produced from the server devices' signals, so settings made through it act on those devices.
 //    Once a server stops, calls throw "Disconnected while processing the request.".
@@ -11,15 +12,16 @@ using System.Runtime.InteropServices;
 
 namespace ElriVik.TimeTagger;
 
-public class TimeTagger : TimeTaggerBase, TimeTaggerHardware, IEngineHost
+/// <summary>What the local and the virtual simulated device share: the settings core, the engine that
+/// produces their stream, and the TimeTaggerBase and TimeTaggerSource calls, handed on to those two.</summary>
+public abstract class SimulatedTagger : TimeTaggerBase, IEngineHost
 {
     internal readonly DeviceCore Core;
-    private readonly Engine _engine;
-    private Servers.Entry? _server;
+    private protected readonly Engine _engine;
 
-    internal TimeTagger(string serial, Resolution resolution)
+    private protected SimulatedTagger(DeviceCore core)
     {
-        Core = new DeviceCore(serial, "Simulated Time Tagger", 8, false, resolution);
+        Core = core;
         _engine = new Engine();
         _engine.Attach(Core, Core.GetChannelList(null).Select(c => (c, c)));
         Core.Primary = _engine;
@@ -28,61 +30,9 @@ public class TimeTagger : TimeTaggerBase, TimeTaggerHardware, IEngineHost
     Engine IEngineHost.Engine => _engine;
     HandleRef TimeTaggerBase.GetInterfaceCPtr() => Sim.Handle(this);
     HandleRef TimeTaggerSource.GetInterfaceCPtr() => Sim.Handle(this);
-    HandleRef TimeTaggerHardware.GetInterfaceCPtr() => Sim.Handle(this);
 
-    // ---- device -------------------------------------------------------------------------------------
-
-    /// <summary>Back to the default settings: test signals off, no delays, minimal dead time, no filter.</summary>
-    public void reset() => Core.Reset();
-
-    public int getChannelNumberScheme() => TT.TT_CHANNEL_NUMBER_SCHEME_ONE;
-
-    /// <summary>The simulated stream does not travel over Ethernet; the link settings are only checked.</summary>
-    public void xtra_enableStreamInterfaceUDP(string pcIp, string pcMac, string taggerIp, int mtu)
+    public virtual void Dispose()
     {
-        ArgumentNullException.ThrowIfNull(pcIp);
-        ArgumentNullException.ThrowIfNull(pcMac);
-        ArgumentNullException.ThrowIfNull(taggerIp);
-        if (mtu <= 0) throw new ArgumentOutOfRangeException(nameof(mtu), mtu, "The MTU must be positive.");
-    }
-
-    /// <summary>Starts a server that TT.createTimeTaggerNetwork("localhost:PORT") reaches in this process.
-    /// An empty channel list exports every input; exporting an input exports both its edges.</summary>
-    public void startServer(AccessMode mode, int[] channels, uint port)
-    {
-        ArgumentNullException.ThrowIfNull(channels);
-        var inputs = channels.Select(Core.Input).Distinct().ToArray();
-        var exported = inputs.Length == 0 ? Core.GetChannelList(null) : inputs.Concat(inputs.Select(n => -n)).ToArray();
-        lock (Sim.Gate)
-        {
-            if (Core.Disposed) throw new ObjectDisposedException(nameof(TimeTagger));
-            if (_server is { Running: true }) throw new ApplicationException("A server is already running on this Time Tagger.");
-            _server = Servers.Start(this, mode, exported, port);
-        }
-        TT.Log(LogLevel.Info, $"Time Tagger server started on port {port}", "server");
-    }
-
-    public bool isServerRunning()
-    {
-        lock (Sim.Gate) return _server is { Running: true };
-    }
-
-    public void stopServer()
-    {
-        Servers.Entry? entry;
-        lock (Sim.Gate)
-        {
-            entry = _server;
-            _server = null;
-        }
-        if (entry == null) return;
-        Servers.Stop(entry);
-        TT.Log(LogLevel.Info, $"Time Tagger server on port {entry.Port} stopped", "server");
-    }
-
-    public void Dispose()
-    {
-        stopServer();
         lock (Sim.Gate)
         {
             _engine.Dispose();
@@ -143,6 +93,75 @@ public class TimeTagger : TimeTaggerBase, TimeTaggerHardware, IEngineHost
     public void disableReferenceClock() => Core.DisableReferenceClock();
     public ReferenceClockState getReferenceClockState() => Core.GetReferenceClockState();
 
+}
+
+public class TimeTagger : SimulatedTagger, TimeTaggerHardware
+{
+    private Servers.Entry? _server;
+
+    internal TimeTagger(string serial, Resolution resolution)
+        : base(new DeviceCore(serial, "Simulated Time Tagger", 8, false, resolution))
+    {
+    }
+
+    HandleRef TimeTaggerHardware.GetInterfaceCPtr() => Sim.Handle(this);
+
+    // ---- device -------------------------------------------------------------------------------------
+
+    /// <summary>Back to the default settings: test signals off, no delays, minimal dead time, no filter.</summary>
+    public void reset() => Core.Reset();
+
+    public int getChannelNumberScheme() => TT.TT_CHANNEL_NUMBER_SCHEME_ONE;
+
+    /// <summary>The simulated stream does not travel over Ethernet; the link settings are only checked.</summary>
+    public void xtra_enableStreamInterfaceUDP(string pcIp, string pcMac, string taggerIp, int mtu)
+    {
+        ArgumentNullException.ThrowIfNull(pcIp);
+        ArgumentNullException.ThrowIfNull(pcMac);
+        ArgumentNullException.ThrowIfNull(taggerIp);
+        if (mtu <= 0) throw new ArgumentOutOfRangeException(nameof(mtu), mtu, "The MTU must be positive.");
+    }
+
+    /// <summary>Starts a server that TT.createTimeTaggerNetwork("localhost:PORT") reaches in this process.
+    /// An empty channel list exports every input; exporting an input exports both its edges.</summary>
+    public void startServer(AccessMode mode, int[] channels, uint port)
+    {
+        ArgumentNullException.ThrowIfNull(channels);
+        var inputs = channels.Select(Core.Input).Distinct().ToArray();
+        var exported = inputs.Length == 0 ? Core.GetChannelList(null) : inputs.Concat(inputs.Select(n => -n)).ToArray();
+        lock (Sim.Gate)
+        {
+            if (Core.Disposed) throw new ObjectDisposedException(nameof(TimeTagger));
+            if (_server is { Running: true }) throw new ApplicationException("A server is already running on this Time Tagger.");
+            _server = Servers.Start(this, mode, exported, port);
+        }
+        TT.Log(LogLevel.Info, $"Time Tagger server started on port {port}", "server");
+    }
+
+    public bool isServerRunning()
+    {
+        lock (Sim.Gate) return _server is { Running: true };
+    }
+
+    public void stopServer()
+    {
+        Servers.Entry? entry;
+        lock (Sim.Gate)
+        {
+            entry = _server;
+            _server = null;
+        }
+        if (entry == null) return;
+        Servers.Stop(entry);
+        TT.Log(LogLevel.Info, $"Time Tagger server on port {entry.Port} stopped", "server");
+    }
+
+    public override void Dispose()
+    {
+        stopServer();
+        base.Dispose();
+    }
+
     // ---- TimeTaggerHardware ---------------------------------------------------------------------------
 
     public void setTriggerLevel(int channel, double voltage) => Core.SetTriggerLevel(channel, voltage);
@@ -193,83 +212,15 @@ public class TimeTagger : TimeTaggerBase, TimeTaggerHardware, IEngineHost
 }
 
 /// <summary>The virtual tagger: inputs 1-4 carry the pulse train from the start.</summary>
-public class TimeTaggerVirtual : TimeTaggerBase, IEngineHost
+public class TimeTaggerVirtual : SimulatedTagger
 {
-    private readonly DeviceCore _core;
-    private readonly Engine _engine;
-
     internal TimeTaggerVirtual()
+        : base(new DeviceCore("Virtual", "Time Tagger Virtual", 4, true, Resolution.Standard))
     {
-        _core = new DeviceCore("Virtual", "Time Tagger Virtual", 4, true, Resolution.Standard);
-        _engine = new Engine();
-        _engine.Attach(_core, _core.GetChannelList(null).Select(c => (c, c)));
-        _core.Primary = _engine;
     }
 
     /// <summary>Sets how fast the simulated clock runs compared with wall time (1 = real time, 0 = paused).</summary>
     public void run(double speed) => _engine.SetSpeed(speed);
-
-    Engine IEngineHost.Engine => _engine;
-    HandleRef TimeTaggerBase.GetInterfaceCPtr() => Sim.Handle(this);
-    HandleRef TimeTaggerSource.GetInterfaceCPtr() => Sim.Handle(this);
-
-    public void Dispose()
-    {
-        lock (Sim.Gate)
-        {
-            _engine.Dispose();
-            _core.Disposed = true;
-        }
-        GC.SuppressFinalize(this);
-    }
-
-    public void setSoftwareClock(int input_channel, double input_frequency, double averaging_periods, bool wait_until_locked) => _core.SetSoftwareClock(input_channel, input_frequency, averaging_periods, wait_until_locked);
-    public void setSoftwareClock(int input_channel, double input_frequency, double averaging_periods) => setSoftwareClock(input_channel, input_frequency, averaging_periods, true);
-    public void setSoftwareClock(int input_channel, double input_frequency) => setSoftwareClock(input_channel, input_frequency, 1000, true);
-    public void setSoftwareClock(int input_channel) => setSoftwareClock(input_channel, 10e6, 1000, true);
-    public void disableSoftwareClock() => _core.DisableSoftwareClock();
-    public SoftwareClockState getSoftwareClockState() => _core.GetSoftwareClockState();
-    public uint getFence(bool alloc_fence) => _engine.GetFence(alloc_fence);
-    public uint getFence() => _engine.GetFence(true);
-    public bool waitForFence(uint fence, long timeout) => _engine.WaitForFence(fence);
-    public bool waitForFence(uint fence) => _engine.WaitForFence(fence);
-    public bool sync(long timeout) => _engine.Sync();
-    public bool sync() => _engine.Sync();
-    public int getInvertedChannel(int channel) => _engine.GetInvertedChannel(channel);
-    public bool isUnusedChannel(int channel) => channel == TT.CHANNEL_UNUSED;
-    public string getConfiguration() => _engine.GetConfiguration();
-    public int getRegistrations(int channel) => _engine.GetRegistrations(channel);
-    public bool isChannelRegistered(int channel) => _engine.GetRegistrations(channel) > 0;
-    public void xtra_setAutoStart(bool auto_start) { lock (Sim.Gate) _engine.AutoStart = auto_start; }
-    public bool xtra_getAutoStart() { lock (Sim.Gate) return _engine.AutoStart; }
-
-    public void setInputDelay(int channel, long delay) => _core.SetInputDelay(channel, delay);
-    public long getInputDelay(int channel) => _core.GetInputDelay(channel);
-    public void setDelayHardware(int channel, long delay) => _core.SetDelayHardware(channel, delay);
-    public long getDelayHardware(int channel) => _core.GetDelayHardware(channel);
-    public long[] getDelayHardwareRange(int channel) => _core.GetDelayHardwareRange(channel);
-    public void setDelaySoftware(int channel, long delay) => _core.SetDelaySoftware(channel, delay);
-    public long getDelaySoftware(int channel) => _core.GetDelaySoftware(channel);
-    public long setDeadtime(int channel, long deadtime) => _core.SetDeadtime(channel, deadtime);
-    public long getDeadtime(int channel) => _core.GetDeadtime(channel);
-    public long[] getDeadtimeRange(int channel) => _core.GetDeadtimeRange(channel);
-    public void setConditionalFilter(int[] trigger, int[] filtered) => _core.SetConditionalFilter(trigger, filtered);
-    public void clearConditionalFilter() => _core.ClearConditionalFilter();
-    public int[] getConditionalFilterTrigger() => _core.GetConditionalFilterTrigger();
-    public int[] getConditionalFilterFiltered() => _core.GetConditionalFilterFiltered();
-    public void setEventDivider(int channel, uint divider) => _core.SetEventDivider(channel, divider);
-    public uint getEventDivider(int channel) => _core.GetEventDivider(channel);
-    public long getOverflows() => 0;
-    public long getOverflowsAndClear() => 0;
-    public void clearOverflows() { }
-    public void setReferenceClock(int clock_channel, double clock_frequency, double time_constant, int synchronization_channel, long synchronization_offset, bool wait_until_locked) => _core.SetReferenceClock(clock_channel, clock_frequency, time_constant, synchronization_channel, synchronization_offset, wait_until_locked);
-    public void setReferenceClock(int clock_channel, double clock_frequency, double time_constant, int synchronization_channel, long synchronization_offset) => setReferenceClock(clock_channel, clock_frequency, time_constant, synchronization_channel, synchronization_offset, true);
-    public void setReferenceClock(int clock_channel, double clock_frequency, double time_constant, int synchronization_channel) => setReferenceClock(clock_channel, clock_frequency, time_constant, synchronization_channel, 0, true);
-    public void setReferenceClock(int clock_channel, double clock_frequency, double time_constant) => setReferenceClock(clock_channel, clock_frequency, time_constant, TT.CHANNEL_UNUSED, 0, true);
-    public void setReferenceClock(int clock_channel, double clock_frequency) => setReferenceClock(clock_channel, clock_frequency, 1e-3, TT.CHANNEL_UNUSED, 0, true);
-    public void setReferenceClock(int clock_channel) => setReferenceClock(clock_channel, 10e6, 1e-3, TT.CHANNEL_UNUSED, 0, true);
-    public void disableReferenceClock() => _core.DisableReferenceClock();
-    public ReferenceClockState getReferenceClockState() => _core.GetReferenceClockState();
 }
 
 /// <summary>A client of servers running in this process. Server i's channel s is client channel s
