@@ -29,4 +29,14 @@ public static class GraphExtensions
 
     public static List<IVertex>? GetSuccessorsInTopologicalOrder(this Graph graph, IVertex initialVertex)
         => Algorithms.GetSuccessorsInTopologicalOrder(graph, initialVertex);
+
+    public static List<IVertex> GetPredecessorsInBfsOrder(this Graph graph, IVertex initialVertex)
+        => Algorithms.GetPredecessorsInBfsOrder(graph, initialVertex);
+
+    /// <summary>
+    /// The walks from each head in turn, joined; a vertex reached more than once is kept at its
+    /// first position.
+    /// </summary>
+    public static List<IVertex> GetPredecessorsInBfsOrder(this Graph graph, IEnumerable<Head> initialHeads)
+        => initialHeads.SelectMany(head => Algorithms.GetPredecessorsInBfsOrder(graph, head)).Distinct().ToList();
 }

@@ -57,13 +57,13 @@ public class ValidationContext : ReactiveObject, IDisposable
     /// <summary>Emits the current summed-up state on subscription, then each new one.</summary>
     public IObservable<IValidationState> ValidationStatusChange => _state.AsObservable();
 
-    internal void Add(IValidationComponent validation)
+    public void Add(IValidationComponent validation)
     {
         if (!_disposed) _validations.Add(validation);
     }
 
     /// <summary>Removes the rule; after disposal, or for a rule not held, nothing changes.</summary>
-    internal void Remove(IValidationComponent validation)
+    public void Remove(IValidationComponent validation)
     {
         if (!_disposed) _validations.Remove(validation);
     }

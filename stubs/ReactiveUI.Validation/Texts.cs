@@ -56,7 +56,7 @@ namespace ReactiveUI.Validation.States
         IValidationText Text { get; }
     }
 
-    internal sealed class ValidationState : IValidationState
+    public sealed class ValidationState : IValidationState
     {
         public ValidationState(bool isValid, IValidationText text)
         {

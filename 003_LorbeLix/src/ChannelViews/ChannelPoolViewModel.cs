@@ -78,7 +78,7 @@ public class ChannelPoolViewModel : ReactiveObject
                 ListCollectionView = new ListCollectionView(channels);
                 if (!ListCollectionView.GroupDescriptions.Any())
                 {
-                    ListCollectionView.GroupDescriptions.Add(new PropertyGroupDescription(nameof(ChannelTypeDescription)));
+                    ListCollectionView.GroupDescriptions.Add(new PropertyGroupDescription(nameof(IChannel.ChannelType)));
                 }
 
                 // A channel requested on navigation may arrive before the filtered list contains
@@ -110,7 +110,7 @@ public class ChannelPoolViewModel : ReactiveObject
         // to filter.
         if (SelectedMeasurement != null)
         {
-            return channel => SelectedMeasurement.Configuration.Channels.List.Any(ch => ch.Channel == channel);
+            return channel => SelectedMeasurement.Configuration.AllChannels.Items.Any(ch => ch.Channel == channel);
         }
         return channel => channel.ChannelType.ToString().Contains(text, StringComparison.OrdinalIgnoreCase) ||
                           channel.DisplayName.ToString().Contains(text, StringComparison.OrdinalIgnoreCase);

@@ -100,9 +100,8 @@ public partial class PhysicalChannelEditView
 
         this.Bind(ViewModel, vm => vm.PhysicalChannel.EventDividerN, v => v._nChEventDividerTxtBx.Value, _nChEventDividerTxtBx.UpdateOnEnterAndLostFocus(), vm => (long?)vm,
             vv => (uint)vv.Value!).DisposeWith(disposables);
-        // The falling-edge divider is locked by the tagger's Virtual flag instead of
-        // IsVirtualDevice, and two-way, so the box's IsReadOnly can write back into that flag.
-        this.Bind(ViewModel, vm => vm.MetaTimeTagger.Virtual,
+        // The falling-edge divider is locked on a virtual device.
+        this.OneWayBind(ViewModel, vm => vm.IsVirtualDevice,
             v => v._nChEventDividerTxtBx.IsReadOnly).DisposeWith(disposables);
 #endregion
 

@@ -385,13 +385,13 @@ public class SoftwareClockViewModel : ReactiveValidationObject
 
     /// <summary>
     /// For example, on with a supported status gives "ON (" followed by the lowercased status
-    /// description and ")", while NotSupported gives just "ON" or "OFF".
+    /// description and ")", while None gives just "ON" or "OFF".
     /// </summary>
     private static string CreateHeaderStatusText(bool isClockOn, SoftwareClockStatus status)
     {
         var headerStatus = isClockOn ? "ON" : "OFF";
 
-        if (status != SoftwareClockStatus.NotSupported)
+        if (status != SoftwareClockStatus.None)
         {
             headerStatus += $" ({status.GetDescription().ToLower()})";
         }

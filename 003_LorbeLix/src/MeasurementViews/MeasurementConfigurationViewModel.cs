@@ -332,9 +332,9 @@ public sealed class MeasurementConfigurationViewModel : ReactiveObject, IDisposa
     {
         var result = new List<string>();
 
-        // Exactly one duration property is always hidden: Finite run mode hides StartForDuration,
+        // Exactly one duration property is always hidden: Infinite run mode hides StartForDuration,
         // and any other mode hides InfiniteStartForDuration.
-        var hidden = Configuration.RunMode == RunMode.Finite ? nameof(Configuration.StartForDuration) : nameof(Configuration.InfiniteStartForDuration);
+        var hidden = Configuration.RunMode == RunMode.Infinite ? nameof(Configuration.StartForDuration) : nameof(Configuration.InfiniteStartForDuration);
         result.Add(hidden);
 
         if (!Configuration.Options.IsAutosaveDataAvailable)
@@ -357,14 +357,14 @@ public sealed class MeasurementConfigurationViewModel : ReactiveObject, IDisposa
             result.Add(nameof(Configuration.AutosaveDirectory));
         }
 
-        // ReferenceFrequency stays visible only in the RelativeToSpecifiedFrequency display mode.
-        if (Configuration is FrequencyCounterConfiguration counterConfiguration && counterConfiguration.DisplayMode != FrequencyCounterDisplayMode.RelativeToSpecifiedFrequency)
+        // ReferenceFrequency stays visible only in the Phase display mode, which is relative to it.
+        if (Configuration is FrequencyCounterConfiguration counterConfiguration && counterConfiguration.DisplayMode != FrequencyCounterDisplayMode.Phase)
         {
             result.Add(nameof(FrequencyCounterConfiguration.ReferenceFrequency));
         }
 
-        // NominalFrequency is hidden when the traced frequency is the clock output.
-        if (Configuration is FrequencyStabilityConfiguration stabilityConfiguration && stabilityConfiguration.FrequencyTrace == FrequencyTrace.ClockOutput)
+        // NominalFrequency is hidden when the relative frequency is traced, which does not use it.
+        if (Configuration is FrequencyStabilityConfiguration stabilityConfiguration && stabilityConfiguration.FrequencyTrace == FrequencyTrace.Relative)
         {
             result.Add(nameof(FrequencyStabilityConfiguration.NominalFrequency));
         }

@@ -14,7 +14,10 @@ using DynamicData.Binding;
 using LorbeLix.Foundation;
 using LorbeLix.Instruments;
 using LorbeLix.Measurements.Base;
+using LorbeLix.Measurements.Base.Fitting;
 using LorbeLix.Primitives;
+using LorbeLix.Primitives.Clipboard;
+using LorbeLix.Utilities;
 using Splat;
 
 namespace LorbeLix.MeasurementViews;
@@ -108,7 +111,8 @@ public sealed class MeasurementPoolViewModel : ReactiveObject
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(vm =>
             {
-                this.ConfigurationViewModel = new MeasurementConfigurationViewModel(vm.Measurement);
+                this.ConfigurationViewModel = new MeasurementConfigurationViewModel(vm.Measurement,
+                    Locator.Current.GetService<FittingModels>().NotNull().All, Locator.Current.GetService<IClipboardService>().NotNull());
             });
 
         // React to selecting a new measurement type.
@@ -269,7 +273,7 @@ public sealed class MeasurementPoolViewModel : ReactiveObject
     {
         // The constructor subscription only calls this with a non-null selection.
         Checker.MustBe(this.SelectedMeasurement != null, nameof(this.SelectedMeasurement) + " is not null");
-        using (MeasurementAddedTelemetryEvent.StartedFrom.Set(MeasurementAddedTelemetryEvent.StartedFromKind.Template))
+        using (MeasurementAddedTelemetryEvent.StartedFrom.Set(MeasurementAddedTelemetryEvent.StartedFromKind.QuickAdd))
         {
             // The telemetry scope marks this add as coming from a template; IsOpen is set so the
             // new measurement opens as a tab.

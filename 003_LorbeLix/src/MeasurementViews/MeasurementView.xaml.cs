@@ -106,10 +106,10 @@ public partial class MeasurementView : ReactiveUserControl<MeasurementViewModel>
             if (IsChartValid(_chartsView.SciChart))
             {
                 // The chart is cloned for export so the on-screen surface is left as it is. This
-                // item passes customTheme false, while the white PNG and print items pass true.
+                // item passes useWhiteTheme false, while the white PNG and print items pass true.
                 ExportToFile(fileName =>
                 {
-                    var exportedSciChart = _chartsView.SciChart.CloneForExport(customTheme: false);
+                    var exportedSciChart = _chartsView.SciChart.CloneForExport(useWhiteTheme: false);
                     exportedSciChart.ExportToFile(fileName, ExportType.Png, false);
                     // Telemetry is recorded only when the export did not throw, since an exception
                     // leaves this lambda before reaching this line.
@@ -124,7 +124,7 @@ public partial class MeasurementView : ReactiveUserControl<MeasurementViewModel>
             {
                 ExportToFile(fileName =>
                 {
-                    var exportedSciChart = _chartsView.SciChart.CloneForExport(customTheme: true);
+                    var exportedSciChart = _chartsView.SciChart.CloneForExport(useWhiteTheme: true);
                     exportedSciChart.ExportToFile(fileName, ExportType.Png, false);
                     ViewModel.TrackDataExported(MeasurementViewModel.DataExportedTelemetryEvent.ExportDataType.MainWhitePng);
                 }, "PNG | *.png");
@@ -137,7 +137,7 @@ public partial class MeasurementView : ReactiveUserControl<MeasurementViewModel>
             {
                 // Printing opens no file dialog, so it skips ExportToFile and its error handling
                 // and prints the clone directly.
-                var exportedSciChart = _chartsView.SciChart.CloneForExport(customTheme: true);
+                var exportedSciChart = _chartsView.SciChart.CloneForExport(useWhiteTheme: true);
                 exportedSciChart.Print();
                 ViewModel.TrackDataExported(MeasurementViewModel.DataExportedTelemetryEvent.ExportDataType.MainPrint);
             }

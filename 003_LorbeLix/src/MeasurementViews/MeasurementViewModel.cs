@@ -109,6 +109,24 @@ namespace LorbeLix.MeasurementViews
         void AbortMeasurement() => Measurement.Abort();
         void RestartMeasurement() => Measurement.Restart();
 
+        /// <summary>
+        /// Reports changed axis limits (once the user stops changing them for a second) and legend
+        /// moves; the values present at construction are not reported.
+        /// </summary>
+        void SetupTelemetrySubscriptions()
+        {
+            Configuration.AxesLimits
+                .WhenAnyValue(limits => limits.XMin, limits => limits.XMax, limits => limits.YMin, limits => limits.YMax)
+                .Skip(1)
+                .Throttle(TimeSpan.FromSeconds(1))
+                .Subscribe(limits => _telemetryService.SendEvent(ReportAxisLimits(limits.Item1, limits.Item2, limits.Item3, limits.Item4)))
+                .DisposeWith(_cleanup);
+            Configuration.WhenAnyValue(configuration => configuration.LegendPosition)
+                .Skip(1)
+                .Subscribe(position => _telemetryService.SendEvent(ReportLegendMove(position)))
+                .DisposeWith(_cleanup);
+        }
+
         public void ExportMainData(string fileName)
         {
             Measurement.ExportMainData(fileName);

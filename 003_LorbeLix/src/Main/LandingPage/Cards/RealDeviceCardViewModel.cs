@@ -276,12 +276,12 @@ public partial class RealDeviceCardViewModel : DeviceCardViewModel
             this.WhenAnyValue(x => x.IsHighRes)
                 .Subscribe(highResMode =>
                 {
-                    SelectedResolution = highResMode ? Resolution.High : Resolution.Standard;
+                    SelectedResolution = highResMode ? Resolution.HighResA : Resolution.Standard;
                 })
                 .DisposeWith(Cleanup);
 
             this.WhenAnyValue(x => x.SelectedResolution)
-                .Subscribe(resolution => { IsHighRes = resolution == Resolution.High; })
+                .Subscribe(resolution => { IsHighRes = resolution == Resolution.HighResA; })
                 .DisposeWith(Cleanup);
         }
 

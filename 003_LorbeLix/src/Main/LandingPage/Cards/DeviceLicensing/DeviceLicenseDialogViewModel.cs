@@ -439,7 +439,7 @@ public sealed class DeviceLicenseDialogViewModel : ReactiveObject, IDialogViewMo
             ("Model", license => license.Model.GetDescription()),
             ("Edition", license => license.Edition.GetDescription()),
             ("Channels", license => GetChannelsValue(license.Channels)),
-            ("FPGA ID", license => license.FpgaId),
+            ("FPGA ID", license => (license as FpgaDeviceLicense)?.FpgaId.ToString()),
             ("Data rate", license => license is TimeTaggerXLicense ttx ? ttx.DataRate.GetDescription() : null),
             ("Feed-forward", license => license is TimeTaggerXLicense ttx2 ? ttx2.FeedForward.ToString() : null),
             ("Timestamp", license => license.Timestamp?.ToString("yyyy-MM-dd HH:mm:ss 'UTC'")),

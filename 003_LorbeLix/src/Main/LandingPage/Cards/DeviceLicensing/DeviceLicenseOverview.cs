@@ -86,8 +86,8 @@ public sealed class DeviceLicenseOverview
         if (Model is Model.TTUltra || Model == Model.TT20 && ShowTt20Edition(CurrentLicenses, LicensesAfterUpdate))
         {
             // With no update the after-update rank is -1, which never exceeds a current rank. For
-            // example, Legacy (1) to Standard (2) is an upgrade, but Standard to Performance (both
-            // 2) is not; that change shows in the High Resolution row instead.
+            // example, Edu (0) to Value (2) is an upgrade, but Value to Performance (both 2) is
+            // not; that change shows in the High Resolution row instead.
             var upgrade = GetEditionRank(permanentLicenseAfterUpdate?.Edition) > GetEditionRank(currentPermanentLicense.Edition);
             licenseValues.Add(CreateValueInfo("Edition", _editionDescription, GetDisplayEditionValue, upgrade));
         }
@@ -101,8 +101,8 @@ public sealed class DeviceLicenseOverview
             licenseValues.Add(CreateValueInfo("Jitter", _jitterDescription, GetTt20JitterValue, upgrade));
         }
 
-        // Time Tagger X always gets this row. An Ultra gets it only when some license is Standard
-        // or Performance, the two editions that GetDisplayEditionValue shows alike as Standard.
+        // Time Tagger X always gets this row. An Ultra gets it only when some license is Value
+        // or Performance, two of the editions that GetDisplayEditionValue shows alike as Value.
         if (Model == Model.TTX || Model == Model.TTUltra && ShowHighResolutionOption(CurrentLicenses, LicensesAfterUpdate))
         {
             var upgrade = permanentLicenseAfterUpdate?.Edition is Edition.Performance && currentPermanentLicense.Edition is not Edition.Performance;
@@ -155,7 +155,7 @@ public sealed class DeviceLicenseOverview
     }
 
     /// <summary>
-    /// Returns true if any license in either set's All has an edition other than Standard. With no
+    /// Returns true if any license in either set's All has an edition other than Value. With no
     /// update, only the current set is checked.
     /// </summary>
     private static Boolean ShowTt20Edition(DeviceLicenseSet currentLicenses, DeviceLicenseSet? licensesAfterUpdate)
@@ -169,7 +169,7 @@ public sealed class DeviceLicenseOverview
         licenses.AddRange(currentLicenses.All);
         licenses.AddRange(licensesAfterUpdate?.All ?? []);
 
-        return licenses.Any(license => license.Edition != Edition.Standard);
+        return licenses.Any(license => license.Edition != Edition.Value);
     }
 
     private static String GetTt20JitterValue(DeviceLicense license)
@@ -201,7 +201,7 @@ public sealed class DeviceLicenseOverview
     }
 
     /// <summary>
-    /// For an Ultra, Standard and Performance both show as Standard, because the difference appears
+    /// For an Ultra, Value, Performance and High-Res all show as Value, because the difference appears
     /// in the High Resolution row. Other models throw, which is why CreateLicenseValues adds the
     /// Edition row only for Time Tagger 20 and Ultra.
     /// </summary>
@@ -211,8 +211,8 @@ public sealed class DeviceLicenseOverview
             Model.TT20 => license.Edition.GetDescription(),
             Model.TTUltra => license.Edition switch
             {
-                Edition.Standard or Edition.Performance => Edition.Standard.GetDescription(),
-                Edition.StandardExtremeCompression or Edition.StandardUltraCompression or Edition.Legacy => license.Edition.GetDescription(),
+                Edition.Value or Edition.Performance or Edition.HighRes => Edition.Value.GetDescription(),
+                Edition.Edu => license.Edition.GetDescription(),
                 _ => throw new NotSupportedException($"Edition {license.Edition} has no display value."),
             },
             _ => throw new NotSupportedException($"Model {license.Model} has no edition to display."),
@@ -229,7 +229,7 @@ public sealed class DeviceLicenseOverview
         licenses.AddRange(currentLicenses.All);
         licenses.AddRange(licensesAfterUpdate?.All ?? []);
 
-        return licenses.Any(license => license.Edition is Edition.Standard or Edition.Performance);
+        return licenses.Any(license => license.Edition is Edition.Value or Edition.Performance);
     }
 
     private static String GetHighResolutionValue(DeviceLicense license)
@@ -239,44 +239,42 @@ public sealed class DeviceLicenseOverview
             Checker.ShouldNotBeHere("Only defined for a Time Tagger Ultra or X, not {Model}", [license.Model]);
         }
 
-        // Only Performance counts as high resolution, and an edition outside the listed ones
-        // throws.
+        // Performance and High-Res count as high resolution, and an edition outside the listed
+        // ones throws.
         return license.Edition switch
         {
-            Edition.Performance => "Yes",
-            Edition.Standard or Edition.StandardExtremeCompression or Edition.StandardUltraCompression or Edition.Legacy => "No",
+            Edition.Performance or Edition.HighRes => "Yes",
+            Edition.Value or Edition.Edu => "No",
             _ => throw new NotSupportedException($"Edition {license.Edition} has no high resolution value."),
         };
     }
 
     /// <summary>
-    /// Legacy ranks with StandardUltraCompression, and Performance ranks with Standard, so moving
-    /// within either pair is not an edition upgrade. Null ranks -1, so a missing after-update
+    /// Performance and High-Res rank with Value, so moving among them is not an edition upgrade. Null ranks -1, so a missing after-update
     /// license never beats the current one.
     /// </summary>
     private static Int32 GetEditionRank(Edition? edition) =>
         edition switch
         {
-            Edition.StandardExtremeCompression => 0,
-            Edition.StandardUltraCompression => 1,
-            Edition.Standard => 2,
-            Edition.Legacy => 1,
+            Edition.Edu => 0,
+            Edition.Value => 2,
             Edition.Performance => 2,
+            Edition.HighRes => 2,
             null => -1,
             _ => throw new NotSupportedException($"Edition {edition} has no defined rank."),
         };
 
     /// <summary>
-    /// Ranks rise with the bit rate; for example, 800 Mbps (1) to 3200 Mbps (3) is an upgrade. Null
+    /// Ranks rise with the data rate; for example, Base (1) to High (3) is an upgrade. Null
     /// is -1 for the same reason as in GetEditionRank.
     /// </summary>
     private static Int32 GetDataRateRank(DataRate? rate) =>
         rate switch
         {
-            DataRate._400Mbps => 0,
-            DataRate._800Mbps => 1,
-            DataRate._1600Mbps => 2,
-            DataRate._3200Mbps => 3,
+            DataRate.Custom => 0,
+            DataRate.Base => 1,
+            DataRate.Standard => 2,
+            DataRate.High => 3,
             null => -1,
             _ => throw new NotSupportedException($"Data rate {rate} has no defined rank."),
         };
