@@ -105,6 +105,14 @@ public sealed partial class ChartsView : IDisposable
     {
         InitializeComponent();
 
+        // The axes the populators read: both axes of the main chart that the log toggles switch
+        // between, and the monitor chart's own Y axis beside its two extra ones from the XAML.
+        _mainChart.SetValue(SwitchAxisTypeBehavior.DefaultXAxisProperty, _mainChart.Resources["MainXAxis"]);
+        _mainChart.SetValue(SwitchAxisTypeBehavior.AlternativeXAxisProperty, _mainChart.Resources["MainXLogAxis"]);
+        _mainChart.SetValue(SwitchAxisTypeBehavior.DefaultYAxisProperty, _mainChart.Resources["MainYAxis"]);
+        _mainChart.SetValue(SwitchAxisTypeBehavior.AlternativeYAxisProperty, _mainChart.Resources["MainYLogAxis"]);
+        _monitorChart.SetValue(SwitchAxisTypeBehavior.DefaultYAxisProperty, _monitorChart.YAxis);
+
         // Everything added to disposables is torn down on deactivation and rebuilt on the next
         // activation.
         this.WhenActivated(disposables =>

@@ -1,7 +1,7 @@
 /*
  * Written for this build from its callers (YChartPopulator, FrequencyStabilityChartPopulator): the
  * default and the alternative X and Y axes of a chart surface, held as attached properties so that
- * both axes get their titles before the axis type is switched. Nothing is set until a caller sets it.
+ * both axes get their titles before the axis type is switched. ChartsView sets them on its two charts.
  */
 using System.Windows;
 using SciChart.Charting.Visuals.Axes;
