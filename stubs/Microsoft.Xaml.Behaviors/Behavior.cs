@@ -5,7 +5,7 @@ using System.Windows;
 
 namespace Microsoft.Xaml.Behaviors;
 
-public abstract class Behavior<T> : DependencyObject where T : DependencyObject
+public abstract class Behavior<T> : DependencyObject, IAttachedObject where T : DependencyObject
 {
     /// <summary>The element this behavior is attached to; null while it is not attached.</summary>
     protected T AssociatedObject { get; private set; } = null!;

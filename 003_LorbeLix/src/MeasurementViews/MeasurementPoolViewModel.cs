@@ -89,10 +89,10 @@ public sealed class MeasurementPoolViewModel : ReactiveObject
     public MeasurementPoolViewModel(MeasurementStorage storage)
     {
         this._storage = storage;
-        // Auto-start only applies when the command line asks for a device and that device was
-        // auto-selected; it is switched off again after five seconds or after the first
+        // Auto-start only applies when the command line asks to start measurements and the
+        // device was auto-selected; it is switched off again after five seconds or after the first
         // auto-start.
-        this._isAutomaticSelectionEnabled = CommandLine.Instance.SelectDevice &&
+        this._isAutomaticSelectionEnabled = CommandLine.Instance.StartMeasurement &&
                                       InstrumentsContext.MetaTimeTagger.IsDeviceAutoSelected;
 
         // MeasurementList = all available measurements.
@@ -200,12 +200,13 @@ public sealed class MeasurementPoolViewModel : ReactiveObject
         // is started. Without names, only the first tile is started, and auto-start then ends.
         if (CommandLine.Instance.MeasurementNames.Any())
         {
-            foreach (var item in list)
+            // Flatten also yields the tiles of a range, which is how a loaded workspace arrives.
+            foreach (var item in list.Flatten())
             {
-                var measurement = item.Item.Current.Measurement;
+                var measurement = item.Current.Measurement;
                 if (CommandLine.Instance.MeasurementNames.Contains(measurement.Configuration.Name))
                 {
-                    item.Item.Current.OpenAndStartMeasurement();
+                    item.Current.OpenAndStartMeasurement();
                 }
             }
         }
