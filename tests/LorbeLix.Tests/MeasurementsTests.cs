@@ -30,7 +30,7 @@ public class MeasurementsTests
 
     static MeasurementsTests()
     {
-        InstrumentsContext.Initialize();
+        if (InstrumentsContext.MetaTimeTagger is null) InstrumentsContext.Initialize();
         InstrumentsContext.MetaTimeTagger.SelectDevice(new VirtualDeviceFlavor());
         _pool = new ChannelPool(InstrumentsContext.MetaTimeTagger, SourcesPool.Create(InstrumentsContext.MetaTimeTagger.Device), new SiDirectory());
         _pool.AddSimulationChannels();

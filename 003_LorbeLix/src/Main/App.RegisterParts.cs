@@ -46,6 +46,12 @@ public partial class App
 {
     private static void RegisterParts(IMutableDependencyResolver services)
     {
+        RegisterServices(services);
+        RegisterViews(services);
+    }
+
+    internal static void RegisterServices(IMutableDependencyResolver services)
+    {
         var locator = Locator.Current;
         T Get<T>() => locator.GetService<T>()!;
         IProfile Profile() => Get<ProfileHolder>().ActiveProfile;
@@ -60,10 +66,6 @@ public partial class App
         services.RegisterConstant(new ProfileHolder());
         services.RegisterConstant(new ChartSettings());
         services.RegisterConstant<IMemoryMonitorService>(new MemoryMonitorService(logger));
-        var toasts = new MessagingToastsService(ViewLocator.Current, logger);
-        services.RegisterConstant<IToastProducer>(toasts);
-        services.RegisterConstant<IMessagingInteractions>(new DispatcherMessagingInteractions(toasts));
-        services.RegisterLazySingleton(() => new LogControl());
         services.RegisterConstant<IClipboardService>(new ClipboardService());
         services.RegisterConstant<IRequestShutdown>(new ShutdownHost());
         services.RegisterConstant<IAwakeControl>(new AwakeControl());
@@ -129,6 +131,16 @@ public partial class App
         services.Register<IMeasurement>(MeasurementFactory.Create<ScopeMeasurement>);
         services.Register<IMeasurement>(MeasurementFactory.Create<StartStopMeasurement>);
         services.Register<IMeasurement>(MeasurementFactory.Create<TimeDifferencesMeasurement>);
+
+    }
+
+    /// <summary>The WPF parts: message boxes and toasts on the application's dispatcher, and views.</summary>
+    private static void RegisterViews(IMutableDependencyResolver services)
+    {
+        var toasts = new MessagingToastsService(ViewLocator.Current, Context.Logger);
+        services.RegisterConstant<IToastProducer>(toasts);
+        services.RegisterConstant<IMessagingInteractions>(new DispatcherMessagingInteractions(toasts));
+        services.RegisterLazySingleton(() => new LogControl());
 
         // views shown through ViewModelViewHost
         services.Register<IViewFor<LandingPageViewModel>>(() => new LandingPageView());

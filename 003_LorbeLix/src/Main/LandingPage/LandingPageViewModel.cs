@@ -244,6 +244,15 @@ public class LandingPageViewModel : ReactiveObject, IDisposable
             .Subscribe()
             .DisposeWith(_cleanup);
 
+        // --select-virtual activates the virtual device on its own, without waiting for devices;
+        // scheduled, so that the activation reaches those who subscribe once this is built.
+        Observable.Return(_commandLine.SelectVirtual, RxSchedulers.MainThreadScheduler)
+            .Where(selectVirtual => selectVirtual)
+            .Do(_ => _metaTimeTagger.IsDeviceAutoSelected = true)
+            .SelectMany(_ => ActivateVirtual.Execute())
+            .Subscribe()
+            .DisposeWith(_cleanup);
+
         // Connected last, so both subscribers above are attached before the timer starts and
         // before any emission.
         publishedDelay.Connect().DisposeWith(_cleanup);

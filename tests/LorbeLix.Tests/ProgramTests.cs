@@ -1,0 +1,143 @@
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using System.Windows;
+using LorbeLix.Foundation.MemoryMonitoring;
+using LorbeLix.Foundation.Telemetry;
+using LorbeLix.Instruments;
+using LorbeLix.Instruments.Flavors;
+using LorbeLix.Main;
+using LorbeLix.Measurements;
+using LorbeLix.Measurements.Base;
+using LorbeLix.Main.LandingPage;
+using LorbeLix.Main.LandingPage.Cards;
+using LorbeLix.Primitives;
+using LorbeLix.Primitives.Interactions;
+using LorbeLix.Utilities;
+using LorbeLix.Utilities.ProfileManagement;
+using LorbeLix.Widgets;
+using LorbeLix.ViewModels;
+using ReactiveUI;
+using Splat;
+
+namespace LorbeLix.Tests;
+
+/// <summary>
+/// The program as App.OnStartup joins it: ReactiveUI, the device library and the services of
+/// RegisterParts (its views, message boxes and toasts are WPF, which does not load here; messages
+/// are answered by <see cref="Answers"/>). Work that the program posts to the dispatcher
+/// is run on the test's thread once the scheduling step is done (<see cref="OnMainThread{T}"/>).
+/// </summary>
+[Collection(nameof(MeasurementsTests))]
+public class ProgramTests
+{
+    internal static readonly Answers Messaging = new();
+
+    static ProgramTests()
+    {
+        _ = RxApp.MainThreadScheduler;
+        if (InstrumentsContext.MetaTimeTagger is null) InstrumentsContext.Initialize();
+        global::Main.App.RegisterServices(Locator.CurrentMutable);
+        Locator.CurrentMutable.RegisterConstant<IMessagingInteractions>(Messaging);
+    }
+
+    internal static T Get<T>() => Locator.Current.GetService<T>()!;
+
+    internal static T OnMainThread<T>(Func<T> build)
+    {
+        T result = default!;
+        Scheduler.CurrentThread.Schedule(() => result = build());
+        return result;
+    }
+
+    internal static void WaitFor(Func<bool> condition)
+    {
+        for (var i = 0; i < 400 && !condition(); i++) Thread.Sleep(50);
+        Assert.True(condition());
+    }
+
+    internal static string NewFolder() => Directory.CreateTempSubdirectory("lorbelix-").FullName;
+
+    [Fact]
+    public void TheStartChainShowsTheLandingPageWithTheSimulatedDeviceAndActivatesTheVirtualDevice()
+    {
+        Assert.NotNull(Get<IMemoryMonitorService>());
+        Assert.NotNull(Get<ITelemetryService>());
+        var bootstrapper = OnMainThread(Get<AppBootstrapper>);
+        var landingPage = Assert.IsType<LandingPageViewModel>(bootstrapper.ContentViewModel);
+        landingPage.WorkspaceRoot = NewFolder();
+
+        WaitFor(() => landingPage.Cards.OfType<FailedDeviceCardViewModel>().Any(card => card.SerialNumber == "SIM-0001"));
+        landingPage.ActivateVirtual.Execute().Subscribe();
+
+        // What AppBootstrapper does before MainViewModelFactory.Create (the main view model holds
+        // WPF commands, so it is not built here): the virtual device's profile is active, with the
+        // simulated measurements offered and the simulation channels in its channel pool.
+        WaitFor(() => Get<ProfileHolder>().IsProfileSet && Locator.Current.GetServices<IMeasurement>().OfType<DlsMeasurement>().Any());
+        Assert.True(InstrumentsContext.MetaTimeTagger.Virtual);
+        Assert.Contains(Get<ProfileHolder>().ActiveProfile.ChannelPool.AvailableChannels.List.Items, channel => channel.ChannelType == ChannelType.Virtual);
+    }
+
+    [Fact]
+    public void SelectVirtualOnTheCommandLineActivatesTheVirtualDeviceOnItsOwn()
+    {
+        var factory = new LandingPageViewModelFactory(Get<SiDirectory>(), ApplicationSettings.Instance, Get<INetworkDiscoveryFactory>(),
+            Get<IProfilesManager>(), Get<IDeviceLicenser>(), InstrumentsContext.MetaTimeTagger, Get<INetworkDeviceFlavorFactory>(),
+            new CommandLine(["LorbeLix.exe", "--select-virtual", "--workspace", NewFolder()]), Messaging,
+            Get<IEthernetConnectorViewModelFactory>(), Get<ITelemetryService>());
+        var activated = new List<ActivationContext>();
+
+        using var landingPage = OnMainThread(() =>
+        {
+            var page = factory.Create();
+            page.CardActivated.Subscribe(activated.Add);
+            return page;
+        });
+
+        WaitFor(() => activated.Count == 1);
+        Assert.IsType<VirtualDeviceFlavor>(activated[0].Device);
+        Assert.True(InstrumentsContext.MetaTimeTagger.IsDeviceAutoSelected);
+    }
+
+    [Fact]
+    public void AWorkspaceIsSelectedAndResetOnlyWhenTheUserAgrees()
+    {
+        using var landingPage = OnMainThread(Get<LandingPageViewModelFactory>().Create);
+        var workspace = NewFolder();
+        landingPage.SelectWorkspaceInteraction.RegisterHandler(interaction => interaction.SetOutput(workspace));
+        landingPage.SelectWorkspaceCommand.Execute().Subscribe();
+        Assert.Equal(workspace, landingPage.WorkspaceRoot);
+        Get<IProfilesManager>().AddOrGetLocalProfile(new VirtualProfileTagger()).LoadFullProfile(new VirtualDeviceFlavor()).Save();
+        Assert.NotEmpty(Directory.GetFileSystemEntries(workspace));
+
+        Messaging.YesNo = false;
+        landingPage.ResetWorkspace.Execute().Subscribe();
+        Assert.NotEmpty(Directory.GetFileSystemEntries(workspace));
+
+        Messaging.YesNo = true;
+        landingPage.ResetWorkspace.Execute().Subscribe();
+        WaitFor(() => Directory.GetFileSystemEntries(workspace).Length == 0);
+        Assert.Empty(Get<IProfilesManager>().Profiles.Items);
+    }
+}
+
+/// <summary>The user's side of the program's messages: a fixed yes/no answer, and what was shown.</summary>
+internal sealed class Answers : IMessagingInteractions
+{
+    public bool YesNo { get; set; } = true;
+    public List<string> Shown { get; } = [];
+
+    public Task<bool> AskForAYesNoDecision(string message, string caption, NotificationSeverity severity) => Task.FromResult(YesNo);
+
+    public void ShowAnError(string message, string caption, Exception? ex, Microsoft.Extensions.Logging.LogLevel logLevel) => Shown.Add(message);
+
+    public void ShowASubtleNotification(string message, NotificationSeverity severity, int? duration, bool log) => Shown.Add(message);
+
+    public bool? ShowMessageBox(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult, out bool canceled)
+    {
+        Shown.Add(messageBoxText);
+        canceled = false;
+        return YesNo;
+    }
+
+    public bool? ShowCustomDialog(IDialogViewModel viewModel) => YesNo;
+}
