@@ -201,9 +201,8 @@ public sealed class PhysicalChannel : ChannelBase, IDisposable
         this.WhenAnyValue(x => x.IsFilteredP).Subscribe(value => source.updateConditionalFilterFiltered(SourceChannelNumber, value)).DisposeWith(_cleanup);
         this.WhenAnyValue(x => x.IsFilteredN).Subscribe(value => source.updateConditionalFilterFiltered(_invertedSourceChannelNumber, value)).DisposeWith(_cleanup);
         this.WhenAnyValue(x => x.IsImpedanceHigh).Subscribe(value => source.setInputImpedanceHighUniversal(SourceChannelNumber, value)).DisposeWith(_cleanup);
-        // The inputs grid's HI and LO buttons (parameter "HI" or "LO") each set their value and,
-        // once it is set, offer the other one, so every press flips the impedance.
-        ChangeImpedanceCommand = ReactiveCommand.Create<object>(_ => IsImpedanceHigh = !IsImpedanceHigh).DisposeWith(_cleanup);
+        // The inputs grid's HI and LO buttons pass "HI" or "LO".
+        ChangeImpedanceCommand = ReactiveCommand.Create<object>(impedance => IsImpedanceHigh = "HI".Equals(impedance)).DisposeWith(_cleanup);
         if (hardware is null) return;
         TriggerLevel.WhenAnyValue(p => p.Value).Subscribe(value => hardware.setTriggerLevel(SourceChannelNumber, value)).DisposeWith(_cleanup);
         this.WhenAnyValue(x => x.IsTestChannel).Subscribe(value => hardware.setTestSignal(SourceChannelNumber, value)).DisposeWith(_cleanup);
