@@ -41,11 +41,11 @@ public class MeasurementsTests
         Locator.CurrentMutable.RegisterConstant(new Graph());
     }
 
-    private static IChannel Input(int number) => _pool.AvailableChannels.Get($"id-p-0{number}");
+    internal static IChannel Input(int number) => _pool.AvailableChannels.Get($"id-p-0{number}");
 
     private static T Create<T>() where T : IMeasurementOrProcessor => MeasurementFactory.Create<T>(typeof(T));
 
-    private static IReadOnlyList<MeasurementData> Measure(IMeasurement measurement, long durationPs)
+    internal static IReadOnlyList<MeasurementData> Measure(IMeasurement measurement, long durationPs)
     {
         var type = measurement.GetType();
         var group = new SynchronizedMeasurements(InstrumentsContext.MetaTimeTagger.Device);

@@ -1,8 +1,14 @@
 using System.ComponentModel;
 using System.Globalization;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using CounterData = ElriVik.TimeTagger.CounterData;
 using Microsoft.Extensions.Logging;
 using SciChart.Charting.Model;
+using SciChart.Charting.Model.DataSeries;
 using SciChart.Data.Model;
+using LorbeLix.Measurements;
+using LorbeLix.Measurements.Base;
 using LorbeLix.Primitives;
 using LorbeLix.Widgets;
 using LorbeLix.Widgets.Charting;
@@ -125,5 +131,79 @@ public class WidgetsTests
         Assert.Equal([nameof(LogRecord.LogLevelExtended)], changed);
         Assert.Equal((LogLevel.Warning, true), record.LogLevelExtended);
         Assert.Equal($"Warning \tInput 3 overflows \t{timestamp.ToString(CultureInfo.CurrentCulture)}", record.ToString());
+    }
+}
+
+/// <summary>
+/// Chart populators fed what a measurement on the virtual device measured. A populator's
+/// constructor takes chart controls (WPF), so it is made uninitialized, given only the measurement
+/// it reads, and its series-building method is called by reflection.
+/// </summary>
+[Collection(nameof(MeasurementsTests))]
+public class ChartPopulatorWidgetsTests
+{
+    // The virtual device and the services a measurement's configuration needs.
+    static ChartPopulatorWidgetsTests() => RuntimeHelpers.RunClassConstructor(typeof(MeasurementsTests).TypeHandle);
+
+    private static object Populator(string name, string field, IMeasurement measurement)
+    {
+        var type = typeof(ScopeTickProvider).Assembly.GetType($"LorbeLix.Widgets.Charting.{name}", true)!;
+        var populator = RuntimeHelpers.GetUninitializedObject(type);
+        for (var t = type; t is not null; t = t.BaseType)
+            t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)?.SetValue(populator, measurement);
+        return populator;
+    }
+
+    private static object Invoke(object populator, string method, object[] arguments, params Type[] typeArguments)
+    {
+        var info = populator.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!;
+        return (typeArguments.Length == 0 ? info : info.MakeGenericMethod(typeArguments)).Invoke(populator, arguments)!;
+    }
+
+    [Fact]
+    public void ACounterPopulatorDrawsEachChannelsCountsOverTheBinTimesInSeconds()
+    {
+        var combiner = MeasurementFactory.Create<CombinerProcessor>(typeof(CombinerProcessor));
+        combiner.Configuration.SingleChannelGroup.AddChannel(MeasurementsTests.Input(1));
+        combiner.Configuration.SingleChannelGroup.AddChannel(MeasurementsTests.Input(2));
+        var counter = MeasurementFactory.Create<CounterMeasurement>(typeof(CounterMeasurement));
+        counter.Configuration.SingleChannelGroup.AddChannel(MeasurementsTests.Input(3));
+        counter.Configuration.SingleChannelGroup.AddChannel(combiner);
+        counter.Configuration.BinWidth.Value = 1_000_000_000;
+        counter.Configuration.NCounts.Value = 10;
+        combiner.StartChannel(counter.Configuration.Id);
+        var backendData = (CounterData)Assert.Single(MeasurementsTests.Measure(counter, 10_000_000_000)).BackendData;
+        var populator = Populator("CounterChartPopulator", "_counterMeasurement", counter);
+
+        // What UpdateMainChart hands on to the chart, without the chart.
+        var timeStamps = Array.ConvertAll(backendData.getIndex(), x => x * 1e-12);
+        var series = ((IEnumerable<IDataSeries>)Invoke(populator, "ConvertMatrixToDataSeries", [timeStamps, backendData.getData()], typeof(int))).ToList();
+
+        Assert.Equal(["3", combiner.ToString()], series.Select(line => line.SeriesName));
+        Assert.All(series, line => Assert.Equal(Enumerable.Range(0, 10).Select(bin => bin * 1e-3), line.XValues.Cast<double>(), (a, b) => Math.Abs(a - b) < 1e-12));
+        Assert.All(series[0].YValues.Cast<int>(), count => Assert.InRange(count, 799, 801));
+        Assert.All(series[1].YValues.Cast<int>(), count => Assert.InRange(count, 1599, 1601));
+        counter.Dispose();
+        combiner.Dispose();
+    }
+
+    [Fact]
+    public void AHistogramPopulatorDrawsTheHistogramAsOneLineInItsGroupsColor()
+    {
+        var histogram = MeasurementFactory.Create<HistogramMeasurement>(typeof(HistogramMeasurement));
+        histogram.Configuration.SingleChannelGroup.Channels.Items[0].Channel = MeasurementsTests.Input(1);
+        histogram.Configuration.SingleChannelGroup.Channels.Items[1].Channel = MeasurementsTests.Input(2);
+        histogram.Configuration.BinWidth.Value = 20;
+        histogram.Configuration.NCounts.Value = 15;
+        var data = MeasurementsTests.Measure(histogram, 1_000_000_000);
+        var populator = Populator("HistogramChartPopulator", "_measurement", histogram);
+
+        // Each line is a ChartUtilities.ChartDataSeries, read by reflection: naming ChartUtilities here can
+        // start PresentationCore (its palette colours), whose start-up needs Windows' own libraries.
+        var line = Assert.Single((IEnumerable<object>)Invoke(populator, "GetLinesAndFittedCurves", [data]));
+        object Get(string property) => line.GetType().GetProperty(property)!.GetValue(line)!;
+        Assert.Same(Assert.Single(Assert.Single(data).DataSeries), Get("Data"));
+        Assert.Equal(("Normal", histogram.Configuration.SingleChannelGroup.Id, 0), (Get("Role").ToString(), (Guid)Get("Id"), (int)Get("ColorIndex")));
+        histogram.Dispose();
     }
 }
