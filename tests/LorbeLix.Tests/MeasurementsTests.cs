@@ -45,7 +45,7 @@ public class MeasurementsTests
 
     private static T Create<T>() where T : IMeasurementOrProcessor => MeasurementFactory.Create<T>(typeof(T));
 
-    private static IReadOnlyList<MeasurementData> Measure(IMeasurement measurement, long durationPs)
+    internal static IReadOnlyList<MeasurementData> Measure(IMeasurement measurement, long durationPs)
     {
         var type = measurement.GetType();
         var group = new SynchronizedMeasurements(InstrumentsContext.MetaTimeTagger.Device);
