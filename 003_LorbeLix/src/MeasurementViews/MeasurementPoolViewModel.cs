@@ -133,10 +133,10 @@ public sealed class MeasurementPoolViewModel : ReactiveObject
             .OnItemAdded(x =>
             {
                 // A negative display index marks a tile with no stored position, so it is placed
-                // at the end, which is Count - 1 after the add.
+                // at the end; the bound list takes the tile only after this, so the end is Count.
                 if (x.DisplayIndex < 0)
                 {
-                    x.SetDisplayIndex(this.MeasurementGroupViewModels.Count - 1);
+                    x.SetDisplayIndex(this.MeasurementGroupViewModels.Count);
                 }
             })
             .DisposeMany()
