@@ -278,7 +278,7 @@ public class ServerConfigurationViewModel : ReactiveObject
             .Subscribe(delegate (Exception x)
             {
                 ServerConfigurationViewModel._logger.LogWarning("serverStart(): {0}", x.Message);
-                DisableServerCommand.Execute();
+                DisableServerCommand.Execute().Subscribe();
                 IsEnabled = false;
                 MessagingInteractions.ShowASubtleNotification("Could not enable server.",
                     NotificationSeverity.Error, default(int?), true);

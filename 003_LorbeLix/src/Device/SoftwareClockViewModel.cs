@@ -194,7 +194,7 @@ public class SoftwareClockViewModel : ReactiveValidationObject
                     ClockChannel.BackendChannelNumber, ReferenceFrequency, AveragingPeriods, x.Message);
                 // Runs the off path first so the device and the channel flags are reset, then
                 // clears IsClockOn, which also stops both channels through the subscription below.
-                SwitchSoftwareClockOffCommand.Execute();
+                SwitchSoftwareClockOffCommand.Execute().Subscribe();
                 IsClockOn = false;
                 MessagingInteractions.ShowASubtleNotification("Could not enable reference software clock.", NotificationSeverity.Error);
             });
