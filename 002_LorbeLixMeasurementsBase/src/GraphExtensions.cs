@@ -1,6 +1,6 @@
 /*
- * Picks a display name for a graph vertex, falling back to its Id, and lets a graph be queried
- * through its own instance.
+ * Picks a display name for a graph vertex, falling back to its Id, and walks a graph back from
+ * several heads at once.
  */
 using LorbeLix.Graphs;
 
@@ -26,12 +26,6 @@ public static class GraphExtensions
 
         return vertex.Id;
     }
-
-    public static List<IVertex>? GetSuccessorsInTopologicalOrder(this Graph graph, IVertex initialVertex)
-        => Algorithms.GetSuccessorsInTopologicalOrder(graph, initialVertex);
-
-    public static List<IVertex> GetPredecessorsInBfsOrder(this Graph graph, IVertex initialVertex)
-        => Algorithms.GetPredecessorsInBfsOrder(graph, initialVertex);
 
     /// <summary>
     /// The walks from each head in turn, joined; a vertex reached more than once is kept at its

@@ -7,7 +7,7 @@ namespace LorbeLix.Graphs;
 
 public static class Algorithms
 {
-    public static List<IVertex>? GetSuccessorsInTopologicalOrder(Graph graph, IVertex initialVertex)
+    public static List<IVertex>? GetSuccessorsInTopologicalOrder(this Graph graph, IVertex initialVertex)
     {
         // Collects every vertex reachable from initialVertex in breadth-first order. Each reached
         // vertex also records how many distinct successors it has and which reached vertices point
@@ -72,11 +72,11 @@ public static class Algorithms
     /// <summary>
     /// Starts from the vertex's first head (index 0) only.
     /// </summary>
-    public static List<IVertex> GetPredecessorsInBfsOrder(Graph graph, IVertex initialVertex)
+    public static List<IVertex> GetPredecessorsInBfsOrder(this Graph graph, IVertex initialVertex)
     {
         return GetPredecessorsInBfsOrder(graph, new Head(initialVertex.Id, 0));
     }
-    public static List<IVertex> GetPredecessorsInBfsOrder(Graph graph, Head initialHead)
+    public static List<IVertex> GetPredecessorsInBfsOrder(this Graph graph, Head initialHead)
     {
         // Maps each tail head to the heads whose arcs end at it, so lookups walk arcs backwards.
         var headToDirectPredecessorHeads = graph.GetArcs().ToLookup(headAndTail => headAndTail.Item2,
