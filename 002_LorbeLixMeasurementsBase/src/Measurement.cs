@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
 using System.IO.Abstractions;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
@@ -192,8 +191,6 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
     {
         return [];
     }
-
-    ReadOnlyObservableCollection<Head> IVertex.Tails => new(new(GetTails()));
 
     public MeasurementState State
     {

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive.Linq;
 using DynamicData;
@@ -208,8 +207,6 @@ public abstract class Processor<TConfiguration, TBackendProcessor>
 
     /// <inheritdoc />
     public IReadOnlyList<Head> GetTails() => Configuration.GetTails();
-
-    ReadOnlyObservableCollection<Head> IVertex.Tails => new(new(GetTails()));
 
     /// <inheritdoc />
     public IReadOnlyList<Head> GetHeads()
