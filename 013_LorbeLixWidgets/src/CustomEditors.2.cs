@@ -113,7 +113,7 @@ namespace LorbeLix.Widgets
         /// Read-only text stays selectable with a visible caret, and its text and caret take the
         /// disabled brush.
         /// </summary>
-        public static void BindIsReadOnly(TextBoxBase textBox, PropertyItem propertyItem)
+        public static void BindIsReadOnly(this TextBoxBase textBox, PropertyItem propertyItem)
         {
             textBox.IsReadOnly = !propertyItem.CanWrite;
             textBox.IsReadOnlyCaretVisible = true;

@@ -107,7 +107,7 @@ public class NumericUnitEditor : TypeEditorBase
         BindingOperations.SetBinding(_integerTextBox, UnitTextBox.UnitProperty, unitBinding);
         BindingOperations.SetBinding(_integerTextBox, UnitTextBox.ExpectedUnitFactorProperty, expectedUnitFactorBinding);
 
-        CustomEditorUtilities.BindIsReadOnly(_integerTextBox, info);
+        _integerTextBox.BindIsReadOnly(info);
 
         AutomationProperties.SetAutomationId(_integerTextBox, "UnitTextBoxId");
     }
