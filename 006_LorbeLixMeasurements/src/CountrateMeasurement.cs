@@ -29,8 +29,7 @@ public class CountrateMeasurement : Measurement<CountrateMeasurement.CountrateCo
             {
                 // Unlike the counter, both data autosave and time-tag autosave are offered.
                 var options = base.Options;
-                options = options with { IsAutosaveDataAvailable = true };
-                options = options with { IsAutosaveTimeTagsAvailable = true };
+                options = options with { IsAutosaveDataAvailable = true, IsAutosaveTimeTagsAvailable = true };
                 return options;
             }
         }

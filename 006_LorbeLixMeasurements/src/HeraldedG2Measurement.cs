@@ -129,9 +129,7 @@ public class HeraldedG2Measurement : MultiChannelGroupMeasurement<
             get
             {
                 var options = base.Options;
-                options = options with { IsAutosaveDataAvailable = true };
-                options = options with { IsAutosaveTimeTagsAvailable = true };
-                options = options with { IsFittingAvailable = true };
+                options = options with { IsAutosaveDataAvailable = true, IsAutosaveTimeTagsAvailable = true, IsFittingAvailable = true };
                 return options;
             }
         }

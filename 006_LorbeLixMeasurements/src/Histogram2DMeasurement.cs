@@ -139,8 +139,7 @@ public class Histogram2DMeasurement : Measurement<
             get
             {
                 var options = base.Options;
-                options = options with { IsAutosaveDataAvailable = true };
-                options = options with { IsAutosaveTimeTagsAvailable = true };
+                options = options with { IsAutosaveDataAvailable = true, IsAutosaveTimeTagsAvailable = true };
                 return options;
             }
         }

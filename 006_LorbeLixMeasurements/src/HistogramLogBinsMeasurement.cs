@@ -195,9 +195,7 @@ public class HistogramLogBinsMeasurement() : MultiChannelGroupMeasurement<Histog
             {
                 var baseOptions = base.Options;
                 // Enables data and time-tag autosave and fitting for this measurement type.
-                baseOptions = baseOptions with { IsAutosaveDataAvailable = true };
-                baseOptions = baseOptions with { IsAutosaveTimeTagsAvailable = true };
-                baseOptions = baseOptions with { IsFittingAvailable = true };
+                baseOptions = baseOptions with { IsAutosaveDataAvailable = true, IsAutosaveTimeTagsAvailable = true, IsFittingAvailable = true };
                 return baseOptions;
             }
         }

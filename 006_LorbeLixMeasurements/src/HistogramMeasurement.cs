@@ -123,9 +123,7 @@ public class HistogramMeasurement() : MultiChannelGroupMeasurement<HistogramMeas
             get
             {
                 var baseOptions = base.Options;
-                baseOptions = baseOptions with { IsAutosaveDataAvailable = true };
-                baseOptions = baseOptions with { IsAutosaveTimeTagsAvailable = true };
-                baseOptions = baseOptions with { IsFittingAvailable = true };
+                baseOptions = baseOptions with { IsAutosaveDataAvailable = true, IsAutosaveTimeTagsAvailable = true, IsFittingAvailable = true };
                 return baseOptions;
             }
         }

@@ -66,10 +66,13 @@ public class PhaseNoiseMeasurement : Measurement<PhaseNoiseMeasurement.PhaseNois
         public override ConfigurationOptions Options {
             get {
                 var options = base.Options;
-                options = options with { ShowReferenceClockUi = true };
-                options = options with { DefaultAuxiliaryChart = AuxiliaryChartType.SpectrumAnalyzer };
-                options = options with { IsAutosaveDataAvailable = true };
-                options = options with { IsAutosaveTimeTagsAvailable = true };
+                options = options with
+                {
+                    ShowReferenceClockUi = true,
+                    DefaultAuxiliaryChart = AuxiliaryChartType.SpectrumAnalyzer,
+                    IsAutosaveDataAvailable = true,
+                    IsAutosaveTimeTagsAvailable = true,
+                };
                 return options;
             }
         }
