@@ -26,8 +26,6 @@ namespace LorbeLix.Tests;
 [Collection(nameof(MeasurementsTests))]
 public class DeviceTests
 {
-    private const string _licence = """{"serial": "SIM-0001", "model": "Time Tagger 20", "edition": "Performance", "channels": [1, 2, 3, 4, 5, 6, 7, 8]}""";
-
     static DeviceTests() => _ = Messaging;
 
     /// <summary>
@@ -38,15 +36,6 @@ public class DeviceTests
     [ModuleInitializer]
     internal static void UseTemporaryUserSettingsFolder() =>
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("lorbelix-config-").FullName);
-
-    /// <summary>A profile of the virtual device in a new workspace, as the landing page loads it.</summary>
-    private static (IProfilePreview Preview, IProfile Profile) NewProfile()
-    {
-        var profiles = Get<IProfilesManager>();
-        profiles.SetWorkspaceRoot(NewFolder());
-        var preview = profiles.AddOrGetLocalProfile(new VirtualProfileTagger());
-        return (preview, preview.LoadFullProfile(new VirtualDeviceFlavor()));
-    }
 
     /// <summary>The files of the profile's workspace folder, as its SaveCore and Load name them.</summary>
     private static SiDirectory FilesOf(IProfile profile)
@@ -62,13 +51,6 @@ public class DeviceTests
         Locator.CurrentMutable.RegisterConstant(pool);
         try { return create(); }
         finally { Locator.CurrentMutable.UnregisterCurrent(typeof(ChannelPool)); }
-    }
-
-    private static MetaTimeTagger LocalDevice()
-    {
-        var metaTimeTagger = new MetaTimeTagger();
-        metaTimeTagger.SelectDevice(new LocalDeviceFlavor("SIM-0001", DeviceLicenseFactory.CreateDeviceLicenseSets($"[{_licence}]")));
-        return metaTimeTagger;
     }
 
     [Fact]
@@ -157,7 +139,7 @@ public class DeviceTests
         Assert.Equal((true, AccessMode.Listen, true, 41301u), (kept.IsServerOn, kept.AccessMode, kept.CanConfigure, kept.Port));
         Assert.Equal([new ChannelRef("id-p-02", true)], kept.ChannelRefs);
 
-        var metaTimeTagger = LocalDevice();
+        var metaTimeTagger = InstrumentsTests.LocalDevice();
         metaTimeTagger.StartServer(kept.AccessMode, [-2], kept.Port);
         Assert.Equal(AccessMode.Listen, metaTimeTagger.ServerAccessMode);
         Assert.Contains("localhost:41301", metaTimeTagger.ScanNetworkDevices());
@@ -197,7 +179,7 @@ public class DeviceTests
     [Fact]
     public void InputSettingsChangedInTheInputsGridReachTheDevice()
     {
-        var metaTimeTagger = LocalDevice();
+        var metaTimeTagger = InstrumentsTests.LocalDevice();
         var pool = new ChannelPool(metaTimeTagger, SourcesPool.Create(metaTimeTagger.Device), new SiDirectory());
         var input = WithChannelPool(pool, () => new DeviceInputsGridViewModel()).ChannelViewModels[1];
         var device = (TimeTagger)metaTimeTagger.Device;

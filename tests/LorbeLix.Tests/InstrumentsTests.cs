@@ -10,6 +10,15 @@ public class InstrumentsTests
     // Seconds are counted from 2020-01-01; 157852800 s is 2025-01-01.
     private const string _permanent = """{"serial": "SIM-0001", "model": "Time Tagger 20", "edition": "Performance", "channels": [1, 2, 3, 4], "timestamp seconds": 157852800, "timestamp": "2025-01-01T00:00:00Z"}""";
     private const string _temporary = """{"serial": "SIM-0001", "model": "Time Tagger 20", "edition": "Performance", "channels": [1, 2, 3, 4, 5, 6, 7, 8], "timestamp seconds": 157852801, "timestamp": "2025-01-01T00:00:01Z", "expires seconds": 160531200}""";
+    private const string _licence = """{"serial": "SIM-0001", "model": "Time Tagger 20", "edition": "Performance", "channels": [1, 2, 3, 4, 5, 6, 7, 8]}""";
+
+    /// <summary>The simulated device, selected with an eight-input licence set up here (discovery refuses it unlicensed).</summary>
+    internal static MetaTimeTagger LocalDevice()
+    {
+        var metaTimeTagger = new MetaTimeTagger();
+        metaTimeTagger.SelectDevice(new LocalDeviceFlavor("SIM-0001", DeviceLicenseFactory.CreateDeviceLicenseSets($"[{_licence}]")));
+        return metaTimeTagger;
+    }
 
     [Fact]
     public void DiscoveryListsTheUnlicensedSimulatedDeviceAsFailed()

@@ -36,9 +36,7 @@ public sealed class MainViewTests : IDisposable
 
     public MainViewTests()
     {
-        var profiles = Get<IProfilesManager>();
-        profiles.SetWorkspaceRoot(NewFolder());
-        _profile = profiles.AddOrGetLocalProfile(new VirtualProfileTagger()).LoadFullProfile(new VirtualDeviceFlavor());
+        (_, _profile) = NewProfile();
         _profile.ChannelPool.AddSimulationChannels();
         Locator.CurrentMutable.RegisterConstant(_profile.ChannelPool);
         Locator.CurrentMutable.RegisterConstant(_profile.MeasurementPool);

@@ -11,8 +11,6 @@ namespace LorbeLix.Tests;
 
 public class MeasurementsBaseTests
 {
-    private const string _licence = """{"serial": "SIM-0001", "model": "Time Tagger 20", "edition": "Performance", "channels": [1, 2, 3, 4, 5, 6, 7, 8]}""";
-
     [Fact]
     public void TheExporterWritesATableFileWhoseLinesHoldTheDataGiven()
     {
@@ -66,8 +64,7 @@ public class MeasurementsBaseTests
     [Fact]
     public void TheChannelPoolListsTheDeviceInputsAndAddsVirtualChannels()
     {
-        var metaTimeTagger = new MetaTimeTagger();
-        metaTimeTagger.SelectDevice(new LocalDeviceFlavor("SIM-0001", DeviceLicenseFactory.CreateDeviceLicenseSets($"[{_licence}]")));
+        var metaTimeTagger = InstrumentsTests.LocalDevice();
         var pool = new ChannelPool(metaTimeTagger, SourcesPool.Create(metaTimeTagger.Device), new SiDirectory());
 
         Assert.Equal(Enumerable.Range(1, 8), pool.PhysicalChannels.Select(channel => channel.ChannelNumber));

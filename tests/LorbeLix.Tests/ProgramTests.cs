@@ -57,6 +57,15 @@ public class ProgramTests
 
     internal static string NewFolder() => Directory.CreateTempSubdirectory("lorbelix-").FullName;
 
+    /// <summary>A profile of the virtual device in a new workspace, as the landing page loads it.</summary>
+    internal static (IProfilePreview Preview, IProfile Profile) NewProfile()
+    {
+        var profiles = Get<IProfilesManager>();
+        profiles.SetWorkspaceRoot(NewFolder());
+        var preview = profiles.AddOrGetLocalProfile(new VirtualProfileTagger());
+        return (preview, preview.LoadFullProfile(new VirtualDeviceFlavor()));
+    }
+
     [Fact]
     public void TheStartChainShowsTheLandingPageWithTheSimulatedDeviceAndActivatesTheVirtualDevice()
     {
