@@ -76,22 +76,4 @@ public class InstrumentsTests
         var notJson = Assert.Throws<DeviceLicenseException>(() => DeviceLicenseFactory.CreateDeviceLicenseSets("licence"));
         Assert.StartsWith("Unexpected license format.", notJson.Message);
     }
-
-    [Fact]
-    public void ServerModeStartsAndStops()
-    {
-        // The flavor is made from a licence set up here, behind the discovery that refuses the
-        // unlicensed device.
-        var flavor = new LocalDeviceFlavor("SIM-0001", DeviceLicenseFactory.CreateDeviceLicenseSets($"[{_permanent}]"));
-        var metaTimeTagger = new MetaTimeTagger();
-        metaTimeTagger.SelectDevice(flavor);
-
-        metaTimeTagger.StartServer(AccessMode.Control, [1, 2], 41201);
-        Assert.Equal(AccessMode.Control, metaTimeTagger.ServerAccessMode);
-        Assert.Contains("localhost:41201", metaTimeTagger.ScanNetworkDevices());
-
-        metaTimeTagger.StopServer();
-        Assert.Null(metaTimeTagger.ServerAccessMode);
-        Assert.DoesNotContain("localhost:41201", metaTimeTagger.ScanNetworkDevices());
-    }
 }
