@@ -43,8 +43,6 @@ public class MeasurementsTests
 
     internal static IChannel Input(int number) => _pool.AvailableChannels.Get($"id-p-0{number}");
 
-    private static T Create<T>() where T : IMeasurementOrProcessor => MeasurementFactory.Create<T>(typeof(T));
-
     internal static IReadOnlyList<MeasurementData> Measure(IMeasurement measurement, long durationPs)
     {
         var type = measurement.GetType();
@@ -73,7 +71,7 @@ public class MeasurementsTests
     [Fact]
     public void ACounterCountsEightHundredEventsPerMillisecondOnEachInput()
     {
-        var counter = Create<CounterMeasurement>();
+        var counter = MeasurementFactory.Create<CounterMeasurement>();
         counter.Configuration.SingleChannelGroup.AddChannel(Input(1));
         counter.Configuration.SingleChannelGroup.AddChannel(Input(2));
         counter.Configuration.BinWidth.Value = 1_000_000_000;
@@ -94,7 +92,7 @@ public class MeasurementsTests
     [Fact]
     public void AHistogramShowsTheHundredPicosecondsBetweenTwoInputs()
     {
-        var histogram = Create<HistogramMeasurement>();
+        var histogram = MeasurementFactory.Create<HistogramMeasurement>();
         histogram.Configuration.SingleChannelGroup.Channels.Items[0].Channel = Input(1);
         histogram.Configuration.SingleChannelGroup.Channels.Items[1].Channel = Input(2);
         histogram.Configuration.BinWidth.Value = 20;
@@ -114,7 +112,7 @@ public class MeasurementsTests
     [Fact]
     public void AFrequencyCounterMeasuresEightHundredKilohertz()
     {
-        var frequencyCounter = Create<FrequencyCounterMeasurement>();
+        var frequencyCounter = MeasurementFactory.Create<FrequencyCounterMeasurement>();
         frequencyCounter.Configuration.SingleChannelGroup.AddChannel(Input(3));
         frequencyCounter.Configuration.SamplingInterval.Value = 2_000_000_000;
         frequencyCounter.Configuration.FittingWindow.Value = 2_000_000_000;
@@ -131,7 +129,7 @@ public class MeasurementsTests
     [Fact]
     public void AScopeTracesTheLevelsOfAnInputAfterTheTrigger()
     {
-        var scope = Create<ScopeMeasurement>();
+        var scope = MeasurementFactory.Create<ScopeMeasurement>();
         scope.Configuration.SingleChannelGroup.Channels.Items[0].Channel = Input(1);
         scope.Configuration.SingleChannelGroup.AddChannel(Input(2));
         scope.Configuration.Duration.Value = 2_000_000;
@@ -151,7 +149,7 @@ public class MeasurementsTests
     public void AFileWriterWritesTheTagsOfItsInputs()
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
-        var fileWriter = Create<FileWriterMeasurement>();
+        var fileWriter = MeasurementFactory.Create<FileWriterMeasurement>();
         fileWriter.Configuration.Directory = directory;
         fileWriter.Configuration.SingleChannelGroup.AddChannel(Input(1));
         fileWriter.Configuration.SingleChannelGroup.AddChannel(Input(2));
@@ -172,14 +170,14 @@ public class MeasurementsTests
     [Fact]
     public void ProcessorsHandOutVirtualChannelsOnWhichAMeasurementSeesEvents()
     {
-        var combiner = Create<CombinerProcessor>();
+        var combiner = MeasurementFactory.Create<CombinerProcessor>();
         combiner.Configuration.SingleChannelGroup.AddChannel(Input(1));
         combiner.Configuration.SingleChannelGroup.AddChannel(Input(2));
-        var coincidences = Create<CoincidencesProcessor>();
+        var coincidences = MeasurementFactory.Create<CoincidencesProcessor>();
         coincidences.Configuration.SingleChannelGroup.AddChannel(Input(1));
         coincidences.Configuration.SingleChannelGroup.AddChannel(Input(2));
         coincidences.Configuration.Window.Value = 1000;
-        var countrate = Create<CountrateMeasurement>();
+        var countrate = MeasurementFactory.Create<CountrateMeasurement>();
         countrate.Configuration.SingleChannelGroup.AddChannel(Input(1));
         countrate.Configuration.SingleChannelGroup.AddChannel(combiner);
         countrate.Configuration.SingleChannelGroup.AddChannel(coincidences);
@@ -202,7 +200,7 @@ public class MeasurementsTests
     public void ConfigurationsAreSerializedAndReadBack()
     {
         var serializer = new ConfigurationSerializer(_pool.AvailableChannels);
-        var histogram = Create<HistogramMeasurement>();
+        var histogram = MeasurementFactory.Create<HistogramMeasurement>();
         histogram.Configuration.Name = "Delay 1-2";
         histogram.Configuration.SingleChannelGroup.Channels.Items[0].Channel = Input(1);
         histogram.Configuration.SingleChannelGroup.Channels.Items[1].Channel = Input(2);
@@ -277,7 +275,7 @@ public class MeasurementsTests
     {
         var serializer = new ConfigurationSerializer(_pool.AvailableChannels);
         var directory = Directory.CreateTempSubdirectory().FullName;
-        var counter = Create<CounterMeasurement>();
+        var counter = MeasurementFactory.Create<CounterMeasurement>();
         counter.Configuration.SingleChannelGroup.AddChannel(Input(1));
         var text = serializer.Serialize(counter.Configuration);
         Func<object> Read(string fileText)
@@ -303,11 +301,11 @@ public class MeasurementsTests
         var workspace = new SiDirectory();
         workspace.SetWorkspace(Directory.CreateTempSubdirectory().FullName);
         var storage = new MeasurementStorage(workspace, _pool, new MeasurementPool(), null!);
-        var combiner = Create<CombinerProcessor>();
+        var combiner = MeasurementFactory.Create<CombinerProcessor>();
         combiner.Configuration.Name = "Inputs 1 and 2";
         combiner.Configuration.SingleChannelGroup.AddChannel(Input(1));
         combiner.Configuration.SingleChannelGroup.AddChannel(Input(2));
-        var counter = Create<CounterMeasurement>();
+        var counter = MeasurementFactory.Create<CounterMeasurement>();
         counter.Configuration.SingleChannelGroup.AddChannel(Input(3));
         counter.Configuration.SingleChannelGroup.AddChannel(combiner);
         counter.Configuration.BinWidth.Value = 5_000_000;

@@ -163,10 +163,10 @@ public class ChartPopulatorWidgetsTests
     [Fact]
     public void ACounterPopulatorDrawsEachChannelsCountsOverTheBinTimesInSeconds()
     {
-        var combiner = MeasurementFactory.Create<CombinerProcessor>(typeof(CombinerProcessor));
+        var combiner = MeasurementFactory.Create<CombinerProcessor>();
         combiner.Configuration.SingleChannelGroup.AddChannel(MeasurementsTests.Input(1));
         combiner.Configuration.SingleChannelGroup.AddChannel(MeasurementsTests.Input(2));
-        var counter = MeasurementFactory.Create<CounterMeasurement>(typeof(CounterMeasurement));
+        var counter = MeasurementFactory.Create<CounterMeasurement>();
         counter.Configuration.SingleChannelGroup.AddChannel(MeasurementsTests.Input(3));
         counter.Configuration.SingleChannelGroup.AddChannel(combiner);
         counter.Configuration.BinWidth.Value = 1_000_000_000;
@@ -190,7 +190,7 @@ public class ChartPopulatorWidgetsTests
     [Fact]
     public void AHistogramPopulatorDrawsTheHistogramAsOneLineInItsGroupsColor()
     {
-        var histogram = MeasurementFactory.Create<HistogramMeasurement>(typeof(HistogramMeasurement));
+        var histogram = MeasurementFactory.Create<HistogramMeasurement>();
         histogram.Configuration.SingleChannelGroup.Channels.Items[0].Channel = MeasurementsTests.Input(1);
         histogram.Configuration.SingleChannelGroup.Channels.Items[1].Channel = MeasurementsTests.Input(2);
         histogram.Configuration.BinWidth.Value = 20;
