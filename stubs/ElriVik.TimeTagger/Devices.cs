@@ -111,8 +111,6 @@ public class TimeTagger : SimulatedTagger, TimeTaggerHardware
     /// <summary>Back to the default settings: test signals off, no delays, minimal dead time, no filter.</summary>
     public void reset() => Core.Reset();
 
-    public int getChannelNumberScheme() => TT.TT_CHANNEL_NUMBER_SCHEME_ONE;
-
     /// <summary>The simulated stream does not travel over Ethernet; the link settings are only checked.</summary>
     public void xtra_enableStreamInterfaceUDP(string pcIp, string pcMac, string taggerIp, int mtu)
     {

@@ -14,9 +14,6 @@ public static class TT
     /// <summary>Marks "no channel".</summary>
     public const int CHANNEL_UNUSED = -134_217_728;
 
-    /// <summary>Inputs are numbered from 1; falling edges are the negative numbers.</summary>
-    public const int TT_CHANNEL_NUMBER_SCHEME_ONE = 2;
-
     internal const string SimulatedSerial = "SIM-0001";
     internal const uint DefaultPort = 41101;
 

@@ -2,9 +2,9 @@
  * Stand-in for the charting library's annotations and annotation view models
  * (SciChart.Charting.Visuals.Annotations, SciChart.Charting.Model.ChartSeries), written from the
  * program's calls. An annotation holds its position and the styling set on it (dependency properties,
- * since the program's XAML styles them) and draws nothing of its own; a text annotation shows its text
- * as content. An annotations source collection turns annotation view models into annotations bound to
- * them and follows the view-model collection.
+ * since the program's XAML styles them) and draws nothing of its own. An annotations source
+ * collection turns annotation view models into annotations bound to them and follows the
+ * view-model collection.
  */
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -165,20 +165,6 @@ namespace SciChart.Charting.Visuals.Annotations
     /// <summary>A vertical line at X1 (a marker).</summary>
     public class VerticalLineAnnotation : LineAnnotationWithLabelsBase
     {
-    }
-
-    /// <summary>A piece of text on the chart, shown as the annotation's content.</summary>
-    public class TextAnnotation : AnnotationBase
-    {
-        public static readonly DependencyProperty TextProperty = DependencyProperty.Register(
-            nameof(Text), typeof(string), typeof(TextAnnotation),
-            new PropertyMetadata(string.Empty, (d, e) => ((TextAnnotation)d).Content = e.NewValue));
-
-        public string Text
-        {
-            get => (string)GetValue(TextProperty);
-            set => SetValue(TextProperty, value);
-        }
     }
 
     /// <summary>The vertical lines of a vertical slice modifier.</summary>

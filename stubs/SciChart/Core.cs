@@ -32,7 +32,6 @@ namespace SciChart.Core.Framework
     /// <summary>Returned by SuspendUpdates; disposing it resumes updates.</summary>
     public interface IUpdateSuspender : IDisposable
     {
-        bool ResumeTargetOnDispose { get; set; }
     }
 
     /// <summary>Something whose updates can be suspended while a batch of changes is made.</summary>
@@ -46,15 +45,13 @@ namespace SciChart.Core.Framework
     /// <summary>Counts nested suspensions and calls back when the last one ends.</summary>
     internal sealed class UpdateSuspender : IUpdateSuspender
     {
-        private readonly Action<bool> _onDispose;
+        private readonly Action _onDispose;
         private bool _disposed;
 
-        public UpdateSuspender(Action<bool> onDispose)
+        public UpdateSuspender(Action onDispose)
         {
             _onDispose = onDispose;
         }
-
-        public bool ResumeTargetOnDispose { get; set; } = true;
 
         public void Dispose()
         {
@@ -64,7 +61,7 @@ namespace SciChart.Core.Framework
             }
 
             _disposed = true;
-            _onDispose(ResumeTargetOnDispose);
+            _onDispose();
         }
     }
 }
@@ -112,13 +109,12 @@ namespace SciChart.Core.Utility.Mouse
         {
         }
 
-        public ModifierMouseArgs(Point mousePoint, MouseButtons mouseButtons, MouseModifier modifier, int delta, bool isMaster)
+        public ModifierMouseArgs(Point mousePoint, MouseButtons mouseButtons, MouseModifier modifier, int delta)
         {
             MousePoint = mousePoint;
             MouseButtons = mouseButtons;
             Modifier = modifier;
             Delta = delta;
-            IsMaster = isMaster;
         }
 
         /// <summary>The mouse position relative to the chart surface.</summary>
@@ -130,8 +126,6 @@ namespace SciChart.Core.Utility.Mouse
 
         /// <summary>Mouse wheel delta, 0 for other events.</summary>
         public int Delta { get; set; }
-
-        public bool IsMaster { get; set; }
 
         public bool Handled { get; set; }
     }

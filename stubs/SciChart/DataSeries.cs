@@ -30,10 +30,6 @@ namespace SciChart.Charting.Model.DataSeries
         /// <summary>Range of the Y values, computed from the data; NaN bounds when there is none.</summary>
         IRange YRange { get; }
 
-        Type XType { get; }
-
-        Type YType { get; }
-
         /// <summary>Raised after the data changed.</summary>
         event EventHandler? DataSeriesChanged;
 
@@ -175,10 +171,6 @@ namespace SciChart.Charting.Model.DataSeries
 
         public IRange YRange => _yRange ??= SeriesRanges.Of(_y);
 
-        public Type XType => typeof(TX);
-
-        public Type YType => typeof(TY);
-
         public void Append(TX x, TY y)
         {
             _x.Add(x);
@@ -280,10 +272,6 @@ namespace SciChart.Charting.Model.DataSeries
 
         public IRange YRange => _yRange ??= SeriesRanges.Of(_y);
 
-        public Type XType => typeof(double);
-
-        public Type YType => typeof(TY);
-
         public void Append(TY y)
         {
             _y.Add(y);
@@ -312,12 +300,6 @@ namespace SciChart.Charting.Model.DataSeries
     /// <summary>A series of cells on a grid (a heatmap).</summary>
     public interface IHeatmapDataSeries : IDataSeries
     {
-        int ArrayWidth { get; }
-
-        int ArrayHeight { get; }
-
-        /// <summary>The value of the cell in column x, row y, as a double.</summary>
-        double GetZValue(int x, int y);
     }
 }
 
@@ -338,10 +320,6 @@ namespace SciChart.Charting.Model.DataSeries.Heatmap2DArrayDataSeries
         public UniformHeatmapDataSeries(TZ[,] zValues, TX xStart, TX xStep, TY yStart, TY yStep)
         {
             ZValues = zValues ?? throw new ArgumentNullException(nameof(zValues));
-            XStart = xStart;
-            XStep = xStep;
-            YStart = yStart;
-            YStep = yStep;
             _xStart = RangeFactory.ToDouble(xStart);
             _xStep = RangeFactory.ToDouble(xStep);
             _yStart = RangeFactory.ToDouble(yStart);
@@ -354,14 +332,6 @@ namespace SciChart.Charting.Model.DataSeries.Heatmap2DArrayDataSeries
 
         /// <summary>The array handed to the constructor, rows first.</summary>
         public TZ[,] ZValues { get; private set; }
-
-        public TX XStart { get; }
-
-        public TX XStep { get; }
-
-        public TY YStart { get; }
-
-        public TY YStep { get; }
 
         public int ArrayWidth => ZValues.GetLength(1);
 
@@ -381,22 +351,11 @@ namespace SciChart.Charting.Model.DataSeries.Heatmap2DArrayDataSeries
         /// <summary>From the start of the first row to the end of the last one.</summary>
         public IRange YRange => new DoubleRange(_yStart, _yStart + ArrayHeight * _yStep);
 
-        /// <summary>Smallest and largest cell value, skipping NaN.</summary>
-        public IRange ZRange => SeriesRanges.Of(ZValues.Cast<TZ>());
-
-        public Type XType => typeof(TX);
-
-        public Type YType => typeof(TY);
-
-        public double GetZValue(int x, int y) => RangeFactory.ToDouble(ZValues[y, x]);
-
-        /// <summary>Replaces the cells; the grid keeps its start and step.</summary>
-        public void UpdateZValues(TZ[,] zValues)
+        /// <summary>Empties the grid; it keeps its start and step.</summary>
+        public void Clear()
         {
-            ZValues = zValues ?? throw new ArgumentNullException(nameof(zValues));
+            ZValues = new TZ[0, 0];
             DataSeriesChanged?.Invoke(this, EventArgs.Empty);
         }
-
-        public void Clear() => UpdateZValues(new TZ[0, 0]);
     }
 }

@@ -138,22 +138,10 @@ namespace SciChart.Charting.Visuals.RenderableSeries
     /// <summary>The result of a hit test.</summary>
     public struct HitTestInfo
     {
-        public static HitTestInfo Empty => new() { HitTestPoint = new Point(double.NaN, double.NaN), DataSeriesIndex = -1 };
+        public static HitTestInfo Empty => new() { HitTestPoint = new Point(double.NaN, double.NaN) };
 
         /// <summary>Pixel position of the point found (NaN when nothing was found).</summary>
         public Point HitTestPoint { get; set; }
-
-        public IComparable? XValue { get; set; }
-
-        public IComparable? YValue { get; set; }
-
-        public int DataSeriesIndex { get; set; }
-
-        public string? DataSeriesName { get; set; }
-
-        public bool IsHit { get; set; }
-
-        public bool IsEmpty() => DataSeriesIndex < 0;
     }
 
     /// <summary>What a drawing provider receives for one render pass.</summary>
@@ -289,9 +277,6 @@ namespace SciChart.Charting.Visuals.RenderableSeries
     /// <summary>Columns from <see cref="BaseRenderableSeries.ZeroLineY"/> to each point.</summary>
     public abstract class BaseColumnRenderableSeries : BaseRenderableSeries
     {
-        /// <summary>Column width as a fraction of the point spacing.</summary>
-        public double DataPointWidth { get; set; } = 0.4;
-
         public Brush? Fill { get; set; }
     }
 
@@ -395,11 +380,6 @@ namespace SciChart.Charting.Visuals.RenderableSeries
             return new HitTestInfo
             {
                 HitTestPoint = new Point(xCalculator.GetCoordinate(xValue), yCalculator.GetCoordinate(yValue)),
-                XValue = xValue,
-                YValue = yValue,
-                DataSeriesIndex = nearest,
-                DataSeriesName = data.SeriesName,
-                IsHit = true,
             };
         }
     }

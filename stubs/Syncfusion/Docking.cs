@@ -61,13 +61,7 @@ public class DockStateChangingEventArgs : EventArgs
 
 public class DockStateEventArgs : EventArgs
 {
-    internal DockStateEventArgs(DockState oldState, DockState newState)
-    {
-        OldState = oldState;
-        NewState = newState;
-    }
-
-    public DockState OldState { get; }
+    internal DockStateEventArgs(DockState newState) => NewState = newState;
 
     public DockState NewState { get; }
 }
@@ -331,7 +325,7 @@ public class DockingManager : ContentControl
         var host = (FrameworkElement)element;
         manager.DockStateChanging?.Invoke(host, new DockStateChangingEventArgs(oldState, newState));
         if (newState != DockState.Float)
-            manager.DockStateChanged?.Invoke(host, new DockStateEventArgs(oldState, newState));
+            manager.DockStateChanged?.Invoke(host, new DockStateEventArgs(newState));
     }
 
     private void OnItemsSourceChanged(DependencyPropertyChangedEventArgs e)
