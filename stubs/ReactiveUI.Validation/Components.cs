@@ -42,7 +42,7 @@ namespace ReactiveUI.Validation.Components
     /// A rule fed by an observable of states. It counts as valid, without a message, until the
     /// observable first emits.
     /// </summary>
-    internal sealed class ObservableValidation : IPropertyValidationComponent, IDisposable
+    public class ObservableValidation : IPropertyValidationComponent, IDisposable
     {
         private readonly string[] _properties;
         private readonly BehaviorSubject<IValidationState> _state = new(ValidationState.Valid);

@@ -5,10 +5,8 @@
  */
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using System.Reactive.Subjects;
 using LorbeLix.UiToolkit.Controls;
-using ReactiveUI.Validation.Collections;
-using ReactiveUI.Validation.Components.Abstractions;
+using ReactiveUI.Validation.Components;
 using ReactiveUI.Validation.States;
 
 namespace LorbeLix.Utilities;
@@ -26,33 +24,10 @@ internal static class SeverityValidationExtensions
         });
     }
 
-    private sealed class SeverityValidation : IPropertyValidationComponent, ISeverityValidation, IDisposable
+    private sealed class SeverityValidation(IObservable<bool> validationObservable, string message, ValidationSeverity severity)
+        : ObservableValidation(validationObservable.Select(isValid => isValid ? ValidationState.Valid : new ValidationState(false, message))),
+          ISeverityValidation
     {
-        private readonly BehaviorSubject<IValidationState> _state = new(ValidationState.Valid);
-        private readonly IDisposable _subscription;
-
-        public SeverityValidation(IObservable<bool> validationObservable, string message, ValidationSeverity severity)
-        {
-            Severity = severity;
-            _subscription = validationObservable
-                .Select(isValid => isValid ? ValidationState.Valid : new ValidationState(false, message))
-                .Subscribe(_state);
-        }
-
-        public ValidationSeverity Severity { get; }
-
-        public IValidationText? Text => _state.Value.Text;
-
-        public bool IsValid => _state.Value.IsValid;
-
-        public IObservable<IValidationState> ValidationStatusChange => _state.AsObservable();
-
-        public int PropertyCount => 0;
-
-        public IEnumerable<string> Properties => [];
-
-        public bool ContainsPropertyName(string propertyName, bool exclusively = false) => false;
-
-        public void Dispose() => _subscription.Dispose();
+        public ValidationSeverity Severity { get; } = severity;
     }
 }
