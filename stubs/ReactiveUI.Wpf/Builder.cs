@@ -1,7 +1,7 @@
 /*
  * Stand-in (stubs/ReactiveUI.Wpf): the application builder that newer ReactiveUI offers, handed on
  * to RxApp and Splat of ReactiveUI 20.1.1. WithWpf makes the WPF dispatcher the main-thread
- * scheduler and registers the bool-to-Visibility binding converter.
+ * scheduler and registers the bool-to-Visibility binding converter and the WPF services of WpfServices.cs.
  */
 using System.Windows;
 using System.Windows.Threading;
@@ -26,6 +26,9 @@ public sealed class ReactiveUIBuilder
             RxApp.MainThreadScheduler = new SynchronizationContextScheduler(
                 new DispatcherSynchronizationContext(Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher));
             Locator.CurrentMutable.RegisterConstant<IBindingTypeConverter>(new BooleanToVisibilityTypeConverter());
+            Locator.CurrentMutable.RegisterConstant<IActivationForViewFetcher>(new ActivationForViewFetcher());
+            Locator.CurrentMutable.RegisterConstant<ICreatesObservableForProperty>(new DependencyObjectObservableForProperty());
+            Locator.CurrentMutable.RegisterConstant<IPropertyBindingHook>(new AutoDataTemplateBindingHook());
         });
         return this;
     }
