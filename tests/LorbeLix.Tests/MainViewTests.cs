@@ -1,8 +1,11 @@
+using System.IO.Abstractions;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using LorbeLix.ChannelViews;
 using LorbeLix.Foundation.Telemetry;
+using LorbeLix.Instruments;
 using LorbeLix.Instruments.Flavors;
 using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;
@@ -11,6 +14,7 @@ using LorbeLix.MeasurementViews;
 using LorbeLix.Primitives;
 using LorbeLix.Primitives.Clipboard;
 using LorbeLix.Utilities.ProfileManagement;
+using LorbeLix.Utilities.ProfileManagement.Legacy;
 using Splat;
 using static LorbeLix.Tests.ProgramTests;
 
@@ -113,6 +117,67 @@ public sealed class MainViewTests : IDisposable
         var channel = Assert.IsType<PhysicalChannel>(measurement.Configuration.SingleChannelGroup.Channels.Items.Single().Channel);
         Assert.Same(loaded.ChannelPool.AvailableChannels.Get("id-p-03"), channel);
         Assert.Equal(0.25, channel.TriggerLevel.Value);
+    }
+
+    /// <summary>The workspace's own save, up to its last steps: the docking layout (WPF, which does not load here) and the LEDs.</summary>
+    private sealed class WorkspaceWithoutLayout(string path, SiDirectory files)
+        : LegacyProfile(path, "", new VirtualDeviceFlavor(), files, Get<ITelemetryService>(), new FileSystem())
+    {
+        protected override void SaveCore()
+        {
+            try { base.SaveCore(); }
+            catch (TypeInitializationException) { } // DockingHelperService.Instance
+        }
+    }
+
+    [Fact]
+    public void AWorkspaceSavedTwiceIsLoadedWithTheSecondSave()
+    {
+        var path = ((LegacyProfile)_profile).Path;
+        var files = new SiDirectory();
+        files.SetWorkspace(path);
+        var workspace = new WorkspaceWithoutLayout(path, files);
+        var template = Locator.Current.GetServices<IMeasurement>().OfType<CounterMeasurement>().Single();
+        workspace.MeasurementStorage.AddFromTemplate(template);
+        var counter = (CounterMeasurement.CounterConfiguration)workspace.MeasurementStorage.AddFromTemplate(template).Configuration;
+        Assert.True(workspace.Save());
+
+        counter.BinWidth.Value = 5_000_000;
+        Assert.True(workspace.Save());
+
+        var loaded = Get<IProfilesManager>().AddOrGetLocalProfile(new VirtualProfileTagger()).LoadFullProfile(new VirtualDeviceFlavor());
+        loaded.MeasurementStorage.Initialize();
+        var measurements = loaded.MeasurementPool.List.Items.Cast<CounterMeasurement>().ToArray();
+        Assert.Equal(2, measurements.Length);
+        Assert.Equal(5_000_000, measurements.Single(measurement => measurement.Configuration.Id == counter.Id).Configuration.BinWidth.Value);
+    }
+
+    [Fact]
+    public void AChannelRowOpensItsInputsEditorAndAChangedDelayReachesTheDevice()
+    {
+        var counter = MeasurementFactory.Create<CounterMeasurement>();
+        counter.Configuration.SingleChannelGroup.AddChannel(Input(3));
+        using var row = OnMainThread(() => new ChannelMiniViewModel(counter.Configuration.SingleChannelGroup.Channels.Items.Single()));
+
+        OnMainThread(() => row.EditChannelCommand.Execute().Subscribe());
+        row.EditChannelViewModel.PhysicalChannel.DelayP.Value = 1_234;
+
+        Assert.Equal(1_234, InstrumentsContext.MetaTimeTagger.Device.getInputDelay(3));
+        counter.Dispose();
+    }
+
+    [Fact]
+    public void AnOptionalChannelIsRemovedFromItsGroupByItsRow()
+    {
+        var configuration = MeasurementFactory.Create<CountrateMeasurement>().Configuration;
+        configuration.SingleChannelGroup.AddChannel(Input(1));
+        configuration.SingleChannelGroup.AddChannel(Input(2));
+        using var panel = OnMainThread(() => new MeasurementConfigurationViewModel(configuration));
+        var group = panel.ChannelGroups.Single();
+
+        OnMainThread(() => group.RemoveChannelCommand.Execute(group.Channels[1].MeasurementChannel).Subscribe());
+
+        Assert.Equal([Input(1)], configuration.SingleChannelGroup.Channels.Items.Select(channel => channel.Channel));
     }
 
     [Fact]

@@ -135,12 +135,12 @@ namespace LorbeLix.Utilities.ProfileManagement.Legacy
 				// A backup left over from an earlier run is removed first, so the copy starts from
 				// an empty target.
 				if(FileSystem.Directory.Exists(backupDirectory))
-					LegacyProfilesManager.ForceDeleteDirectory(FileSystem, backupDirectory);
+					LegacyProfilesManager.ForceDeleteDirectory(FileSystem, backupDirectory, true);
 				if(FileSystem.Directory.Exists(Path))
 					LegacyProfilesManager.CopyDirectory(FileSystem, Path, backupDirectory, false);
 			// Save workspace items back into the files
 				try
-				{		if(FileSystem.Directory.Exists(Path)) LegacyProfilesManager.ForceDeleteDirectory(FileSystem, Path);
+				{		if(FileSystem.Directory.Exists(Path)) LegacyProfilesManager.ForceDeleteDirectory(FileSystem, Path, true);
 					// The folder was emptied just before, so anything SaveCore does not rewrite is
 					// gone afterwards. On any exception the backup is copied back and the same
 					// exception is rethrown to the outer catch, which reports it and returns
@@ -182,7 +182,7 @@ namespace LorbeLix.Utilities.ProfileManagement.Legacy
 		{	// Remove target if it exists
 			if(!FileSystem.Directory.Exists(backupDirectory)) return;
 			try
-			{		  if(FileSystem.Directory.Exists(Path)) LegacyProfilesManager.ForceDeleteDirectory(FileSystem, Path);
+			{		  if(FileSystem.Directory.Exists(Path)) LegacyProfilesManager.ForceDeleteDirectory(FileSystem, Path, true);
 			} catch(Exception error)
 			{	Context.Logger.LogWarning(error,
 					"Cannot clean up the workspace folder {UserFolder} before restoring the backup", Path
@@ -207,7 +207,7 @@ namespace LorbeLix.Utilities.ProfileManagement.Legacy
 		{	// Delete the backup
 			try
 			{ if(FileSystem.Directory.Exists(backupDirectory))
-					LegacyProfilesManager.ForceDeleteDirectory(FileSystem, backupDirectory);
+					LegacyProfilesManager.ForceDeleteDirectory(FileSystem, backupDirectory, true);
 			}
 			catch(Exception error)
 			{	Context.Logger.LogWarning(error, "Cannot delete the backup {UserBackupFolder}", backupDirectory);
