@@ -153,6 +153,19 @@ public sealed class MainViewTests : IDisposable
     }
 
     [Fact]
+    public void AWorkspaceResetFromItsDeviceCardIsErasedWithItsFiles()
+    {
+        var (preview, profile) = NewProfile();
+        var path = ((LegacyProfile)profile).Path;
+        profile.ChannelPool.SerializeChannelPool();
+        Assert.NotEmpty(Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories));
+
+        preview.Erase();
+
+        Assert.False(Directory.Exists(path));
+    }
+
+    [Fact]
     public void AChannelRowOpensItsInputsEditorAndAChangedDelayReachesTheDevice()
     {
         var counter = MeasurementFactory.Create<CounterMeasurement>();

@@ -125,7 +125,7 @@ namespace LorbeLix.Utilities.ProfileManagement.Legacy
 			// Only the immediate parent is considered afterwards, and only if nothing at all
 			// remains in it; erasing the last workspace in a folder therefore removes that folder
 			// as well.
-			LegacyProfilesManager.ForceDeleteDirectory(directory);
+			LegacyProfilesManager.ForceDeleteDirectory(directory, true);
 			var parent = directory.Parent;
 			if(parent?.Exists == true && !parent.EnumerateFileSystemInfos().Any())
 				LegacyProfilesManager.ForceDeleteDirectory(parent, false);
