@@ -1,6 +1,8 @@
 /*
- * Gap filled for 003 (called there, declared nowhere): an on/off switch. IsOn follows the toggle and
- * binds both ways; SwitchedOn and SwitchedOff are raised when the user turns it on or off.
+ * Gap filled for 003 (called there, declared nowhere): an on/off switch. IsOn binds both ways and
+ * the toggle shows it. A press raises SwitchedOn or SwitchedOff while IsOn still holds the state
+ * from before it; a switch with no handler for that event flips IsOn itself, one with a handler
+ * leaves IsOn to what the handler changes (the device's state, set by the view model).
  */
 using System.Windows;
 using System.Windows.Controls.Primitives;
@@ -28,8 +30,8 @@ public class ToggleSwitch : ToggleButton
 
     protected override void OnToggle()
     {
-        base.OnToggle();
-        IsOn = IsChecked == true;
-        (IsOn ? SwitchedOn : SwitchedOff)?.Invoke(this, new RoutedEventArgs());
+        var switched = IsOn ? SwitchedOff : SwitchedOn;
+        if (switched is null) IsOn = !IsOn;
+        else switched(this, new RoutedEventArgs());
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the instrument's device library ElriVik.TimeTagger, written from the program's calls
 // (no vendor code). TT holds the library's module functions: one simulated local device
-// ("SIM-0001"), the virtual tagger, in-process servers reachable at localhost, the logger, and
-// licence calls that never grant anything.
+// ("SIM-0001"), the virtual tagger, in-process servers reachable at localhost, the logger, the
+// usage-statistics records given to it (kept in FrontendData, never uploaded), and licence calls that
+// never grant anything.
 using System.Runtime.InteropServices;
 
 namespace ElriVik.TimeTagger;
@@ -75,10 +76,14 @@ public static class TT
         lock (Sim.Gate) _usageStatistics = status;
     }
 
-    /// <summary>Nothing is collected or uploaded by the simulation.</summary>
+    /// <summary>The records given to <see cref="addUsageStatisticsFrontendData"/>, in order.</summary>
+    public static readonly List<(ulong SessionId, string Json)> FrontendData = [];
+
+    /// <summary>Keeps the record; the simulation uploads nothing.</summary>
     public static void addUsageStatisticsFrontendData(ulong sessionId, string json, TimeTaggerBase device)
     {
         ArgumentNullException.ThrowIfNull(json);
+        lock (Sim.Gate) FrontendData.Add((sessionId, json));
     }
 
     /// <summary>The simulated device reads no licence.</summary>

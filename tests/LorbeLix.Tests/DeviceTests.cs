@@ -64,13 +64,16 @@ public class DeviceTests
         clock.SynchronizationChannel.Channel = profile.ChannelPool.AvailableChannels.Get("id-p-02");
         Assert.True(clock.ValidationContext.IsValid);
 
+        // The switch runs the commands while IsClockOn still holds the state from before the press.
         clock.SwitchSoftwareClockOnCommand.Execute().Wait();
         Assert.True(InstrumentsContext.MetaTimeTagger.Device.getReferenceClockState().enabled);
+        Assert.True(clock.IsClockOn && profile.SoftwareClockConfig.IsClockOn);
         Assert.True(clock.PhysicalChannel!.ReferenceClockSourceP);
         WaitFor(() => clock.SoftwareClockStatus == SoftwareClockStatus.Locked);
 
         clock.SwitchSoftwareClockOffCommand.Execute().Wait();
         Assert.False(InstrumentsContext.MetaTimeTagger.Device.getReferenceClockState().enabled);
+        Assert.False(clock.IsClockOn);
         Assert.False(clock.PhysicalChannel.ReferenceClockSourceP);
 
         // Profile.Save ends with the docking layout (WPF), so the clock file is written as its SaveCore writes it.

@@ -2,6 +2,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 using LorbeLix.Foundation.Telemetry;
 using LorbeLix.Instruments.Flavors;
 using LorbeLix.Measurements;
@@ -68,6 +69,10 @@ public sealed class MainViewTests : IDisposable
         Assert.Same(added, Assert.Single(_profile.MeasurementPool.List.Items));
         Assert.IsType<CountrateMeasurement>(added);
         Assert.Same(Input(2), added.Configuration.SingleChannelGroup.Channels.Items.Single().Channel);
+        // The storage reports the add through the program's telemetry to the device library, as a JSON record.
+        var record = JsonDocument.Parse(ElriVik.TimeTagger.TT.FrontendData[^1].Json).RootElement;
+        Assert.Equal(("MeasurementAdded", added.Description.ApiName),
+            (record.GetProperty("EventType").GetString(), record.GetProperty("Event").GetProperty("BackendMeasurementType").GetString()));
     }
 
     [Fact]

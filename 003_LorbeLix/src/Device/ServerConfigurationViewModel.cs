@@ -299,6 +299,10 @@ public class ServerConfigurationViewModel : ReactiveObject
         {
             IsBusy = exe;
         });
+        // The switch leaves IsEnabled to the commands; once one ends, IsEnabled shows whether the
+        // device's server runs.
+        EnableServerCommand.Merge(DisableServerCommand).ObserveOn(RxSchedulers.MainThreadScheduler)
+            .Subscribe(_ => IsEnabled = _metaTimeTagger.ServerAccessMode != null);
         // A server saved as on is started from the profile at construction, off the UI thread; a
         // failure switches IsEnabled back off and notifies the user instead of throwing out of the
         // constructor.

@@ -213,6 +213,11 @@ public class SoftwareClockViewModel : ReactiveValidationObject
         SwitchSoftwareClockOnCommand.IsExecuting.ObserveOn(RxSchedulers.MainThreadScheduler).Subscribe(exe => IsBusy = exe);
         SwitchSoftwareClockOffCommand.IsExecuting.ObserveOn(RxSchedulers.MainThreadScheduler).Subscribe(exe => IsBusy = exe);
 
+        // The switch leaves IsClockOn to the commands, which set its field on their worker thread; once
+        // one ends, the change is announced here, so the switch and the profile show the device's state.
+        SwitchSoftwareClockOnCommand.Merge(SwitchSoftwareClockOffCommand).ObserveOn(RxSchedulers.MainThreadScheduler)
+            .Subscribe(_ => this.RaisePropertyChanged(nameof(IsClockOn)));
+
         // selector views
         ClockChannelSelectorViewModel = new(ClockChannel, true);
         SynchronizationSelectorViewModel = new(SynchronizationChannel, true);

@@ -58,7 +58,8 @@ public partial class App
         var logger = Context.Logger;
 
         // services
-        services.AddTelemetry(locator);
+        services.RegisterLazySingleton<ITelemetryService>(() =>
+            new TelemetryService(new TimeTaggerTelemetryExporter(InstrumentsContext.MetaTimeTagger), Get<TimeProvider>()));
         services.RegisterConstant(TimeProvider.System);
         services.RegisterConstant<IFileSystem>(new FileSystem());
         services.RegisterConstant(new SiDirectory());
