@@ -118,11 +118,14 @@ public class DeviceTests
         var (_, profile) = NewProfile();
         var clock = WithChannelPool(profile.ChannelPool, () => new SoftwareClockViewModel(profile));
         clock.AveragingPeriods = null;
+        var clockInput = (ChannelBase)profile.ChannelPool.AvailableChannels.Get("id-p-01");
+        clock.ClockChannel.Channel = clockInput;
 
         Assert.ThrowsAny<Exception>(() => clock.SwitchSoftwareClockOnCommand.Execute().Wait());
 
         WaitFor(() => Messaging.Shown.Contains("Could not enable reference software clock."));
         Assert.False(clock.IsClockOn);
+        Assert.False(clockInput.IsChannelInUse);
         Assert.False(InstrumentsContext.MetaTimeTagger.Device.getReferenceClockState().enabled);
     }
 

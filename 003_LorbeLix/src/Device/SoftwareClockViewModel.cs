@@ -193,9 +193,12 @@ public class SoftwareClockViewModel : ReactiveValidationObject
                 _logger.LogWarning("setReferenceClock({0}, {1}, {2}): {3}", 
                     ClockChannel.BackendChannelNumber, ReferenceFrequency, AveragingPeriods, x.Message);
                 // Runs the off path first so the device and the channel flags are reset, then
-                // clears IsClockOn, which also stops both channels through the subscription below.
+                // clears IsClockOn. IsClockOn still holds the state from before the switch was
+                // pressed, so the channels that the on path started are stopped here.
                 SwitchSoftwareClockOffCommand.Execute().Subscribe();
                 IsClockOn = false;
+                ClockChannel.Channel?.StopChannel(_measurementId);
+                SynchronizationChannel.Channel?.StopChannel(_measurementId);
                 MessagingInteractions.ShowASubtleNotification("Could not enable reference software clock.", NotificationSeverity.Error);
             });
 
