@@ -120,7 +120,8 @@ public class TimeTagger : SimulatedTagger, TimeTaggerHardware
         if (mtu <= 0) throw new ArgumentOutOfRangeException(nameof(mtu), mtu, "The MTU must be positive.");
     }
 
-    /// <summary>Starts a server that TT.createTimeTaggerNetwork("localhost:PORT") reaches in this process.
+    /// <summary>Starts a server that TT.createTimeTaggerNetwork("127.0.0.1:PORT") reaches in this process; it
+    /// accepts TCP connections on the loopback at that port until it stops.
     /// An empty channel list exports every input; exporting an input exports both its edges.</summary>
     public void startServer(AccessMode mode, int[] channels, uint port)
     {

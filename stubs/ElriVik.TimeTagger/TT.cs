@@ -1,7 +1,10 @@
 // Stand-in for the instrument's device library ElriVik.TimeTagger, written from the program's calls
 // (no vendor code). TT holds the library's module functions: one simulated local device
-// ("SIM-0001"), the virtual tagger, in-process servers reachable at localhost, the logger, and
-// licence calls that never grant anything.
+// ("SIM-0001"), the virtual tagger, in-process servers (listed as 127.0.0.1:PORT, accepting TCP
+// connections on the loopback at their port while they run), the logger, and licence calls that
+// never grant anything.
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
 namespace ElriVik.TimeTagger;
@@ -33,7 +36,7 @@ public static class TT
         return new TimeTagger(SimulatedSerial, resolution);
     }
 
-    /// <summary>Connects to a server started in this process; the address is "localhost:PORT" (or "127.0.0.1:PORT").</summary>
+    /// <summary>Connects to a server started in this process; the address is "127.0.0.1:PORT" (or "localhost:PORT").</summary>
     public static TimeTaggerNetwork createTimeTaggerNetwork(string address) => createTimeTaggerNetwork([address]);
 
     public static TimeTaggerNetwork createTimeTaggerNetwork(string[] addresses)
@@ -105,8 +108,9 @@ internal static class Servers
         internal required AccessMode Mode;
         internal required int[] Channels;
         internal required uint Port;
+        internal required TcpListener Listener;
         internal bool Running = true;
-        internal string Address => $"localhost:{Port}";
+        internal string Address => $"127.0.0.1:{Port}";
     }
 
     private static readonly Dictionary<uint, Entry> _byPort = [];
@@ -117,7 +121,9 @@ internal static class Servers
         {
             if (port is 0 or > 65535) throw new ArgumentOutOfRangeException(nameof(port), port, "The port must lie within 1..65535.");
             if (_byPort.ContainsKey(port)) throw new ApplicationException($"Could not start the server: port {port} is in use.");
-            var entry = new Entry { Host = host, Mode = mode, Channels = channels, Port = port };
+            var entry = new Entry { Host = host, Mode = mode, Channels = channels, Port = port, Listener = new(IPAddress.Loopback, (int)port) };
+            entry.Listener.Start();
+            _ = Accept(entry.Listener);
             _byPort[port] = entry;
             return entry;
         }
@@ -128,8 +134,16 @@ internal static class Servers
         lock (Sim.Gate)
         {
             entry.Running = false;
+            entry.Listener.Stop();
             if (_byPort.TryGetValue(entry.Port, out var e) && e == entry) _byPort.Remove(entry.Port);
         }
+    }
+
+    /// <summary>Accepts and closes each connection (the program's reachability probe) until the listener stops.</summary>
+    private static async Task Accept(TcpListener listener)
+    {
+        try { while (true) (await listener.AcceptTcpClientAsync()).Dispose(); }
+        catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
     }
 
     internal static string[] List()

@@ -142,11 +142,11 @@ public class DeviceTests
         var metaTimeTagger = InstrumentsTests.LocalDevice();
         metaTimeTagger.StartServer(kept.AccessMode, [-2], kept.Port);
         Assert.Equal(AccessMode.Listen, metaTimeTagger.ServerAccessMode);
-        Assert.Contains("localhost:41301", metaTimeTagger.ScanNetworkDevices());
+        Assert.Contains("127.0.0.1:41301", metaTimeTagger.ScanNetworkDevices());
 
         metaTimeTagger.StopServer();
         Assert.Null(metaTimeTagger.ServerAccessMode);
-        Assert.DoesNotContain("localhost:41301", metaTimeTagger.ScanNetworkDevices());
+        Assert.DoesNotContain("127.0.0.1:41301", metaTimeTagger.ScanNetworkDevices());
     }
 
     [Fact]

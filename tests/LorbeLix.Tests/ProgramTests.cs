@@ -1,6 +1,7 @@
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Windows;
+using LorbeLix.Foundation.Interfaces;
 using LorbeLix.Foundation.MemoryMonitoring;
 using LorbeLix.Foundation.Telemetry;
 using LorbeLix.Instruments;
@@ -10,6 +11,7 @@ using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;
 using LorbeLix.Main.LandingPage;
 using LorbeLix.Main.LandingPage.Cards;
+using LorbeLix.Main.LandingPage.NetworkBrowser;
 using LorbeLix.Primitives;
 using LorbeLix.Primitives.Interactions;
 using LorbeLix.Utilities;
@@ -18,6 +20,8 @@ using LorbeLix.Widgets;
 using LorbeLix.ViewModels;
 using ReactiveUI;
 using Splat;
+using AccessMode = ElriVik.TimeTagger.AccessMode;
+using TimeTaggerNetwork = ElriVik.TimeTagger.TimeTaggerNetwork;
 
 namespace LorbeLix.Tests;
 
@@ -127,6 +131,61 @@ public class ProgramTests
         WaitFor(() => Directory.GetFileSystemEntries(workspace).Length == 0);
         Assert.Empty(Get<IProfilesManager>().Profiles.Items);
     }
+
+    [Fact]
+    public void TheNetworkBrowserListsReachesConnectsAddsAndRemovesServersOnThisMachine()
+    {
+        var server = InstrumentsTests.LocalDevice();
+        server.StartServer(AccessMode.Control, [], 41310);
+        var settings = ApplicationSettings.Instance;
+        var flavors = new LicensedServers(((LocalDeviceFlavor)server.Flavor).DeviceLicenses);
+        Get<IProfilesManager>().SetWorkspaceRoot(NewFolder());
+        // As the landing page builds its network browser.
+        using var discovery = new NetworkDiscovery.Factory(settings, flavors, new NetworkService()).Create();
+        using var browser = new NetworkBrowserViewModel(settings, discovery, Get<IProfilesManager>(), flavors);
+
+        WaitFor(() => browser.Servers.Any(s => s.AddressAndPort == "127.0.0.1:41310" && !s.IsFailed));
+        browser.Servers.Single(s => s.Port == 41310).IsSelected = true;
+        var client = new MetaTimeTagger();
+        client.SelectDevice(browser.Connect.Execute().Wait().Device);
+        Assert.True(((TimeTaggerNetwork)client.Device).isConnected());
+
+        // A server added by hand where none runs is listed as refused until it is removed.
+        browser.ServerEditor.Port = 41311;
+        browser.ServerEditor.AddServer.Execute().Subscribe();
+        WaitFor(() => browser.Servers.Any(s => s.Port == 41311 && s.ErrorMessage is not null));
+        browser.Servers.Single(s => s.Port == 41311).RemoveServer!.Execute().Subscribe();
+        WaitFor(() => browser.Servers.All(s => s.Port != 41311));
+        Assert.DoesNotContain(settings.Servers, s => s.Address == "127.0.0.1:41311");
+        client.Dispose();
+        server.StopServer();
+    }
+
+    [Fact]
+    public async Task SkipUpdateCheckAsksForNoUpdate()
+    {
+        Assert.NotNull(await AppBootstrapper.CheckForUpdatesAsync(new CommandLine(["LorbeLix.exe", "--simulate-update"])));
+        Assert.Null(await AppBootstrapper.CheckForUpdatesAsync(new CommandLine(["LorbeLix.exe", "--simulate-update", "--skip-update-check"])));
+    }
+}
+
+/// <summary>
+/// The program's network flavors, behind the licence check: a server on the simulated device, which
+/// carries no licence, is reached and read by the program and then given the test's licence.
+/// </summary>
+internal sealed class LicensedServers(DeviceLicenseSet[] licences) : INetworkDeviceFlavorFactory
+{
+    private readonly INetworkDeviceFlavorFactory _flavors = ProgramTests.Get<INetworkDeviceFlavorFactory>();
+
+    public async Task<INetworkDeviceFlavorResult> CreateNetworkDeviceFlavor(string address, CancellationToken cancellationToken) =>
+        await _flavors.CreateNetworkDeviceFlavor(address, cancellationToken) switch
+        {
+            FailedNetworkDeviceFlavor { Error: "A device must have at least one license. (Parameter 'deviceLicenses')" } =>
+                new NetworkDeviceFlavor(address, "SIM-0001", AccessMode.Control, licences, ProgramTests.Get<IRequestShutdown>()),
+            var flavor => flavor,
+        };
+
+    public IDeviceFlavor CreateNetworkMergerDeviceFlavor(IReadOnlyList<INetworkDeviceFlavor> targets) => _flavors.CreateNetworkMergerDeviceFlavor(targets);
 }
 
 /// <summary>The user's side of the program's messages: a fixed yes/no answer, and what was shown.</summary>

@@ -171,5 +171,11 @@ public partial class App
         services.Register<IViewFor<ProcessorConfigurationViewModel>>(() => new ProcessorConfigurationView());
         services.Register<IViewFor<CombinationsProcessorConfigurationViewModel>>(() => new CombinationsProcessorConfigurationView());
         services.Register<IViewFor<WeightedAverageProcessorConfigurationViewModel>>(() => new WeightedAverageProcessorConfigurationView());
+
+        // dialogs shown through IMessagingInteractions.ShowCustomDialog
+        services.Register<IViewFor<LorbeLix.Main.LandingPage.Cards.DeviceLicensing.DeviceLicenseDialogViewModel>>(() =>
+            new LorbeLix.Main.LandingPage.Cards.DeviceLicensing.DeviceLicenseDialog());
+        services.Register<IViewFor<LorbeLix.Main.LandingPage.Cards.EthernetConfigurator.CustomEthernetConnectionDialogViewModel>>(() =>
+            new CustomEthernetConnectionDialog());
     }
 }

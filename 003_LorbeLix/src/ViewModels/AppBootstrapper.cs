@@ -74,7 +74,7 @@ namespace LorbeLix.ViewModels
             // The update check runs once, at construction. Any failure, offline included, is
             // turned into null, so UpgradeVersion stays null and the pipeline does not error.
             _updateVersion = Observable
-                .StartAsync(CheckForUpdatesAsync)
+                .StartAsync(() => CheckForUpdatesAsync(CommandLine.Instance))
                 .Catch<Version, Exception>(_ => Observable.Return<Version>(null))
                 .ToProperty(this, x => x.UpgradeVersion);
 
@@ -301,12 +301,14 @@ namespace LorbeLix.ViewModels
 
         /// <summary>
         /// Returns a version only when it is newer than the running one. If the current version
-        /// string does not parse, the result is null. The command-line update simulation returns a
-        /// version high enough to always compare as newer.
+        /// string does not parse, the result is null. --skip-update-check returns null without
+        /// asking. The command-line update simulation returns a version high enough to always
+        /// compare as newer.
         /// </summary>
-        private async Task<Version?> CheckForUpdatesAsync()
+        internal static async Task<Version?> CheckForUpdatesAsync(CommandLine commandLine)
         {
-            if (CommandLine.Instance.IsSimulateUpdate)
+            if (commandLine.SkipUpdateCheck) return null;
+            if (commandLine.IsSimulateUpdate)
             {
                 return new Version(9999, 0, 0, 999999);
             }
