@@ -17,6 +17,7 @@ public partial class App : Application {
             MessageBox.Show( "No Time Tagger detected. Application will close now!", "No Device Detected", MessageBoxButton.OK, MessageBoxImage.Error );
             // Exit code 1 signals that no Time Tagger was found.
             Current.Shutdown( 1 );
+            return;
         }
         // Normal mode is without arguments, "-test" mode has '-test' argument
         if( e.Args.Length > 0 ) {
