@@ -110,14 +110,21 @@ public partial class MainWindow : Window {
         // PerformMeasurement runs on the thread pool. The continuation returns to the UI thread to
         // touch controls, and it runs even if PerformMeasurement threw.
         await Task.Run( () => example.PerformMeasurement() ).ContinueWith( task => {
-            Model = example.GetPlotModel();
-            oxyPlot.Model = Model;
+            if( task.IsFaulted ) {
+                Console.WriteLine( task.Exception?.GetBaseException().Message );
+            } else {
+                Model = example.GetPlotModel();
+                oxyPlot.Model = Model;
+            }
             ExampleSelectionListBox.IsEnabled = true;
         }, TaskScheduler.FromCurrentSynchronizationContext() );
     }
 
     private async void RunExample( IConsoleExample example ) {
         await Task.Run( () => example.PerformMeasurement() ).ContinueWith( task => {
+            if( task.IsFaulted ) {
+                Console.WriteLine( task.Exception?.GetBaseException().Message );
+            }
             ExampleSelectionListBox.IsEnabled = true;
         }, TaskScheduler.FromCurrentSynchronizationContext() );
     }
