@@ -43,7 +43,7 @@ public class ChannelConverter : JsonConverter<IChannel>
         // The copy is parsed ahead to read Category, leaving the original reader at the object
         // start for the real deserialization.
         var readerCopy = reader;
-        var document = JsonDocument.ParseValue(ref readerCopy);
+        using var document = JsonDocument.ParseValue(ref readerCopy);
         var category = document.RootElement.GetProperty(nameof(Configuration.Category)).GetString();
 
         // An unknown category throws KeyNotFoundException from the dictionary lookup.
