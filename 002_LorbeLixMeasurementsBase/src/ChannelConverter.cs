@@ -53,7 +53,8 @@ public class ChannelConverter : JsonConverter<IChannel>
         // Utf8JsonReader is a struct, so the copy can parse ahead to find "Category" without
         // moving the real reader. The real reader then deserializes the whole object.
         var readerCopy = reader;
-        var category = JsonDocument.ParseValue(ref readerCopy).RootElement.GetProperty("Category").GetString();
+        using var document = JsonDocument.ParseValue(ref readerCopy);
+        var category = document.RootElement.GetProperty("Category").GetString();
         // An unknown category throws KeyNotFoundException. Null options keep this converter from
         // being applied again to the concrete type.
         var channel = (IChannel)JsonSerializer.Deserialize(ref reader, _channelTypes[category], options: null);
