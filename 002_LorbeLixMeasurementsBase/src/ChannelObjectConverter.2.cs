@@ -39,7 +39,7 @@ public class ChannelObjectConverter : JsonConverter<IChannel>
 
         // Parsing a copy looks ahead for Category without moving the original reader.
         var readerCopy = reader;
-        var document = JsonDocument.ParseValue(ref readerCopy);
+        using var document = JsonDocument.ParseValue(ref readerCopy);
         var category = document.RootElement.GetProperty(nameof(Configuration.Category)).GetString();
 
         // Missing categories throw from the dictionary indexer.
