@@ -43,7 +43,8 @@ public class ChannelObjectConverter : JsonConverter<IChannel>
         // The copied reader finds "Category" while the original stays at the start of the object
         // for the full deserialization. An unknown category throws KeyNotFoundException.
         var readerCopy = reader;
-        var category = JsonDocument.ParseValue(ref readerCopy).RootElement.GetProperty("Category").GetString();
+        using var document = JsonDocument.ParseValue(ref readerCopy);
+        var category = document.RootElement.GetProperty("Category").GetString();
         var channel = (IChannel)JsonSerializer.Deserialize(ref reader, _channelTypes[category], options: null);
         return channel;
     }
