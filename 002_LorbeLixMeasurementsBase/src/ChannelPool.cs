@@ -22,6 +22,7 @@ namespace LorbeLix.Measurements.Base
     {
         private readonly IMetaTimeTagger _metaTimeTagger;
         private readonly SiDirectory _siDirectory;
+        private readonly IDisposable _countrateSubscription;
 
         public SourcesPool SourcesPool { get; }
 
@@ -45,7 +46,7 @@ namespace LorbeLix.Measurements.Base
 
             // Count rates are pushed onto the main-thread scheduler because they are written into
             // channel properties that the interface observes.
-            Observable.FromEventPattern<InputMonitorEventArgs>(
+            _countrateSubscription = Observable.FromEventPattern<InputMonitorEventArgs>(
                     h => _metaTimeTagger.InputMonitor.DataReady += h,
                     h => _metaTimeTagger.InputMonitor.DataReady -= h,
                     RxSchedulers.MainThreadScheduler)
@@ -336,6 +337,7 @@ namespace LorbeLix.Measurements.Base
 
         public void Dispose()
         {
+            _countrateSubscription.Dispose();
             AvailableChannels.Dispose();
         }
     }
