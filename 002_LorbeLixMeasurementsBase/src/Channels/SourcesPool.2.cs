@@ -49,7 +49,8 @@ public class SourcesPool
                                 initials,
                                 hardware.getModel(),
                                 serial,
-                                manySources: manySources
+                                null,
+                                manySources
                             ),
                             TimeTaggerServer server => new PhysicalChannelSourceViewModel(
                                 initials,
@@ -62,7 +63,8 @@ public class SourcesPool
                                 initials,
                                 "Virtual",
                                 serial,
-                                manySources: manySources
+                                null,
+                                manySources
                             ),
                             _ => throw new NotSupportedException($"Unsupported source type: {source.GetType()}"),
                         };
