@@ -49,9 +49,9 @@ public static class ChartFeatureMatrix
         => _featureStrings[TypeToKey(measurementOrConfigurationType)][(int)ChartFeature.LegendDefaultPosition] switch
         {
             '.' or 'R' => CornerPosition.TopRight,
-            'r' => CornerPosition.TopLeft,
+            'r' => CornerPosition.BottomRight,
             'l' => CornerPosition.BottomLeft,
-            'L' => CornerPosition.BottomRight,
+            'L' => CornerPosition.TopLeft,
             _ => throw Checker.NewWrongPlaceException()
         };
 
