@@ -218,7 +218,9 @@ public abstract class ConfigurationBase : NotifierPropertyChanged, IDisposable
     {
         // Creates missing parent folders; NotNull rejects a bare root path, for which
         // GetDirectoryName returns null.
-        Directory.CreateDirectory(Path.GetDirectoryName(fileName).NotNull());
+        var directory = Path.GetDirectoryName(fileName).NotNull();
+        if (directory.Length > 0)
+            Directory.CreateDirectory(directory);
         File.WriteAllText(fileName, SerializeToJsonString(serializer));
     }
 

@@ -209,7 +209,9 @@ public abstract class ConfigurationBase : NotifierPropertyChanged, IDisposable
     public void SerializeToFile(string fileName, ConfigurationSerializer serializer)
     {
         // Creates the target folder first so that writing to a new path works.
-        Directory.CreateDirectory(Path.GetDirectoryName(fileName).NotNull());
+        var directory = Path.GetDirectoryName(fileName).NotNull();
+        if (directory.Length > 0)
+            Directory.CreateDirectory(directory);
         File.WriteAllText(fileName, SerializeToJsonString(serializer));
     }
 
