@@ -43,6 +43,10 @@ namespace LorbeLix.Measurements.Base
         /// </summary>
         private readonly Dictionary<string, PropertyInfo> _numericParameters = [];
         /// <summary>
+        /// The NumericParameter instance each tracked name currently has a handler attached to.
+        /// </summary>
+        private readonly Dictionary<string, INotifyPropertyChanged> _numericParameterInstances = [];
+        /// <summary>
         /// Overlaps the two maps: a name in this set emits on PresentationAffected instead of
         /// setting IsAcquisitionAffected.
         /// </summary>
@@ -185,8 +189,8 @@ namespace LorbeLix.Measurements.Base
                 return;
             }
 
-            // Must run while _numericParameters and _configuration are still set, because the
-            // detach reads each property's value through both.
+            // Must run while _numericParameters is still set, because the detach walks its
+            // names.
             foreach (var name in _numericParameters.Keys)
             {
                 UnsubscribeNumericParameter(name);
@@ -217,13 +221,13 @@ namespace LorbeLix.Measurements.Base
             if (parameter != null)
             {
                 parameter.PropertyChanged += NumericParameterChanged;
+                _numericParameterInstances[name] = parameter;
             }
         }
 
         private void UnsubscribeNumericParameter(string name)
         {
-            var parameter = (INotifyPropertyChanged)_numericParameters[name].GetValue(_configuration);
-            if (parameter != null)
+            if (_numericParameterInstances.Remove(name, out var parameter))
             {
                 parameter.PropertyChanged -= NumericParameterChanged;
             }
@@ -286,7 +290,8 @@ namespace LorbeLix.Measurements.Base
             // it is for its Value.
             Checker.ShouldBe(e.PropertyName == nameof(NumericParameter<int>.Value));
 
-            if (_presentationParameters.Contains(e.PropertyName))
+            var name = _numericParameterInstances.FirstOrDefault(p => ReferenceEquals(p.Value, sender)).Key;
+            if (name != null && _presentationParameters.Contains(name))
             {
                 NotifyPresentationAffected();
             }
