@@ -49,7 +49,7 @@ public static class Exporter
         for (int k = 0; k < maxCount; k++)
         {
             string timeStamp = k < timeStamps.Length ? timeStamps[k].ToString() : "";
-            string dataEntry = k < data.Length ? data[k].ToString().NotNull() : "";
+            string dataEntry = k < data.Length ? Convert.ToString(data[k], CultureInfo.InvariantCulture).NotNull() : "";
             writer.WriteLine($"{timeStamp}{_seperator}{dataEntry}");
         }
     }
