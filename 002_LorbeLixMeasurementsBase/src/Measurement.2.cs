@@ -49,6 +49,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement>
     protected IReadOnlyList<TBackendMeasurement> BackendMeasurements { get; set; } = [];
     
     private readonly List<IChannelSource> _channelsToStop = [];
+    private string? _configurationIdAtStart;
 
     private MetaTimeTagger MetaTimeTagger => InstrumentsContext.MetaTimeTagger;
     
@@ -281,6 +282,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement>
         // Captured on the UI thread so the worker starts and stops channels under the ID valid at
         // start.
         string configurationIdAtStart = _configuration.Id;
+        _configurationIdAtStart = configurationIdAtStart;
 
         IReadOnlyList<IChannelSource> prerequisiteChannelsAtStart;
 
@@ -393,7 +395,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement>
             {
                 var channel = _channelsToStop[i];
                 _logger.LogDebug("{Name}: stopping...", channel.ToString());
-                channel.StopChannel(_configuration.Id);
+                channel.StopChannel(_configurationIdAtStart ?? _configuration.Id);
                 _channelsToStop.RemoveAt(i);
             }
             
@@ -586,7 +588,8 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement>
                             // Here a fresh frame is saved without publishing it to CurrentData,
                             // which is only refreshed between repetitions.
                             var data = GetData();
-                            AutosaveMainData(autosaveFilepath, data.MeasurementData);
+                            if (data?.MeasurementData != null)
+                                AutosaveMainData(autosaveFilepath, data.MeasurementData);
                             timestampToAutosaveNext += _autosaveInterval;
                         }
 

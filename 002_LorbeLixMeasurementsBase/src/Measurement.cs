@@ -391,6 +391,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
     /// task, the two never overlap.
     /// </summary>
     private readonly List<IChannelSource> _channelsToStop = [];
+    private string? _configurationIdAtStart;
     
     private ChannelCollectionSnapshot _mainChannelsAtStart = ChannelCollectionSnapshot.Empty;
     private ChannelCollectionSnapshot _monitorChannelsAtStart = ChannelCollectionSnapshot.Empty;
@@ -576,6 +577,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
         }
 
         string configurationIdAtStart = Configuration.Id;
+        _configurationIdAtStart = configurationIdAtStart;
         
         Task completeTask;
         TaskScheduler postWork;
@@ -701,7 +703,7 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
             {
                 var processor = _channelsToStop[iProcessor];
                 _logger.LogDebug("Channel {UserChannelName}: stopping...", processor.ToString());
-                processor.StopChannel(Configuration.Id);
+                processor.StopChannel(_configurationIdAtStart ?? Configuration.Id);
                 _channelsToStop.RemoveAt(iProcessor);
             }
 
