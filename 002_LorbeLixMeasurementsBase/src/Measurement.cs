@@ -947,8 +947,11 @@ public abstract class Measurement<TConfiguration, TBackendMeasurement> :
                         {
                             _autosaveMainDataFilepath ??= GetAutosaveFilepath(autosaveDirectory,
                                 measurementName, measurementStartTime, repetitionCount);
-                            DataFrame data = GetData();
-                            AutosaveMainData(_autosaveMainDataFilepath, data.MeasurementData);
+                            DataFrame? data = GetData();
+                            if (data is not null)
+                            {
+                                AutosaveMainData(_autosaveMainDataFilepath, data.MeasurementData);
+                            }
                             nextSave += _autosaveInterval;
                         }
 
