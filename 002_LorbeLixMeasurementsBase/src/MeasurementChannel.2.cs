@@ -194,7 +194,8 @@ public class MeasurementChannel : NotifierPropertyChanged
 
     // Takes a snapshot of the heads at call time, so the index check below uses the current head
     // count.
-    var heads = processorConfig.GetProcessorHeadsObservable().AsObservableList().Items.ToList();
+    using var headsList = processorConfig.GetProcessorHeadsObservable().AsObservableList();
+    var heads = headsList.Items.ToList();
     // The index stays -1 until a head is chosen, so an unselected or stale head lands here and
     // yields the "??" placeholder.
     if(_channelHeadIndex < 0 || _channelHeadIndex >= heads.Count)
