@@ -98,6 +98,7 @@ public class MeasurementChannelMultilist : MeasurementChannelList
 		// longer need.
 		Checker.ShouldBe(_sublists.Remove(sublist), "ok");
 		Checker.ShouldBe(!_sublists.Items.Contains(sublist));
+		NotifyPropertyChanged(nameof(SublistCount));
 		AssignUniqueChannelGroupNames();
 	}
 
