@@ -34,6 +34,13 @@ public class MeasurmenetChannelListConverter : JsonConverter<MeasurementChannelL
 		JsonSerializerOptions options)
 	{
 		// Serializes by runtime type so derived lists keep their own properties.
+		if (value.GetType() == typeof(MeasurementChannelList))
+		{
+			var inner = new JsonSerializerOptions(options);
+			inner.Converters.Remove(this);
+			JsonSerializer.Serialize(writer, value, value.GetType(), inner);
+			return;
+		}
 		JsonSerializer.Serialize(writer, value, value.GetType(), options);
 	}
 }
