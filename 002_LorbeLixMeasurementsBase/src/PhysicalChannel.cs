@@ -261,7 +261,7 @@ public sealed class PhysicalChannel : ChannelBase, IDisposable
     /// <summary>
     /// Polls the getter whenever the refresh stream or extraTrigger fires, and passes only changed
     /// values to the setter on the main thread. The current value is sent first, synchronously, at
-    /// bind time. Errors are swallowed, so a failing getter ends that binding quietly.
+    /// bind time. A failing read is skipped quietly, and the binding keeps polling.
     /// </summary>
     private void BindParameter<T, TAny>(Func<T> getter, Action<T> setter, IObservable<TAny>? extraTrigger = null)
     {
@@ -270,7 +270,7 @@ public sealed class PhysicalChannel : ChannelBase, IDisposable
             trigger = trigger.Merge(extraTrigger.Select(_ => Unit.Default));
         
         trigger
-            .Select(_ => getter.Invoke())
+            .SelectMany(_ => Observable.Defer(() => Observable.Return(getter.Invoke())).Catch(Observable.Empty<T>()))
             .DistinctUntilChanged()
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .StartWith(getter.Invoke())
