@@ -105,8 +105,8 @@ public class DirtTracker : NotifierPropertyChanged
         if (_configuration is null)
             return;
 
-        // Must run before _configuration is cleared, because it reads the parameter objects from
-        // the configuration.
+        // Must run before _numericParameters is cleared, because it walks the tracked parameter
+        // names.
         foreach (var parameterName in _numericParameters.Keys)
             UnsubscribeNumericParameter(parameterName);
 
@@ -129,13 +129,15 @@ public class DirtTracker : NotifierPropertyChanged
         // A null parameter value is skipped; it will be picked up when the property is later set.
         var parameter = (INotifyPropertyChanged?)_numericParameters[name].GetValue(_configuration);
         if (parameter != null)
+        {
             parameter.PropertyChanged += NumericParameterChanged;
+            _subscribedNumericParameters[name] = parameter;
+        }
     }
 
     private void UnsubscribeNumericParameter(string name)
     {
-        var parameter = (INotifyPropertyChanged?)_numericParameters[name].GetValue(_configuration);
-        if (parameter != null)
+        if (_subscribedNumericParameters.Remove(name, out var parameter))
             parameter.PropertyChanged -= NumericParameterChanged;
     }
 
@@ -172,13 +174,14 @@ public class DirtTracker : NotifierPropertyChanged
 
     /// <summary>
     /// The event names the inner Value property, not the configuration property, so the
-    /// presentation lookup below uses "Value" and this path sets the acquisition flag unless a
-    /// presentation parameter is itself named Value.
+    /// configuration property is found from the sending parameter object for the presentation
+    /// lookup below.
     /// </summary>
     private void NumericParameterChanged(object? _, PropertyChangedEventArgs e)
     {
         Checker.ShouldBe(e.PropertyName == nameof(NumericParameter<int>.Value));
-        if (_presentationParameters.Contains(e.PropertyName!))
+        var name = _subscribedNumericParameters.FirstOrDefault(p => ReferenceEquals(p.Value, _)).Key;
+        if (name != null && _presentationParameters.Contains(name))
             IsPresentationAffected = true;
         else
             IsAcquisitionAffected  = true;
@@ -188,5 +191,6 @@ public class DirtTracker : NotifierPropertyChanged
     private readonly Dictionary<string, PropertyInfo> _regularParameters   = [];
     private readonly Dictionary<string, PropertyInfo> _numericParameters   = [];
     private readonly HashSet<string>                  _presentationParameters = [];
+    private readonly Dictionary<string, INotifyPropertyChanged> _subscribedNumericParameters = [];
     private ConfigurationBase?                        _configuration;
 }
