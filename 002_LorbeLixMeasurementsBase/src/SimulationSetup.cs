@@ -105,7 +105,7 @@ public sealed class AntibunchingSetup : SimulationSetup
 
     [DisplayName("Dead time")]
     [Category(_detector2Category)]
-    [Value(0.000_000_125)]
+    [Value(0.000_000_001_25)]
     public string DeadTime2 { get; set; } = "1.25 ns";
 
     private readonly MetaTimeTagger _metatimetagger = InstrumentsContext.MetaTimeTagger;
