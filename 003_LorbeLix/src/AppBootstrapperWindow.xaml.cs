@@ -33,6 +33,7 @@ public partial class AppBootstrapperWindow : ChromelessWindow, IViewFor<AppBoots
     private (WindowState state, double width, double height)? _lastCreateMeasurementViewInfo;
     private CreateMeasurementViewModel? _lastCreateMeasurementViewModel;
     private bool _initialized;
+    private bool _closeAfterSave;
     private double _lastWidthInNormalState;
     private double _lastHeightInNormalState;
     private readonly DateTimeOffset _sessionStarted;
@@ -313,7 +314,7 @@ public partial class AppBootstrapperWindow : ChromelessWindow, IViewFor<AppBoots
                 const string recipient = "support@vendor.example";
                 var subject = $"Feedback Time Tagger Lab {ProductInfo.Instance.FriendlyDescription}";
                 var body = $"Dear support team,{Environment.NewLine}{Environment.NewLine}";
-                var email = $"mailto:{recipient}?subject={subject}&body={body}";
+                var email = $"mailto:{recipient}?subject={Uri.EscapeDataString(subject)}&body={Uri.EscapeDataString(body)}";
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = email,
@@ -440,6 +441,9 @@ public partial class AppBootstrapperWindow : ChromelessWindow, IViewFor<AppBoots
         if (!ViewModel.NotNull().ProfileHolder.IsProfileSet)
             return;
 
+        if (_closeAfterSave)
+            return;
+
         var messageText = "Do you want to save the current workspace?";
         if (ViewModel.NotNull().HasWorkspaceBreakingChanges)
             messageText = "This device configuration was created with an older version of Time Tagger Lab. Saving will update it to the current format, which may be incompatible with older versions. " + messageText;
@@ -452,11 +456,14 @@ public partial class AppBootstrapperWindow : ChromelessWindow, IViewFor<AppBoots
         if (cancel)
             e.Cancel = true;
         else if (result == true)
+        {
+            e.Cancel = true;
             try
             {
-                if (!await ViewModel.NotNull().SaveWorkspace())
+                if (await ViewModel.NotNull().SaveWorkspace())
                 {
-                    e.Cancel = true;
+                    _closeAfterSave = true;
+                    Dispatcher.BeginInvoke(new Action(Close));
                 }
             }
             catch (Exception)
@@ -466,6 +473,7 @@ public partial class AppBootstrapperWindow : ChromelessWindow, IViewFor<AppBoots
                 e.Cancel = true;
                 throw;
             }
+        }
     }
 
     /// <summary>
