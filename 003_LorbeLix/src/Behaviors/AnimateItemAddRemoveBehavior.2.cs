@@ -213,7 +213,7 @@ public class AnimateItemAddRemoveBehavior : Behavior<ItemsControl>
         }
 
         // FillBehavior.Stop hands the margin back to its local value once the animation ends.
-        var storyboard = new ThicknessAnimation { From = from, To = margin, Duration = _duration, EasingFunction = _easingFunction, FillBehavior = FillBehavior.Stop, IsAdditive = true };
+        var storyboard = new ThicknessAnimation { From = from, To = margin, Duration = _duration, EasingFunction = _easingFunction, FillBehavior = FillBehavior.Stop, IsAdditive = false };
         elementToAnimate.BeginAnimation(FrameworkElement.MarginProperty, storyboard);
     }
 }
