@@ -907,6 +907,7 @@ namespace LorbeLix.Behaviors
             }
 
             var targets = new Dictionary<FrameworkElement, (Thickness Margin, Thickness BaseMargin)>();
+            var harvestedSides = new HashSet<(FrameworkElement, GapSide)>();
             foreach (var activeGap in _activeRemovalGaps)
             {
                 if (!targets.TryGetValue(activeGap.Target, out var margins))
@@ -918,6 +919,13 @@ namespace LorbeLix.Behaviors
                         (Thickness)activeGap.Target.GetAnimationBaseValue(
                             FrameworkElement.MarginProperty));
                     targets.Add(activeGap.Target, margins);
+                }
+
+                // Gaps that share a target and side were combined into one margin, so that
+                // margin is read back only once.
+                if (!harvestedSides.Add((activeGap.Target, activeGap.Side)))
+                {
+                    continue;
                 }
 
                 // Example: a Top gap of 60 over a base Top of 5, now at 35, leaves 30 to add back
