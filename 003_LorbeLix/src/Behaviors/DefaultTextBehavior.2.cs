@@ -82,7 +82,7 @@ public class DefaultTextBehavior : Behavior<TextBox>
 
     /// <summary>
     /// Stores the current Text binding so ShowOriginal can restore it; when Text had no binding,
-    /// nothing is restored and the default text stays in the box.
+    /// ShowOriginal clears the default text instead.
     /// </summary>
     private void ShowDefault()
     {
@@ -103,6 +103,11 @@ public class DefaultTextBehavior : Behavior<TextBox>
             // Rebinding with the stored binding replaces the one-way default-text binding and
             // brings back the original value.
             AssociatedObject.SetBinding(TextBox.TextProperty, _originalBinding.ParentBindingBase);
+        }
+        else if (GetIsDefaultTextShown(AssociatedObject))
+        {
+            BindingOperations.ClearBinding(AssociatedObject, TextBox.TextProperty);
+            AssociatedObject.Text = string.Empty;
         }
         SetIsDefaultTextShown(AssociatedObject, false);
     }
