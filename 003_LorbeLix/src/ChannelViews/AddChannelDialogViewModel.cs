@@ -193,11 +193,12 @@ public class AddChannelDialogViewModel : ReactiveObject
         }
 
         // The configuration is added as IChannel; a source that does not implement IChannel adds
-        // null to the pool. The same instance stays in Configuration, so adding twice puts the
-        // same object in the pool twice.
+        // null to the pool. A fresh instance of the selected source then replaces Configuration,
+        // so each add puts a new object in the pool.
         _channelPool.AvailableChannels.Add(Configuration as IChannel);
         _logger.LogDebug(Configuration.DisplayName + " added without any checks!");
         _logger.LogInformation(Configuration.DisplayName + " added");
+        SelectChannelSource();
     }
 
     /// <summary>
