@@ -84,7 +84,7 @@ public partial class ChannelPoolView
                 {
                     _channelsListBox.SelectedIndex = 0;
                 }
-            });
+            }).DisposeWith(disposables);
 
             _navigatePreviousButton.Events().Click.Subscribe(_ =>
             {
@@ -99,7 +99,7 @@ public partial class ChannelPoolView
                 {
                     _channelsListBox.SelectedIndex = _channelsListBox.Items.Count - 1;
                 }
-            });
+            }).DisposeWith(disposables);
         });
         // Set outside WhenActivated so the selector is in place before any items are bound.
         _channelsListBox.ItemTemplateSelector = new TemplateSelector();
