@@ -42,10 +42,10 @@ public partial class PhysicalChannelEditView
         this.OneWayBind(ViewModel, vm => vm.PhysicalChannel.DeadTimeP.ExpectedUnitFactor,
             v => v._pChDeadTimeTxtBx.ExpectedUnitFactor).DisposeWith(disposables);
         // The box edits a nullable double while the model holds a long; writing back truncates
-        // toward zero, and an empty box makes vv.Value throw, so the model keeps its last value.
+        // toward zero, and an empty box leaves the model at its last value.
         this.Bind(ViewModel, vm => vm.PhysicalChannel.DeadTimeP.Value, v => v._pChDeadTimeTxtBx.Value, _pChDeadTimeTxtBx.UpdateOnEnterAndLostFocus(),
             vm => (double?)vm,
-            vv => (long)vv.Value).DisposeWith(disposables);
+            vv => (long)(vv ?? ViewModel!.PhysicalChannel.DeadTimeP.Value)).DisposeWith(disposables);
 
         this.OneWayBind(ViewModel, vm => vm.PhysicalChannel.DelayP.MaxValue, v => v._pChDelayTxtBx.Maximum)
             .DisposeWith(disposables);
@@ -58,13 +58,13 @@ public partial class PhysicalChannelEditView
         // to the device.
         this.Bind(ViewModel, vm => vm.PhysicalChannel.DelayP.Value, v => v._pChDelayTxtBx.Value, _pChDelayTxtBx.UpdateOnEnterAndLostFocus(),
             vm => (double?)vm,
-            vv => (long)vv.Value).DisposeWith(disposables);
+            vv => (long)(vv ?? ViewModel!.PhysicalChannel.DelayP.Value)).DisposeWith(disposables);
 
 
         // Event dividers are unsigned in the model but shown through a long? box; a cleared box
-        // throws on vv.Value and a negative entry wraps around when cast to uint.
+        // or a negative entry leaves the model at its last value.
         this.Bind(ViewModel, vm => vm.PhysicalChannel.EventDividerP, v => v._pChEventDividerTxtBx.Value, _pChEventDividerTxtBx.UpdateOnEnterAndLostFocus(), vm => (long?)vm,
-            vv => (uint)vv.Value!).DisposeWith(disposables);
+            vv => vv is >= 0 ? (uint)vv.Value : ViewModel!.PhysicalChannel.EventDividerP).DisposeWith(disposables);
         this.OneWayBind(ViewModel, vm => vm.IsVirtualDevice,
             v => v._pChEventDividerTxtBx.Visibility,
             value => value ? Visibility.Collapsed : Visibility.Visible).DisposeWith(disposables);
@@ -85,7 +85,7 @@ public partial class PhysicalChannelEditView
             v => v._nChDeadTimeTxtBx.ExpectedUnitFactor).DisposeWith(disposables);
         this.Bind(ViewModel, vm => vm.PhysicalChannel.DeadTimeN.Value, v => v._nChDeadTimeTxtBx.Value, _nChDeadTimeTxtBx.UpdateOnEnterAndLostFocus(),
             vm => (double?)vm,
-            vv => (long)vv.Value).DisposeWith(disposables);
+            vv => (long)(vv ?? ViewModel!.PhysicalChannel.DeadTimeN.Value)).DisposeWith(disposables);
 
         this.OneWayBind(ViewModel, vm => vm.PhysicalChannel.DelayN.MaxValue, v => v._nChDelayTxtBx.Maximum)
             .DisposeWith(disposables);
@@ -96,10 +96,10 @@ public partial class PhysicalChannelEditView
             v => v._nChDelayTxtBx.ExpectedUnitFactor).DisposeWith(disposables);
         this.Bind(ViewModel, vm => vm.PhysicalChannel.DelayN.Value, v => v._nChDelayTxtBx.Value, _nChDelayTxtBx.UpdateOnEnterAndLostFocus(),
             vm => (double?)vm,
-            vv => (long)vv.Value).DisposeWith(disposables);
+            vv => (long)(vv ?? ViewModel!.PhysicalChannel.DelayN.Value)).DisposeWith(disposables);
 
         this.Bind(ViewModel, vm => vm.PhysicalChannel.EventDividerN, v => v._nChEventDividerTxtBx.Value, _nChEventDividerTxtBx.UpdateOnEnterAndLostFocus(), vm => (long?)vm,
-            vv => (uint)vv.Value!).DisposeWith(disposables);
+            vv => vv is >= 0 ? (uint)vv.Value : ViewModel!.PhysicalChannel.EventDividerN).DisposeWith(disposables);
         // The falling-edge divider is locked on a virtual device.
         this.OneWayBind(ViewModel, vm => vm.IsVirtualDevice,
             v => v._nChEventDividerTxtBx.IsReadOnly).DisposeWith(disposables);
