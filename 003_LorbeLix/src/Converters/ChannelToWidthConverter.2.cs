@@ -52,8 +52,7 @@ public class ChannelToWidthConverter : IMultiValueConverter
             }
         }
 
-        // Returned as a boxed int, unlike the double returned above.
-        return 0;
+        return 0.0;
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

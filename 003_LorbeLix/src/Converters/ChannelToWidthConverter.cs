@@ -34,7 +34,7 @@ public class ChannelToWidthConverter : IMultiValueConverter
             }
         }
 
-        return 0;
+        return 0d;
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
