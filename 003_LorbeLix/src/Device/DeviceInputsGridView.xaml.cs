@@ -64,6 +64,12 @@ public partial class DeviceInputsGridView
         {
             _mainScrollViewer.LineUp();
         }
+
+        // Wheel input over an open drop-down list comes from its popup, which has a presentation
+        // source of its own; it is left unhandled so that list still scrolls.
+        e.Handled = e.OriginalSource is System.Windows.DependencyObject source
+                    && System.Windows.PresentationSource.FromDependencyObject(source)
+                    == System.Windows.PresentationSource.FromVisual(this);
     }
 
     private void UIElement_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
