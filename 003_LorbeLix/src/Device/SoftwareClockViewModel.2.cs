@@ -80,8 +80,10 @@ public class SoftwareClockViewModel : ReactiveValidationObject
                                        ReferenceFrequency,
                                        AveragingPeriods,
                                        x.Message);
-                    SwitchSoftwareClockOffCommand.Execute();
+                    SwitchSoftwareClockOffCommand.Execute().Subscribe();
                     IsClockOn = false;
+                    ClockChannel.Channel?.StopChannel(_measurementId);
+                    SynchronizationChannel.Channel?.StopChannel(_measurementId);
                     MessagingInteractions.ShowASubtleNotification("Could not enable reference software clock.", NotificationSeverity.Error);
                 });
 
@@ -102,6 +104,12 @@ public class SoftwareClockViewModel : ReactiveValidationObject
         // remains.
         SwitchSoftwareClockOnCommand.IsExecuting.ObserveOn(RxSchedulers.MainThreadScheduler).Subscribe(exe => IsBusy = exe);
         SwitchSoftwareClockOffCommand.IsExecuting.ObserveOn(RxSchedulers.MainThreadScheduler).Subscribe(exe => IsBusy = exe);
+
+        // The commands set the IsClockOn field on their worker thread; once one ends, the change is
+        // announced here, so the switch, the saved profile config and the stop-channels
+        // subscription follow it.
+        SwitchSoftwareClockOnCommand.Merge(SwitchSoftwareClockOffCommand).ObserveOn(RxSchedulers.MainThreadScheduler)
+                                    .Subscribe(_ => this.RaisePropertyChanged(nameof(IsClockOn)));
 
         ClearSynchonizationChannelCommand = ReactiveCommand.Create(() => { SynchronizationChannel.Channel = null; });
 
@@ -376,8 +384,8 @@ public class SoftwareClockViewModel : ReactiveValidationObject
                            MessagingInteractions.ShowASubtleNotification("Reference software clock enabled.");
 
                            ClockStatus  = "Status: NA";
-                           // Writes the backing field directly, so no change notification is
-                           // raised and the IsClockOn-false subscription does not fire.
+                           // Writes the backing field on this worker thread; the change is
+                           // announced on the main thread once the command ends.
                            _isClockOn = true;
                        });
     }
@@ -403,8 +411,9 @@ public class SoftwareClockViewModel : ReactiveValidationObject
 
                            MessagingInteractions.ShowASubtleNotification("Reference software clock disabled.");
 
-                           // Writes the backing field directly, so no notification is raised and
-                           // the stop-channels subscription is not triggered from here.
+                           // Writes the backing field on this worker thread; the change is
+                           // announced on the main thread once the command ends, which also
+                           // runs the stop-channels subscription.
                            _isClockOn = false;
                        });
     }
