@@ -69,7 +69,8 @@ public partial class ServerConfigurationView
             // and port cannot be changed while the server runs.
             this.WhenAnyValue(x => x._serverToggleSwitch.IsOn)
                 .Select(x => !x)
-                .BindTo(this, x => x._serverSettingsPanel.IsEnabled);
+                .BindTo(this, x => x._serverSettingsPanel.IsEnabled)
+                .DisposeWith(d);
 
             this.Bind(ViewModel, vm => vm.IsEnabled, v => v._serverToggleSwitch.IsOn)
                 .DisposeWith(d);
