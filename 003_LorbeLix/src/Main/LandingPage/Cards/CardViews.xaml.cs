@@ -11,16 +11,16 @@ public partial class CardViews : ResourceDictionary
         "To upgrade your license, please get in touch with sales@elrivik.com.";
 
     public static readonly string TtxImpedanceHighSwitchTooltipText =
-    "By default, Time Tagger X input channels switch to (50Ohm) termination after Time Tagger Lab starts up.\r\n" +
+    ("By default, Time Tagger X input channels switch to (50Ohm) termination after Time Tagger Lab starts up.\r\n" +
     "Use this switch to override this behavior and force a high impedance termination for all channels.\r\n" +
     "This configuration is saved in the workspace for future sessions and you can revert back to (50Ohm)\r\n" +
-    "for individual channels in the device Detailed View.".Replace("(50Ohm)", "50 Ω");
+    "for individual channels in the device Detailed View.").Replace("(50Ohm)", "50 Ω");
 
     public static readonly string TtxImpedanceLowSwitchTooltipText =
-    "By default, Time Tagger X input channels switch to (50Ohm) termination after Time Tagger Lab starts up.\r\n" +
+    ("By default, Time Tagger X input channels switch to (50Ohm) termination after Time Tagger Lab starts up.\r\n" +
     "Use this switch to override any saved high impedance configuration and enforce the default (50Ohm) termination for all channels.\r\n" +
     "This configuration is saved in the workspace for future sessions and you can change to high impedance termination for\r\n" +
-    "individual channels in the device Detailed View.".Replace("(50Ohm)", "50 Ω");
+    "individual channels in the device Detailed View.").Replace("(50Ohm)", "50 Ω");
 
     /// <summary>
     /// A Viewbox reports the text block's unscaled size, so a child larger than its Viewbox means
