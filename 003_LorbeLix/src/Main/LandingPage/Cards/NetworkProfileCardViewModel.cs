@@ -122,7 +122,8 @@ namespace LorbeLix.Main.LandingPage.Cards
                     .HandleErrorsAsMessages(_ => "Rename profile",
                         e => $"Renaming a profile failed: {e.Message}",
                         messagingInteractions,
-                        Cleanup);
+                        Cleanup)
+                    .DisposeWith(Cleanup);
 
             CancelRename = ReactiveCommand.Create(() =>
                                           {
