@@ -253,7 +253,8 @@ public class RealDeviceCardViewModel : DeviceCardViewModel
             .Select(tagger => _profilesManager.ObserveLocalProfile(tagger))
             .Switch()
             .ToProperty(this, x => x.Profile, out _profile, (IProfilePreview?)null, false,
-                RxSchedulers.MainThreadScheduler);
+                RxSchedulers.MainThreadScheduler)
+            .DisposeWith(Cleanup);
 
         this.WhenAnyValue(x => x.Profile)
             .WhereNotNull()
@@ -314,10 +315,13 @@ public class RealDeviceCardViewModel : DeviceCardViewModel
             .Subscribe(Refresh)
             .DisposeWith(Cleanup);
 
-        // This writes to the flavor passed to the constructor, not to a flavor later pushed
-        // through _flavorSubject.
-        this.WhenAnyValue(x => x.ForceImpedance)
-            .Subscribe(forceMode => flavor.ForceImpedance = forceMode)
+        // This writes to the current flavor, including a flavor later pushed through
+        // _flavorSubject.
+        this.WhenAnyValue(
+                x => x.Flavor,
+                x => x.ForceImpedance,
+                (flv, forceMode) => (flv, forceMode))
+            .Subscribe(x => x.flv.ForceImpedance = x.forceMode)
             .DisposeWith(Cleanup);
 
         // Every change of flavor or resolution copies the resolution into the flavor and refreshes
