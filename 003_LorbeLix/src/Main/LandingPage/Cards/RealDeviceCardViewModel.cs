@@ -192,7 +192,8 @@ public partial class RealDeviceCardViewModel : DeviceCardViewModel
                 (string serial, Resolution resolution) => new LocalProfileTagger(serial, resolution.ToString())
             ).Select(tagger => _profilesManager.ObserveLocalProfile(tagger))
             .Switch()
-            .ToProperty(this, x => x.Profile, out _profile, scheduler: RxSchedulers.MainThreadScheduler);
+            .ToProperty(this, x => x.Profile, out _profile, scheduler: RxSchedulers.MainThreadScheduler)
+            .DisposeWith(Cleanup);
 
         this.WhenAnyValue(x => x.Profile)
             .WhereNotNull()
