@@ -39,7 +39,7 @@ using ViewModels;
 
                 // The main window may be absent or of another type at activation, so the upgrade
                 // bindings are set up only when its view model is available.
-                var appBootstrapper = ((AppBootstrapperWindow)Application.Current.MainWindow)?.ViewModel;
+                var appBootstrapper = (Application.Current.MainWindow as AppBootstrapperWindow)?.ViewModel;
 
                 if (appBootstrapper != null)
                 {
@@ -88,7 +88,7 @@ using ViewModels;
                 {
                     var result = _dialog.ShowDialog();
                     interaction.SetOutput(result == System.Windows.Forms.DialogResult.OK ? _dialog.SelectedPath : string.Empty);
-                });
+                }).DisposeWith(disposables);
 
                 // Handlers are added on each activation and never removed, so repeated activation
                 // attaches them again; they only recompute visibility.
