@@ -93,11 +93,11 @@ public partial class CoincidencesProcessorConfigurationView : ReactiveUserContro
                            _navigatePreviousButton.Events().Click.Subscribe(_ => {
                                _channelControl.Direction = TransitioningContentControl.TransitionDirection.Right;
                                ViewModel.NotNull().CycleEditingChannel(-1);
-                           });
+                           }).DisposeWith(disposables);
                            _navigateNextButton.Events().Click.Subscribe(_ => {
                                _channelControl.Direction = TransitioningContentControl.TransitionDirection.Left;
                                ViewModel.NotNull().CycleEditingChannel(1);
-                           });
+                           }).DisposeWith(disposables);
                        });
     }
 
