@@ -43,8 +43,7 @@ public partial class MeasurementCategoryView : ReactiveUserControl<MeasurementCa
             this.OneWayBind(ViewModel, vm => vm.SelectedMeasurement!.Description.Tags, v => v._tagControl.ItemsSource).DisposeWith(d);
             this.OneWayBind(ViewModel, vm => vm.ConfigurationViewModel, v => v._configurationView.ViewModel).DisposeWith(d);
 
-            // Emptying the selection raises SelectionChanged, which flips the detail panel's
-            // visibility again.
+            // Emptying the selection raises SelectionChanged, which hides the detail panel.
             this.Events().KeyUp.Where(x => x.Key == Key.Escape).
                 Subscribe(_ => _allMeasurementsControl.SelectedItems.Clear()).DisposeWith(d);
         });
@@ -112,9 +111,9 @@ public partial class MeasurementCategoryView : ReactiveUserControl<MeasurementCa
             }
         }
 
-        // Every selection change, including a removal, alternates between an open panel with two
-        // columns and a closed panel with four.
-        if (_maximizedView.Visibility == Visibility.Visible)
+        // The panel is open with two columns while a measurement is selected, and closed with
+        // four columns when nothing is selected.
+        if (((ListBox)sender).SelectedItems.Count == 0)
         {
             _maximizedView.Visibility = Visibility.Collapsed;
             ViewModel!.NumberOfColumns = 4;
