@@ -218,7 +218,7 @@ public sealed class MeasurementCategoryViewModel : ReactiveValidationObject
         // After the copy is stored the panel gets a fresh default instance, so further edits never
         // reach the measurement just added; the window comes from the button's command parameter.
         Add(ConfigurationViewModel!.Configuration);
-        SetConfigurationViewModel(SelectedMeasurement!.Configuration);
+        SetConfigurationViewModel(ConfigurationViewModel!.Configuration);
         window.Close();
     }
 
