@@ -114,8 +114,9 @@ public partial class MeasurementConfigurationView : ReactiveUserControl<Measurem
       return;
     }
 
-    // This handler uses += instead of being added to the disposable, so each activation outside
-    // the creator attaches one more handler to the same button.
-    _linkSoftwareClockButton.Click += (_, _) => DockingHelperService.Instance.ActivateHomeTabDetailedView();
+    // This handler is added to the disposable, so it is removed when the view is deactivated.
+    _linkSoftwareClockButton.Events().Click
+      .Subscribe(_ => DockingHelperService.Instance.ActivateHomeTabDetailedView())
+      .DisposeWith(disposable);
   }
 }
