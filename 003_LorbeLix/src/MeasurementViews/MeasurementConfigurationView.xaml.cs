@@ -50,7 +50,8 @@ public partial class MeasurementConfigurationView : ReactiveUserControl<Measurem
             this.OneWayBind(ViewModel, vm => vm.HiddenProperties,
                 v => v._propertyGrid.PropertyGrid.HidePropertiesCollection).DisposeWith(disposable);
 
-            this.OneWayBind(ViewModel, vm => vm.IsMeasurementRunning, v => v._propertyGrid.IsMeasurementRunning);
+            this.OneWayBind(ViewModel, vm => vm.IsMeasurementRunning, v => v._propertyGrid.IsMeasurementRunning)
+                .DisposeWith(disposable);
 
             this.OneWayBind(ViewModel, vm => vm.Configuration,
                     v => v._propertyGrid.Configuration)
@@ -94,10 +95,11 @@ public partial class MeasurementConfigurationView : ReactiveUserControl<Measurem
             }
             else
             {
-                _linkSoftwareClockButton.Click += (_, _) =>
-                {
-                    DockingHelperService.Instance.ActivateHomeTabDetailedView();
-                };
+                _linkSoftwareClockButton.Events().Click
+                    .Subscribe(_ =>
+                    {
+                        DockingHelperService.Instance.ActivateHomeTabDetailedView();
+                    }).DisposeWith(disposable);
             }
         });
     }
