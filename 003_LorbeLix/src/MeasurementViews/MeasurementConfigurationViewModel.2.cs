@@ -159,9 +159,14 @@ public sealed class MeasurementConfigurationViewModel : ReactiveObject, IDisposa
         var channels = Configuration.ChannelGroups.Items.SelectMany(group => group.Channels.Items).ToArray();
         // Adding channels.Length keeps the sum non-negative before the modulo, so a step of -1
         // from the first channel wraps to the last. With 4 channels and no channel being edited,
-        // IndexOf gives -1, so step 1 lands on index 0 and step -1 on index 2. With no channels at
-        // all, the modulo divides by zero.
-        int index = (Array.IndexOf(channels, EditingChannel) + step + channels.Length) % channels.Length;
+        // step 1 lands on index 0 and step -1 on index 3. With no channels at all, nothing
+        // happens.
+        if (channels.Length == 0)
+            return;
+        int current = Array.IndexOf(channels, EditingChannel);
+        if (current < 0 && step < 0)
+            current = 0;
+        int index = (current + step + channels.Length) % channels.Length;
         EditChannel(channels[index]);
     }
 

@@ -158,8 +158,12 @@ public class ProcessorConfigurationViewModel : ReactiveObject, IDisposable
 
     // turn tree into sequence
     var edit_channels = Configuration.ChannelGroups.Items.SelectMany(group => group.Channels.Items).ToArray();
+    if (edit_channels.Length == 0)
+      return;
     // find currently edited channel's current index
     var index_this = Array.IndexOf(edit_channels, EditingChannel);
+    if (index_this < 0 && step < 0)
+      index_this = 0;
     // add step and modulo
     // +N to avoid negativity
     var index_next = (index_this + step + edit_channels.Length) % edit_channels.Length;
