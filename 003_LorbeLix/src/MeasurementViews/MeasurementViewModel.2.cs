@@ -65,10 +65,9 @@ public sealed partial class MeasurementViewModel : ReactiveObject, IDisposable
         ChartsViewModel = new ChartsViewModel(
             Measurement,
             ApplicationSettings.Instance.ChartSettings
-        );
+        ).DisposeWith(_cleanup);
 
-        // Owned by this view model and disposed with it; ChartsViewModel is not added to the
-        // cleanup.
+        // Owned by this view model and disposed with it, as ChartsViewModel is.
         ProgressViewModel = new MeasurementProgressViewModel(Measurement).DisposeWith(_cleanup);
         
         // Enable-state streams come from the measurement and may fire off the UI thread, so they
