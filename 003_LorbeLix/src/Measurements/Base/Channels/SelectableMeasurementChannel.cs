@@ -21,8 +21,7 @@ public class SelectableMeasurementChannel : NotifierPropertyChanged
 
         // Bit position is the channel's index in the list; a channel not in the list gives -1.
         var index = channelList.Channels.Items.IndexOf(channel);
-        // 1 << index is a 32-bit int and shifts modulo 32, so channels at index 32 or above test a
-        // lower bit; -1 tests bit 31.
-        IsSelected = ((long)channelMask.Mask & (1 << index)) != 0;
+        // The mask is tested as 64 bits; a channel not in the list, or beyond bit 63, is not selected.
+        IsSelected = index >= 0 && index < 64 && ((long)channelMask.Mask & (1L << index)) != 0;
     }
 }
