@@ -36,21 +36,21 @@ internal static class Tiler
                 var dockSide = DockingManager.GetSideInDockedMode(child);
                 if (dockSide == DockSide.Left)
                 {
-                    left = Math.Max(left, child.PointToScreen(new System.Windows.Point(child.ActualWidth, 0)).X + System.Windows.SystemParameters.ResizeFrameVerticalBorderWidth / dpiRatioX);
+                    left = Math.Max(left, child.PointToScreen(new System.Windows.Point(child.ActualWidth, 0)).X + System.Windows.SystemParameters.ResizeFrameVerticalBorderWidth * dpiRatioX);
                 }
                 else if (dockSide == DockSide.Top)
                 {
-                    top = Math.Max(top, child.PointToScreen(new System.Windows.Point(0, child.ActualHeight)).Y + System.Windows.SystemParameters.ResizeFrameHorizontalBorderHeight / dpiRatioY);
+                    top = Math.Max(top, child.PointToScreen(new System.Windows.Point(0, child.ActualHeight)).Y + System.Windows.SystemParameters.ResizeFrameHorizontalBorderHeight * dpiRatioY);
                 }
                 else if (dockSide == DockSide.Right)
                 {
-                    right = Math.Min(right, child.PointToScreen(new System.Windows.Point(0, 0)).X - System.Windows.SystemParameters.ResizeFrameVerticalBorderWidth / dpiRatioX);
+                    right = Math.Min(right, child.PointToScreen(new System.Windows.Point(0, 0)).X - System.Windows.SystemParameters.ResizeFrameVerticalBorderWidth * dpiRatioX);
                 }
                 else if (dockSide == DockSide.Bottom)
                 {
                     // The bottom edge also reserves a caption height as well as the frame, unlike
                     // the other three sides.
-                    bottom = Math.Min(bottom, child.PointToScreen(new System.Windows.Point(0, 0)).Y - (System.Windows.SystemParameters.WindowCaptionHeight + System.Windows.SystemParameters.ResizeFrameHorizontalBorderHeight) / dpiRatioY);
+                    bottom = Math.Min(bottom, child.PointToScreen(new System.Windows.Point(0, 0)).Y - (System.Windows.SystemParameters.WindowCaptionHeight + System.Windows.SystemParameters.ResizeFrameHorizontalBorderHeight) * dpiRatioY);
                 }
             }
         }

@@ -66,21 +66,21 @@ internal static class Tiler
             minX = Math.Max(
               minX,
               element.PointToScreen(new System.Windows.Point(element.ActualWidth, 0)).X +
-                SystemParameters.ResizeFrameVerticalBorderWidth / dpiX
+                SystemParameters.ResizeFrameVerticalBorderWidth * dpiX
             );
             break;
           case DockSide.Top:
             minY = Math.Max(
               minY,
               element.PointToScreen(new System.Windows.Point(0, element.ActualHeight)).Y +
-                SystemParameters.ResizeFrameHorizontalBorderHeight / dpiY
+                SystemParameters.ResizeFrameHorizontalBorderHeight * dpiY
             );
             break;
           case DockSide.Right:
             maxX = Math.Min(
               maxX,
               element.PointToScreen(new System.Windows.Point(0, 0)).X -
-                SystemParameters.ResizeFrameVerticalBorderWidth / dpiX
+                SystemParameters.ResizeFrameVerticalBorderWidth * dpiX
             );
             break;
           case DockSide.Bottom:
@@ -89,7 +89,7 @@ internal static class Tiler
             maxY = Math.Min(
               maxY,
               element.PointToScreen(new System.Windows.Point(0, 0)).Y -
-                (SystemParameters.WindowCaptionHeight + SystemParameters.ResizeFrameHorizontalBorderHeight) / dpiY
+                (SystemParameters.WindowCaptionHeight + SystemParameters.ResizeFrameHorizontalBorderHeight) * dpiY
             );
             break;
         }
