@@ -224,7 +224,7 @@ public sealed class DockingHelperService
             && e.OriginalSource is ContentControl { Content: ViewModelViewHost { ViewModel: MeasurementViewModel measurementView } })
         {
             // Possibly select the measurement, this call also may result in the measurement being loaded into a processor
-            if (this._measurementPoolViewModel.MeasurementMiniViewModel.Measurement != measurementView.Measurement)
+            if (this._measurementPoolViewModel.MeasurementMiniViewModel?.Measurement != measurementView.Measurement)
             {
                 this._measurementPoolViewModel.SelectActiveMeasurement(measurementView.Measurement);
             }
@@ -298,7 +298,7 @@ public sealed class DockingHelperService
         // Screen coordinates are device pixels, while WPF window rects are device-independent
         // units, so each value is divided by the monitor's DPI scale. At 150%, for example, x 384
         // becomes 256.
-        var rect = new Rect(windowRectX / dpi.DpiScaleX, windowRectY / dpi.DpiScaleY, maxWidth / dpi.DpiScaleX, maxHeight / dpi.DpiScaleX);
+        var rect = new Rect(windowRectX / dpi.DpiScaleX, windowRectY / dpi.DpiScaleY, maxWidth / dpi.DpiScaleX, maxHeight / dpi.DpiScaleY);
         DockingManager.SetFloatingWindowRect(contentControl, rect);
     }
 

@@ -283,7 +283,7 @@ public sealed class DockingHelperService
         if (e.OriginalSource is not ContentControl {Content: ViewModelViewHost {ViewModel: MeasurementViewModel measurementVm}}) return;
 
         // workaround to suppress meas mini being set again from source in MeasurementPoolViewModel  => cyclic dependency
-        if (_measurementPoolViewModel.MeasurementMiniViewModel.Measurement != measurementVm.Measurement)
+        if (_measurementPoolViewModel.MeasurementMiniViewModel?.Measurement != measurementVm.Measurement)
         {
            // The call is skipped when the mini view already shows this measurement. Init's
            // subscription turns a new mini view model into ActivateMeasurementWindow, which can
@@ -405,7 +405,7 @@ public sealed class DockingHelperService
             leftScreenPixel / dpi.DpiScaleX,
             topScreenPixel / dpi.DpiScaleY,
             windowWidth / dpi.DpiScaleX,
-            windowHeight / dpi.DpiScaleX);
+            windowHeight / dpi.DpiScaleY);
         DockingManager.SetFloatingWindowRect(contentControl, rect);
     }
 
