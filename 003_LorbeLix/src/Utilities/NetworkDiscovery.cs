@@ -82,7 +82,7 @@ public class NetworkDiscovery : INetworkDiscovery
     /// Each device owns its flavor and location subscriptions, which are connected immediately and
     /// live until the device is disposed.
     /// </summary>
-    private class NetworkDevice : INetworkDevice
+    private class NetworkDevice : INetworkDevice, IDisposable
     {
         public string Address { get; }
         public int Port { get; }
