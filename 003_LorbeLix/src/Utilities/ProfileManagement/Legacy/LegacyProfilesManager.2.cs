@@ -110,7 +110,8 @@ public class LegacyProfilesManager : IProfilesManager
     {
         var directory = new DirectoryInfo(_workspaceRoot);
         // Removes the root itself, then recreates it empty, so the root exists afterwards.
-        LegacyProfilesManager.ForceDeleteDirectory(directory, true);
+        if (directory.Exists)
+            LegacyProfilesManager.ForceDeleteDirectory(directory, true);
         directory.Create();
 
         _profilesSource.Clear();
