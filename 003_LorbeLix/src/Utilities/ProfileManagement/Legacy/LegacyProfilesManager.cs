@@ -190,7 +190,11 @@ public class LegacyProfilesManager : IProfilesManager
         // Attributes are reset to Normal across the tree first, so read-only entries do not block
         // the recursive delete; the empty folder is then recreated and every cached profile
         // dropped.
-        ForceDeleteDirectory(workspace, true);
+        if (workspace.Exists)
+        {
+            ForceDeleteDirectory(workspace, true);
+        }
+
         workspace.Create();
         _profilesSource.Clear();
     }
