@@ -38,7 +38,7 @@ public class ShutdownHost : IRequestShutdown
         {
             // Handlers run one after another in registration order, each awaited before the next.
             // A handler that throws does not stop the rest.
-            foreach (var handler in _handlers)
+            foreach (var handler in _handlers.ToArray())
             {
                 // Check if cancellation was requested
                 cancellationToken.ThrowIfCancellationRequested();
