@@ -48,7 +48,7 @@ public class ShutdownHost : IRequestShutdown, IDisposable
 
   private async Task GracefulShutdown(string shutdownReason, CancellationToken cancellationToken = default)
   {
-    foreach (var handler in _handlers)
+    foreach (var handler in _handlers.ToArray())
     {
       // Disposing the host disposes the scheduled work and cancels this token, so the check, made
       // before each handler, stops the remaining handlers.
