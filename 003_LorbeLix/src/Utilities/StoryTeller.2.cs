@@ -49,6 +49,11 @@ public static class StoryTeller
         // one of the sum heads.
         var explanations = predecessors.ToHashSet().ToLookup(predecessor => predecessor.Tails.Any(head => sumHeads.Contains(head.NotNull())), predecessor => predecessor.GetName());
         
+        if (!explanations[true].Any())
+        {
+            return messagePrefix;
+        }
+        
         var directSuccessors = explanations[true].Order().ToArray();
         var indirectSuccessors = explanations[false].Order().ToArray();
 
