@@ -143,7 +143,7 @@ public class MainViewModel : ReactiveObject, IDisposable
         OpenDownloadPageCommand = ReactiveCommand.Create(() => Process.Start("explorer.exe", "https://vendor.example/time-tagger/downloads/"));
 
         // The channel and measurement lists are cast to IVertex so the graph can take both kinds
-        // as vertex sources in Initialize. These two subscriptions are not added to _cleanup.
+        // as vertex sources in Initialize.
         _channelPool.AvailableChannels.Connect()
             // Explicitly pass scheduler to ensure that the binding is performed on the main thread.
             // This avoids any cross-thread issues.
@@ -151,7 +151,8 @@ public class MainViewModel : ReactiveObject, IDisposable
             .Transform(channel => (IVertex) channel)
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Bind(out _channelsAsVertices)
-            .Subscribe();
+            .Subscribe()
+            .DisposeWith(_cleanup);
 
         _measurementPool.List.Connect()
             // Explicitly pass scheduler to ensure that the binding is performed on the main thread.
@@ -160,7 +161,8 @@ public class MainViewModel : ReactiveObject, IDisposable
             .Transform(measurement => (IVertex) measurement)
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Bind(out _measurementsAsVertices)
-            .Subscribe();
+            .Subscribe()
+            .DisposeWith(_cleanup);
 
         shutdownHost.RegisterHandler(OnShutdown)
             .DisposeWith(_cleanup);

@@ -109,14 +109,14 @@ public class MainViewModel : ReactiveObject, IDisposable
 			.Transform(channel => (IVertex)channel)
 			.ObserveOn(RxSchedulers.MainThreadScheduler)
 			.Bind(out this._channelsAsVertices)
-			.Subscribe();
+			.Subscribe().DisposeWith(this._cleanup);
 
 		this._measurementPool.List.Connect()
 			.ObserveOn(RxSchedulers.MainThreadScheduler)
 			.Transform(measurement => (IVertex)measurement)
 			.ObserveOn(RxSchedulers.MainThreadScheduler)
 			.Bind(out this._measurementsAsVertices)
-			.Subscribe();
+			.Subscribe().DisposeWith(this._cleanup);
 
 		// The handler registration is disposed with the other subscriptions, so a disposed view
 		// model no longer answers shutdown requests.
