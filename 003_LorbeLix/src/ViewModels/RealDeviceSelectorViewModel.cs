@@ -4,6 +4,7 @@ using LorbeLix.Instruments;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Media;
 
@@ -96,6 +97,7 @@ namespace LorbeLix.ViewModels
             // current value at once, so the first emission writes the flavor's own resolution back
             // instead of overwriting it with the default.
             SelectedResolution = Flavor.Resolution;
+            IsHighRes = Flavor.Resolution != Resolution.Standard;
 
             this.WhenAnyValue(x => x.ForceHighImpedance).Subscribe(forceHighImpedance =>
             {
@@ -108,10 +110,10 @@ namespace LorbeLix.ViewModels
                 Refresh();
             });
 
-            // WhenAnyValue emits immediately, and IsHighRes starts false. This subscription runs
-            // after the SelectedResolution one and sets the flavor to Standard. The value seeded
-            // above therefore survives only until this point.
-            this.WhenAnyValue(x => x.IsHighRes).Subscribe(highResMode =>
+            // WhenAnyValue emits immediately. IsHighRes is seeded from the flavor above and the
+            // initial emission is skipped, so the seeded resolution is kept until the user
+            // changes the mode.
+            this.WhenAnyValue(x => x.IsHighRes).Skip(1).Subscribe(highResMode =>
             {
                 Flavor.Resolution = highResMode ? Resolution.HighRes : Resolution.Standard;
                 Refresh();
