@@ -151,7 +151,7 @@ public partial class DeviceSelectorView
                     interaction.SetOutput(dialogResult == System.Windows.Forms.DialogResult.OK
                         ? _dialog.SelectedPath
                         : String.Empty);
-                });
+                }).DisposeWith(disposables);
             
             Loaded += (sender, args) =>
             {
