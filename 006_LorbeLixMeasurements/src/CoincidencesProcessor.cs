@@ -28,7 +28,7 @@ public sealed class CoincidencesProcessor : Processor<CoincidencesProcessor.Coin
         => new(
             metaTimeTagger.Device,
             GetCoincidenceGroups(),
-            Configuration.Window);
+            Configuration.Window.Value);
 
     public override int GetActualChannelNumber(int headIndex) {
         // Entry order follows the group order from GetCoincidenceGroups. For example, with two
