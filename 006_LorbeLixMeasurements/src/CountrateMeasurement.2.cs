@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using SciChart.Charting.Model.DataSeries;
@@ -95,7 +96,7 @@ public class CountrateMeasurement : Measurement<CountrateMeasurement.CountrateCo
         );
 
         writer.WriteLine(
-            string.Join('\t', data)
+            string.Join('\t', data.Select(d => d.ToString(CultureInfo.InvariantCulture)))
         );
     }
 }

@@ -10,6 +10,7 @@ using LorbeLix.Measurements.Base;
 using LorbeLix.Primitives;
 using ElriVik.TimeTagger;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
@@ -107,6 +108,6 @@ public class CountrateMeasurement : Measurement<CountrateMeasurement.CountrateCo
             select $@"""Channel {MainChannelsAtStart.GetChannelDescription(k)} (counts/s)"""));
 
         // Exporting as line - otherwise, we'd have to export in a more complex format with value-time pairs
-        writer.WriteLine(string.Join('\t', data));
+        writer.WriteLine(string.Join('\t', data.Select(d => d.ToString(CultureInfo.InvariantCulture))));
     }
 }
