@@ -23,9 +23,9 @@ public sealed class DelayedChannelProcessor : Processor<
     protected override DelayedChannel CreateBackendChannel(MetaTimeTagger metaTimeTagger)
     {
         MeasurementChannel stopChannel = Configuration.SingleChannelGroup.Channels.Items[0];
-        // The delay is passed to the backend as it stands. It may be negative, and the parameter
-        // allows up to ±10^18 in magnitude.
-        long delay = Configuration.Delay.Value;
+        // The delay is converted from nanoseconds to the picoseconds the backend takes. It may be
+        // negative, and the parameter allows up to ±10^18 in magnitude.
+        long delay = checked(Configuration.Delay.Value * 1000);
 
         return new DelayedChannel(metaTimeTagger.Device, stopChannel.BackendChannelNumber, delay);
     }
