@@ -197,12 +197,12 @@ public sealed class FrequencyCounterMeasurement : Measurement<FrequencyCounterMe
             SamplingInterval = new(10000000000, 1, long.MaxValue)
             {
                 Unit = UnitType.Time,
-                ExpectedUnitFactor = UnitFactor.Nano,
+                ExpectedUnitFactor = UnitFactor.Pico,
             };
             FittingWindow = new(10000000000, 1, long.MaxValue)
             {
                 Unit = UnitType.Time,
-                ExpectedUnitFactor = UnitFactor.Nano,
+                ExpectedUnitFactor = UnitFactor.Pico,
             };
             NValues = new(1000, 1, int.MaxValue) { };
             ChannelGroupsList = [new MeasurementChannelList()];
