@@ -84,7 +84,7 @@ public class HistogramLogBinsMeasurement : MultiChannelGroupMeasurement<Histogra
 
 	protected override void ExportMainData(InvariantStreamWriter writer, IReadOnlyList<MeasurementData> dataList)
 	{
-		var header = "\"XTitle (ps)\"";
+		var header = $"\"{XTitle} (ps)\"";
 
 		foreach (var measurementData in dataList)
 		{
