@@ -194,9 +194,8 @@ namespace LorbeLix.Measurements
             for (var iCh = 0; iCh < traces.Length; iCh++)
             {
                 exportNames[iCh * 2] = "x (ps)";
-                // Uses the trace index as channel index, so with several traces per channel names
-                // follow the trace index, not iTrace % nChannels.
-                var chName = MainChannelsAtStart.GetChannelDescription(iCh + 1);
+                // Maps the trace index to its channel as iTrace % nChannels, offset past the trigger.
+                var chName = MainChannelsAtStart.GetChannelDescription(iCh % (MainChannelsAtStart.Count - 1) + 1);
                 exportNames[iCh * 2 + 1] = "y: " + chName;
 
 
