@@ -132,7 +132,7 @@ public class ScopeMeasurement
         for (int i = 0; i < backendData.Length; i++)
         {
             headers[i * 2] = "x (ps)";
-            string channelDescription = MainChannelsAtStart!.GetChannelDescription(i + 1);
+            string channelDescription = MainChannelsAtStart!.GetChannelDescription(i % (MainChannelsAtStart.Count - 1) + 1);
             headers[i * 2 + 1] = "y: " + channelDescription;
             var xData = new long[backendData[i].Length];
             var yData = new long[backendData[i].Length];
