@@ -52,7 +52,7 @@ namespace LorbeLix.Measurements
                 BinWidth = new NumericParameter<long>(100, 1, long.MaxValue)
                 {
                     Unit = UnitType.Time,
-                    ExpectedUnitFactor = UnitFactor.Micro
+                    ExpectedUnitFactor = UnitFactor.Pico
                 };
 
                 ChannelGroupsList = [CreateChannelGroup()];
