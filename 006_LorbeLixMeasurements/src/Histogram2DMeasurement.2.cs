@@ -57,9 +57,9 @@ public class Histogram2DMeasurement : Measurement<Histogram2DMeasurement.Histogr
 		// seconds: 10 ps becomes 1e-11 s.
 		this._lastHeatmapDataSeries = new UniformHeatmapDataSeries<double, double, int>(
 			counts,
-			xAxis.Min(),
+			xAxis.Min() * 1e-12,
 			this.Configuration.BinWidth1.Value * 1e-12,
-			yAxis.Min(),
+			yAxis.Min() * 1e-12,
 			this.Configuration.BinWidth2.Value * 1e-12);
 		return new[]
 		{

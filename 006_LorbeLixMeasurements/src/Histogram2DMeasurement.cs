@@ -71,9 +71,9 @@ public class Histogram2DMeasurement : Measurement<
         // step taken from the configured bin width.
         this._lastHeatmapDataSeries = new UniformHeatmapDataSeries<double, double, double>(
             zValues: data,
-            xStart: xData.Min(),
+            xStart: xData.Min() * 1e-12,
             xStep: this.Configuration.BinWidth1.Value * 1e-12,
-            yStart: yData.Min(),
+            yStart: yData.Min() * 1e-12,
             yStep: this.Configuration.BinWidth2.Value * 1e-12);
         IDataSeries[] dataSeries = [this._lastHeatmapDataSeries];
 

@@ -42,7 +42,7 @@ public class TimeDifferencesMeasurement : Measurement<TimeDifferencesMeasurement
         var data = BackendMeasurements[0].getData();
         // The series is rebuilt on every call from the latest backend data and kept in a field.
         _lastHeatmapDataSeries = new UniformHeatmapDataSeries<double, double, int>(data,
-            index.Min(), Configuration.BinWidth.Value * 1e-12, 0, 1);
+            index.Min() * 1e-12, Configuration.BinWidth.Value * 1e-12, 0, 1);
         IDataSeries[] dataSeries =
         [
             _lastHeatmapDataSeries
