@@ -30,6 +30,7 @@ internal class Catcher : ICatcher
     internal static readonly string _firstChanceDumpFilePath = Path.Combine(CrashDataPath, _firstChanceDumpFileName);
 
     private bool _handleUnhandledStartedAlready;
+    private readonly object _handleUnhandledLock = new();
     private static int _firstChanceDumpCollected;
     private static bool FirstChanceDumpCollected
     {
@@ -94,7 +95,14 @@ internal class Catcher : ICatcher
 
     public void HandleUnhandled(Exception exception)
     {
-        if (_handleUnhandledStartedAlready)
+        bool startedAlready;
+        lock (_handleUnhandledLock)
+        {
+            startedAlready = _handleUnhandledStartedAlready;
+            _handleUnhandledStartedAlready = true;
+        }
+
+        if (startedAlready)
         {
             try
             {
@@ -233,7 +241,7 @@ internal class Catcher : ICatcher
         }
         catch (Exception x)
         {
-            additionalInfo = "\n\nFirst chance dump processing error:\n" + x;
+            additionalInfo += "\n\nFirst chance dump processing error:\n" + x;
         }
 
         // Check dispatcher
@@ -248,7 +256,7 @@ internal class Catcher : ICatcher
         }
         catch (Exception x)
         {
-            additionalInfo = "\n\nDispatcher check error:\n" + x;
+            additionalInfo += "\n\nDispatcher check error:\n" + x;
         }
 
         // Write text report

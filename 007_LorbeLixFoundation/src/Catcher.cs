@@ -30,14 +30,14 @@ internal class Catcher : ICatcher
 		TaskScheduler.UnobservedTaskException += delegate(object _, UnobservedTaskExceptionEventArgs e) { Task.Factory.StartNew(() => HandleUnhandled(e.Exception)); };
 	}
 
-	private bool _handleUnhandledStartedAlready;
+	private int _handleUnhandledStartedAlready;
 	private readonly EmergencyShutdownEventArgs _emergencyShutdownEventArgs = new EmergencyShutdownEventArgs();
 
 	public void HandleUnhandled(Exception exception)
 	{
 		// A second call, for example an exception raised while shutting down, only logs; the first
 		// call still owns the exit.
-		if (_handleUnhandledStartedAlready)
+		if (Interlocked.Exchange(ref _handleUnhandledStartedAlready, 1) == 1)
 		{
 			try
 			{
@@ -50,8 +50,6 @@ internal class Catcher : ICatcher
 
 			return;
 		}
-
-		_handleUnhandledStartedAlready = true;
 
 		try
 		{
