@@ -161,14 +161,17 @@ internal class CodeSpotCounter
     /// </summary>
     public int TryAddSpot(string spot)
     {
-        _counter.TryGetValue(spot, out var currentCount);
-        var remained = _maxCount - currentCount;
-        if (remained <= 0)
+        lock (_counter)
         {
-            return 0;
-        }
+            _counter.TryGetValue(spot, out var currentCount);
+            var remained = _maxCount - currentCount;
+            if (remained <= 0)
+            {
+                return 0;
+            }
 
-        _counter[spot] = currentCount + 1;
-        return remained;
+            _counter[spot] = currentCount + 1;
+            return remained;
+        }
     }
 }

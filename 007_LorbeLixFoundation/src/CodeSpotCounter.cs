@@ -17,11 +17,14 @@ internal class CodeSpotCounter
 
 	public int TryAddSpot(string spot)
 	{
-		_counter.TryGetValue(spot, out int currentCount);
-		var left = _maxCount - currentCount;
-		if (left <= 0)
-			return 0;
-		_counter[spot] = currentCount + 1;
-		return left;
+		lock (_counter)
+		{
+			_counter.TryGetValue(spot, out int currentCount);
+			var left = _maxCount - currentCount;
+			if (left <= 0)
+				return 0;
+			_counter[spot] = currentCount + 1;
+			return left;
+		}
 	}
 }
