@@ -20,9 +20,9 @@ public static class ConsoleHelpers
         // Redirect stdout to console
         var handle = NativeMethods.GetStdHandle(unchecked((uint)-11));
         // -11 is STD_OUTPUT_HANDLE. Type 2 (FILE_TYPE_CHAR) means stdout already goes to a
-        // character device, so it is left unchanged.
+        // character device and type 3 (FILE_TYPE_PIPE) to a pipe, so it is left unchanged.
         var fileType = NativeMethods.GetFileType(handle);
-        if (fileType == 2) // means console output
+        if (fileType == 2 || fileType == 3) // means console output or a pipe
         {
             return;
         }
