@@ -26,6 +26,7 @@ public sealed class MemoryMonitorService : IMemoryMonitorService
     private bool _isMemoryHigh;
     private readonly BehaviorSubject<SystemMemoryState> _memoryState;
     private readonly CancellationTokenSource _cts;
+    private readonly CancellationToken _token;
     private DateTimeOffset _lastLogTime;
     private bool _isDisposed;
 
@@ -43,6 +44,7 @@ public sealed class MemoryMonitorService : IMemoryMonitorService
             1
         ));
         _cts = new CancellationTokenSource();
+        _token = _cts.Token;
         _lastLogTime = DateTimeOffset.MinValue;
     }
 
@@ -99,7 +101,7 @@ public sealed class MemoryMonitorService : IMemoryMonitorService
 
                 // Cancelling during this delay throws OperationCanceledException, which ends the
                 // loop through the outer catch.
-                await Task.Delay(_monitorInterval, _cts.Token).ConfigureAwait(false);
+                await Task.Delay(_monitorInterval, _token).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException)
