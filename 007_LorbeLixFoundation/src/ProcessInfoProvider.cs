@@ -9,7 +9,7 @@ public static class ProcessInfoProvider
 {
     public static ProcessMemoryInfo GetMemoryInfo()
     {
-        var proc = Process.GetCurrentProcess();
+        using var proc = Process.GetCurrentProcess();
 
         // GlobalMemoryStatusEx requires dwLength set to the struct size before the call; its
         // result is ignored, so on failure the system fields stay zero.
