@@ -43,6 +43,7 @@ namespace Examples
                 Thread.Sleep(1000);
                 double[] data2 = countrate.getData();
                 Console.WriteLine($"Count rates for:-\nChannel 1: {data2[0]} counts/s\nChannel 5: {data2[1]} counts/s");
+                countrate.Dispose();
 
                 // The filter stays on the device until cleared, so it is removed before the tagger
                 // is released.

@@ -60,6 +60,8 @@ namespace Examples
                 // Read the result of cross correlation measurement on channels 1 and 3
                 DataCh2 = cross_correlation_ch2.getData();
                 TimeStampsCh2 = cross_correlation_ch2.getIndex();
+                cross_correlation_ch1.Dispose();
+                cross_correlation_ch2.Dispose();
 
                 // Calculate the time-delay corresponding to peak maximum. This analysis is done as the test signal is not symmetric around 0
                 int idx3 = (DataCh2.ToList()).IndexOf(DataCh2.Max());
@@ -90,6 +92,7 @@ namespace Examples
                 // Retrieve the time stamps
                 TimeStampsHist1 = hist.getIndex_1();
                 TimeStampsHist2 = hist.getIndex_2();
+                hist.Dispose();
             }
         }
 

@@ -44,6 +44,7 @@ namespace Examples
                 {
                     Console.WriteLine($"Time[ps]: {timestamps[i]}; Signal received on channel: {channels[i]};");
                 }
+                tag_stream.Dispose();
             }
         }
     }

@@ -66,6 +66,10 @@ namespace Examples
                     $"\nChannel 1:\t{data1[0]:F2} counts/s" +
                     $"\nCH1 and CH2:\t{data1[1]:F2} counts/s" +
                     $"\nCoincidences:\t{data1[2]:F2} counts/s.");
+                countrate.Dispose();
+                coincidence.Dispose();
+                combiner.Dispose();
+                correlation.Dispose();
             }
         }
     }
