@@ -47,11 +47,11 @@ namespace Examples
 
                     // Each event becomes two points, the level before and after the edge, so the
                     // plot draws vertical steps.
-                    Data = new Int32[data[0].Length * 2];
-                    TimeStamps = new Int64[data[0].Length * 2];
+                    Data = new Int32[data.Length != 0 ? data[0].Length * 2 : 0];
+                    TimeStamps = new Int64[data.Length != 0 ? data[0].Length * 2 : 0];
 
                     // fill the trace only if the triggerLevel was hit
-                    if (data.Length != 0 && data[0][0].state != State.UNKNOWN)
+                    if (data.Length != 0 && data[0].Length != 0 && data[0][0].state != State.UNKNOWN)
                     {
                         for (int n = 0; n < data[0].Length; ++n)
                         {
