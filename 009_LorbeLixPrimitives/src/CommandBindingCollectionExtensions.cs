@@ -1,8 +1,8 @@
 /*
  * Registers WPF command bindings either from plain delegates or by forwarding to another ICommand.
  * Each overload wraps its delegates in a CommandBinding that ignores the sender. It then passes
- * Checker.MustBe a condition that holds only when the new binding lands at index 0, that is, when
- * the collection was empty before the call.
+ * Checker.MustBe a condition that holds when the new binding lands at a valid index in the
+ * collection.
  */
 using LorbeLix.Foundation;
 using System;
@@ -16,7 +16,7 @@ public static class CommandBindingCollectionExtensions {
     extension (CommandBindingCollection bindings) {
         public void Add(ICommand command, Action executed) {
             Checker.MustBe(
-                bindings.Add(new CommandBinding(command, (_, _) => executed())) == 0
+                bindings.Add(new CommandBinding(command, (_, _) => executed())) >= 0
             );
         }
 
@@ -25,7 +25,7 @@ public static class CommandBindingCollectionExtensions {
                 bindings.Add(new CommandBinding(
                     command,
                     (_, _) => executed(),
-                    (_, e) => e.CanExecute = canExecute())) == 0
+                    (_, e) => e.CanExecute = canExecute())) >= 0
             );
         }
 
@@ -36,7 +36,7 @@ public static class CommandBindingCollectionExtensions {
                 bindings.Add(new CommandBinding(
                     command,
                     (_, e) => toCommand.Execute(e.Parameter),
-                    (_, e) => e.CanExecute = toCommand.CanExecute(e.Parameter))) == 0
+                    (_, e) => e.CanExecute = toCommand.CanExecute(e.Parameter))) >= 0
             );
         }
     }
