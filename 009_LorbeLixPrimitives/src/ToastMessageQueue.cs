@@ -55,8 +55,18 @@ public class ToastMessageQueue
    {
       // Needs a synchronization context on the calling thread, such as the WPF UI thread. The
       // removal then runs on that thread, where the bound collection is allowed to change.
-      Task.Delay(durationInms).ContinueWith(_ => Dequeue(messageToRemove), TaskScheduler.FromCurrentSynchronizationContext());
+      // Only the latest timer of a re-enqueued message removes it.
+      var timer = new object();
+      _latestTimers[messageToRemove] = timer;
+      Task.Delay(durationInms).ContinueWith(_ =>
+      {
+         if (!_latestTimers.TryGetValue(messageToRemove, out var current) || current != timer) return;
+         _latestTimers.Remove(messageToRemove);
+         Dequeue(messageToRemove);
+      }, TaskScheduler.FromCurrentSynchronizationContext());
    }
 
    public ObservableCollection<ToastMessage> Queue = new();
+
+   private readonly System.Collections.Generic.Dictionary<ToastMessage, object> _latestTimers = new(System.Collections.Generic.ReferenceEqualityComparer.Instance);
 }
