@@ -90,7 +90,7 @@ public static class MessagingInteractions
          _logger.LogError("{ErrorMessage}", message);
       }
 
-      Error.Handle((title: message, message: caption)).SubscribeOn(RxApp.MainThreadScheduler).Subscribe();
+      Error.Handle((title: caption, message: message)).SubscribeOn(RxApp.MainThreadScheduler).Subscribe();
    }
 
    public static void ShowASubtleNotification(string message, NotificationSeverity severity = NotificationSeverity.Information,
