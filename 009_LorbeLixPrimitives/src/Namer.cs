@@ -36,7 +36,10 @@ public static partial class Namer {
             // Compares names case-sensitively, unlike MakeNameUnique, so three objects named 'A'
             // become 'A', 'A (2)' and 'A (3)'.
             if (!seenNames.TryAdd(actualName, 1)) {
-                actualName += $" ({++seenNames[actualName]})";
+                var baseName = actualName;
+                do {
+                    actualName = $"{baseName} ({++seenNames[baseName]})";
+                } while (!seenNames.TryAdd(actualName, 1));
             }
             nameSetter(obj, actualName);
         }
