@@ -35,6 +35,7 @@ public class ToastMessageQueue
       }
 
       // Opacity falls by 0.2 per position: 1, 0.8, 0.6, 0.4, 0.2 across five entries.
+      Queue[0].Opacity = 1;
       for (var i = 1; i < Queue.Count; i++)
       {
          Queue[i].Opacity = Queue[i - 1].Opacity - 0.2;
