@@ -53,7 +53,7 @@ public class UnitConversionService : IUnitConversionService
    {
       // An unknown prefix falls back to the base unit's first prefix instead of failing.
       if (!_unitMultiplierPairs.Any(x => x.Value.Prefixes.Contains(prefix)))
-         prefix = GetUnitPrefixes(_baseUnit).First();
+         prefix = GetUnitPrefixes(_baseUnit).FirstOrDefault() ?? "";
       return _unitMultiplierPairs.FirstOrDefault(x => x.Value.Prefixes.Contains(prefix)).Key;
    }
 
