@@ -77,10 +77,18 @@ namespace LorbeLix.Instruments.Flavors
 
         private static async Task EnsureServerIsReachable(string address, CancellationToken cancellationToken)
         {
-            // The address must include a port for IPEndPoint.Parse to give a usable endpoint.
-            var endPoint = IPEndPoint.Parse(address);
+            // Without an explicit port there is nothing to probe; the library call resolves the address itself.
             using var probe = new TcpClient();
-            await probe.ConnectAsync(endPoint, cancellationToken).ConfigureAwait(false);
+            if (IPEndPoint.TryParse(address, out var endPoint) && endPoint.Port != 0)
+            {
+                await probe.ConnectAsync(endPoint, cancellationToken).ConfigureAwait(false);
+                return;
+            }
+            var separator = address.LastIndexOf(':');
+            if (separator > 0 && separator == address.IndexOf(':') && int.TryParse(address[(separator + 1)..], out var port))
+            {
+                await probe.ConnectAsync(address[..separator], port, cancellationToken).ConfigureAwait(false);
+            }
         }
 
         public IDeviceFlavor CreateNetworkMergerDeviceFlavor(IReadOnlyList<INetworkDeviceFlavor> targets)

@@ -74,12 +74,19 @@ public class DeviceFlavorFactory(IRequestShutdown shutdownHost) : INetworkDevice
 
     private static async Task EnsureServerIsReachable(string address, CancellationToken cancellationToken)
     {
-        // The address must be an IP endpoint literal; a host name makes Parse throw.
-        var ipAddress = IPEndPoint.Parse(address);
-
+        // Without an explicit port there is nothing to probe; the library call resolves the address itself.
         // Exception w/ message if not
         using var probe = new TcpClient();
-        await probe.ConnectAsync(ipAddress, cancellationToken).ConfigureAwait(false);
+        if (IPEndPoint.TryParse(address, out var ipAddress) && ipAddress.Port != 0)
+        {
+            await probe.ConnectAsync(ipAddress, cancellationToken).ConfigureAwait(false);
+            return;
+        }
+        var separator = address.LastIndexOf(':');
+        if (separator > 0 && separator == address.IndexOf(':') && int.TryParse(address[(separator + 1)..], out var port))
+        {
+            await probe.ConnectAsync(address[..separator], port, cancellationToken).ConfigureAwait(false);
+        }
     }
 
     public IDeviceFlavor CreateNetworkMergerDeviceFlavor(IReadOnlyList<INetworkDeviceFlavor> targets)
