@@ -41,7 +41,15 @@ namespace LorbeLix.Instruments.Flavors
                 // Takes the 14-byte Ethernet header off the link MTU: 1500 becomes 1486.
                 var mtu = l.Mtu - 14;
                 Context.Logger.LogDebug("Enabling UDP stream interface for device {TaggerAddress} -> {PcAddress}, MTU {Mtu}", l.TaggerIpAddress, l.PcIpAddress, mtu);
-                ttLab.xtra_enableStreamInterfaceUDP(l.PcIpAddress, l.PcMacAddress, l.TaggerIpAddress, mtu);
+                try
+                {
+                    ttLab.xtra_enableStreamInterfaceUDP(l.PcIpAddress, l.PcMacAddress, l.TaggerIpAddress, mtu);
+                }
+                catch
+                {
+                    TimeTagger.TT.freeTimeTagger(ttLab);
+                    throw;
+                }
             }
 
             return ttLab;

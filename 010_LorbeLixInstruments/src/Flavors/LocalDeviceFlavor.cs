@@ -57,7 +57,15 @@ public class LocalDeviceFlavor : NotifierPropertyChanged, ILocalDeviceFlavor
                 "Enabling UDP stream interface for device {TaggerAddress} -> {PcAddress}, MTU {Mtu}", link.TaggerIpAddress,
                 link.PcIpAddress, dataPacketMtu);
 
-            tagger.xtra_enableStreamInterfaceUDP(link.PcIpAddress, link.PcMacAddress, link.TaggerIpAddress, dataPacketMtu);
+            try
+            {
+                tagger.xtra_enableStreamInterfaceUDP(link.PcIpAddress, link.PcMacAddress, link.TaggerIpAddress, dataPacketMtu);
+            }
+            catch
+            {
+                tagger.Dispose();
+                throw;
+            }
         }
         return tagger;
     }
