@@ -147,6 +147,9 @@ public class MetaTimeTagger : NotifierPropertyChanged, IDisposable, IMetaTimeTag
         InputMonitor = new(this);
 
         Backend.DeviceDisconnected += (_, _) => {
+            if (Device == null) {
+                return;
+            }
             RealDeviceState = RealDeviceState.Disconnected;
         };
         Backend.DeviceReconnected += (_, e) => {

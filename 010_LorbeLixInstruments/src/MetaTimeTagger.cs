@@ -93,6 +93,8 @@ public class MetaTimeTagger : NotifierPropertyChanged, IMetaTimeTagger
 
         Backend.DeviceDisconnected += (_, _) =>
         {
+            if (Device == null)
+                return;
             RealDeviceState = RealDeviceState.Disconnected;
         };
         Backend.DeviceReconnected += (_, e) =>
