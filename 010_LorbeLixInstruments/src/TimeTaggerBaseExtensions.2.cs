@@ -65,9 +65,12 @@ namespace LorbeLix.Instruments
                 return taggerHardware.getInputImpedanceHigh(channel);
             }
 
-            // Reads without taking _lock and without creating an entry.
-            return _timeTaggerBaseData.TryGetValue(tagger, out var data)
-                && data.fakeInputImpedanceHighChannels.Contains(channel);
+            // Reads under _lock without creating an entry.
+            lock (_lock)
+            {
+                return _timeTaggerBaseData.TryGetValue(tagger, out var data)
+                    && data.fakeInputImpedanceHighChannels.Contains(channel);
+            }
         }
 
         public static void setInputImpedanceHighUniversal(
@@ -82,14 +85,17 @@ namespace LorbeLix.Instruments
             else
             {
                 // Other models only record the choice; the hardware itself is not changed.
-                var set = tagger.GetTimeTaggerBaseData().fakeInputImpedanceHighChannels;
-                if (highImpedance)
+                lock (_lock)
                 {
-                    set.Add(channel);
-                }
-                else
-                {
-                    set.Remove(channel);
+                    var set = tagger.GetTimeTaggerBaseData().fakeInputImpedanceHighChannels;
+                    if (highImpedance)
+                    {
+                        set.Add(channel);
+                    }
+                    else
+                    {
+                        set.Remove(channel);
+                    }
                 }
             }
 
