@@ -65,7 +65,10 @@ public static class TimeTaggerBaseExtensions
         {
             // The value is read without creating an entry, so a source that never had a value set
             // reports false for every channel.
-            return _timeTaggerBaseData.TryGetValue(tagger, out var x) && x.fakeInputImpedanceHighChannels.Contains(channel);
+            lock (_lock)
+            {
+                return _timeTaggerBaseData.TryGetValue(tagger, out var x) && x.fakeInputImpedanceHighChannels.Contains(channel);
+            }
         }
         return taggerHardware.getInputImpedanceHigh(channel);
     }
@@ -78,14 +81,17 @@ public static class TimeTaggerBaseExtensions
         }
         else
         {
-            var fakeInputImpedanceHighChannels = GetTimeTaggerBaseData(tagger).fakeInputImpedanceHighChannels;
-            if (highImpedance)
+            lock (_lock)
             {
-                fakeInputImpedanceHighChannels.Add(channel);
-            }
-            else
-            {
-                fakeInputImpedanceHighChannels.Remove(channel);
+                var fakeInputImpedanceHighChannels = GetTimeTaggerBaseData(tagger).fakeInputImpedanceHighChannels;
+                if (highImpedance)
+                {
+                    fakeInputImpedanceHighChannels.Add(channel);
+                }
+                else
+                {
+                    fakeInputImpedanceHighChannels.Remove(channel);
+                }
             }
         }
         Context.Logger.LogTrace("setInputImpedanceHigh({Channel}, {HighImpedance})", channel, highImpedance);
