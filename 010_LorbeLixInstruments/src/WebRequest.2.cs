@@ -10,11 +10,11 @@ namespace LorbeLix.Instruments
         {
             public static string Home { get; } = "https://www.vendor.example/";
 
-            public static string TimeTaggerDownloadsUri { get; } = Home + "/time-tagger/downloads/";
+            public static string TimeTaggerDownloadsUri { get; } = Home + "time-tagger/downloads/";
 
-            public static string TimeTaggerDocumentationUri { get; } = Home + "/static/documentation/TimeTagger/";
+            public static string TimeTaggerDocumentationUri { get; } = Home + "static/documentation/TimeTagger/";
 
-            public static string LatestVersionUri { get; } = Home + "/static/downloads/time-tagger/latestVersion.txt";
+            public static string LatestVersionUri { get; } = Home + "static/downloads/time-tagger/latestVersion.txt";
         }
 
         /// <summary>
@@ -23,8 +23,7 @@ namespace LorbeLix.Instruments
         static private readonly HttpClient _client = new();
 
         /// <summary>
-        /// Returns an empty Version, 0.0, when the request fails; unparsable text gives null
-        /// despite the non-nullable return type.
+        /// Returns an empty Version, 0.0, when the request fails or the text is unparsable.
         /// </summary>
         public static async Task<Version> GetLatestTTLabDownloadVersion()
         {
@@ -32,7 +31,7 @@ namespace LorbeLix.Instruments
             {
                 var url = new Uri(Links.LatestVersionUri);
                 _ = Version.TryParse(await _client.GetStringAsync(url).ConfigureAwait(false), out var version);
-                return version;
+                return version ?? new Version();
             }
             catch
             {

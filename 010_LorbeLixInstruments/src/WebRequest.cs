@@ -15,11 +15,11 @@ public class WebRequest
     {
         public static string Home { get; } = "https://www.vendor.example/";
 
-        public static string TimeTaggerDownloadsUri { get; } = $"{Home}/time-tagger/downloads/";
+        public static string TimeTaggerDownloadsUri { get; } = $"{Home}time-tagger/downloads/";
 
-        public static string TimeTaggerDocumentationUri { get; } = $"{Home}/static/documentation/TimeTagger/";
+        public static string TimeTaggerDocumentationUri { get; } = $"{Home}static/documentation/TimeTagger/";
 
-        public static string LatestVersionUri { get; } = $"{Home}/static/downloads/time-tagger/latestVersion.txt";
+        public static string LatestVersionUri { get; } = $"{Home}static/downloads/time-tagger/latestVersion.txt";
     }
 
     public static async Task<Version> GetLatestTTLabDownloadVersion()
@@ -27,7 +27,8 @@ public class WebRequest
         try
         {
             var response = await _client.GetStringAsync(new Uri(Links.LatestVersionUri)).ConfigureAwait(false);
-            Version.TryParse(response, out var latestTTLabVersion);
+            if (!Version.TryParse(response, out var latestTTLabVersion))
+                return new();
             return latestTTLabVersion!;
         }
         catch
