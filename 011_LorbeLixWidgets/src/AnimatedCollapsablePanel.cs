@@ -46,6 +46,7 @@ public class AnimatedCollapsablePanel : ContentControl
     /// Opacity captured at load so expanding restores the authored value rather than 1.
     /// </summary>
     private double _originalOpacity = 1;
+    private bool _originalOpacityCaptured;
     private Size _contentSize = Size.Empty;
 
     public AnimatedCollapsablePanel()
@@ -125,7 +126,11 @@ public class AnimatedCollapsablePanel : ContentControl
     /// </summary>
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        _originalOpacity = Opacity;
+        if (!_originalOpacityCaptured)
+        {
+            _originalOpacity = Opacity;
+            _originalOpacityCaptured = true;
+        }
 
         if (IsExpanded)
             ApplyFinalState(0, _originalOpacity, Visibility.Visible);
@@ -203,7 +208,7 @@ public class AnimatedCollapsablePanel : ContentControl
         
         // Completion is posted rather than applied inline, and dropped when IsExpanded changed
         // meanwhile, so a stale collapse cannot hide a panel that is expanding again.
-        opacityAnimation.Completed += (_, _) =>
+        progressAnimation.Completed += (_, _) =>
         {
             Dispatcher.BeginInvoke(() =>
             {
