@@ -28,10 +28,10 @@ namespace LorbeLix.Widgets
 
             Title = caption;
 
-            // Only the first "[caption](url)" is made a link; the greedy groups can span later
-            // brackets. An invalid url makes the Uri constructor throw.
-            var match = Regex.Match(messageBoxText, @"\[(.*)\]\((.*)\)");
-            if (!match.Success)
+            // Only the first "[caption](url)" is made a link; if its url is not an absolute uri,
+            // the text is shown as plain text.
+            var match = Regex.Match(messageBoxText, @"\[([^\]]*)\]\(([^)]*)\)");
+            if (!match.Success || !Uri.TryCreate(match.Groups[2].Value, UriKind.Absolute, out var hyper_uri))
             {
                 _messageBoxTextTextBlock.Text = messageBoxText;
             }
@@ -42,7 +42,7 @@ namespace LorbeLix.Widgets
 
                 var hyperlink = new Hyperlink(new Run(hyper_caption))
                 {
-                    NavigateUri = new Uri(hyper_url),
+                    NavigateUri = hyper_uri,
                     ToolTip = hyper_url
                 };
 
