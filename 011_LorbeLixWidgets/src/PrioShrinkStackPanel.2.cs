@@ -54,16 +54,16 @@ namespace LorbeLix.Widgets
                 // Children are measured unbounded along the stack so their natural size is known
                 // before any shrinking.
                 var childConstraint = isVertical
-                    ? new Size(Math.Max(0, availableCross - margin.Left - margin.Right), double.PositiveInfinity)
-                    : new Size(double.PositiveInfinity, Math.Max(0, availableCross - margin.Top - margin.Bottom));
+                    ? new Size(availableCross, double.PositiveInfinity)
+                    : new Size(double.PositiveInfinity, availableCross);
 
                 child.Measure(childConstraint);
 
                 var desiredStack = isVertical ? child.DesiredSize.Height : child.DesiredSize.Width;
                 var desiredCross = isVertical ? child.DesiredSize.Width : child.DesiredSize.Height;
 
-                var desiredStackWithMargin = desiredStack + GetStackMargin(margin, isVertical);
-                var desiredCrossWithMargin = desiredCross + GetCrossMargin(margin, isVertical);
+                var desiredStackWithMargin = desiredStack;
+                var desiredCrossWithMargin = desiredCross;
 
                 totalDesiredStackWithMargins += desiredStackWithMargin;
                 maxDesiredCross = Math.Max(maxDesiredCross, desiredCrossWithMargin);
@@ -102,20 +102,20 @@ namespace LorbeLix.Widgets
             foreach (var baseline in _baselines)
             {
                 var targetStackWithMargin = targetAllocations[baseline.Child];
-                var stackAllotment = Math.Max(0, targetStackWithMargin - GetStackMargin(baseline.Margin, isVertical));
+                var stackAllotment = Math.Max(0, targetStackWithMargin);
 
                 // A constraint of exactly zero is avoided so the child is still measured against a
                 // tiny positive size.
                 var childConstraintStack = stackAllotment > 0 ? stackAllotment : 0.0001;
 
-                var childConstraint = isVertical ? new Size(Math.Max(0, availableCross - baseline.Margin.Left - baseline.Margin.Right), childConstraintStack) : new Size(childConstraintStack, Math.Max(0, availableCross - baseline.Margin.Top - baseline.Margin.Bottom));
+                var childConstraint = isVertical ? new Size(availableCross, childConstraintStack) : new Size(childConstraintStack, availableCross);
 
                 baseline.Child.Measure(childConstraint);
 
                 // The allotted size, not the child's desired size, is counted, so the total stays
                 // within what was allocated.
                 double measuredStack = targetStackWithMargin;
-                double measuredCross = (isVertical ? baseline.Child.DesiredSize.Width : baseline.Child.DesiredSize.Height) + GetCrossMargin(baseline.Margin, isVertical);
+                double measuredCross = isVertical ? baseline.Child.DesiredSize.Width : baseline.Child.DesiredSize.Height;
 
                 finalMeasuredStack += measuredStack;
                 finalMeasuredCross = Math.Max(finalMeasuredCross, measuredCross);
@@ -148,22 +148,22 @@ namespace LorbeLix.Widgets
                 UIElement child = baseline.Child;
                 var targetStackWithMargin = targetAllocations[child];
 
-                var finalStackForChild = Math.Max(0, targetStackWithMargin - GetStackMargin(baseline.Margin, isVertical));
-                var finalCrossForChild = Math.Max(0, finalCross - GetCrossMargin(baseline.Margin, isVertical));
+                var finalStackForChild = Math.Max(0, targetStackWithMargin);
+                var finalCrossForChild = Math.Max(0, finalCross);
 
                 if (isVertical)
                 {
-                    var rect = new Rect(baseline.Margin.Left, offset + baseline.Margin.Top, finalCrossForChild, finalStackForChild);
+                    var rect = new Rect(0, offset, finalCrossForChild, finalStackForChild);
                     child.Arrange(rect);
 
-                    offset += baseline.Margin.Top + finalStackForChild + baseline.Margin.Bottom;
+                    offset += finalStackForChild;
                 }
                 else
                 {
-                    var rect = new Rect(offset + baseline.Margin.Left, baseline.Margin.Top, finalStackForChild, finalCrossForChild);
+                    var rect = new Rect(offset, 0, finalStackForChild, finalCrossForChild);
                     child.Arrange(rect);
 
-                    offset += baseline.Margin.Left + finalStackForChild + baseline.Margin.Right;
+                    offset += finalStackForChild;
                 }
             }
 

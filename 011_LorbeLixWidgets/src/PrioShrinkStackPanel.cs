@@ -61,18 +61,17 @@ public class PrioShrinkStackPanel : StackPanel
             Thickness margin = GetMargin(child);
 
             // The main axis is left unbounded so each child reports its natural length, while the
-            // cross axis is limited to the available space minus the child's cross margins,
-            // clamped at zero.
+            // cross axis is limited to the available space; the child removes its own margins.
             Size measureSize = isVertical
-                ? new Size(Math.Max(0, availableCross - margin.Left - margin.Right), double.PositiveInfinity)
-                : new Size(double.PositiveInfinity, Math.Max(0, availableCross - margin.Top - margin.Bottom));
+                ? new Size(availableCross, double.PositiveInfinity)
+                : new Size(double.PositiveInfinity, availableCross);
             child.Measure(measureSize);
 
             double childDesiredStackSize = isVertical ? child.DesiredSize.Height : child.DesiredSize.Width;
             double childDesiredCrossSize = isVertical ? child.DesiredSize.Width : child.DesiredSize.Height;
 
-            double stackWithMargin = childDesiredStackSize + GetStackMargin(margin, isVertical);
-            double crossWithMargin = childDesiredCrossSize + GetCrossMargin(margin, isVertical);
+            double stackWithMargin = childDesiredStackSize;
+            double crossWithMargin = childDesiredCrossSize;
 
             desiredStackTotal += stackWithMargin;
             maxCross = Math.Max(maxCross, crossWithMargin);
@@ -120,22 +119,21 @@ public class PrioShrinkStackPanel : StackPanel
         {
             double target = targetStackAllocations[b.Child];
 
-            // Convert target main size back to child's size (remove main-axis margin)
-            double childStackSize = Math.Max(0, target - GetStackMargin(b.Margin, isVertical));
+            // The target main size includes the margin, which the child removes itself
+            double childStackSize = Math.Max(0, target);
 
             // Never measure with a main size of exactly 0.
             double measureLen = childStackSize > 0 ? childStackSize : 0.0001;
 
             // This re-measuring is crucial for Shrink operation to take effect on content layout
             var measureSize = isVertical
-                ? new Size(Math.Max(0, availableCross - b.Margin.Left - b.Margin.Right), measureLen)
-                : new Size(measureLen, Math.Max(0, availableCross - b.Margin.Top - b.Margin.Bottom));
+                ? new Size(availableCross, measureLen)
+                : new Size(measureLen, availableCross);
 
             b.Child.Measure(measureSize);
 
             double usedStack = target; // We FULLY honor the target allocation as "used"
-            double crossUsed = (isVertical ? b.Child.DesiredSize.Width : b.Child.DesiredSize.Height)
-                             + GetCrossMargin(b.Margin, isVertical);
+            double crossUsed = (isVertical ? b.Child.DesiredSize.Width : b.Child.DesiredSize.Height);
 
             finalStackTotal += usedStack;
             finalCrossMax = Math.Max(finalCrossMax, crossUsed);
@@ -171,38 +169,38 @@ public class PrioShrinkStackPanel : StackPanel
         double offset = 0;
 
         // Children follow one another in their original order; each slot spans the child's
-        // main-axis margins and allocated length, and fills the cross axis minus the cross
-        // margins.
+        // main-axis margins and allocated length, and fills the cross axis; the child applies its
+        // own margins inside the slot.
         for (int i = 0; i < _baselines.Count; i++)
         {
             var b = _baselines[i];
             UIElement child = b.Child;
 
             double targetStack = targetStackAllocations[child];
-            double childStackSize = Math.Max(0, targetStack - GetStackMargin(b.Margin, isVertical));
-            double crossSize = Math.Max(0, availableCross - GetCrossMargin(b.Margin, isVertical));
+            double childStackSize = Math.Max(0, targetStack);
+            double crossSize = Math.Max(0, availableCross);
 
             if (isVertical)
             {
                 var rect = new Rect(
-                    b.Margin.Left,
-                    offset + b.Margin.Top,
+                    0,
+                    offset,
                     crossSize,
                     childStackSize);
 
                 child.Arrange(rect);
-                offset += b.Margin.Top + childStackSize + b.Margin.Bottom;
+                offset += childStackSize;
             }
             else
             {
                 var rect = new Rect(
-                    offset + b.Margin.Left,
-                    b.Margin.Top,
+                    offset,
+                    0,
                     childStackSize,
                     crossSize);
 
                 child.Arrange(rect);
-                offset += b.Margin.Left + childStackSize + b.Margin.Right;
+                offset += childStackSize;
             }
         }
 
