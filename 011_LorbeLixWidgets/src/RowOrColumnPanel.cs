@@ -60,12 +60,12 @@ public class RowOrColumnPanel : Panel
         if (useRow)
         {
             // Row Layout (Side-by-Side)
-            // If width is infinite, we just take the sum of natural widths.
+            // If width is infinite, we take one widest-child slot per child.
             if (isWidthInfinite)
             {
-                // Unbounded width reports the sum of natural widths; arrange later splits whatever
-                // final width it receives equally.
-                return new Size(_sumNaturalWidths, _maxNaturalHeight);
+                // Unbounded width reports the widest natural width times the count, so arrange's
+                // equal split still gives each child its widest natural width and keeps the row.
+                return new Size(_maxNaturalWidth * count, _maxNaturalHeight);
             }
             else
             {
