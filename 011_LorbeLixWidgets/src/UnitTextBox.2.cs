@@ -767,10 +767,9 @@ public class UnitTextBox : TextBox
 
             var unitText = validationMatch.Groups["unit"].Value;
             // A bare number with no unit letters is read in ExpectedUnitFactor. With a milli
-            // factor, "5" is taken as 5 of that prefix rather than 5 of the base unit. The group
-            // is also empty when only a prefix is typed with no unit, so a typed prefix is
-            // replaced in that case as well.
-            if (unitText == "" && ExpectedUnitFactor != UnitFactor.One)
+            // factor, "5" is taken as 5 of that prefix rather than 5 of the base unit. A prefix
+            // typed without a unit is kept as typed.
+            if (unitText == "" && prefixText == "" && ExpectedUnitFactor != UnitFactor.One)
             {
                 prefixText = _unitConversionService.GetUnitPrefixes(ExpectedUnitFactor).First();
             }

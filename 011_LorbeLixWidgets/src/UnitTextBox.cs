@@ -967,9 +967,9 @@ namespace LorbeLix.Widgets
                 var prefix = (string)match.Groups["prefix"].Value;
 
                 var hasSpecifiedUnit = match.Groups["unit"].Value != string.Empty;
-                // Without the unit symbol and with an expected factor set, the prefix becomes the
-                // first one the service lists for that factor, in place of any matched prefix.
-                if (false == hasSpecifiedUnit && ExpectedUnitFactor != UnitFactor.One)
+                // Without the unit symbol and a prefix, and with an expected factor set, the prefix
+                // becomes the first one the service lists for that factor; a typed prefix is kept.
+                if (false == hasSpecifiedUnit && prefix == string.Empty && ExpectedUnitFactor != UnitFactor.One)
                     prefix = _unitConversionService.GetUnitPrefixes(ExpectedUnitFactor).First();
 
                 // The number is scaled by the multiplier of its prefix. The result is in the
