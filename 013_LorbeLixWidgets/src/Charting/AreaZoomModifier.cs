@@ -77,8 +77,8 @@ public class AreaZoomModifier : RubberBandXyZoomModifier
 
         // Click (100,100): a move to (120,200) is Y-only; (300,110) is X-only; (200,200) zooms
         // both axes.
-        IsYAxisOnly = xDif != 0 && xDif <= DragTolerance && xDif < yDif;
-        IsXAxisOnly = yDif != 0 && yDif <= DragTolerance && xDif >= yDif;
+        IsYAxisOnly = xDif <= DragTolerance && xDif < yDif;
+        IsXAxisOnly = yDif <= DragTolerance && xDif >= yDif;
 
         if (IsYAxisOnly && _clickPoint != e.MousePoint)
             DrawYOnlyBand(e);
