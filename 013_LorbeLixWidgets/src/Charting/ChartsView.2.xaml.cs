@@ -195,7 +195,8 @@ public sealed partial class ChartsView : IDisposable
           .Subscribe(_ =>
           {
             Checker.ShouldNotBeHere();
-          });
+          })
+          .DisposeWith(disposables);
       });
       // These handlers are added in the constructor, outside WhenActivated, so they are attached
       // once and stay attached for the life of the view.
@@ -521,8 +522,8 @@ public sealed partial class ChartsView : IDisposable
         return;
       }
 
-      _mainChart.XAxis.AutoRange = AutoRange.Always;
-      _mainChart.YAxis.AutoRange = AutoRange.Always;
+      _mainChart.XAxis.AutoRange = AutoRange.Never;
+      _mainChart.YAxis.AutoRange = AutoRange.Never;
 
       // The axis with the smaller units per pixel is stretched from its minimum to match the
       // other. In the example, the X range grows by 0.5/0.2 to 250, so both axes show 0.5 units
