@@ -266,7 +266,8 @@ public sealed partial class ChartsView : IDisposable
 
             // The measurement is expected to stay fixed for the life of the view.
             this.ObservableForProperty(x => x.ViewModel.Measurement)
-                .Subscribe(_ => Checker.ShouldNotBeHere());
+                .Subscribe(_ => Checker.ShouldNotBeHere())
+                .DisposeWith(disposables);
         });
 
         // Whether the legend is shown depends on the series count, so it is recomputed whenever
