@@ -60,8 +60,8 @@ namespace LorbeLix.Widgets.Charting
             // Fix the sliding y axis issue.
             _mainChart.YAxis.AutoRange = SciChart.Charting.Visuals.Axes.AutoRange.Once;
 
-            // While the zoom state is UserZooming, the y range is refitted to the data.
-            if (_mainChart.ZoomState == ZoomStates.UserZooming)
+            // Unless the zoom state is UserZooming, the y range is refitted to the data.
+            if (_mainChart.ZoomState != ZoomStates.UserZooming)
             {
                 _mainChart.ZoomExtentsY();
             }
