@@ -135,6 +135,11 @@ namespace LorbeLix.Widgets.Charting
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
+            if (_loaded)
+            {
+                OnUnloaded();
+            }
+
             // Swapping the X axis drops the old X containers before the canvas stream below adds
             // new ones to the new axis.
             this.WhenAnyValue(x => x.ParentSurface.XAxis)
@@ -171,9 +176,8 @@ namespace LorbeLix.Widgets.Charting
                 })
                 .DisposeWith(_cleanup);
 
-            // OnLoaded can run again after a reload, but OnUnloaded only runs on detach, so a
-            // second load subscribes again and overwrites containers without removing the earlier
-            // ones.
+            // OnLoaded can run again after a reload; the earlier subscriptions and containers are
+            // removed at its start before subscribing again.
             _loaded = true;
         }
 
@@ -265,6 +269,7 @@ namespace LorbeLix.Widgets.Charting
                         : Observable.FromEventPattern<RoutedEventHandler, RoutedEventArgs>(
                                 h => axis.Loaded += h,
                                 h => axis.Loaded -= h)
+                            .Take(1)
                             .Select(_ => Unit.Default))
                     .Select(_ => axis.ModifierAxisCanvas))
                 .Switch();
