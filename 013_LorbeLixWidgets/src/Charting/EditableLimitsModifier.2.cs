@@ -253,6 +253,7 @@ namespace LorbeLix.Widgets.Charting
             container.MouseMove -= OnLimiterMouseMove;
 
             ((IAnnotationCanvas)container.Parent).Children.Remove(container);
+            container.Content = null;
 
             container = null;
         }

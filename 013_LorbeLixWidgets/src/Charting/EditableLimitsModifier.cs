@@ -146,6 +146,11 @@ public class EditableLimitsModifier : ChartModifierBase
 
 	private void OnLoaded(object sender, RoutedEventArgs e)
 	{
+		if (_loaded)
+		{
+			OnUnloaded();
+		}
+
 		// These are registered before the add subscriptions, so when the X axis changes the old X
 		// containers come off before new ones are added. The initial emission finds null fields
 		// and does nothing.
@@ -258,6 +263,7 @@ public class EditableLimitsModifier : ChartModifierBase
 
 		container.MouseMove -= OnLimiterMouseMove;
 		((IAnnotationCanvas)container.Parent).Children.Remove(container);
+		container.Content = null;
 		container = null;
 	}
 
@@ -286,7 +292,7 @@ public class EditableLimitsModifier : ChartModifierBase
 					: Observable.FromEventPattern<RoutedEventHandler, RoutedEventArgs>(
 						h => axis.Loaded += h,
 						h => axis.Loaded -= h
-					).Select(_ => Unit.Default))
+					).Take(1).Select(_ => Unit.Default))
 				.Select(_ => axis.ModifierAxisCanvas)
 			)
 			.Switch();
