@@ -21,9 +21,9 @@ public static class PaletteBuilder
         {
             for (int i = 0; i < rgbValues.Count; i++)
             {
-                // Offsets are i / Count, so the last stop stays below 1.0: four colours give 0,
-                // 0.25, 0.5, 0.75.
-                gradientStops.Add(new GradientStop(rgbValues[i], (double)i / rgbValues.Count));
+                // Offsets are i / (Count - 1), so the stops span 0 to 1.0: four colours give 0,
+                // 1/3, 2/3, 1.0.
+                gradientStops.Add(new GradientStop(rgbValues[i], rgbValues.Count > 1 ? (double)i / (rgbValues.Count - 1) : 0.0));
             }
         }
         else
