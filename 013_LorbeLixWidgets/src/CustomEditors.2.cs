@@ -121,8 +121,16 @@ namespace LorbeLix.Widgets
 
             // Tracks later IsReadOnly changes, such as the grid locking settings during a run, so
             // the colours follow the state.
-            DependencyPropertyDescriptor.FromProperty(TextBoxBase.IsReadOnlyProperty, typeof(TextBoxBase))
-                                        .AddValueChanged(textBox, (_, _) => UpdateForeground());
+            EventHandler onReadOnlyChanged = (_, _) => UpdateForeground();
+            var descriptor = DependencyPropertyDescriptor.FromProperty(TextBoxBase.IsReadOnlyProperty, typeof(TextBoxBase));
+            descriptor.AddValueChanged(textBox, onReadOnlyChanged);
+            textBox.Loaded += (_, _) =>
+            {
+                descriptor.RemoveValueChanged(textBox, onReadOnlyChanged);
+                descriptor.AddValueChanged(textBox, onReadOnlyChanged);
+                UpdateForeground();
+            };
+            textBox.Unloaded += (_, _) => descriptor.RemoveValueChanged(textBox, onReadOnlyChanged);
 
             void UpdateForeground()
             {
