@@ -46,7 +46,12 @@ namespace LorbeLix.Widgets
             // Passing a null info here would fail, so Attach expects a PropertyItem.
             CustomEditorUtilities.BindIsReadOnly(_textBox, info!);
 
-            _button!.IsEnabled = info?.CanWrite ?? false;
+            // The button follows the text box's read-only state, which can change while shown.
+            BindingOperations.SetBinding(_button, UIElement.IsEnabledProperty, new System.Windows.Data.Binding("IsReadOnly")
+            {
+                Source = _textBox,
+                Converter = new WritableToEnabledConverter(info?.CanWrite ?? false)
+            });
             AutomationProperties.SetAutomationId(_button, "DirectorySelectorButtonId");
             AutomationProperties.SetAutomationId(_textBox, "DirectorySelectorTextBoxId");
         }
@@ -116,6 +121,26 @@ namespace LorbeLix.Widgets
             dockPanel.Children.Add(_textBox);
 
             return dockPanel;
+        }
+
+        private class WritableToEnabledConverter : IValueConverter
+        {
+            private readonly bool _canWrite;
+
+            public WritableToEnabledConverter(bool canWrite)
+            {
+                _canWrite = canWrite;
+            }
+
+            public object Convert(object value, System.Type targetType, object parameter, CultureInfo culture)
+            {
+                return _canWrite && !(value is bool isReadOnly && isReadOnly);
+            }
+
+            public object ConvertBack(object value, System.Type targetType, object parameter, CultureInfo culture)
+            {
+                return System.Windows.Data.Binding.DoNothing;
+            }
         }
 
         private class FullyQualifiedPathRule : ValidationRule
