@@ -47,13 +47,21 @@ namespace LorbeLix.Widgets
         public MeasurementPropertyGrid()
         {
             InitializeComponent();
-            Unloaded += HandleUnloaded;
+            // The grid is disposed at shutdown, not when unloaded, since the control can be loaded
+            // again; the dispatcher holds the control only while it is loaded.
+            EventHandler handleShutdownStarted = (s, e) => HandleUnloaded(s!, new RoutedEventArgs());
+            Loaded += (_, _) =>
+            {
+                Dispatcher.ShutdownStarted -= handleShutdownStarted;
+                Dispatcher.ShutdownStarted += handleShutdownStarted;
+            };
+            Unloaded += (_, _) => Dispatcher.ShutdownStarted -= handleShutdownStarted;
         }
 
         private void HandleUnloaded(object sender, RoutedEventArgs e)
         {
             // Cleared before Dispose so the grid drops its hidden-property list; a failure in
-            // Dispose is reported, not thrown out of Unloaded.
+            // Dispose is reported, not thrown out of the shutdown handler.
             _propertyGrid!.HidePropertiesCollection = null;
             try
             {
