@@ -38,19 +38,41 @@ public partial class ProcessorPropertyGrid : UserControl {
         _propertyGrid.HidePropertiesCollection = HidePropertiesCollection;
 
         Unloaded += HandleUnloaded;
+        Loaded += HandleLoaded;
     }
 
     /// <summary>
-    /// Unloading disposes the inner grid and detaches from the configuration so it no longer calls
-    /// back into this control.
+    /// Loading attaches to the configuration again and refreshes the read-only list. The inner grid
+    /// is disposed at shutdown, not when unloaded, since the control can be loaded again; the
+    /// dispatcher holds the control only while it is loaded.
     /// </summary>
-    void HandleUnloaded(object sender, RoutedEventArgs e) {
+    void HandleLoaded(object sender, RoutedEventArgs e) {
+        if (Configuration is not null
+            && Configuration.GetType().GetProperties().Any(pi => pi.IsDefined<ReadOnlyWhileMeasurementRunningAttribute>())) {
+            Configuration.PropertyChanged -= HandleConfigurationPropertyChanged;
+            Configuration.PropertyChanged += HandleConfigurationPropertyChanged;
+        }
+
+        UpdateReadonlyProperties();
+
+        Dispatcher.ShutdownStarted -= HandleShutdownStarted;
+        Dispatcher.ShutdownStarted += HandleShutdownStarted;
+    }
+
+    void HandleShutdownStarted(object? sender, EventArgs e) {
         try {
             _propertyGrid.Dispose();
         }
         catch (Exception ex) {
             Checker.ShouldNotBeHere(ex);
         }
+    }
+
+    /// <summary>
+    /// Unloading detaches from the configuration so it no longer calls back into this control.
+    /// </summary>
+    void HandleUnloaded(object sender, RoutedEventArgs e) {
+        Dispatcher.ShutdownStarted -= HandleShutdownStarted;
 
         if (Configuration is not null) {
             Configuration.PropertyChanged -= HandleConfigurationPropertyChanged;

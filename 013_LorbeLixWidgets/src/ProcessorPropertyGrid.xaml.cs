@@ -3,9 +3,9 @@
  * in step with whether the processor is running. Setting Configuration makes it the grid's
  * selected object. If any of its properties carries ReadOnlyWhileMeasurementRunningAttribute, the
  * grid also subscribes to its PropertyChanged. Each later IsProcessorRunning change then
- * recomputes the read-only names on the dispatcher. Unloading disposes the grid and drops the
- * subscription. InitializeCustomEditors is a separate call that installs the numeric and channel
- * editors.
+ * recomputes the read-only names on the dispatcher. Unloading drops the subscription and loading
+ * restores it; the grid is disposed at shutdown. InitializeCustomEditors is a separate call that
+ * installs the numeric and channel editors.
  */
 using System;
 using System.Collections.Immutable;
@@ -52,12 +52,30 @@ namespace LorbeLix.Widgets
 
             _propertyGrid.HidePropertiesCollection = HidePropertiesCollection;
             Unloaded += HandleUnloaded;
+            Loaded += HandleLoaded;
         }
 
-        private void HandleUnloaded(object sender, RoutedEventArgs e)
+        private void HandleLoaded(object sender, RoutedEventArgs e)
+        {
+            if (Configuration != null
+                && Configuration.GetType().GetProperties().Any(pi => pi.IsDefined<ReadOnlyWhileMeasurementRunningAttribute>()))
+            {
+                Configuration.PropertyChanged -= HandleConfigurationPropertyChanged;
+                Configuration.PropertyChanged += HandleConfigurationPropertyChanged;
+            }
+
+            UpdateReadonlyProperties();
+
+            // The grid is disposed at shutdown, not when unloaded, since the control can be loaded
+            // again; the dispatcher holds the control only while it is loaded.
+            Dispatcher.ShutdownStarted -= HandleShutdownStarted;
+            Dispatcher.ShutdownStarted += HandleShutdownStarted;
+        }
+
+        private void HandleShutdownStarted(object? sender, EventArgs e)
         {
             // Disposal can throw, so the exception is reported through Checker rather than
-            // escaping the Unloaded handler, and the unsubscribe below still runs.
+            // escaping the shutdown handler.
             try
             {
                 // Make sure we don't leave residues of syncfusion property grid behind in the visual tree
@@ -68,6 +86,11 @@ namespace LorbeLix.Widgets
                 // _propertyGrid.Dispose() might fail due to bugs in syncfusion
                 Checker.ShouldNotBeHere(ex);
             }
+        }
+
+        private void HandleUnloaded(object sender, RoutedEventArgs e)
+        {
+            Dispatcher.ShutdownStarted -= HandleShutdownStarted;
 
             if (Configuration != null)
             {
