@@ -1,6 +1,7 @@
 using LorbeLix.Foundation;
 using LorbeLix.Instruments;
 using LorbeLix.Instruments.Flavors;
+using LorbeLix.Measurements;
 using LorbeLix.Measurements.Base;
 using LorbeLix.Measurements.Base.Channels;
 using LorbeLix.Measurements.Base.Fitting;
@@ -77,5 +78,23 @@ public class MeasurementsBaseTests
         Assert.Equal(["Detector 1", "Detector 2", "Laser", "Detector", "Detector"], added.Select(channel => channel.DisplayName));
         Assert.All(added, channel => Assert.Equal(ChannelType.Virtual, channel.ChannelType));
         pool.Dispose();
+    }
+
+    [Fact]
+    public void TheDirtTrackerLetsGoOfANumericParameterThatTheConfigurationReplaced()
+    {
+        var configuration = new CounterMeasurement.CounterConfiguration();
+        var tracker = new DirtTracker();
+        tracker.Subscribe(configuration);
+        var replaced = configuration.StartForDuration;
+        configuration.StartForDuration = new(2_000_000_000_000L, 1L, long.MaxValue);
+        tracker.IsAcquisitionAffected = false;
+
+        replaced.Value = 5;
+        Assert.False(tracker.IsAcquisitionAffected);
+
+        configuration.StartForDuration.Value = 5;
+        Assert.True(tracker.IsAcquisitionAffected);
+        tracker.Unsubscribe();
     }
 }
