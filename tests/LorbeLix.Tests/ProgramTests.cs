@@ -13,6 +13,7 @@ using LorbeLix.Main.LandingPage;
 using LorbeLix.Main.LandingPage.Cards;
 using LorbeLix.Main.LandingPage.NetworkBrowser;
 using LorbeLix.Primitives;
+using LorbeLix.Primitives.Clipboard;
 using LorbeLix.Primitives.Interactions;
 using LorbeLix.Utilities;
 using LorbeLix.Utilities.ProfileManagement;
@@ -130,6 +131,24 @@ public class ProgramTests
         landingPage.ResetWorkspace.Execute().Subscribe();
         WaitFor(() => Directory.GetFileSystemEntries(workspace).Length == 0);
         Assert.Empty(Get<IProfilesManager>().Profiles.Items);
+    }
+
+    [Fact]
+    public void ADisposedDeviceCardAddsNoProfileToTheWorkspaceOpenedAfterIt()
+    {
+        var profiles = Get<IProfilesManager>();
+        profiles.SetWorkspaceRoot(NewFolder());
+        var device = InstrumentsTests.LocalDevice();
+        // As the landing page builds the card of a licensed local device, which finds or adds its profile.
+        var card = OnMainThread(() => new RealDeviceCardViewModel((LocalDeviceFlavor)device.Flavor, profiles, Get<IDeviceLicenser>(),
+            Messaging, Get<IClipboardService>(), Get<IEthernetConnectorViewModelFactory>(), Get<ITelemetryService>()));
+        WaitFor(() => card.Profile is not null);
+
+        card.Dispose();
+        profiles.SetWorkspaceRoot(NewFolder());
+
+        Assert.Empty(profiles.Profiles.Items);
+        device.Dispose();
     }
 
     [Fact]
