@@ -181,6 +181,36 @@ public class ProgramTests
     }
 
     [Fact]
+    public void ResettingAWorkspaceThatDoesNotExistYetCreatesIt()
+    {
+        var profiles = Get<IProfilesManager>();
+        var workspace = Path.Combine(NewFolder(), "new workspace");
+        profiles.SetWorkspaceRoot(workspace);
+
+        profiles.ResetWorkspace();
+
+        Assert.True(Directory.Exists(workspace));
+    }
+
+    [Fact]
+    public void AServerRemovedFromTheListIsNoLongerProbed()
+    {
+        var probes = new CountedProbes("127.0.0.1:41312");
+        var settings = ApplicationSettings.Instance;
+        using var discovery = new NetworkDiscovery.Factory(settings, probes, new NetworkService()).Create();
+        var server = new ApplicationSettings.SavedNetworkServer("127.0.0.1:41312");
+        settings.Servers.Add(server);
+        WaitFor(() => probes.Count > 0);
+
+        settings.Servers.Remove(server);
+        var count = probes.Count;
+        // A refused server is probed again 6 s after each attempt while it is listed.
+        Thread.Sleep(TimeSpan.FromSeconds(8));
+
+        Assert.Equal(count, probes.Count);
+    }
+
+    [Fact]
     public async Task SkipUpdateCheckAsksForNoUpdate()
     {
         Assert.NotNull(await AppBootstrapper.CheckForUpdatesAsync(new CommandLine(["LorbeLix.exe", "--simulate-update"])));
@@ -203,6 +233,23 @@ internal sealed class LicensedServers(DeviceLicenseSet[] licences) : INetworkDev
                 new NetworkDeviceFlavor(address, "SIM-0001", AccessMode.Control, licences, ProgramTests.Get<IRequestShutdown>()),
             var flavor => flavor,
         };
+
+    public IDeviceFlavor CreateNetworkMergerDeviceFlavor(IReadOnlyList<INetworkDeviceFlavor> targets) => _flavors.CreateNetworkMergerDeviceFlavor(targets);
+}
+
+/// <summary>The program's network flavors, counting the probes of one address.</summary>
+internal sealed class CountedProbes(string address) : INetworkDeviceFlavorFactory
+{
+    private readonly INetworkDeviceFlavorFactory _flavors = ProgramTests.Get<INetworkDeviceFlavorFactory>();
+    private int _count;
+
+    public int Count => Volatile.Read(ref _count);
+
+    public Task<INetworkDeviceFlavorResult> CreateNetworkDeviceFlavor(string probed, CancellationToken cancellationToken)
+    {
+        if (probed == address) Interlocked.Increment(ref _count);
+        return _flavors.CreateNetworkDeviceFlavor(probed, cancellationToken);
+    }
 
     public IDeviceFlavor CreateNetworkMergerDeviceFlavor(IReadOnlyList<INetworkDeviceFlavor> targets) => _flavors.CreateNetworkMergerDeviceFlavor(targets);
 }
