@@ -146,6 +146,24 @@ public class MeasurementsTests
     }
 
     [Fact]
+    public void AScopeExportNamesEveryTraceAfterItsInput()
+    {
+        var scope = MeasurementFactory.Create<ScopeMeasurement>();
+        scope.Configuration.SingleChannelGroup.Channels.Items[0].Channel = Input(1);
+        scope.Configuration.SingleChannelGroup.AddChannel(Input(2));
+        scope.Configuration.Duration.Value = 2_000_000;
+        scope.Configuration.NTraces.Value = 2;
+
+        var data = Measure(scope, 1_000_000_000);
+
+        var headers = Export(scope, data)[0].Split('\t');
+        Assert.Equal(4, headers.Length);
+        Assert.Equal(headers[1], headers[3]);
+        Assert.DoesNotContain("n/a", headers[3]);
+        scope.Dispose();
+    }
+
+    [Fact]
     public void AFileWriterWritesTheTagsOfItsInputs()
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
