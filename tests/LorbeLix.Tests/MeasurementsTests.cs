@@ -215,6 +215,27 @@ public class MeasurementsTests
     }
 
     [Fact]
+    public void ACountrateExportWritesInvariantNumbersInAnyCulture()
+    {
+        var countrate = MeasurementFactory.Create<CountrateMeasurement>();
+        countrate.Configuration.SingleChannelGroup.AddChannel(Input(1));
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            // 1600 or 1601 pulses in 2.0001 ms: a rate with decimals.
+            var lines = Export(countrate, Measure(countrate, 2_000_100_000));
+
+            Assert.Equal(800_000, double.Parse(lines[1], System.Globalization.CultureInfo.InvariantCulture), 1000d);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            countrate.Dispose();
+        }
+    }
+
+    [Fact]
     public void ConfigurationsAreSerializedAndReadBack()
     {
         var serializer = new ConfigurationSerializer(_pool.AvailableChannels);
