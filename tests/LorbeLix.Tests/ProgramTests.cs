@@ -211,6 +211,17 @@ public class ProgramTests
     }
 
     [Fact]
+    public async Task AServerSavedUnderAHostNameIsReached()
+    {
+        var server = InstrumentsTests.LocalDevice();
+        server.StartServer(AccessMode.Control, [], 41320);
+        var flavors = new LicensedServers(((LocalDeviceFlavor)server.Flavor).DeviceLicenses);
+
+        Assert.IsType<NetworkDeviceFlavor>(await flavors.CreateNetworkDeviceFlavor("localhost:41320", CancellationToken.None));
+        server.StopServer();
+    }
+
+    [Fact]
     public async Task SkipUpdateCheckAsksForNoUpdate()
     {
         Assert.NotNull(await AppBootstrapper.CheckForUpdatesAsync(new CommandLine(["LorbeLix.exe", "--simulate-update"])));
