@@ -146,6 +146,24 @@ public class MeasurementsTests
     }
 
     [Fact]
+    public void AScopeExportNamesEveryTraceAfterItsInput()
+    {
+        var scope = MeasurementFactory.Create<ScopeMeasurement>();
+        scope.Configuration.SingleChannelGroup.Channels.Items[0].Channel = Input(1);
+        scope.Configuration.SingleChannelGroup.AddChannel(Input(2));
+        scope.Configuration.Duration.Value = 2_000_000;
+        scope.Configuration.NTraces.Value = 2;
+
+        var data = Measure(scope, 1_000_000_000);
+
+        var headers = Export(scope, data)[0].Split('\t');
+        Assert.Equal(4, headers.Length);
+        Assert.Equal(headers[1], headers[3]);
+        Assert.DoesNotContain("n/a", headers[3]);
+        scope.Dispose();
+    }
+
+    [Fact]
     public void AFileWriterWritesTheTagsOfItsInputs()
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
@@ -194,6 +212,27 @@ public class MeasurementsTests
         countrate.Dispose();
         combiner.Dispose();
         coincidences.Dispose();
+    }
+
+    [Fact]
+    public void ACountrateExportWritesInvariantNumbersInAnyCulture()
+    {
+        var countrate = MeasurementFactory.Create<CountrateMeasurement>();
+        countrate.Configuration.SingleChannelGroup.AddChannel(Input(1));
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            // 1600 or 1601 pulses in 2.0001 ms: a rate with decimals.
+            var lines = Export(countrate, Measure(countrate, 2_000_100_000));
+
+            Assert.Equal(800_000, double.Parse(lines[1], System.Globalization.CultureInfo.InvariantCulture), 1000d);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            countrate.Dispose();
+        }
     }
 
     [Fact]
