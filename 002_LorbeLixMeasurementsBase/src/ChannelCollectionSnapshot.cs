@@ -37,10 +37,10 @@ public class ChannelCollectionSnapshot : IReadOnlyList<ChannelSnapshot>
         {
             if (snapshot.IsFalling)
             {
-                var sami = new ChannelSnapshot(snapshot.Channel, false, snapshot.HeadName, -snapshot.BackendChannelNumber);
-                if (!mainSnapshot.Contains(sami))
+                var negatedSnapshot = new ChannelSnapshot(snapshot.Channel, false, snapshot.HeadName, -snapshot.BackendChannelNumber);
+                if (!mainSnapshot.Contains(negatedSnapshot))
                 {
-                    _channels.Add(sami);
+                    _channels.Add(negatedSnapshot);
                 }
             }
             else
