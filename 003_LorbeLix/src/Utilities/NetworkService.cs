@@ -64,7 +64,7 @@ public class NetworkService : INetworkService
             if (unicast is null) continue;
 
             var mac = FormatMacAddress(nic.GetPhysicalAddress());
-            var masker = unicast.IPv4Mask.ToString();
+            var subnetMask = unicast.IPv4Mask.ToString();
             // When the adapter reports no IPv4 properties, 1500 is used as the MTU.
             var mtu = nic.GetIPProperties().GetIPv4Properties()?.Mtu ?? 1500;
             // Speed is reported in bits per second; 1,000,000,000 becomes 1.0.
@@ -74,7 +74,7 @@ public class NetworkService : INetworkService
                 nic.Description,
                 unicast.Address.ToString(),
                 mac,
-                masker,
+                subnetMask,
                 mtu,
                 speedGbps,
                 nic.OperationalStatus == OperationalStatus.Up,
