@@ -248,9 +248,9 @@ public class EditableLimitsModifier : ChartModifierBase
 
 		// Sets each listed AxisCanvas attached property to zero, pinning the container to those
 		// edges; for XMax that is Top and Right.
-		foreach (var sick in placement.Sicks)
+		foreach (var edgeProperty in placement.EdgeProperties)
 		{
-			container.SetValue(sick, 0.0);
+			container.SetValue(edgeProperty, 0.0);
 		}
 	}
 
@@ -344,6 +344,6 @@ public class EditableLimitsModifier : ChartModifierBase
 				true
 			);
 
-		public record Placement(DependencyProperty[] Sicks, bool IsHorizontal);
+		public record Placement(DependencyProperty[] EdgeProperties, bool IsHorizontal);
 	}
 }
