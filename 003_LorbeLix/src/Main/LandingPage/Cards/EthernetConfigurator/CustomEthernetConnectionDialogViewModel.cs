@@ -102,12 +102,12 @@ public sealed class CustomEthernetConnectionDialogViewModel : ReactiveValidation
     {
         Checker.MustBe(SelectedInterface is not null);
         if (await _messagingInteractions.AskForAYesNoDecision(
-                $"The MTU for interface '{SelectedInterface.Name}' will be changed from {SelectedInterface.Mtu} to {9000} for optimal 10 Gbit traffic performance.",
+                $"The MTU for interface '{SelectedInterface.Name}' will be changed from {SelectedInterface.Mtu} to {EthernetConnectorViewModel.OptimalMtuThreshold} for optimal 10 Gbit traffic performance.",
                 "Change MTU value", NotificationSeverity.Warning))
         {
             // Runs only after the user confirms. Any failure is shown through
             // HandleErrorsAsMessages as "Failed to change MTU".
-            await _networkService.SetInterfaceMtuAsync(SelectedInterface.ConnectionName, 9000);
+            await _networkService.SetInterfaceMtuAsync(SelectedInterface.ConnectionName, EthernetConnectorViewModel.OptimalMtuThreshold);
         }
     }
 
@@ -186,7 +186,7 @@ public sealed class CustomEthernetConnectionDialogViewModel : ReactiveValidation
         this.WhenAnyValue(
                 x => x.SelectedInterface,
                 x => x.SelectedInterface.Mtu,
-                (ifc, _) => ifc?.Mtu < 9000)
+                (ifc, _) => ifc?.Mtu < EthernetConnectorViewModel.OptimalMtuThreshold)
             .ToProperty(this, x => x.IsMtuSuboptimal, out _isMtuSuboptimal, scheduler: RxSchedulers.MainThreadScheduler)
             .DisposeWith(_cleanup);
 
@@ -292,7 +292,7 @@ public sealed class CustomEthernetConnectionDialogViewModel : ReactiveValidation
         var telemetry = accepted && SelectedInterface is not null
             ? new CustomEthernetConnectionDialogClosedTelemetryEvent(
                 true,
-                SelectedInterface.Mtu < 9000 || SelectedInterface.Speed < 10d,
+                SelectedInterface.Mtu < EthernetConnectorViewModel.OptimalMtuThreshold || SelectedInterface.Speed < EthernetConnectorViewModel.SpeedThreshold,
                 TaggerIpAddress != SuggestedTaggerIpAddress)
             : new CustomEthernetConnectionDialogClosedTelemetryEvent(false, false, false);
         _telemetryService.SendEvent(telemetry);

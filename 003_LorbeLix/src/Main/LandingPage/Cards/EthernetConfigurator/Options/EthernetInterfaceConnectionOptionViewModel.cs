@@ -45,8 +45,8 @@ public sealed class EthernetInterfaceConnectionOptionViewModel : EthernetConnect
         this.WhenAnyValue(x => x.Interface).Select(i => i.SpeedGbs)
             .ToProperty(this, x => x.SpeedGbs, out _speedGbs, info.SpeedGbs);
         // Any MTU below 9000 counts as suboptimal: 1500 gives true and 9000 gives false.
-        this.WhenAnyValue(x => x.Interface).Select(i => i.Mtu < 9000)
-            .ToProperty(this, x => x.SubOptimalMtu, out _subOptimalMtu, initialValue: info.Mtu < 9000);
+        this.WhenAnyValue(x => x.Interface).Select(i => i.Mtu < EthernetConnectorViewModel.OptimalMtuThreshold)
+            .ToProperty(this, x => x.SubOptimalMtu, out _subOptimalMtu, initialValue: info.Mtu < EthernetConnectorViewModel.OptimalMtuThreshold);
 
         // No instrument address is set here; one is derived only when link details are built.
         Configuration = this.WhenAnyValue(x => x.Interface.ConnectionName)
