@@ -188,7 +188,7 @@ public class TaggerImageConverter : IValueConverter
             const double side = 35;
             // Channels from 19 on are shifted 15 units further right, for example channel 18 is
             // centred at x 203 and channel 19 at x 229.
-            var extra      = (channelNumber < 19) ? 0 : 15;
+            var extra      = (channelNumber < HardwareSpecification.TTXFirstBacksideChannelIndex) ? 0 : 15;
             var center     = new Point(5 + extra + 11 * channelNumber, side);
             
             drawingContext.DrawGeometry(Brushes.Transparent, pen, new EllipseGeometry(center, radiusX: 3, radiusY: 3));

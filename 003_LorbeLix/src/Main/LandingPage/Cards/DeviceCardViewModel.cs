@@ -103,8 +103,8 @@ public abstract class DeviceCardViewModel : LandingPageCardViewModel {
 			}
 
 			Image = new TimeTaggerImageInformation.TTX(ultraLowJitter, ultraHigh);
-			StandardJitter = ultraLowJitter.Count == 0 ? null : 2.ToString() + " ps";
-			HighResJitter = ultraHigh.Count == 0 ? null : 1.5.ToString() + " ps";
+			StandardJitter = ultraLowJitter.Count == 0 ? null : HardwareSpecification.TTXStandardJitter.ToString() + " ps";
+			HighResJitter = ultraHigh.Count == 0 ? null : HardwareSpecification.TTXHighResJitter.ToString() + " ps";
 		} else {
 			// Any other model, or a TT20 that is not a real device flavor, ends here with an
 			// exception from Checker.
