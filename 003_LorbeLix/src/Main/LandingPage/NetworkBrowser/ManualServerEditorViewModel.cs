@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Reactive;
 using System.Reactive.Linq;
 using DynamicData;
@@ -64,8 +65,8 @@ public class ManualServerEditorViewModel : ReactiveValidationObject
         // Port 0 is accepted; the range is 0 to 65535 inclusive.
         this.ValidationRule(
             x => x.Port,
-            port => port >= 0 && port <= 65535,
-            $"Invalid port number. Must be between {0} and {65535}"
+            port => port >= IPEndPoint.MinPort && port <= IPEndPoint.MaxPort,
+            $"Invalid port number. Must be between {IPEndPoint.MinPort} and {IPEndPoint.MaxPort}"
          );
         // The duplicate check compares against the same "address:port" text that AddServer stores,
         // trimmed and ignoring case. StartWithEmpty lets the rule evaluate before the server list
