@@ -28,9 +28,9 @@ public sealed class AntibunchingMeasurement : CorrelationMeasurement
             // in the first group, or the indexing throws.
             ChannelPool pool = Locator.Current.GetService<ChannelPool>().NotNull();
             ChannelGroups.Items[0].Channels.Items[0].Channel =
-                (IChannelSource)pool.AvailableChannels.Get("id-v-antibunching-detector-1");
+                pool.AvailableChannels.Get("id-v-antibunching-detector-1");
             ChannelGroups.Items[0].Channels.Items[1].Channel =
-                (IChannelSource)pool.AvailableChannels.Get("id-v-antibunching-detector-2");
+                pool.AvailableChannels.Get("id-v-antibunching-detector-2");
         }
     }
 }

@@ -33,9 +33,9 @@ public sealed class DlsMeasurement : HistogramLogBinsMeasurement
             // Both slots get the same detector id, so the histogram relates the detector's events
             // to its own events rather than to a second source.
             ChannelGroups.Items[0].Channels.Items[0].Channel =
-                (IChannelSource)pool.AvailableChannels.Get("id-v-dls-detector");
+                pool.AvailableChannels.Get("id-v-dls-detector");
             ChannelGroups.Items[0].Channels.Items[1].Channel =
-                (IChannelSource)pool.AvailableChannels.Get("id-v-dls-detector");
+                pool.AvailableChannels.Get("id-v-dls-detector");
         }
     }
 }

@@ -26,9 +26,9 @@ public sealed class FluorescenceLifetimeMeasurement : HistogramMeasurement
             // The order matters: the laser channel goes in slot 0 and the detector in slot 1;
             // swapping them would put the detector in the laser's slot.
             ChannelGroups.Items[0].Channels.Items[0].Channel =
-                (IChannelSource)pool.AvailableChannels.Get("id-v-fluorescence-lifetime-laser");
+                pool.AvailableChannels.Get("id-v-fluorescence-lifetime-laser");
             ChannelGroups.Items[0].Channels.Items[1].Channel =
-                (IChannelSource)pool.AvailableChannels.Get("id-v-fluorescence-lifetime-detector");
+                pool.AvailableChannels.Get("id-v-fluorescence-lifetime-detector");
         }
     }
 }

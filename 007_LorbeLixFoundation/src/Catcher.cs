@@ -69,7 +69,7 @@ internal class Catcher : ICatcher
 			if (!_emergencyShutdownEventArgs.Handled)
 				MessageBox(_emergencyShutdownEventArgs.Exception);
 
-			Environment.Exit(unchecked((int)0x0BADC0DE));
+			Environment.Exit(0x0BADC0DE);
 		}
 	}
 

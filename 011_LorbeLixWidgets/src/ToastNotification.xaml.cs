@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -59,8 +58,8 @@ namespace LorbeLix.Widgets
         {
             // Both lists show the same queue. Only the visibility of each list differs with
             // orientation.
-            this._verticalToastItems.ItemsSource = (IEnumerable)newQueue.Queue;
-            this._horizontalToastItems.ItemsSource = (IEnumerable)newQueue.Queue;
+            this._verticalToastItems.ItemsSource = newQueue.Queue;
+            this._horizontalToastItems.ItemsSource = newQueue.Queue;
         }
 
         public Orientation Orientation

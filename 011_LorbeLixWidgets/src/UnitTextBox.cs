@@ -963,8 +963,8 @@ namespace LorbeLix.Widgets
 
             try
             {
-                var numberValue = (string)match.Groups["number"].Value;
-                var prefix = (string)match.Groups["prefix"].Value;
+                var numberValue = match.Groups["number"].Value;
+                var prefix = match.Groups["prefix"].Value;
 
                 var hasSpecifiedUnit = match.Groups["unit"].Value != string.Empty;
                 // Without the unit symbol and a prefix, and with an expected factor set, the prefix

@@ -131,7 +131,7 @@ public class DefaultTextBehavior : Behavior<TextBox>
     {
         get
         {
-            var be = ((FrameworkElement)AssociatedObject).GetBindingExpression(TextBox.TextProperty);
+            var be = AssociatedObject.GetBindingExpression(TextBox.TextProperty);
             // True only when the binding on Text has this behavior as its Source, which is the
             // placeholder binding made by ShowDefault; when Text has no binding the result is
             // false.
@@ -144,8 +144,8 @@ public class DefaultTextBehavior : Behavior<TextBox>
         // This guard stops _originalBinding from being overwritten with the placeholder binding,
         // which would make ShowOriginal restore the placeholder instead of the real value.
         if (IsShowingDefault) return;
-        _originalBinding = ((FrameworkElement)AssociatedObject).GetBindingExpression(TextBox.TextProperty);
-        ((FrameworkElement)AssociatedObject).SetBinding(TextBox.TextProperty, new Binding
+        _originalBinding = AssociatedObject.GetBindingExpression(TextBox.TextProperty);
+        AssociatedObject.SetBinding(TextBox.TextProperty, new Binding
         {
             Source = this,
             Path = new PropertyPath(DefaultTextProperty),
@@ -159,7 +159,7 @@ public class DefaultTextBehavior : Behavior<TextBox>
         // Reapplies the saved Binding object taken from ParentBindingBase, so the box shows its
         // bound value again.
         if (_originalBinding is not null)
-            ((FrameworkElement)AssociatedObject).SetBinding(TextBox.TextProperty, _originalBinding.ParentBindingBase);
+            AssociatedObject.SetBinding(TextBox.TextProperty, _originalBinding.ParentBindingBase);
         else if (IsShowingDefault)
             BindingOperations.ClearBinding(AssociatedObject, TextBox.TextProperty);
         SetIsDefaultTextShown(AssociatedObject, false);

@@ -219,7 +219,7 @@ public class ServerConfigurationViewModel : ReactiveObject
         {
         }));
         ListCollectionView = new ListCollectionView(readOnlyObservableCollection);
-        ((CollectionView) ListCollectionView).GroupDescriptions.Add(new PropertyGroupDescription("ChannelEdge"));
+        ListCollectionView.GroupDescriptions.Add(new PropertyGroupDescription("ChannelEdge"));
 
         AccessModes = new[] { AccessMode.Control, AccessMode.Listen, AccessMode.SynchronousControl }
             .ToDictionary(mode => mode, mode => EnumExtensions.GetDescription(mode));

@@ -335,7 +335,7 @@ public class SoftwareClockViewModel : ReactiveValidationObject
                     : Observable.Return((uint) 0))
                 .Switch(),
             divider => divider <= 1,
-            divider => $"Divider for the synchronization channel must be 1 ({(uint) divider} is currently set)."
+            divider => $"Divider for the synchronization channel must be 1 ({divider} is currently set)."
         );
     }
     

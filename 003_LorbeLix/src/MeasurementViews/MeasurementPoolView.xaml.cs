@@ -30,7 +30,7 @@ public partial class MeasurementPoolView : ReactiveUserControl<MeasurementPoolVi
     /// </summary>
     static MeasurementPoolView()
     {
-        ((UIElement)Application.Current.MainWindow).CommandBindings.Add(DockingCommands.OpenQuickMeasurementWindow, () =>
+        Application.Current.MainWindow.CommandBindings.Add(DockingCommands.OpenQuickMeasurementWindow, () =>
         {
             DockingHelperService.Instance.RestoreSidePanel();
             DockingHelperService.Instance.ActivateMeasurementPoolDockItem();

@@ -307,6 +307,6 @@ public partial class MeasurementView : ReactiveUserControl<MeasurementViewModel>
             menu.Items.Add(themeItem);
         }
 
-        ((System.Windows.Controls.ContextMenu)_exportButton.ContextMenu).Items.Add(menu);
+        _exportButton.ContextMenu.Items.Add(menu);
     }
 }

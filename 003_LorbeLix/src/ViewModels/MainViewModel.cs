@@ -331,8 +331,8 @@ public class MainViewModel : ReactiveObject, IDisposable
 		// ConfigurationBase; any other type makes the cast throw, and that exception reaches the
 		// catch in Dispose.
 		var multitraceMeasurements = this._measurementPool.List.Items
-			.Where(m => ((ConfigurationBase)m.Configuration).ChannelGroups.Count > 1)
-			.Select(m => new ProfileClosedTelemetryEvent.MultitraceMeasurement(m.Description.ApiName, ((ConfigurationBase)m.Configuration).ChannelGroups.Count))
+			.Where(m => m.Configuration.ChannelGroups.Count > 1)
+			.Select(m => new ProfileClosedTelemetryEvent.MultitraceMeasurement(m.Description.ApiName, m.Configuration.ChannelGroups.Count))
 			.ToList();
 
 		var measurementsCount = this._measurementPool.Count;

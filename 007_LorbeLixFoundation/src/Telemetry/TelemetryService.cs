@@ -35,7 +35,7 @@ public class TelemetryService : ITelemetryService
     {
         var record = new TelemetryRecord
         {
-            EventId = (uint)Interlocked.Increment(ref _nextEventId),
+            EventId = Interlocked.Increment(ref _nextEventId),
             Timestamp = _timeProvider.GetUtcNow().UtcDateTime,
             Event = evt,
             

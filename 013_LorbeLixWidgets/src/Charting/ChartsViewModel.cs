@@ -49,7 +49,7 @@ public sealed class ChartsViewModel : ReactiveObject, IChartViewport, IDisposabl
 
         (measurement
             .Configuration!.Options.IsFittingAvailable
-            ? ((ConfigurationBase)measurement.Configuration).ChannelGroups.Connect()
+            ? measurement.Configuration.ChannelGroups.Connect()
             : Observable.Empty<IChangeSet<MeasurementChannelList>>())
                         .ObserveOn(RxSchedulers.MainThreadScheduler)
                         .Transform(group => new EditableFitRange(
@@ -70,14 +70,14 @@ public sealed class ChartsViewModel : ReactiveObject, IChartViewport, IDisposabl
         this.WhenAnyValue(x => x.ChartSettings.AllowSilentFallbackToSoftwareRendering)
             .Subscribe(allowFallback =>
                        {
-                           _logger.LogTrace("Measurement: {UserMeasurementName} ({MeasurementApiName}), AllowSilentFallbackToSoftwareRendering: {AllowSilentFallbackToSoftwareRendering}", ((ConfigurationBase) Measurement.Configuration).Name, Measurement.Description?.ApiName, allowFallback);
+                           _logger.LogTrace("Measurement: {UserMeasurementName} ({MeasurementApiName}), AllowSilentFallbackToSoftwareRendering: {AllowSilentFallbackToSoftwareRendering}", Measurement.Configuration.Name, Measurement.Description?.ApiName, allowFallback);
                        })
             .DisposeWith(_cleanup);
 
         this.WhenAnyValue(x => x.ChartSettings.RenderPriority)
             .Subscribe(renderPriority =>
                        {
-                           _logger.LogTrace("Measurement: {UserMeasurementName} ({MeasurementApiName}), RenderPriority: {RenderPriority}", ((ConfigurationBase) Measurement.Configuration).Name, Measurement.Description?.ApiName, renderPriority);
+                           _logger.LogTrace("Measurement: {UserMeasurementName} ({MeasurementApiName}), RenderPriority: {RenderPriority}", Measurement.Configuration.Name, Measurement.Description?.ApiName, renderPriority);
                        })
             .DisposeWith(_cleanup);
     }

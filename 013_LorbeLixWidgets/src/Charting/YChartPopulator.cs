@@ -78,7 +78,7 @@ internal abstract class YChartPopulator : IChartPopulator
     public abstract void UpdateMainChart(IReadOnlyList<MeasurementData> data);
 
     protected IReadOnlyList<int?> ColorIndices
-        => ((ConfigurationBase)_measurement.Configuration).ChannelGroups.Items.SelectMany(group => group.ColorIndices).ToList();
+        => _measurement.Configuration.ChannelGroups.Items.SelectMany(group => group.ColorIndices).ToList();
 
     protected List<ChartUtilities.ChartDataSeries> GetLinesAndFittedCurves(IReadOnlyList<MeasurementData> data)
     {

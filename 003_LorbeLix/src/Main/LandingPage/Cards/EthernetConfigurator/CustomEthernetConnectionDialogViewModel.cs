@@ -140,7 +140,7 @@ public sealed class CustomEthernetConnectionDialogViewModel : ReactiveValidation
             .AutoRefresh(o => o.Speed) // Will trigger changeset when speed changes to refresh its position
             .DisposeMany()
             .SortAndBind(out _interfaces, SortExpressionComparer<NetworkInterfaceItemViewModel>
-                .Descending(o => (IComparable)o.Speed)
+                .Descending(o => o.Speed)
                 .ThenByAscending(o => o.Name))
             .Subscribe().DisposeWith(_cleanup);
 
