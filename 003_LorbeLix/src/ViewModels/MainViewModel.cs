@@ -327,9 +327,7 @@ public class MainViewModel : ReactiveObject, IDisposable
 			.ToList();
 
 		// Only measurements with more than one channel group are listed, for example one with
-		// three groups is reported with a trace count of 3. Every configuration must be a
-		// ConfigurationBase; any other type makes the cast throw, and that exception reaches the
-		// catch in Dispose.
+		// three groups is reported with a trace count of 3.
 		var multitraceMeasurements = this._measurementPool.List.Items
 			.Where(m => m.Configuration.ChannelGroups.Count > 1)
 			.Select(m => new ProfileClosedTelemetryEvent.MultitraceMeasurement(m.Description.ApiName, m.Configuration.ChannelGroups.Count))
