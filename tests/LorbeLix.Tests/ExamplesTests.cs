@@ -26,8 +26,10 @@ public class ChartExamplesTests
         var series = example.GetPlotModel().Series.Cast<LineSeries>().ToList();
 
         // 800 tags per 1 ms bin are 0.8 MHz; channel 2 is switched on half a second after channel 1.
+        // The first bin may still hold the moment channel 1 was switched on, so it can count fewer.
         Assert.Equal(2, series.Count);
-        Assert.All(series[0].Points, p => Assert.Equal(0.8, p.Y, 0.002));
+        Assert.InRange(series[0].Points[0].Y, 0.0, 0.8 + 0.002);
+        Assert.All(series[0].Points.Skip(1), p => Assert.Equal(0.8, p.Y, 0.002));
         Assert.Equal(0.0, series[1].Points[0].Y);
         Assert.Equal(0.8, series[1].Points[^1].Y, 0.002);
         Assert.Equal(0.999, series[0].Points[^1].X, 1e-9);
