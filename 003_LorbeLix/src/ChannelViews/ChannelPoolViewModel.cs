@@ -59,11 +59,11 @@ public class ChannelPoolViewModel : ReactiveObject
     {
         ChannelPool = Locator.Current.GetService<ChannelPool>()!;
         _storage = Locator.Current.GetService<MeasurementStorage>()!;
-        // Filter changes are throttled by 500 ms so typing rebuilds the list once per pause; the
-        // throttle runs on the task pool, so the result is moved back to the UI thread before
-        // binding.
+        // Filter and measurement changes are throttled by 500 ms so typing rebuilds the list once
+        // per pause; the throttle runs on the task pool, so the result is moved back to the UI
+        // thread before binding.
         IObservable<Func<IChannel, bool>> predicate = this
-            .WhenValueChanged(vm => vm.FilterText)
+            .WhenAnyValue(vm => vm.FilterText, vm => vm.SelectedMeasurement, (text, _) => text)
             .Throttle(TimeSpan.FromMilliseconds(500), RxApp.TaskpoolScheduler)
             .Select(CreatePredicate!);
         ChannelPool.AvailableChannels.Connect()
@@ -103,17 +103,17 @@ public class ChannelPoolViewModel : ReactiveObject
 
     private Func<IChannel, bool> CreatePredicate(string text)
     {
-        // Text shorter than 3 characters, including null, shows every channel.
-        if (text == null || text.Length < 3)
+        // Without a selected measurement, text shorter than 3 characters, including null, shows
+        // every channel.
+        if (SelectedMeasurement == null && (text == null || text.Length < 3))
             return _ => true;
-        // A selected measurement takes precedence over the typed text once the text is long enough
-        // to filter.
+        // A selected measurement takes precedence over the typed text.
         if (SelectedMeasurement != null)
         {
             return channel => SelectedMeasurement.Configuration.AllChannels.Items.Any(ch => ch.Channel == channel);
         }
         return channel => channel.ChannelType.ToString().Contains(text, StringComparison.OrdinalIgnoreCase) ||
-                          channel.DisplayName.ToString().Contains(text, StringComparison.OrdinalIgnoreCase);
+                          channel.DisplayName?.Contains(text, StringComparison.OrdinalIgnoreCase) == true;
     }
     
     public void OnNavigatedTo(string? filterText, IChannel? channel, Configuration? config)
