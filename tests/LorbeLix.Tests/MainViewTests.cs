@@ -64,6 +64,11 @@ public sealed class MainViewTests : IDisposable
         var template = Locator.Current.GetServices<IMeasurement>().OfType<CountrateMeasurement>().Single();
         using var panel = OnMainThread(() => new MeasurementConfigurationViewModel(
             (Configuration)Activator.CreateInstance(template.Configuration.GetType())!));
+        // The panel shows the duration a finite run needs, and the ∞ of a free-running one.
+        Assert.Contains(nameof(Configuration.StartForDuration), panel.HiddenProperties);
+        panel.Configuration.RunMode = RunMode.Once;
+        Assert.Equal((true, false), (panel.HiddenProperties.Contains(nameof(Configuration.InfiniteStartForDuration)),
+            panel.HiddenProperties.Contains(nameof(Configuration.StartForDuration))));
         Assert.False(panel.AreChannelGroupsValid);
         panel.ChannelGroups.Single().SelectedChannelToAdd = Input(2);
         Assert.True(panel.AreChannelGroupsValid);
