@@ -67,8 +67,8 @@ public sealed class MainViewTests : IDisposable
         // The panel shows the duration a finite run needs, and the ∞ of a free-running one.
         Assert.Contains(nameof(Configuration.StartForDuration), panel.HiddenProperties);
         panel.Configuration.RunMode = RunMode.Once;
-        Assert.Equal((true, false), (panel.HiddenProperties.Contains(nameof(Configuration.InfiniteStartForDuration)),
-            panel.HiddenProperties.Contains(nameof(Configuration.StartForDuration))));
+        Assert.Contains(nameof(Configuration.InfiniteStartForDuration), panel.HiddenProperties);
+        Assert.DoesNotContain(nameof(Configuration.StartForDuration), panel.HiddenProperties);
         Assert.False(panel.AreChannelGroupsValid);
         panel.ChannelGroups.Single().SelectedChannelToAdd = Input(2);
         Assert.True(panel.AreChannelGroupsValid);
